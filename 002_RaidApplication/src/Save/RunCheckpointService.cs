@@ -144,7 +144,7 @@ namespace Raid.Application.Save
                         document.ResumeState);
                     // CancellationToken.None: once the terminal checkpoint is on disk, settlement
                     // is not abandoned on run end or caller cancellation.
-                    Result<SettledRunMetaExperience, MetaProgressionSaveFailure> settlementResult =
+                    Result<long, MetaProgressionSaveFailure> settlementResult =
                         await _metaProgressionCoordinator.SettleRunAsync(
                             source,
                             settlementReason.Value,

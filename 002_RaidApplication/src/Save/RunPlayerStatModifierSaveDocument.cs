@@ -29,7 +29,7 @@ namespace Raid.Application.Save
                     "Значение модификатора должно быть конечным.");
             }
 
-            // Only Multiplier must be non-negative; Add and Override accept any finite value,
+            // Only Multiplier must be non-negative; Flat and PercentAdd accept any finite value,
             // including negatives.
             if (mode == RunPlayerStatModifierMode.Multiplier &&
                 value < 0f)
@@ -56,10 +56,10 @@ namespace Raid.Application.Save
 
         private static void EnsureKnownStatId(RunPlayerStatId statId)
         {
-            // Accepts the whole range between MaximumHealth and AbilityChargeGain, so this depends
+            // Accepts the whole range between MaxHealth and DashDistanceMultiplier, so this depends
             // on the enum values being contiguous and in that order.
-            if (statId >= RunPlayerStatId.MaximumHealth &&
-                statId <= RunPlayerStatId.AbilityChargeGain)
+            if (statId >= RunPlayerStatId.MaxHealth &&
+                statId <= RunPlayerStatId.DashDistanceMultiplier)
             {
                 return;
             }
@@ -73,9 +73,9 @@ namespace Raid.Application.Save
         private static void EnsureKnownMode(
             RunPlayerStatModifierMode mode)
         {
-            if (mode == RunPlayerStatModifierMode.Add ||
+            if (mode == RunPlayerStatModifierMode.Flat ||
                 mode == RunPlayerStatModifierMode.Multiplier ||
-                mode == RunPlayerStatModifierMode.Override)
+                mode == RunPlayerStatModifierMode.PercentAdd)
             {
                 return;
             }

@@ -342,7 +342,7 @@ public sealed class SceneFlowOrchestrator : ISceneFlow, IDisposable
         {
             // Rollback uses CancellationToken.None so the loaded scene is still unloaded when the
             // transition failed because of cancellation.
-            Result unloadResult = await _sceneBackend.UnloadAsync(targetScene, transitionId, CancellationToken.None);
+            Result<SceneHandle, SceneOperationError> unloadResult = await _sceneBackend.UnloadAsync(targetScene, transitionId, CancellationToken.None);
             if (unloadResult.IsFailure)
             {
                 rollbackSucceeded = false;
@@ -396,7 +396,7 @@ public sealed class SceneFlowOrchestrator : ISceneFlow, IDisposable
 
         // A deferred result is still a success, because the new scene is already active. It only
         // signals that cleanup, the commit action or hiding the overlay failed.
-        return cleanupSucceeded ? SceneTransitionCompletion.Completed : SceneTransitionCompletion.CommittedWithDeferredCleanup;
+        return cleanupSucceeded ? SceneTransitionCompletion.Completed : SceneTransitionCompletion.CommittedWithCleanupFailure;
     }
     private async Task<bool> TryCompletePendingCommittedCleanupAsync(SceneTransitionId transitionId)
     {
@@ -424,7 +424,7 @@ public sealed class SceneFlowOrchestrator : ISceneFlow, IDisposable
 
         try
         {
-            Result unloadResult = await _sceneBackend.UnloadAsync(_pendingCleanupScene, transitionId, CancellationToken.None);
+            Result<SceneHandle, SceneOperationError> unloadResult = await _sceneBackend.UnloadAsync(_pendingCleanupScene, transitionId, CancellationToken.None);
             if (unloadResult.IsFailure)
             {
                 return false;

@@ -44,7 +44,7 @@ namespace Raid.Application.SceneFlow
                     nameof(targetScene));
             }
 
-            if (completion == SceneTransitionCompletion.Uninitialized)
+            if (completion == SceneTransitionCompletion.None)
             {
                 throw new ArgumentException(
                     "Состояние завершения перехода не определено.",
@@ -65,7 +65,7 @@ namespace Raid.Application.SceneFlow
             TransitionId.IsInitialized &&
             SourceScene.IsInitialized &&
             TargetScene.IsInitialized &&
-            Completion != SceneTransitionCompletion.Uninitialized;
+            Completion != SceneTransitionCompletion.None;
 
         public SceneTransitionId TransitionId { get; }
         public SceneHandle SourceScene { get; }

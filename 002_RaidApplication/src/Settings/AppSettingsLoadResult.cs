@@ -8,9 +8,9 @@ namespace Raid.Application.Settings
             // Settings is never null on a built result, even when the status reports a failed
             // load.
             Settings = settings ?? throw new System.ArgumentNullException(nameof(settings));
-            // None is reserved for an attempt that has not finished, so it may not appear in a
+            // NotLoaded is reserved for an attempt that has not finished, so it may not appear in a
             // finished result.
-            if (status == AppSettingsLoadStatus.None)
+            if (status == AppSettingsLoadStatus.NotLoaded)
                 throw new System.ArgumentOutOfRangeException(nameof(status), status, "Результат загрузки должен иметь завершённый статус.");
 
             Status = status;

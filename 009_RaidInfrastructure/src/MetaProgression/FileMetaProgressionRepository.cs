@@ -65,26 +65,26 @@ namespace Raid.Infrastructure.MetaProgression
         public async Task<MetaProgressionLoadResult> LoadAsync(CancellationToken cancellationToken)
         {
             // Each file is read independently, so a corrupt primary with a readable backup yields
-            // RecoveredFromBackup.
+            // LoadedBackup.
             var primary = await TryReadAsync(PrimaryPath, cancellationToken);
             if (primary.Status == ReadAttemptStatus.Loaded)
             {
-                return new MetaProgressionLoadResult(primary.Snapshot, MetaProgressionLoadStatus.Loaded);
+                return new MetaProgressionLoadResult(primary.Snapshot, MetaProgressionLoadStatus.LoadedPrimary);
             }
 
             var backup = await TryReadAsync(BackupPath, cancellationToken);
             if (backup.Status == ReadAttemptStatus.Loaded)
             {
-                return new MetaProgressionLoadResult(backup.Snapshot, MetaProgressionLoadStatus.RecoveredFromBackup);
+                return new MetaProgressionLoadResult(backup.Snapshot, MetaProgressionLoadStatus.LoadedBackup);
             }
 
             // A read failure ranks above invalid content. A file that exists but could not be read
-            // may still hold good data, so it is reported as Unavailable rather than Invalid.
+            // may still hold good data, so it is reported as ReadFailure rather than Invalid.
             // Missing is returned only when neither file was found.
             if (primary.Status == ReadAttemptStatus.ReadFailure ||
                 backup.Status == ReadAttemptStatus.ReadFailure)
             {
-                return EmptyResult(MetaProgressionLoadStatus.Unavailable);
+                return EmptyResult(MetaProgressionLoadStatus.ReadFailure);
             }
 
             if (primary.Status == ReadAttemptStatus.Invalid ||
@@ -190,17 +190,17 @@ namespace Raid.Infrastructure.MetaProgression
             catch (UnauthorizedAccessException)
             {
                 TryDeleteTemporaryFile();
-                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.PermissionDenied));
+                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.AccessDenied));
             }
             catch (PlatformNotSupportedException)
             {
                 TryDeleteTemporaryFile();
-                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.DeviceError));
+                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.IoFailure));
             }
             catch (IOException)
             {
                 TryDeleteTemporaryFile();
-                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.DeviceError));
+                return Task.FromResult(SaveFailure(MetaProgressionSaveFailure.IoFailure));
             }
         }
 
@@ -219,15 +219,15 @@ namespace Raid.Infrastructure.MetaProgression
             }
             catch (UnauthorizedAccessException)
             {
-                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.PermissionDenied));
+                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.AccessDenied));
             }
             catch (PlatformNotSupportedException)
             {
-                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.DeviceError));
+                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.IoFailure));
             }
             catch (IOException)
             {
-                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.DeviceError));
+                return Task.FromResult(Result<bool, MetaProgressionSaveFailure>.Failure(MetaProgressionSaveFailure.IoFailure));
             }
         }
 

@@ -107,7 +107,7 @@ namespace Raid.Infrastructure.Save
             try
             {
                 // FileShare.Read lets other readers open the file, but a writer holding it
-                // exclusively makes this throw an IOException, reported as StorageUnavailable.
+                // exclusively makes this throw an IOException, reported as IoFailure.
                 using (
                     FileStream stream =
                         new FileStream(
@@ -147,13 +147,13 @@ namespace Raid.Infrastructure.Save
             {
                 return
                     CreateReadFailure(
-                        RunSaveStoreFailure.FileNotFound);
+                        RunSaveStoreFailure.NotFound);
             }
             catch (DirectoryNotFoundException)
             {
                 return
                     CreateReadFailure(
-                        RunSaveStoreFailure.FileNotFound);
+                        RunSaveStoreFailure.NotFound);
             }
             catch (UnauthorizedAccessException)
             {
@@ -166,7 +166,7 @@ namespace Raid.Infrastructure.Save
                 return
                     CreateReadFailure(
                         RunSaveStoreFailure
-                            .StorageUnavailable);
+                            .IoFailure);
             }
         }
 
@@ -231,7 +231,7 @@ namespace Raid.Infrastructure.Save
 
                 // The check and the swap are two separate steps; another process creating or
                 // deleting the primary in between makes Replace or Move throw an IOException,
-                // which is reported as StorageUnavailable.
+                // which is reported as IoFailure.
                 bool hadPrimary =
                     File.Exists(PrimaryPath);
 
@@ -289,7 +289,7 @@ namespace Raid.Infrastructure.Save
                     Task.FromResult(
                         CreateWriteFailure(
                             RunSaveStoreFailure
-                                .StorageUnavailable));
+                                .IoFailure));
             }
             catch (IOException)
             {
@@ -299,7 +299,7 @@ namespace Raid.Infrastructure.Save
                     Task.FromResult(
                         CreateWriteFailure(
                             RunSaveStoreFailure
-                                .StorageUnavailable));
+                                .IoFailure));
             }
         }
 
@@ -360,7 +360,7 @@ namespace Raid.Infrastructure.Save
                             >
                             .Failure(
                                 RunSaveStoreFailure
-                                    .StorageUnavailable));
+                                    .IoFailure));
             }
         }
 

@@ -148,7 +148,7 @@ namespace Raid.Infrastructure.Save
 
             /// <summary>
             /// Required.Always: each persistent effect entry must carry this value, otherwise
-            /// Deserialize reports DeserializeFailure instead of restoring the effect with zero
+            /// Deserialize reports DeserializationFailed instead of restoring the effect with zero
             /// progress.
             /// </summary>
             [JsonProperty("periodicTickProgress", Required = Required.Always)]
@@ -192,12 +192,12 @@ namespace Raid.Infrastructure.Save
                 // A null or blank result is treated as a failure so callers never receive an empty
                 // save.
                 return string.IsNullOrWhiteSpace(serialized)
-                    ? Result<string, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.SerializeFailure)
+                    ? Result<string, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.SerializationFailed)
                     : Result<string, RunSaveSerializationFailure>.Success(serialized);
             }
             catch (JsonException)
             {
-                return Result<string, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.SerializeFailure);
+                return Result<string, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.SerializationFailed);
             }
         }
 
@@ -207,7 +207,7 @@ namespace Raid.Infrastructure.Save
         public Result<RunSaveData, RunSaveSerializationFailure> Deserialize(string payload)
         {
             // Null, empty or whitespace input is rejected before parsing and reported as
-            // InvalidPayload, kept apart from DeserializeFailure.
+            // InvalidPayload, kept apart from DeserializationFailed.
             if (string.IsNullOrWhiteSpace(payload))
             {
                 return Result<RunSaveData, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.InvalidPayload);
@@ -216,18 +216,18 @@ namespace Raid.Infrastructure.Save
             try
             {
                 // Any JsonException, including depth, Required or trailing-content violations, is
-                // turned into DeserializeFailure in the catch below, so malformed input never
+                // turned into DeserializationFailed in the catch below, so malformed input never
                 // escapes as an exception.
                 var wireData = JsonConvert.DeserializeObject<RunSaveWireData>(payload, SerializerSettings);
                 // A payload of the literal "null" deserializes to null; it is reported separately
-                // as EmptyDocument.
+                // as EmptyPayload.
                 if (wireData == null)
                 {
-                    return Result<RunSaveData, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.EmptyDocument);
+                    return Result<RunSaveData, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.EmptyPayload);
                 }
 
                 // The nested converters throw JsonSerializationException on bad entries, which is
-                // a JsonException subtype, so those problems also end as DeserializeFailure.
+                // a JsonException subtype, so those problems also end as DeserializationFailed.
                 var playerData = CreatePlayerData(wireData.Player);
                 var combatStatisticsData = CreateCombatStatisticsData(wireData.CombatStatistics);
                 var routeData = CreateRouteData(wireData.Route);
@@ -245,7 +245,7 @@ namespace Raid.Infrastructure.Save
             }
             catch (JsonException)
             {
-                return Result<RunSaveData, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.DeserializeFailure);
+                return Result<RunSaveData, RunSaveSerializationFailure>.Failure(RunSaveSerializationFailure.DeserializationFailed);
             }
         }
 

@@ -17,7 +17,7 @@ namespace Raid.Infrastructure.Settings
         IAppSettingsRepository
     {
         /// <summary>
-        /// Files with any other formatVersion, older or newer, load as Corrupted and fall back to
+        /// Files with any other formatVersion, older or newer, load as Invalid and fall back to
         /// defaults; raising this makes every existing settings file unreadable.
         /// </summary>
         private const int CurrentFormatVersion = 1;
@@ -121,7 +121,7 @@ namespace Raid.Infrastructure.Settings
             }
             catch (FileNotFoundException)
             {
-                // Missing means a first run or a deleted file; StorageUnavailable means the file
+                // Missing means a first run or a deleted file; ReadFailure means the file
                 // may exist but could not be read, so callers can avoid overwriting it.
                 return
                     CreateDefaultLoadResult(
@@ -138,14 +138,14 @@ namespace Raid.Infrastructure.Settings
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .StorageUnavailable);
+                            .ReadFailure);
             }
             catch (IOException)
             {
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .StorageUnavailable);
+                            .ReadFailure);
             }
 
             // A zero-length or whitespace-only file counts as corrupt, because deserializing it
@@ -156,7 +156,7 @@ namespace Raid.Infrastructure.Settings
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .Corrupted);
+                            .Invalid);
             }
 
             try
@@ -179,11 +179,11 @@ namespace Raid.Infrastructure.Settings
                     return
                         CreateDefaultLoadResult(
                             AppSettingsLoadStatus
-                                .Corrupted);
+                                .Invalid);
                 }
 
                 // The AudioSettings constructor is expected to check the volume ranges;
-                // ArgumentOutOfRangeException from it is caught below as Corrupted.
+                // ArgumentOutOfRangeException from it is caught below as Invalid.
                 AppSettings settings =
                     new AppSettings(
                         new AudioSettings(
@@ -205,21 +205,21 @@ namespace Raid.Infrastructure.Settings
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .Corrupted);
+                            .Invalid);
             }
             catch (ArgumentOutOfRangeException)
             {
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .Corrupted);
+                            .Invalid);
             }
             catch (OverflowException)
             {
                 return
                     CreateDefaultLoadResult(
                         AppSettingsLoadStatus
-                            .Corrupted);
+                            .Invalid);
             }
         }
 
@@ -364,7 +364,7 @@ namespace Raid.Infrastructure.Settings
                 return
                     CreateSaveFailure(
                         AppSettingsSaveFailure
-                            .StorageUnavailable);
+                            .IoFailure);
             }
             catch (IOException)
             {
@@ -373,7 +373,7 @@ namespace Raid.Infrastructure.Settings
                 return
                     CreateSaveFailure(
                         AppSettingsSaveFailure
-                            .StorageUnavailable);
+                            .IoFailure);
             }
         }
 
@@ -467,7 +467,7 @@ namespace Raid.Infrastructure.Settings
 
         /// <summary>
         /// The on-disk layout. Every field is Required.Always, so a missing key throws a
-        /// JsonException and the whole file loads as Corrupted instead of being partly filled.
+        /// JsonException and the whole file loads as Invalid instead of being partly filled.
         /// </summary>
         private sealed class AppSettingsWireData
         {

@@ -1,0 +1,9 @@
+namespace Raid.Application.Lifetime
+{
+    /// <summary>
+    /// Время жизни одного run: отменяется, когда его scope завершается.
+    /// </summary>
+    public sealed class RunLifetime : LifetimeContext
+    {
+    }
+}

@@ -1,0 +1,51 @@
+// Stand-in for UnityEngine.Color: an RGBA colour with float channels.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Color
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public Color(float r, float g, float b)
+            : this(r, g, b, 1f)
+        {
+        }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+
+        public static Color black => new Color(0f, 0f, 0f, 1f);
+
+        public static Color red => new Color(1f, 0f, 0f, 1f);
+
+        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
+
+        public static Color cyan => new Color(0f, 1f, 1f, 1f);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+
+        public static bool operator !=(Color a, Color b) => !(a == b);
+
+        public override bool Equals(object other) => other is Color color && this == color;
+
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+    }
+}

@@ -117,7 +117,25 @@ namespace UnityEngine
         {
             return (field.Attributes & FieldAttributes.NotSerialized) == 0 &&
                 !field.IsInitOnly &&
-                (field.IsPublic || field.IsDefined(typeof(SerializeField), false));
+                (field.IsPublic || field.IsDefined(typeof(SerializeField), false)) &&
+                IsSerializable(field.FieldType);
+        }
+
+        /// <summary>What the engine serializes: primitives, enums, strings, engine objects, [Serializable] types of the game or the engine, and arrays and lists of them.</summary>
+        private static bool IsSerializable(Type type)
+        {
+            if (type.IsArray)
+            {
+                return IsSerializable(type.GetElementType());
+            }
+
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                return IsSerializable(type.GetGenericArguments()[0]);
+            }
+
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type) ||
+                ((type.Attributes & TypeAttributes.Serializable) != 0 && type.Namespace?.StartsWith("System", StringComparison.Ordinal) != true);
         }
 
         private static object CopyValue(object value, Dictionary<object, object> map)
@@ -149,7 +167,7 @@ namespace UnityEngine
             }
 
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || (type.Attributes & TypeAttributes.Serializable) == 0)
+            if (type.IsPrimitive || type.IsEnum)
             {
                 return value;
             }

@@ -1,0 +1,121 @@
+// Stand-in for the Input System's InputAction: a named action with bindings whose started/performed/canceled
+// callbacks fire while it is enabled. No devices are polled: the host or a test fires it through
+// UnityEngine.StandIn.InputDriver.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.InputSystem
+{
+    public sealed class InputAction
+    {
+        private static readonly List<InputAction> Enabled = new List<InputAction>();
+
+        private readonly InputBinding[] _bindings;
+
+        public InputAction(string name, params InputBinding[] bindings)
+        {
+            this.name = name;
+            _bindings = bindings ?? Array.Empty<InputBinding>();
+        }
+
+        public event Action<CallbackContext> started;
+
+        public event Action<CallbackContext> performed;
+
+        public event Action<CallbackContext> canceled;
+
+        public string name { get; }
+
+        public InputActionMap actionMap { get; internal set; }
+
+        public bool enabled { get; private set; }
+
+        public IReadOnlyList<InputBinding> bindings => _bindings;
+
+        internal static IReadOnlyList<InputAction> EnabledActions => Enabled;
+
+        public void Enable()
+        {
+            if (!enabled)
+            {
+                enabled = true;
+                Enabled.Add(this);
+            }
+        }
+
+        public void Disable()
+        {
+            if (enabled)
+            {
+                enabled = false;
+                Enabled.Remove(this);
+            }
+        }
+
+        public int GetBindingIndexForControl(InputControl control)
+        {
+            for (int index = 0; index < _bindings.Length; index++)
+            {
+                if (control != null && string.Equals(_bindings[index].path, control.path, StringComparison.OrdinalIgnoreCase))
+                {
+                    return index;
+                }
+            }
+
+            return -1;
+        }
+
+        internal void Fire(InputActionPhase phase, object value, InputControl control)
+        {
+            var context = new CallbackContext(phase, value, control);
+            switch (phase)
+            {
+                case InputActionPhase.Started:
+                    started?.Invoke(context);
+                    break;
+                case InputActionPhase.Performed:
+                    performed?.Invoke(context);
+                    break;
+                case InputActionPhase.Canceled:
+                    canceled?.Invoke(context);
+                    break;
+            }
+        }
+
+        public readonly struct CallbackContext
+        {
+            private readonly object _value;
+
+            internal CallbackContext(InputActionPhase phase, object value, InputControl control)
+            {
+                this.phase = phase;
+                _value = value;
+                this.control = control;
+            }
+
+            public InputActionPhase phase { get; }
+
+            public bool started => phase == InputActionPhase.Started;
+
+            public bool performed => phase == InputActionPhase.Performed;
+
+            public bool canceled => phase == InputActionPhase.Canceled;
+
+            public InputControl control { get; }
+
+            public TValue ReadValue<TValue>() where TValue : struct
+            {
+                return _value is TValue value ? value : default;
+            }
+        }
+    }
+
+    public enum InputActionPhase
+    {
+        Disabled,
+        Waiting,
+        Started,
+        Performed,
+        Canceled
+    }
+}

@@ -177,10 +177,10 @@ public readonly struct BloodCrystalDropSnapshot : IEquatable<BloodCrystalDropSna
     }
 
     /// <summary>
-    /// Допустимы только политика None и автоматический подбор игроком.
+    /// Допустимы только подбор касанием и автоматический подбор игроком.
     /// </summary>
     private static bool IsSupportedPickupPolicy(BloodCrystalPickupPolicy pickupPolicy) =>
-        pickupPolicy == BloodCrystalPickupPolicy.None || pickupPolicy == BloodCrystalPickupPolicy.AutomaticPlayer;
+        pickupPolicy == BloodCrystalPickupPolicy.Contact || pickupPolicy == BloodCrystalPickupPolicy.AutomaticPlayer;
 
 
     /// <summary>

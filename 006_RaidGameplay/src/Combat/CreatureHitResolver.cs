@@ -92,7 +92,7 @@ namespace Raid.Gameplay.Combat
 
             // Invulnerability blocks only damaging hits that respect it; an effect-only hit, or
             // one whose policy ignores invulnerability, goes through.
-            if (hasDamage && combatState.IsInvulnerable && attack.DamagePolicy == CreatureDamagePolicy.RespectsInvulnerability)
+            if (hasDamage && combatState.IsInvulnerable && attack.DamagePolicy == CreatureDamagePolicy.Standard)
             {
                 return CreateRejected(targetEntityId, combatState, feedback, CreatureHitOutcome.Invulnerable);
             }
@@ -128,7 +128,7 @@ namespace Raid.Gameplay.Combat
                 combatState,
                 nextState,
                 didDie,
-                didLethalProtectionApply: false);
+                lethalProtectionApplied: false);
         }
 
         private static float ResolveIncomingDamage(
@@ -222,11 +222,11 @@ namespace Raid.Gameplay.Combat
                 outcome,
                 appliedDamage: 0f,
                 default(Space.LinearVelocity2D),
-                hitStunDuration: 0f,
+                effectiveHitReactionDuration: 0f,
                 combatState,
                 combatState,
                 didDie: false,
-                didLethalProtectionApply: false);
+                lethalProtectionApplied: false);
         }
     }
 

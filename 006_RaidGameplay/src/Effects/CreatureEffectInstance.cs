@@ -296,8 +296,8 @@ namespace Raid.Gameplay.Effects
         {
             switch (modifier.Mode)
             {
-                case CreatureStatModifierMode.Additive:
-                case CreatureStatModifierMode.PercentAdditive:
+                case CreatureStatModifierMode.Flat:
+                case CreatureStatModifierMode.PercentAdd:
                     return EnsureFiniteResult(
                         modifier.Value * StackCount,
                         modifier);

@@ -140,9 +140,9 @@ public sealed class ExplosiveBarrelEntity
             CreatureFaction.Neutral,
             Definition.OutgoingDamage,
             Definition.BaseKnockbackVelocity,
-            surgeApplied: false,
-            knockbackStance: 0.0f,
-            bloodDropSnapshot: default,
+            isCritical: false,
+            hitStunDuration: 0.0f,
+            bloodCrystalDrop: default,
             damagePolicy: CreatureDamagePolicy.Standard,
             appliedEffect: Definition.AppliedEffect);
 

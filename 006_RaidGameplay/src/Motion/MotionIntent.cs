@@ -289,6 +289,60 @@ namespace Raid.Gameplay.Motion
         }
 
         /// <summary>
+        /// Создаёт полное намерение движения; все остальные конструкторы и With-копии сводятся к нему.
+        /// </summary>
+        /// <param name="hasVelocityOverride">Задана ли прямая скорость вместо обычного расчёта.</param>
+        /// <param name="velocityOverride">Прямая скорость; учитывается только вместе с флагом.</param>
+        /// <param name="suppressGravity">Запрошено ли подавление гравитации.</param>
+        public MotionIntent(
+            EntityId entityId,
+            float targetHorizontalSpeed,
+            float horizontalAcceleration,
+            bool jumpRequested,
+            float jumpSpeed,
+            bool jumpCutRequested,
+            float jumpCutMultiplier,
+            float additionalFallAcceleration,
+            float maximumFallSpeed,
+            bool isDashActive,
+            bool oneWayPlatformDropRequested,
+            LinearVelocity2D velocityImpulse,
+            bool hasVelocityOverride,
+            LinearVelocity2D velocityOverride,
+            bool suppressGravity,
+            HorizontalFacing facing)
+        {
+            EnsureFinite(targetHorizontalSpeed, nameof(targetHorizontalSpeed));
+            EnsureNonNegativeFinite(horizontalAcceleration, nameof(horizontalAcceleration));
+            EnsureNonNegativeFinite(jumpSpeed, nameof(jumpSpeed));
+            EnsureUnitInterval(jumpCutMultiplier, nameof(jumpCutMultiplier));
+            EnsureNonNegativeFinite(additionalFallAcceleration, nameof(additionalFallAcceleration));
+            EnsurePositiveFinite(maximumFallSpeed, nameof(maximumFallSpeed));
+            EnsureFinite(velocityImpulse.X, nameof(velocityImpulse));
+            EnsureFinite(velocityImpulse.Y, nameof(velocityImpulse));
+            EnsureFinite(velocityOverride.X, nameof(velocityOverride));
+            EnsureFinite(velocityOverride.Y, nameof(velocityOverride));
+            EnsureFacing(facing);
+
+            EntityId = entityId;
+            TargetHorizontalSpeed = targetHorizontalSpeed;
+            HorizontalAcceleration = horizontalAcceleration;
+            JumpRequested = jumpRequested;
+            JumpSpeed = jumpSpeed;
+            JumpCutRequested = jumpCutRequested;
+            JumpCutMultiplier = jumpCutMultiplier;
+            AdditionalFallAcceleration = additionalFallAcceleration;
+            MaximumFallSpeed = maximumFallSpeed;
+            IsDashActive = isDashActive;
+            OneWayPlatformDropRequested = oneWayPlatformDropRequested;
+            VelocityImpulse = velocityImpulse;
+            HasVelocityOverride = hasVelocityOverride;
+            VelocityOverride = velocityOverride;
+            SuppressGravity = suppressGravity;
+            Facing = facing;
+        }
+
+        /// <summary>
         /// Идентификатор существа, для которого предназначено это намерение.
         /// </summary>
         public EntityId EntityId { get; }

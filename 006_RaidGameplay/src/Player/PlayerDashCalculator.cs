@@ -88,11 +88,11 @@ namespace Raid.Gameplay.Player
                         airDashesRemaining,
                         direction,
                         clampPendingAfterTick),
-                    wantsToDash: false,
+                    isActive: false,
                     startedThisTick: false,
-                    finalHorizontalSpeed: 0f,
+                    horizontalSpeed: 0f,
                     direction,
-                    clampHorizontalSpeedToMax: startedThisTick);
+                    exitSpeedClampRequested: startedThisTick);
             }
 
             // A grounded dash never uses an air dash. An airborne start spends one.
@@ -114,14 +114,14 @@ namespace Raid.Gameplay.Player
                         definition.Cooldown,
                         airDashesRemaining,
                         direction,
-                        clampSpeedToMaxPending: true),
-                    wantsToDash: true,
+                        exitSpeedClampPending: true),
+                    isActive: true,
                     startedThisTick: true,
-                    finalHorizontalSpeed: ResolveHorizontalSpeed(
+                    horizontalSpeed: ResolveHorizontalSpeed(
                         definition.Speed * dashDistanceMultiplier,
                         direction),
                     direction,
-                    clampHorizontalSpeedToMax: false);
+                    exitSpeedClampRequested: false);
             }
 
             // Cooldown stays 0 while dashing. The definition's cooldown is set only when the dash
@@ -133,14 +133,14 @@ namespace Raid.Gameplay.Player
                     cooldownRemaining: 0f,
                     airDashesRemaining,
                     direction,
-                    clampSpeedToMaxPending: false),
-                wantsToDash: true,
+                    exitSpeedClampPending: false),
+                isActive: true,
                 startedThisTick: true,
-                finalHorizontalSpeed: ResolveHorizontalSpeed(
+                horizontalSpeed: ResolveHorizontalSpeed(
                     definition.Speed * dashDistanceMultiplier,
                     direction),
                 direction,
-                clampHorizontalSpeedToMax: false);
+                exitSpeedClampRequested: false);
         }
 
         private static PlayerDashStep ContinueTimedDash(
@@ -179,14 +179,14 @@ namespace Raid.Gameplay.Player
                         cooldownRemaining: 0f,
                         remainingAirDashes,
                         direction,
-                        clampSpeedToMaxPending: false),
-                    wantsToDash: true,
+                        exitSpeedClampPending: false),
+                    isActive: true,
                     startedThisTick: false,
-                    finalHorizontalSpeed: ResolveHorizontalSpeed(
+                    horizontalSpeed: ResolveHorizontalSpeed(
                         definition.Speed * dashDistanceMultiplier,
                         direction),
                     direction,
-                    clampHorizontalSpeedToMax: false);
+                    exitSpeedClampRequested: false);
             }
 
             // The timer ran out on this tick, so this tick still moves at dash speed and the clamp
@@ -223,16 +223,16 @@ namespace Raid.Gameplay.Player
                     definition.Cooldown,
                     remainingAirDashes,
                     direction,
-                    clampSpeedToMaxPending: applyClampThisTick),
-                wantsToDash: isActiveThisTick,
+                    exitSpeedClampPending: applyClampThisTick),
+                isActive: isActiveThisTick,
                 startedThisTick: false,
-                finalHorizontalSpeed: isActiveThisTick
+                horizontalSpeed: isActiveThisTick
                     ? ResolveHorizontalSpeed(
                         definition.Speed * dashDistanceMultiplier,
                         direction)
                     : 0f,
                 direction,
-                clampHorizontalSpeedToMax: zeroWindowClampMissed);
+                exitSpeedClampRequested: zeroWindowClampMissed);
         }
 
         private static void EnsureNonNegativeFinite(float value, string parameterName)

@@ -140,9 +140,7 @@ namespace Raid.Gameplay.Player
                 sourceEntityId,
                 CreatureFaction.Player,
                 scaledDamage,
-                knockbackVelocity: knockback,
-                canBeBlocked: false,
-                dodgeHitChanceOverride: 0f,
+                baseKnockbackVelocity: knockback,
                 bloodCrystalDrop: default,
                 damagePolicy: CreatureDamagePolicy.Standard);
             explosiveGift = new PlayerDashExplosiveGiftSnapshot(
@@ -160,8 +158,7 @@ namespace Raid.Gameplay.Player
         {
             float damage = GetRequiredParameter(card, RunCardParameterIds.Damage);
             EnsureNonNegativeFinite(damage, card, RunCardParameterIds.Damage);
-            // Same scaling as the gift. Example: 8 with a multiplier of 2 gives 16. Blocking and
-            // dodge are turned off.
+            // Same scaling as the gift. Example: 8 with a multiplier of 2 gives 16.
             float exactDamage = damage * effectiveStats.GeneralDamageMultiplier;
             if (float.IsNaN(exactDamage) || float.IsInfinity(exactDamage))
             {
@@ -175,9 +172,7 @@ namespace Raid.Gameplay.Player
                 sourceEntityId,
                 CreatureFaction.Player,
                 exactDamage,
-                knockbackVelocity: 0f,
-                canBeBlocked: false,
-                dodgeHitChanceOverride: 0f,
+                baseKnockbackVelocity: 0f,
                 bloodCrystalDrop: default,
                 damagePolicy: CreatureDamagePolicy.Standard);
         }
@@ -202,7 +197,7 @@ namespace Raid.Gameplay.Player
                 WeaknessEffectId,
                 duration,
                 CreatureEffectStackingPolicy.RefreshDuration,
-                maxStacks: 1,
+                maximumStacks: 1,
                 CreatureEffectPersistencePolicy.ResetOnSceneChange,
                 new[]
                 {
@@ -216,12 +211,10 @@ namespace Raid.Gameplay.Player
                 attackId,
                 sourceEntityId,
                 CreatureFaction.Player,
-                exactDamage: 0f,
-                knockbackVelocity: 0f,
-                canBeBlocked: false,
-                dodgeHitChanceOverride: 0f,
+                outgoingDamage: 0f,
+                baseKnockbackVelocity: 0f,
                 bloodCrystalDrop: default,
-                CreatureDamagePolicy.Standard,
+                damagePolicy: CreatureDamagePolicy.Standard,
                 appliedEffect: effect);
         }
 

@@ -197,14 +197,14 @@ namespace Raid.Gameplay.Weapons
                 return _cachedLaserMarkEffect;
             }
 
-            // Marks refresh instead of stacking, because maxStacks is 1, and they are cleared on
+            // Marks refresh instead of stacking, because maximumStacks is 1, and they are cleared on
             // scene change. The bonus is applied as a percent added to ranged damage taken.
             _cachedLaserMarkEffect = new CreatureEffectDefinition(
                 LaserMarkEffectId,
                 duration,
                 CreatureEffectStackingPolicy.RefreshDuration,
-                maxStacks: 1,
-                persistence: CreatureEffectPersistencePolicy.ResetOnSceneChange,
+                maximumStacks: 1,
+                persistencePolicy: CreatureEffectPersistencePolicy.ResetOnSceneChange,
                 modifiers: new[]
                 {
                     new CreatureStatModifier(

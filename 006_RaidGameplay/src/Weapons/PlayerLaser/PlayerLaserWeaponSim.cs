@@ -318,8 +318,7 @@ namespace Raid.Gameplay.Weapons.PlayerLaser
                 CreatureFaction.Player,
                 appliedDamage,
                 _definition.BaseKnockbackVelocity,
-                createsBloodCrystalDrop: false,
-                hitReactionDuration: 0f,
+                hitStunDuration: 0f,
                 bloodCrystalDrop: default,
                 damagePolicy: CreatureDamagePolicy.Standard,
                 appliedEffect: appliedEffect);

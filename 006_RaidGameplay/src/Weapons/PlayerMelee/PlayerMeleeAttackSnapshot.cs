@@ -10,6 +10,8 @@ namespace Raid.Gameplay.Weapons.PlayerMelee
     /// </summary>
     public readonly struct PlayerMeleeAttackSnapshot
     {
+        private readonly bool _isInitialized;
+
         public PlayerMeleeAttackSnapshot(
             int attackIndex,
             CreatureAttackPayload attack,

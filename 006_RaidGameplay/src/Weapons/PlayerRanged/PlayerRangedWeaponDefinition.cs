@@ -67,7 +67,7 @@ namespace Raid.Gameplay.Weapons.PlayerRanged
             EnsurePositiveFinite(projectileLifetime, nameof(projectileLifetime));
             EnsureNonNegativeFinite(baseKnockbackVelocity, nameof(baseKnockbackVelocity));
             EnsureNonNegativeFinite(hitReactionDuration, nameof(hitReactionDuration));
-            // Only Preparation and OnFire are accepted. Any other integer cast to
+            // Only OnPreparationStart and OnFire are accepted. Any other integer cast to
             // RangedAimCommitTiming throws.
             EnsureAimCommitTiming(aimCommitTiming);
             // Both bounds are inclusive. 0 and 1 pass; 1.01 or a negative value throws.
@@ -375,7 +375,7 @@ namespace Raid.Gameplay.Weapons.PlayerRanged
         {
             // The accepted timings are listed explicitly. A new RangedAimCommitTiming value is
             // rejected by the constructor until it is added here.
-            return value == RangedAimCommitTiming.Preparation
+            return value == RangedAimCommitTiming.OnPreparationStart
                 || value == RangedAimCommitTiming.OnFire;
         }
     }

@@ -6,7 +6,9 @@ namespace UnityEngine
 {
     public class Object
     {
+        private static int _lastEntityId;
         private string _name = string.Empty;
+        private int _entityId;
 
         internal bool IsDestroyed { get; set; }
 
@@ -62,6 +64,17 @@ namespace UnityEngine
             {
                 EngineWorld.DestroyNow(obj);
             }
+        }
+
+        /// <summary>The object's identity, unique among the objects of this run.</summary>
+        public EntityId GetEntityId()
+        {
+            if (_entityId == 0)
+            {
+                _entityId = System.Threading.Interlocked.Increment(ref _lastEntityId);
+            }
+
+            return new EntityId(_entityId);
         }
 
         public override string ToString()

@@ -4,6 +4,7 @@ using Raid.Gameplay.Entities;
 using Raid.Gameplay.Unity.Combat;
 using Raid.Gameplay.Unity.Runtime;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Binding
 {

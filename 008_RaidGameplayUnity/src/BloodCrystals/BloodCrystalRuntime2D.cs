@@ -5,6 +5,7 @@ using Raid.Gameplay.Entities;
 using Raid.Gameplay.Unity.Physics;
 using Raid.Gameplay.Unity.Runtime;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.BloodCrystals
 {

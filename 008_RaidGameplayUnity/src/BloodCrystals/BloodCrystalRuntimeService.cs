@@ -5,6 +5,7 @@ using Raid.Gameplay.BloodCrystals;
 using Raid.Gameplay.Entities;
 using Raid.Gameplay.Unity.Input;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.BloodCrystals
 {

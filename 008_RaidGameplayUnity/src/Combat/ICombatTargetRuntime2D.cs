@@ -2,6 +2,7 @@ using Raid.Gameplay.Combat;
 using Raid.Gameplay.Entities;
 using Raid.Gameplay.Observations;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Combat
 {

@@ -17,6 +17,7 @@ using Raid.Gameplay.Unity.Physics;
 using Raid.Gameplay.Unity.SceneObjects;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.ExplosiveBarrels
 {

@@ -7,6 +7,7 @@ using Raid.Gameplay.Entities;
 using Raid.Gameplay.Enemies;
 using Raid.Gameplay.Observations;
 using Raid.Gameplay.Unity.Combat;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Physics
 {

@@ -7,6 +7,7 @@ using Raid.Gameplay.Entities;
 using Raid.Gameplay.Unity.Runtime;
 using UnityEngine;
 using UnityEngine.Serialization;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Presentation
 {

@@ -3,6 +3,7 @@ using Raid.Gameplay.Creatures;
 using Raid.Gameplay.Entities;
 using Raid.Gameplay.Unity.Runtime;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Presentation
 {

@@ -7,6 +7,7 @@ using Raid.Gameplay.Weapons.EnemyMelee;
 using Raid.Gameplay.Weapons.EnemyRanged;
 using Raid.Gameplay.Weapons.EnemyThrower;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Presentation
 {

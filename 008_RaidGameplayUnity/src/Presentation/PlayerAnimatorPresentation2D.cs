@@ -6,6 +6,7 @@ using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Weapons.PlayerLaser;
 using Raid.Gameplay.Weapons.PlayerRanged;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Presentation
 {

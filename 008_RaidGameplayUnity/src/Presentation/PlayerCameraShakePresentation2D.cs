@@ -5,6 +5,7 @@ using Raid.Gameplay.Unity.Runtime;
 using System;
 using Unity.Cinemachine;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Presentation
 {

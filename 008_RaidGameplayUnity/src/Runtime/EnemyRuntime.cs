@@ -17,6 +17,7 @@ using Raid.Gameplay.Unity.Projectiles.Homing;
 using Raid.Gameplay.Combat;
 using UnityEngine;
 using Raid.Core.Space;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Runtime
 {

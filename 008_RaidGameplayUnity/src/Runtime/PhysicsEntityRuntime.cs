@@ -10,6 +10,7 @@ using Raid.Gameplay.Creatures;
 using Raid.Gameplay.Unity.Presentation;
 using Raid.Core.Space;
 using Raid.Gameplay.Simulation;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Runtime
 {

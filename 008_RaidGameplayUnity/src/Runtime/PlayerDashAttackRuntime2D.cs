@@ -18,6 +18,7 @@ using Raid.Gameplay.Unity.Input;
 using Raid.Gameplay.Unity.Physics;
 using Raid.Gameplay.Unity.Projectiles;
 using Raid.Gameplay.Unity.Projectiles.Homing;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Runtime
 {

@@ -14,6 +14,7 @@ using Raid.Gameplay.Unity.Projectiles.Homing;
 using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Weapons.EnemyMelee;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Weapons.EnemyMelee
 {

@@ -18,6 +18,7 @@ using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Weapons.PlayerLaser;
 using Raid.Unity.Audio;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Weapons.PlayerLaser
 {

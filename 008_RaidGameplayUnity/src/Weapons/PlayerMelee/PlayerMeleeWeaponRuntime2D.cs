@@ -15,6 +15,7 @@ using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Unity.Weapons.GroundBlades;
 using Raid.Gameplay.Weapons.PlayerMelee;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Weapons.PlayerMelee
 {

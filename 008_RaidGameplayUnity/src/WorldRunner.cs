@@ -12,6 +12,7 @@ using Raid.Gameplay.Unity.Input;
 using Raid.Gameplay.Unity.Runtime;
 using System;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity
 {

@@ -34,6 +34,8 @@ namespace UnityEngine
 
         public Keyframe[] keys => (Keyframe[])_keys.Clone();
 
+        public int length => _keys.Length;
+
         public float Evaluate(float time)
         {
             if (_keys.Length == 0)

@@ -29,6 +29,7 @@ namespace UnityEngine
     {
         [SerializeField] private ParticleSystemSimulationSpace _simulationSpace;
         [SerializeField] private bool _playOnAwake = true;
+        [SerializeField] private bool _loop = true;
         [SerializeField] private ParticleSystemStopAction _stopAction;
         [SerializeField] private bool _emissionEnabled = true;
         [SerializeField] private bool _shapeEnabled = true;
@@ -110,6 +111,12 @@ namespace UnityEngine
             {
                 get => _system._simulationSpace;
                 set => _system._simulationSpace = value;
+            }
+
+            public bool loop
+            {
+                get => _system._loop;
+                set => _system._loop = value;
             }
 
             public bool playOnAwake

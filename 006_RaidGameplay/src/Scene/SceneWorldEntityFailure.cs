@@ -6,6 +6,7 @@ namespace Raid.Gameplay.Scene
     public enum SceneWorldEntityFailure
     {
         None,
-        EntityNotFound
+        EntityNotFound,
+        WouldReplaceUndeliveredHitObservation
     }
 }

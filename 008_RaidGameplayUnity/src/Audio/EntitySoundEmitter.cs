@@ -28,7 +28,7 @@ namespace Raid.Gameplay.Unity.Audio
             => ResolveEmissionPoint().position;
 
         public void ValidateConfiguration(
-            Scene expectedScene,
+            UnityEngine.SceneManagement.Scene expectedScene,
             Transform entityRoot)
         {
             if (!expectedScene.IsValid())

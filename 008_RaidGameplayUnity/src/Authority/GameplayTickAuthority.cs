@@ -11,13 +11,13 @@ namespace Raid.Gameplay.Unity.Authority
     /// </summary>
     public sealed class GameplayTickAuthority
     {
-        private readonly Scene _ownerScene;
+        private readonly UnityEngine.SceneManagement.Scene _ownerScene;
         private readonly AppRunCoordinator _appRunCoordinator;
         private readonly IGameFreeze _gameFreeze;
         private readonly SceneLifetime _sceneLifetime;
 
         public GameplayTickAuthority(
-            Scene ownerScene,
+            UnityEngine.SceneManagement.Scene ownerScene,
             AppRunCoordinator appRunCoordinator,
             IGameFreeze gameFreeze,
             SceneLifetime sceneLifetime)
@@ -55,13 +55,13 @@ namespace Raid.Gameplay.Unity.Authority
                 if (_sceneLifetime.IsCancellationRequested ||
                     _sceneLifetime.IsDisposed ||
                     _gameFreeze.IsFrozen ||
-                    _appRunCoordinator.State != AppRunState.Gameplay ||
+                    _appRunCoordinator.State != AppRunState.Run ||
                     !_ownerScene.isLoaded)
                 {
                     return false;
                 }
 
-                Scene activeScene =
+                UnityEngine.SceneManagement.Scene activeScene =
                     SceneManager.GetActiveScene();
 
                 // The owner scene must also be the active scene. Handles are compared so that a

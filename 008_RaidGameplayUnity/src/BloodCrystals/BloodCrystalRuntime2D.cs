@@ -65,7 +65,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
         private float _hudFlightDuration;
         private bool _hudPhaseInitialized;
 
-        public bool IsActive => _phase != BloodCrystalRuntimePhase.Free;
+        public bool IsActive => _phase != BloodCrystalRuntimePhase.Returned;
 
         public BloodCrystalId Id => _id;
 
@@ -244,7 +244,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
         {
             EnsurePoolDefaultsCaptured();
 
-            if (_phase != BloodCrystalRuntimePhase.Free)
+            if (_phase != BloodCrystalRuntimePhase.Returned)
             {
                 throw new InvalidOperationException(
                     "Blood crystal runtime уже находится в активной аренде.");
@@ -312,7 +312,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             _pickupTrigger.enabled =
                 _initialPickupTriggerEnabled &&
                 _dropSnapshot.IsInitialized &&
-                _dropSnapshot.PickupPolicy == BloodCrystalPickupPolicy.PlayerContact;
+                _dropSnapshot.PickupPolicy == BloodCrystalPickupPolicy.Contact;
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             }
 
             if (_dropSnapshot.PickupPolicy !=
-                BloodCrystalPickupPolicy.PlayerContact)
+                BloodCrystalPickupPolicy.Contact)
             {
                 throw new InvalidOperationException(
                     "Contact HUD presentation получена для automatic blood crystal.");
@@ -365,7 +365,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             }
 
             if (_dropSnapshot.PickupPolicy !=
-                BloodCrystalPickupPolicy.AutomaticOnHealthyThreshold)
+                BloodCrystalPickupPolicy.AutomaticPlayer)
             {
                 throw new InvalidOperationException(
                     "Automatic HUD presentation получена для contact blood crystal.");
@@ -497,7 +497,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             }
 
             if (_dropSnapshot.PickupPolicy !=
-                BloodCrystalPickupPolicy.PlayerContact)
+                BloodCrystalPickupPolicy.Contact)
             {
                 return;
             }

@@ -170,7 +170,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
                     ApplyContactPickupResolution(in resolution, in active);
                     break;
 
-                case BloodCrystalPickupPolicy.Automatic:
+                case BloodCrystalPickupPolicy.AutomaticPlayer:
                     ApplyAutomaticPickupResolution(in resolution, in active);
                     break;
 
@@ -208,7 +208,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
                 return;
             }
 
-            if (resolution.Kind == BloodCrystalPickupResolutionKind.Expired)
+            if (resolution.Kind == BloodCrystalPickupResolutionKind.RejectedExpired)
             {
                 ReturnActive(resolution.CrystalId, active);
                 return;
@@ -240,7 +240,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
                 return;
             }
 
-            if (resolution.Kind == BloodCrystalPickupResolutionKind.Expired)
+            if (resolution.Kind == BloodCrystalPickupResolutionKind.RejectedExpired)
             {
                 ReturnActive(resolution.CrystalId, active);
                 return;
@@ -691,7 +691,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             }
 
             if (!runtime.IsActive ||
-                runtime.Phase == BloodCrystalRuntimePhase.Inactive)
+                runtime.Phase == BloodCrystalRuntimePhase.Returned)
             {
                 throw new InvalidOperationException(
                     "Active registry содержит returned blood crystal runtime.");
@@ -743,7 +743,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
 
             // Destroy is deferred and only valid in play mode; edit-mode teardown needs
             // DestroyImmediate.
-            if (Application.isPlaying)
+            if (UnityEngine.Application.isPlaying)
             {
                 UnityEngine.Object.Destroy(runtime.gameObject);
                 return;

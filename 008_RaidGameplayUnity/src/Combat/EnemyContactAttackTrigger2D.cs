@@ -287,7 +287,7 @@ namespace Raid.Gameplay.Unity.Combat
                 false,
                 _definition.HitStunDuration,
                 default,
-                CreatureDamagePolicy.NPC,
+                CreatureDamagePolicy.Standard,
                 null);
 
             var hitObservation = new CreatureHitObservation(

@@ -181,7 +181,7 @@ namespace Raid.Gameplay.Unity.Explosions
                         "Enemy",
                         "DamageableObject");
                     break;
-                case CreatureFaction.Environment:
+                case CreatureFaction.Neutral:
                     includeMask = GameplayPhysicsLayers.GetRequiredMask(
                         "Player",
                         "Enemy",

@@ -41,7 +41,7 @@ namespace Raid.Gameplay.Unity.Explosions
         /// Throws when the pool or its runtime root sits outside the given scene; a root assigned
         /// from another scene fails here even when the pool itself is placed correctly.
         /// </summary>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
                 throw new ArgumentException("Ожидаемая Unity-сцена должна быть валидной.", nameof(expectedScene));

@@ -334,7 +334,7 @@ namespace Raid.Gameplay.Unity.Explosions
                 launchData.AreaAttack,
                 origin,
                 launchData.AreaDefinition,
-                soundCue: default);
+                impactSoundCue: default);
 
             if (!launchData.HasShardBurst)
                 return;

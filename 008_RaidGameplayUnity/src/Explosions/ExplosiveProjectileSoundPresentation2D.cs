@@ -37,7 +37,7 @@ namespace Raid.Gameplay.Unity.Explosions
 
         [Header("Detonation")]
         [SerializeField]
-        private AudioCueId _detonationCue = AudioCueId.Explosion;
+        private AudioCueId _detonationCue = AudioCueId.ExplosiveBarrelDetonation;
 
         private ISceneSoundService _soundService;
         private Transform _projectileRoot;

@@ -45,7 +45,7 @@ namespace Raid.Gameplay.Unity.ExplosiveBarrels
         [Header("Presentation")]
         [SerializeField] private ExplosiveProjectilePresentation2D _presentation;
 
-        [SerializeField] private AudioCueId _detonationSoundCue = AudioCueId.Explosion;
+        [SerializeField] private AudioCueId _detonationSoundCue = AudioCueId.ExplosiveBarrelDetonation;
         [Header("Audio")]
         [SerializeField] private EntitySoundEmitter _soundEmitter;
 
@@ -276,7 +276,7 @@ namespace Raid.Gameplay.Unity.ExplosiveBarrels
                     "SceneWorld не содержит simulation state связанной explosive barrel.");
             }
 
-            if (state.Lifecycle == ExplosiveBarrelLifecycleState.Lit &&
+            if (state.Lifecycle == ExplosiveBarrelLifecycleState.Triggered &&
                 !_hasFuseWarningStarted)
             {
                 BeginFuseWarning();

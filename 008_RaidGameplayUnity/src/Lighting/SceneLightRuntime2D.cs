@@ -134,7 +134,7 @@ namespace Raid.Gameplay.Unity.Lighting
         {
             return _preset.AnimationMode switch
             {
-                SceneLightAnimationMode.Steady => 1f,
+                SceneLightAnimationMode.Constant => 1f,
                 SceneLightAnimationMode.Flicker => EvaluateFlickerMultiplier(),
                 SceneLightAnimationMode.Pulse => EvaluatePulseMultiplier(),
                 _ => throw new ArgumentOutOfRangeException(nameof(_preset.AnimationMode), _preset.AnimationMode, "Неизвестный режим динамики света.")

@@ -33,7 +33,7 @@ namespace Raid.Gameplay.Unity.Platforms
 
         [Header("Audio")]
         [SerializeField] private EntitySoundEmitter _soundEmitter;
-        [SerializeField] private AudioCueId _disappearSoundCue = GameplayAudioCueIds.DissolvingPlatformDisappear;
+        [SerializeField] private AudioCueId _disappearSoundCue = AudioCueId.DissolvingPlatformDisappear;
 
         [Header("Dissolve")]
         [SerializeField, Min(0f)] private float _dissolveDuration = 0.75f;
@@ -315,7 +315,7 @@ namespace Raid.Gameplay.Unity.Platforms
 
             _soundEmitter.ValidateConfiguration(expectedScene, transform);
 
-            if (_disappearSoundCue == AudioCueId.Unspecified)
+            if (_disappearSoundCue == AudioCueId.None)
             {
                 throw new InvalidOperationException("Dissolving platform не содержит Disappear Sound Cue.");
             }

@@ -120,7 +120,7 @@ namespace Raid.Gameplay.Unity.Presentation
         /// <param name="entityRuntime">
         /// Runtime-prefab сущности, которой принадлежит presentation-root.
         /// </param>
-        public void ValidateConfiguration(Scene expectedScene, PhysicsEntityRuntime entityRuntime)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene, PhysicsEntityRuntime entityRuntime)
         {
             if (!expectedScene.IsValid())
             {

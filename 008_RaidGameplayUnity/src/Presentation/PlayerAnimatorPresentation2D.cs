@@ -307,7 +307,7 @@ namespace Raid.Gameplay.Unity.Presentation
                 frame.PlayerLaserWeaponFrame;
 
             bool isLaserEngaged =
-                weaponFrame.Phase == PlayerLaserWeaponPhase.Windup ||
+                weaponFrame.Phase == PlayerLaserWeaponPhase.Preparing ||
                 weaponFrame.Phase == PlayerLaserWeaponPhase.Active;
 
             if (isLaserEngaged && !_wasLaserEngaged)

@@ -46,7 +46,7 @@ namespace Raid.Gameplay.Unity.Presentation
         public Vector2 CurrentOffset => _currentOffset;
 
         public void ValidateConfiguration(
-            Scene expectedScene,
+            UnityEngine.SceneManagement.Scene expectedScene,
             Camera outputCamera)
         {
             if (!expectedScene.IsValid())

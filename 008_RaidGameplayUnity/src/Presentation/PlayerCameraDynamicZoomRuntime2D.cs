@@ -88,7 +88,7 @@ namespace Raid.Gameplay.Unity.Presentation
 
         public float CurrentOrthographicSize => _currentOrthographicSize;
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (expectedScene.IsValid() == false)
             {

@@ -581,7 +581,7 @@ namespace Raid.Gameplay.Unity.Presentation
 
                 // Destroy is deferred and only valid in play mode; the editor needs
                 // DestroyImmediate.
-                if (Application.isPlaying)
+                if (UnityEngine.Application.isPlaying)
                 {
                     Destroy(slot.Root);
                 }

@@ -30,7 +30,7 @@ namespace Raid.Gameplay.Unity.Presentation
         /// <summary>
         /// Валидирует явное authored Scene contract Laser Slow Volume.
         /// </summary>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {
@@ -138,11 +138,11 @@ namespace Raid.Gameplay.Unity.Presentation
                     nameof(laserFrame));
             }
 
-            // The weight rises only during Beam and Discharge; every other phase fades it toward 0
-            // over the frame's transition duration.
+            // The weight rises only during Preparing and Active, the phases that slow gameplay;
+            // every other phase fades it toward 0 over the frame's transition duration.
             bool isActive =
-                laserFrame.Phase == PlayerLaserWeaponPhase.Beam ||
-                laserFrame.Phase == PlayerLaserWeaponPhase.Discharge;
+                laserFrame.Phase == PlayerLaserWeaponPhase.Preparing ||
+                laserFrame.Phase == PlayerLaserWeaponPhase.Active;
 
             _transition.SetTarget(
                 isActive,

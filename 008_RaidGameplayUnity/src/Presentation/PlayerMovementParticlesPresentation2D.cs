@@ -264,7 +264,7 @@ namespace Raid.Gameplay.Unity.Presentation
                     "Movement particle presentation получил frame другой сущности.");
             }
 
-            if (frame.Faction != Combat.CreatureFaction.Player)
+            if (frame.Faction != Raid.Gameplay.Combat.CreatureFaction.Player)
             {
                 throw new InvalidOperationException(
                     "Movement particle presentation получил frame не Player faction.");

@@ -16,8 +16,8 @@ namespace Raid.Gameplay.Unity.Projectiles
         /// IsInitialized return false.
         /// </summary>
         private const ProjectileInterceptionCapabilities SupportedInterceptionCapabilities
-            = ProjectileInterceptionCapabilities.PlayerConstructIntercept
-                | ProjectileInterceptionCapabilities.ProjectileDestruction;
+            = ProjectileInterceptionCapabilities.Destructible
+                | ProjectileInterceptionCapabilities.Reflectable;
 
         /// <summary>
         /// Stays false in default(ProjectileLaunchData2D), so a struct that never went through a

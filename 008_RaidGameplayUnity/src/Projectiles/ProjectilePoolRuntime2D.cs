@@ -47,7 +47,7 @@ namespace Raid.Gameplay.Unity.Projectiles
         /// </summary>
         public Transform RuntimeRoot => _runtimeRoot != null ? _runtimeRoot : transform;
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             // An invalid scene would compare unequal to every object, so it is rejected first with
             // an argument error instead of a misleading scene mismatch.

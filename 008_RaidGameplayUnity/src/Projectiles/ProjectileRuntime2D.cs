@@ -15,6 +15,7 @@ using Raid.Gameplay.Unity.Input;
 using Raid.Gameplay.Unity.Physics;
 using Raid.Unity.Audio;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Projectiles
 {
@@ -541,12 +542,12 @@ namespace Raid.Gameplay.Unity.Projectiles
 
             switch (impactFollowUp.Kind)
             {
-                case ProjectileImpactFollowUpKind.AreaHit:
+                case ProjectileImpactFollowUpKind.Explosion:
                     impactAreaHitEmitter.Emit(
                         impactFollowUp.AreaAttack,
                         _position,
                         impactFollowUp.AreaDefinition,
-                        AudioCueId.BulletBirdSpittleImpact);
+                        AudioCueId.PlayerPrimaryExplosion);
                     // An area burst ends the projectile. Only a bounce keeps it flying.
                     return false;
                 case ProjectileImpactFollowUpKind.Bounce:

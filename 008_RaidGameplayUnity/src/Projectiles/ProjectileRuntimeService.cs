@@ -297,7 +297,7 @@ namespace Raid.Gameplay.Unity.Projectiles
             EnsurePositiveFinite(boxHeight, nameof(boxHeight));
 
             // Faction None is rejected outright instead of matching nothing.
-            if (interceptorFaction == CreatureFaction.None)
+            if (interceptorFaction == CreatureFaction.Neutral)
             {
                 throw new ArgumentOutOfRangeException(
                     nameof(interceptorFaction),
@@ -329,7 +329,7 @@ namespace Raid.Gameplay.Unity.Projectiles
                 // projectiles already inside the area.
                 if (!runtime.CanBeInterceptedBy(
                         interceptorFaction,
-                        ProjectileInterceptionCapabilities.AreaInterception))
+                        ProjectileInterceptionCapabilities.Destructible))
                 {
                     continue;
                 }
@@ -374,7 +374,7 @@ namespace Raid.Gameplay.Unity.Projectiles
             EnsurePositiveFinite(capsuleRadius, nameof(capsuleRadius));
             EnsureFinite(capsuleAngleDegrees, nameof(capsuleAngleDegrees));
 
-            if (interceptorFaction == CreatureFaction.None)
+            if (interceptorFaction == CreatureFaction.Neutral)
             {
                 throw new ArgumentOutOfRangeException(
                     nameof(interceptorFaction),
@@ -403,7 +403,7 @@ namespace Raid.Gameplay.Unity.Projectiles
 
                 if (!runtime.CanBeInterceptedBy(
                         interceptorFaction,
-                        ProjectileInterceptionCapabilities.AreaInterception))
+                        ProjectileInterceptionCapabilities.Destructible))
                 {
                     continue;
                 }

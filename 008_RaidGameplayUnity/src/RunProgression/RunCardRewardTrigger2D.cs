@@ -67,7 +67,7 @@ namespace Raid.Gameplay.Unity.RunProgression
         /// Throws on the first broken rule: wrong or invalid scene, disabled or inactive object, or
         /// a collider that is missing, on another object, disabled or not a trigger.
         /// </summary>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {

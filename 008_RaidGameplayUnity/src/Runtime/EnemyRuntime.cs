@@ -149,7 +149,7 @@ namespace Raid.Gameplay.Unity.Runtime
                     _ = _runtimeController.TryCaptureLineOfFire(targetBounds, out lineOfFire);
                     break;
                 case EnemySimulationKind.Thrower:
-                case EnemySimulationKind.LeapThrower:
+                case EnemySimulationKind.Bomber:
                     _runtimeController.TryCaptureThrowerTrajectory(targeting, out throwerTrajectory);
                     break;
                 case EnemySimulationKind.Melee:
@@ -325,7 +325,7 @@ namespace Raid.Gameplay.Unity.Runtime
             }
 
             if (frame.LifecyclePhase != CreatureLifecyclePhase.Alive
-                && _deathPresentation.State == EnemyDeathPresentationState.Alive)
+                && _deathPresentation.State == EnemyDeathPresentationState.Idle)
             {
                 throw new InvalidOperationException(
                     "EnemyRuntime получил dead lifecycle frame без предшествующего lethal presentation signal.");

@@ -394,7 +394,7 @@ namespace Raid.Gameplay.Unity.Runtime
                 return;
 
             PlayerDashExplosiveGiftSnapshot gift = dashFrame.ExplosiveGift;
-            float horizontalSign = dashFrame.Direction == PlayerFacing.Left
+            float horizontalSign = dashFrame.Direction == Space.HorizontalFacing.Left
                 ? -1f
                 : 1f;
             // The gift goes opposite to the dash facing. Any facing other than Left counts as

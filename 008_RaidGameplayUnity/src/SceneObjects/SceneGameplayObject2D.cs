@@ -11,7 +11,7 @@ namespace Raid.Gameplay.Unity.SceneObjects
     [DisallowMultipleComponent]
     public abstract class SceneGameplayObject2D : MonoBehaviour
     {
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {
@@ -45,7 +45,7 @@ namespace Raid.Gameplay.Unity.SceneObjects
         /// Runs after the scene and active checks, so overrides can assume both hold.
         /// </summary>
         protected virtual void ValidateSceneObjectConfiguration(
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
         {
         }
     }

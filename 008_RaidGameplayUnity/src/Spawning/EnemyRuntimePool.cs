@@ -364,7 +364,7 @@ namespace Raid.Gameplay.Unity.Spawning
 
             // Destroy is deferred and is meant for play mode; outside play mode, such as edit-mode
             // tests, only DestroyImmediate takes effect.
-            if (Application.isPlaying)
+            if (UnityEngine.Application.isPlaying)
             {
                 UnityEngine.Object.Destroy(gameObject);
                 return;

@@ -5,6 +5,7 @@ using Raid.Gameplay.Unity.Binding;
 using Raid.Gameplay.Unity.Combat;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Unity.Tutorial
 {
@@ -36,7 +37,7 @@ namespace Raid.Gameplay.Unity.Tutorial
             ValidateConfiguration(gameObject.scene);
         }
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {

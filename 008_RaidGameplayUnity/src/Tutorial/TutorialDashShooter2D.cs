@@ -93,7 +93,7 @@ namespace Raid.Gameplay.Unity.Tutorial
             _delayRemaining = _reloadSeconds;
         }
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {

@@ -63,7 +63,7 @@ namespace Raid.Gameplay.Unity.Tutorial
         /// Throws on the first problem found: each of the six instructions must be assigned and
         /// live in expectedScene, then size and font range are checked.
         /// </summary>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {
@@ -240,7 +240,7 @@ namespace Raid.Gameplay.Unity.Tutorial
         private static void ValidateInstruction(
             TMPro.TextMeshPro instruction,
             string fieldName,
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (instruction == null)
             {

@@ -114,8 +114,8 @@ namespace Raid.Gameplay.Unity.Enemies.Summoner
 
             EnsurePrepared();
 
-            // Any phase other than Active hides the ring, including Immobilized.
-            if (lifecyclePhase != CreatureLifecyclePhase.Active)
+            // Any phase other than Alive hides the ring, including DeadResolving.
+            if (lifecyclePhase != CreatureLifecyclePhase.Alive)
             {
                 Hide();
                 return;

@@ -226,9 +226,9 @@ namespace Raid.Gameplay.Unity.Enemies.Summoner
             EnemySummonerFrame summonerFrame = frame.EnemySummonerFrame;
             _aggroPresentation.ApplyFrame(summonerFrame, frame.LifecyclePhase);
 
-            // Immobilized holds the body still with no gravity and fires no shot; the ring is
+            // DeadResolving holds the body still with no gravity and fires no shot; the ring is
             // already hidden by ApplyFrame above.
-            if (frame.LifecyclePhase == CreatureLifecyclePhase.Immobilized)
+            if (frame.LifecyclePhase == CreatureLifecyclePhase.DeadResolving)
             {
                 Rigidbody2D body = _ownerRuntime.Rigidbody;
                 body.linearVelocity = Vector2.zero;
@@ -236,7 +236,7 @@ namespace Raid.Gameplay.Unity.Enemies.Summoner
                 return;
             }
 
-            if (frame.LifecyclePhase != CreatureLifecyclePhase.Active)
+            if (frame.LifecyclePhase != CreatureLifecyclePhase.Alive)
                 return;
 
             ApplyWeaponFrame(summonerFrame.WeaponFrame);

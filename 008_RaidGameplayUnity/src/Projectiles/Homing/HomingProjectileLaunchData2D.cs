@@ -16,8 +16,8 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
         /// later, fails validation.
         /// </summary>
         private const ProjectileInterceptionCapabilities SupportedInterceptionCapabilities =
-            ProjectileInterceptionCapabilities.WeaponShotInterception
-            | ProjectileInterceptionCapabilities.AreaInterception;
+            ProjectileInterceptionCapabilities.Destructible
+            | ProjectileInterceptionCapabilities.Reflectable;
 
         /// <summary>
         /// The default struct leaves this false, so default(HomingProjectileLaunchData2D) reports

@@ -644,13 +644,13 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
             {
                 // Each faction's shots sweep only the opposing side's layer and damageable
                 // objects.
-                case CreatureFaction.CarbonLife:
+                case CreatureFaction.Player:
                     mask = GameplayPhysicsLayers.GetRequiredMask(
                         "Enemy",
                         "DamageableObject");
                     break;
 
-                case CreatureFaction.SiliconLife:
+                case CreatureFaction.Enemy:
                     mask = GameplayPhysicsLayers.GetRequiredMask(
                         "Player",
                         "DamageableObject");

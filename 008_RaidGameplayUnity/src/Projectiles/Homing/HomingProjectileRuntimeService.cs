@@ -249,7 +249,7 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
                 // already inside the box.
                 if (!runtime.CanBeInterceptedBy(
                         interceptorFaction,
-                        ProjectileInterceptionCapabilities.MidFlightIntercept))
+                        ProjectileInterceptionCapabilities.Destructible))
                     continue;
 
                 if (!runtime.IntersectsAxisAlignedBox(
@@ -329,7 +329,7 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
 
                 if (!runtime.CanBeInterceptedBy(
                         interceptorFaction,
-                        ProjectileInterceptionCapabilities.MidFlightIntercept))
+                        ProjectileInterceptionCapabilities.Destructible))
                     continue;
 
                 // Same flow as the box variant; the capsule is oriented by capsuleAngleDegrees.

@@ -68,7 +68,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyBomber
         private bool _isBound;
 
         public override EnemySimulationKind SimulationKind =>
-            EnemySimulationKind.EnemyBomber;
+            EnemySimulationKind.Bomber;
 
         public override bool IsBound => _isBound;
 
@@ -461,7 +461,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyBomber
                 sourceAttack.OutgoingDamage);
             return CreateUntargetedAttackPayload(
                 sourceAttack,
-                CreatureAttackChannel.BomberPrimaryExplosion,
+                CreatureAttackChannel.ExplosionArea,
                 primaryDamage);
         }
 
@@ -471,7 +471,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyBomber
             // Shards keep the source attack's outgoing damage unchanged.
             return CreateUntargetedAttackPayload(
                 sourceAttack,
-                CreatureAttackChannel.BomberShardBurst,
+                CreatureAttackChannel.ExplosionShard,
                 sourceAttack.OutgoingDamage);
         }
 

@@ -36,9 +36,9 @@ namespace Raid.Gameplay.Unity.Weapons.PlayerLaser
         private static readonly int ActivationShaderPropertyId = Shader.PropertyToID("_Activation");
 
         [Header("Audio")]
-        [SerializeField] private AudioCueId _startSoundCue = AudioCueId.PlayerLaserWoosh;
-        [SerializeField] private AudioCueId _loopSoundCue = AudioCueId.PlayerLaserBeam;
-        [SerializeField] private AudioCueId _endSoundCue = AudioCueId.PlayerLaserShutOff;
+        [SerializeField] private AudioCueId _startSoundCue = AudioCueId.PlayerLaserStart;
+        [SerializeField] private AudioCueId _loopSoundCue = AudioCueId.PlayerLaserLoop;
+        [SerializeField] private AudioCueId _endSoundCue = AudioCueId.PlayerLaserEnd;
         private EntitySoundEmitter _soundEmitter;
         private ISceneSoundLoopHandle _laserLoop;
 

@@ -109,8 +109,8 @@ namespace Raid.Composition.Gameplay.RunProgression
             }
 
             AppRunState runState = _appRunCoordinator.State;
-            if (runState != AppRunState.Running &&
-                runState != AppRunState.TransitioningBetweenRooms)
+            if (runState != AppRunState.Run &&
+                runState != AppRunState.Transition)
             {
                 throw new InvalidOperationException(
                     "Scene reward может быть инициализирован только во время Run или Run-transition.");
@@ -126,7 +126,7 @@ namespace Raid.Composition.Gameplay.RunProgression
 
             // When the Run is already Running, resolution waits for the next Tick instead of
             // running here; otherwise the service waits for the coordinator to enter Running.
-            if (runState == AppRunState.Running)
+            if (runState == AppRunState.Run)
             {
                 _isRouteResolutionPending = true;
                 return;
@@ -149,7 +149,7 @@ namespace Raid.Composition.Gameplay.RunProgression
                 return;
             }
 
-            if (_appRunCoordinator.State != AppRunState.Running)
+            if (_appRunCoordinator.State != AppRunState.Run)
             {
                 return;
             }
@@ -293,7 +293,7 @@ namespace Raid.Composition.Gameplay.RunProgression
                 return;
             }
 
-            if (state != AppRunState.Running)
+            if (state != AppRunState.Run)
             {
                 return;
             }
@@ -457,7 +457,7 @@ namespace Raid.Composition.Gameplay.RunProgression
                     nextRerollIndex,
                     _progressionState.Capture(),
                     out RunCardOffer rerolled,
-                    predecessor: current))
+                    previousOffer: current))
             {
                 // On failure the current offer stays prepared and pending, so the player can still
                 // pick from it.

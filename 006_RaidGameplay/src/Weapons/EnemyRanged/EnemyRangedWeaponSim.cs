@@ -139,6 +139,13 @@ namespace Raid.Gameplay.Weapons.EnemyRanged
 
         private void TickPreparing(EnemyRangedWeaponTickContext context)
         {
+            // OnFire keeps tracking the target through the wind-up; without a fresh aim the last
+            // one is kept.
+            if (_aimCommitTiming == RangedAimCommitTiming.OnFire && context.AimDirection.IsInitialized)
+            {
+                _attackSnapshot = _attackSnapshot.WithAimDirection(context.AimDirection);
+            }
+
             _phaseRemaining = Math.Max(0f, _phaseRemaining - context.FixedDeltaTime);
             if (_phaseRemaining > ExpirationEpsilon)
             {
@@ -158,14 +165,7 @@ namespace Raid.Gameplay.Weapons.EnemyRanged
 
         private void Release(EnemyRangedWeaponTickContext context)
         {
-            EnemyRangedAttackSnapshot attackSnapshot = _attackSnapshot;
-            // OnFire aims at the moment of the shot; without a fresh aim the committed one is kept.
-            if (_aimCommitTiming == RangedAimCommitTiming.OnFire && context.AimDirection.IsInitialized)
-            {
-                attackSnapshot = attackSnapshot.WithAimDirection(context.AimDirection);
-            }
-
-            _shotSnapshot = new EnemyRangedShotSnapshot(attackSnapshot, context.AttackOrigin);
+            _shotSnapshot = new EnemyRangedShotSnapshot(_attackSnapshot, context.AttackOrigin);
             _attackSnapshot = default;
             _ammoInMagazine--;
             EnemyRangedWeaponEffectiveStats stats = context.EffectiveStats;

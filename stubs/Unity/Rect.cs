@@ -1,0 +1,29 @@
+// Stand-in for UnityEngine.Rect: a 2D rectangle by position and size.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Rect
+    {
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+
+        public float x { get; set; }
+
+        public float y { get; set; }
+
+        public float width { get; set; }
+
+        public float height { get; set; }
+
+        public float xMax => x + width;
+
+        public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
+    }
+}

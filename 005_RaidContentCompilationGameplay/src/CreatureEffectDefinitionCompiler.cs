@@ -28,11 +28,11 @@ namespace Raid.Content.Compilation.Gameplay
                 CreaturePeriodicDamageDefinition periodicDamage = CompilePeriodicDamage(source);
 
                 // The authoring asset exposes a bool, and the runtime only has the two persistence
-                // policies. True maps to ResetOnSceneChange and false maps to Persistent.
+                // policies. True maps to ResetOnSceneChange and false maps to PersistWithinRun.
                 CreatureEffectPersistencePolicy persistencePolicy =
                     source.ResetOnSceneChange
                         ? CreatureEffectPersistencePolicy.ResetOnSceneChange
-                        : CreatureEffectPersistencePolicy.Persistent;
+                        : CreatureEffectPersistencePolicy.PersistWithinRun;
 
                 // Duration and MaximumStacks are passed through unchecked here, so any range rules
                 // for them live in the CreatureEffectDefinition constructor.
@@ -122,14 +122,14 @@ namespace Raid.Content.Compilation.Gameplay
         {
             switch (policy)
             {
-                case CreatureEffectStackingPolicyAuthoring.Refresh:
-                    return CreatureEffectStackingPolicy.Refresh;
+                case CreatureEffectStackingPolicyAuthoring.RefreshDuration:
+                    return CreatureEffectStackingPolicy.RefreshDuration;
 
-                case CreatureEffectStackingPolicyAuthoring.Stack:
-                    return CreatureEffectStackingPolicy.Stack;
+                case CreatureEffectStackingPolicyAuthoring.AddStacksAndRefresh:
+                    return CreatureEffectStackingPolicy.AddStacksAndRefresh;
 
-                case CreatureEffectStackingPolicyAuthoring.Replace:
-                    return CreatureEffectStackingPolicy.Replace;
+                case CreatureEffectStackingPolicyAuthoring.IgnoreNew:
+                    return CreatureEffectStackingPolicy.IgnoreNew;
 
                 default:
                     throw new ArgumentOutOfRangeException(
@@ -153,7 +153,7 @@ namespace Raid.Content.Compilation.Gameplay
         }
 
         /// <summary>
-        /// Only these nine stats can be targeted by effect modifiers. An authoring stat without a
+        /// Only these eight stats can be targeted by effect modifiers. An authoring stat without a
         /// case here fails compilation instead of being dropped silently.
         /// </summary>
         private static CreatureStatId CompileStatId(
@@ -182,11 +182,8 @@ namespace Raid.Content.Compilation.Gameplay
                 case CreatureStatIdAuthoring.HitReactionResistance:
                     return CreatureStatId.HitReactionResistance;
 
-                case CreatureStatIdAuthoring.MinimumDamageTaken:
-                    return CreatureStatId.MinimumDamageTaken;
-
-                case CreatureStatIdAuthoring.ActionSpeedMultiplier:
-                    return CreatureStatId.ActionSpeedMultiplier;
+                case CreatureStatIdAuthoring.MovementSpeedMultiplier:
+                    return CreatureStatId.MovementSpeedMultiplier;
 
                 default:
                     throw new ArgumentOutOfRangeException(
@@ -197,7 +194,7 @@ namespace Raid.Content.Compilation.Gameplay
         }
 
         /// <summary>
-        /// Additive, Multiplicative and Override map one to one. Any other authoring value fails
+        /// Flat, PercentAdd and Multiplier map one to one. Any other authoring value fails
         /// with ArgumentOutOfRangeException.
         /// </summary>
         private static CreatureStatModifierMode CompileModifierMode(
@@ -205,14 +202,14 @@ namespace Raid.Content.Compilation.Gameplay
         {
             switch (mode)
             {
-                case CreatureStatModifierModeAuthoring.Additive:
-                    return CreatureStatModifierMode.Additive;
+                case CreatureStatModifierModeAuthoring.Flat:
+                    return CreatureStatModifierMode.Flat;
 
-                case CreatureStatModifierModeAuthoring.Multiplicative:
-                    return CreatureStatModifierMode.Multiplicative;
+                case CreatureStatModifierModeAuthoring.PercentAdd:
+                    return CreatureStatModifierMode.PercentAdd;
 
-                case CreatureStatModifierModeAuthoring.Override:
-                    return CreatureStatModifierMode.Override;
+                case CreatureStatModifierModeAuthoring.Multiplier:
+                    return CreatureStatModifierMode.Multiplier;
 
                 default:
                     throw new ArgumentOutOfRangeException(

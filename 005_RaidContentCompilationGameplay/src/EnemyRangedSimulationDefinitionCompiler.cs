@@ -56,12 +56,12 @@ namespace Raid.Content.Compilation.Gameplay
                 );
 
                 // An authored bool picks when the aim direction is fixed. True locks it when
-                // preparation starts. False locks it when the active window starts, so the shooter
+                // preparation starts. False locks it when the shot fires, so the shooter
                 // keeps tracking the target through the wind-up.
                 RangedAimCommitTiming aimCommitTiming =
                     weaponSettings.LockAimOnPreparationStart
                         ? RangedAimCommitTiming.OnPreparationStart
-                        : RangedAimCommitTiming.OnActiveWindowStart;
+                        : RangedAimCommitTiming.OnFire;
 
                 // Arguments are positional, and many of them are floats. Keep the order identical
                 // to the constructor, or values will swap silently.

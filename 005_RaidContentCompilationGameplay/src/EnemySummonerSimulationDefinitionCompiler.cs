@@ -63,7 +63,7 @@ namespace Raid.Content.Compilation.Gameplay
                     weaponSettings.ProjectileLifetime,
                     weaponSettings.BaseKnockbackVelocity,
                     weaponSettings.HitReactionDuration,
-                    RangedAimCommitTiming.OnActiveWindowStart,
+                    RangedAimCommitTiming.OnFire,
                     1f,
                     ProjectileInterceptionCapabilitiesCompiler.Compile(
                         weaponSettings.InterceptionCapabilities

@@ -131,11 +131,11 @@ namespace Raid.Content.Compilation.Gameplay
         {
             return branch switch
             {
-                MetaCardBranchAuthoring.Combat => MetaCardBranch.Combat,
-                MetaCardBranchAuthoring.Mobility => MetaCardBranch.Mobility,
-                MetaCardBranchAuthoring.Vitality => MetaCardBranch.Vitality,
-                MetaCardBranchAuthoring.Recovery => MetaCardBranch.Recovery,
-                MetaCardBranchAuthoring.Prestige => MetaCardBranch.Prestige,
+                MetaCardBranchAuthoring.Health => MetaCardBranch.Health,
+                MetaCardBranchAuthoring.Ranged => MetaCardBranch.Ranged,
+                MetaCardBranchAuthoring.Laser => MetaCardBranch.Laser,
+                MetaCardBranchAuthoring.SkillCapacity => MetaCardBranch.SkillCapacity,
+                MetaCardBranchAuthoring.Utility => MetaCardBranch.Utility,
                 _ => throw new System.ArgumentOutOfRangeException(
                     nameof(branch),
                     branch,
@@ -152,34 +152,34 @@ namespace Raid.Content.Compilation.Gameplay
         {
             return id switch
             {
-                MetaProgressionModifierIdAuthoring.MaximumHealth =>
-                    MetaProgressionModifierId.MaximumHealth,
-                MetaProgressionModifierIdAuthoring.HealingReceivedMultiplier =>
-                    MetaProgressionModifierId.HealingReceivedMultiplier,
-                MetaProgressionModifierIdAuthoring.DamageTakenMultiplier =>
-                    MetaProgressionModifierId.DamageTakenMultiplier,
-                MetaProgressionModifierIdAuthoring.PlayerRangedDamageMultiplier =>
-                    MetaProgressionModifierId.PlayerRangedDamageMultiplier,
-                MetaProgressionModifierIdAuthoring.PlayerRangedBaseKnockback =>
-                    MetaProgressionModifierId.PlayerRangedBaseKnockback,
-                MetaProgressionModifierIdAuthoring.PlayerLaserBackpedalSpeedMultiplier =>
-                    MetaProgressionModifierId.PlayerLaserBackpedalSpeedMultiplier,
-                MetaProgressionModifierIdAuthoring.PlayerLaserMaximumTurnSpeed =>
-                    MetaProgressionModifierId.PlayerLaserMaximumTurnSpeed,
-                MetaProgressionModifierIdAuthoring.PlayerLaserBaseKnockback =>
-                    MetaProgressionModifierId.PlayerLaserBaseKnockback,
-                MetaProgressionModifierIdAuthoring.MaximumHorizontalSpeed =>
-                    MetaProgressionModifierId.MaximumHorizontalSpeed,
-                MetaProgressionModifierIdAuthoring.GroundAcceleration =>
-                    MetaProgressionModifierId.GroundAcceleration,
-                MetaProgressionModifierIdAuthoring.GroundDashSpeed =>
-                    MetaProgressionModifierId.GroundDashSpeed,
-                MetaProgressionModifierIdAuthoring.AirDashSpeed =>
-                    MetaProgressionModifierId.AirDashSpeed,
-                MetaProgressionModifierIdAuthoring.AirDashCount =>
-                    MetaProgressionModifierId.AirDashCount,
-                MetaProgressionModifierIdAuthoring.RangedWeaponLuckPointsMultiplier =>
-                    MetaProgressionModifierId.RangedWeaponLuckPointsMultiplier,
+                MetaProgressionModifierIdAuthoring.MaxHealth =>
+                    MetaProgressionModifierId.MaxHealth,
+                MetaProgressionModifierIdAuthoring.RangedDamage =>
+                    MetaProgressionModifierId.RangedDamage,
+                MetaProgressionModifierIdAuthoring.RangedHealthCost =>
+                    MetaProgressionModifierId.RangedHealthCost,
+                MetaProgressionModifierIdAuthoring.LaserDamage =>
+                    MetaProgressionModifierId.LaserDamage,
+                MetaProgressionModifierIdAuthoring.LaserHealthCost =>
+                    MetaProgressionModifierId.LaserHealthCost,
+                MetaProgressionModifierIdAuthoring.InvulnerabilityDuration =>
+                    MetaProgressionModifierId.InvulnerabilityDuration,
+                MetaProgressionModifierIdAuthoring.DodgeChance =>
+                    MetaProgressionModifierId.DodgeChance,
+                MetaProgressionModifierIdAuthoring.SkillCapacity =>
+                    MetaProgressionModifierId.SkillCapacity,
+                MetaProgressionModifierIdAuthoring.BloodGain =>
+                    MetaProgressionModifierId.BloodGain,
+                MetaProgressionModifierIdAuthoring.BloodCapacity =>
+                    MetaProgressionModifierId.BloodCapacity,
+                MetaProgressionModifierIdAuthoring.LaserBloodCost =>
+                    MetaProgressionModifierId.LaserBloodCost,
+                MetaProgressionModifierIdAuthoring.DashCooldown =>
+                    MetaProgressionModifierId.DashCooldown,
+                MetaProgressionModifierIdAuthoring.MovementSpeed =>
+                    MetaProgressionModifierId.MovementSpeed,
+                MetaProgressionModifierIdAuthoring.BloodGuardCost =>
+                    MetaProgressionModifierId.BloodGuardCost,
                 _ => throw new System.ArgumentOutOfRangeException(
                     nameof(id),
                     id,

@@ -79,11 +79,11 @@ namespace Raid.Content.Compilation.Gameplay
         {
             switch (geometryType)
             {
-                case PlayerMeleeAttackGeometryType.Circle:
-                    return PlayerMeleeAttackGeometryMode.Circle;
+                case PlayerMeleeAttackGeometryType.HorizontalFromWeaponMount:
+                    return PlayerMeleeAttackGeometryMode.HorizontalFromWeaponMount;
 
-                case PlayerMeleeAttackGeometryType.Rectangle:
-                    return PlayerMeleeAttackGeometryMode.Rectangle;
+                case PlayerMeleeAttackGeometryType.VerticalFromBottom:
+                    return PlayerMeleeAttackGeometryMode.VerticalFromBottom;
 
                 // Any geometry value added to the authored enum must get a case here, otherwise
                 // compiling a weapon that uses it throws instead of silently picking a shape.

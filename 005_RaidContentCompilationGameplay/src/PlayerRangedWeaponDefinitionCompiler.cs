@@ -38,7 +38,7 @@ namespace Raid.Content.Compilation.Gameplay
             }
 
             // The authoring checkbox picks when aim is committed: checked commits at preparation
-            // start, unchecked at recovery start.
+            // start, unchecked when the shot fires.
             return new PlayerRangedWeaponDefinition(
                 source.BaseDamage,
                 source.HealthCost,
@@ -54,8 +54,8 @@ namespace Raid.Content.Compilation.Gameplay
                 source.BaseKnockbackVelocity,
                 source.HitReactionDuration,
                 source.LockAimOnPreparationStart
-                    ? RangedAimCommitTiming.PreparationStart
-                    : RangedAimCommitTiming.RecoveryStart,
+                    ? RangedAimCommitTiming.OnPreparationStart
+                    : RangedAimCommitTiming.OnFire,
                 runtimeBloodCrystalProfile,
                 source.ActiveMovementMultiplier);
         }

@@ -18,7 +18,8 @@ namespace Raid.Content.Compilation.Gameplay
         private const int UnityEverythingValue = -1;
 
         private const ProjectileInterceptionCapabilitiesAuthoring SupportedCapabilities =
-            ProjectileInterceptionCapabilitiesAuthoring.SlashAndReflect;
+            ProjectileInterceptionCapabilitiesAuthoring.Destructible |
+            ProjectileInterceptionCapabilitiesAuthoring.Reflectable;
 
         public static ProjectileInterceptionCapabilities Compile(
             ProjectileInterceptionCapabilitiesAuthoring source)
@@ -30,7 +31,7 @@ namespace Raid.Content.Compilation.Gameplay
                 source = SupportedCapabilities;
             }
 
-            // Any bit outside Slash and Reflect fails instead of being dropped.
+            // Any bit outside Destructible and Reflectable fails instead of being dropped.
             if (((int)source & ~(int)SupportedCapabilities) != 0)
             {
                 throw new System.ArgumentOutOfRangeException(
@@ -43,14 +44,14 @@ namespace Raid.Content.Compilation.Gameplay
             // bit values; zero input gives None.
             var result = ProjectileInterceptionCapabilities.None;
 
-            if ((source & ProjectileInterceptionCapabilitiesAuthoring.Slash) != 0)
+            if ((source & ProjectileInterceptionCapabilitiesAuthoring.Destructible) != 0)
             {
-                result |= ProjectileInterceptionCapabilities.Slash;
+                result |= ProjectileInterceptionCapabilities.Destructible;
             }
 
-            if ((source & ProjectileInterceptionCapabilitiesAuthoring.Reflect) != 0)
+            if ((source & ProjectileInterceptionCapabilitiesAuthoring.Reflectable) != 0)
             {
-                result |= ProjectileInterceptionCapabilities.Reflect;
+                result |= ProjectileInterceptionCapabilities.Reflectable;
             }
 
             return result;

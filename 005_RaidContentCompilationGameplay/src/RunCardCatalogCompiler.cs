@@ -89,10 +89,10 @@ namespace Raid.Content.Compilation.Gameplay
         {
             return type switch
             {
-                RunCardTypeAuthoring.Blessing => RunCardType.Blessing,
-                RunCardTypeAuthoring.Vitality => RunCardType.Vitality,
-                RunCardTypeAuthoring.Weapon => RunCardType.Weapon,
-                RunCardTypeAuthoring.Mobility => RunCardType.Mobility,
+                RunCardTypeAuthoring.Laser => RunCardType.Laser,
+                RunCardTypeAuthoring.Ranged => RunCardType.Ranged,
+                RunCardTypeAuthoring.Dash => RunCardType.Dash,
+                RunCardTypeAuthoring.Utility => RunCardType.Utility,
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(type),
                     type,
@@ -207,30 +207,30 @@ namespace Raid.Content.Compilation.Gameplay
         {
             return statId switch
             {
-                CreatureStatIdAuthoring.MaximumHealth =>
-                    Raid.Gameplay.Stats.CreatureStatId.MaximumHealth,
-                CreatureStatIdAuthoring.MaximumHorizontalSpeed =>
-                    Raid.Gameplay.Stats.CreatureStatId.MaximumHorizontalSpeed,
-                CreatureStatIdAuthoring.GroundAcceleration =>
-                    Raid.Gameplay.Stats.CreatureStatId.GroundAcceleration,
-                CreatureStatIdAuthoring.GroundDeceleration =>
-                    Raid.Gameplay.Stats.CreatureStatId.GroundDeceleration,
-                CreatureStatIdAuthoring.AirAcceleration =>
-                    Raid.Gameplay.Stats.CreatureStatId.AirAcceleration,
-                CreatureStatIdAuthoring.AirDeceleration =>
-                    Raid.Gameplay.Stats.CreatureStatId.AirDeceleration,
-                CreatureStatIdAuthoring.JumpSpeed =>
-                    Raid.Gameplay.Stats.CreatureStatId.JumpSpeed,
-                CreatureStatIdAuthoring.DashSpeed =>
-                    Raid.Gameplay.Stats.CreatureStatId.DashSpeed,
-                CreatureStatIdAuthoring.HealingReceivedMultiplier =>
-                    Raid.Gameplay.Stats.CreatureStatId.HealingReceivedMultiplier,
-                CreatureStatIdAuthoring.AirDashCount =>
-                    Raid.Gameplay.Stats.CreatureStatId.AirDashCount,
-                CreatureStatIdAuthoring.TimeScaleMultiplier =>
-                    Raid.Gameplay.Stats.CreatureStatId.TimeScaleMultiplier,
-                CreatureStatIdAuthoring.GravityScale =>
-                    Raid.Gameplay.Stats.CreatureStatId.GravityScale,
+                CreatureStatIdAuthoring.MaxHealth =>
+                    Raid.Gameplay.Stats.CreatureStatId.MaxHealth,
+                CreatureStatIdAuthoring.MovementSpeedMultiplier =>
+                    Raid.Gameplay.Stats.CreatureStatId.MovementSpeedMultiplier,
+                CreatureStatIdAuthoring.GeneralDamageMultiplier =>
+                    Raid.Gameplay.Stats.CreatureStatId.GeneralDamageMultiplier,
+                CreatureStatIdAuthoring.MeleeDamageMultiplier =>
+                    Raid.Gameplay.Stats.CreatureStatId.MeleeDamageMultiplier,
+                CreatureStatIdAuthoring.RangedDamageMultiplier =>
+                    Raid.Gameplay.Stats.CreatureStatId.RangedDamageMultiplier,
+                CreatureStatIdAuthoring.InvulnerabilityDuration =>
+                    Raid.Gameplay.Stats.CreatureStatId.InvulnerabilityDuration,
+                CreatureStatIdAuthoring.KnockbackResistance =>
+                    Raid.Gameplay.Stats.CreatureStatId.KnockbackResistance,
+                CreatureStatIdAuthoring.DashDistanceMultiplier =>
+                    Raid.Gameplay.Stats.CreatureStatId.DashDistanceMultiplier,
+                CreatureStatIdAuthoring.HitReactionResistance =>
+                    Raid.Gameplay.Stats.CreatureStatId.HitReactionResistance,
+                CreatureStatIdAuthoring.DodgeChance =>
+                    Raid.Gameplay.Stats.CreatureStatId.DodgeChance,
+                CreatureStatIdAuthoring.ExtraBloodCrystalDropsOnKill =>
+                    Raid.Gameplay.Stats.CreatureStatId.ExtraBloodCrystalDropsOnKill,
+                CreatureStatIdAuthoring.KillShieldDuration =>
+                    Raid.Gameplay.Stats.CreatureStatId.KillShieldDuration,
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(statId),
                     statId,
@@ -243,12 +243,12 @@ namespace Raid.Content.Compilation.Gameplay
         {
             return mode switch
             {
-                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.Add =>
-                    Raid.Gameplay.Stats.CreatureStatModifierMode.Add,
-                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.Multiply =>
-                    Raid.Gameplay.Stats.CreatureStatModifierMode.Multiply,
-                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.Override =>
-                    Raid.Gameplay.Stats.CreatureStatModifierMode.Override,
+                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.Flat =>
+                    Raid.Gameplay.Stats.CreatureStatModifierMode.Flat,
+                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.Multiplier =>
+                    Raid.Gameplay.Stats.CreatureStatModifierMode.Multiplier,
+                Raid.Content.Gameplay.Effects.CreatureStatModifierModeAuthoring.PercentAdd =>
+                    Raid.Gameplay.Stats.CreatureStatModifierMode.PercentAdd,
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(mode),
                     mode,

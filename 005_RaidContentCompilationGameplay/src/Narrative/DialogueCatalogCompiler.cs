@@ -124,10 +124,10 @@ namespace Raid.Content.Compilation.Gameplay.Narrative
             // until it is given a runtime counterpart.
             switch (endBehaviour)
             {
-                case DialogueEndBehaviourAuthoring.CompleteOnFinalLine:
-                    return DialogueEndBehaviour.CompleteOnFinalLine;
-                case DialogueEndBehaviourAuthoring.CompleteExplicitly:
-                    return DialogueEndBehaviour.CompleteExplicitly;
+                case DialogueEndBehaviourAuthoring.Close:
+                    return DialogueEndBehaviour.Close;
+                case DialogueEndBehaviourAuthoring.ReturnToChoiceList:
+                    return DialogueEndBehaviour.ReturnToChoiceList;
                 default:
                     throw new ArgumentOutOfRangeException(
                         nameof(endBehaviour),

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Gizmos and Matrix4x4: editor drawing, which draws nothing outside the editor;
-// the colour and matrix are kept so callers can restore them.
+// Stand-in for UnityEngine.Gizmos: editor drawing, which draws nothing outside the editor; the colour
+// and matrix are kept so callers can restore them.
 namespace UnityEngine
 {
     public static class Gizmos
@@ -22,17 +22,6 @@ namespace UnityEngine
 
         public static void DrawCube(Vector3 center, Vector3 size)
         {
-        }
-    }
-
-    /// <summary>A transform matrix as the gizmo calls pass it along (nothing reads its entries).</summary>
-    public struct Matrix4x4
-    {
-        public static Matrix4x4 identity => default;
-
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
-        {
-            return default;
         }
     }
 }

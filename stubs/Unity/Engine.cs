@@ -43,6 +43,7 @@ namespace UnityEngine.StandIn
             VContainer.Unity.LifetimeScope.ResetParentStack();
             Time.Reset();
             PlayerPrefs.Reset();
+            LocalizationData.Reset();
             IsQuitRequested = false;
             LogReceived = null;
             Context = new MainThreadSynchronizationContext();

@@ -256,8 +256,8 @@ namespace Raid.UI.Confirm
 
             try
             {
-                inputLease = _inputGate.Acquire(InputBlockReason.ConfirmDialog);
-                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ConfirmDialog);
+                inputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
                 cancelRouteLease = _cancelRouter.Register(UiCancelRoute.Handle(OnCancelRequested));
                 _inputLease = inputLease;
                 _freezeLease = freezeLease;

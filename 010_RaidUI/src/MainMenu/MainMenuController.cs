@@ -49,11 +49,11 @@ namespace Raid.UI.MainMenu
 
         /// <summary>
         /// An invalid save still asks for confirmation because starting a new run replaces it; only
-        /// Empty, Unavailable or an unknown state skip the prompt.
+        /// Missing, ReadFailure or an unknown state skip the prompt.
         /// </summary>
         private bool RequiresNewGameConfirmation => _saveAvailability is
-            RunSaveAvailability.Available or
-            RunSaveAvailability.BackupAvailable or
+            RunSaveAvailability.AvailablePrimary or
+            RunSaveAvailability.AvailableBackup or
             RunSaveAvailability.Invalid;
 
         public MainMenuController(
@@ -120,7 +120,7 @@ namespace Raid.UI.MainMenu
 
             // A refresh renders on its own, so the plain Render below is needed only when the menu
             // is not ready.
-            if (_runState == AppRunState.MainMenuReady)
+            if (_runState == AppRunState.Host)
             {
                 BeginSaveStatusRefresh();
                 return;
@@ -352,7 +352,7 @@ namespace Raid.UI.MainMenu
                 // Settings may have changed something the save check depends on, so the save
                 // status is rechecked while still in the menu.
                 if (_isDisposed ||
-                    _runState != AppRunState.MainMenuReady)
+                    _runState != AppRunState.Host)
                 {
                     return;
                 }
@@ -471,7 +471,7 @@ namespace Raid.UI.MainMenu
 
             // Back in the menu, stale action messages are dropped and the save status is reloaded
             // from scratch.
-            if (state == AppRunState.MainMenuReady)
+            if (state == AppRunState.Host)
             {
                 ClearStatusOverride();
                 BeginSaveStatusRefresh();
@@ -487,7 +487,7 @@ namespace Raid.UI.MainMenu
         /// </summary>
         private void BeginSaveStatusRefresh()
         {
-            if (_isDisposed || _runState != AppRunState.MainMenuReady)
+            if (_isDisposed || _runState != AppRunState.Host)
                 return;
 
             int generation = ++_saveStatusGeneration;
@@ -515,9 +515,9 @@ namespace Raid.UI.MainMenu
             catch (Exception exception)
             {
                 Debug.LogException(exception);
-                // A failed query is treated as Unavailable so the menu still leaves the checking
+                // A failed query is treated as ReadFailure so the menu still leaves the checking
                 // state and shows an error.
-                availability = RunSaveAvailability.Unavailable;
+                availability = RunSaveAvailability.ReadFailure;
             }
 
             // Results from an older refresh or after Dispose are thrown away.
@@ -536,7 +536,7 @@ namespace Raid.UI.MainMenu
         private bool TryBeginAction()
         {
             if (_isDisposed ||
-                _runState != AppRunState.MainMenuReady ||
+                _runState != AppRunState.Host ||
                 _isActionRunning)
             {
                 return false;
@@ -565,7 +565,7 @@ namespace Raid.UI.MainMenu
             if (_isDisposed)
                 return;
 
-            bool isRunStateAvailable = _runState == AppRunState.MainMenuReady;
+            bool isRunStateAvailable = _runState == AppRunState.Host;
             // Settings, controls, credits and exit need only this, while New Game and Continue
             // also wait for the save check.
             bool canMutate = isRunStateAvailable && !_isActionRunning;
@@ -628,7 +628,7 @@ namespace Raid.UI.MainMenu
 
             switch (_saveAvailability.Value)
             {
-                case RunSaveAvailability.Empty:
+                case RunSaveAvailability.Missing:
                     statusMessage = T(
                         "main_menu.status.no_save",
                         "Сохранение отсутствует.");
@@ -637,12 +637,12 @@ namespace Raid.UI.MainMenu
                     return;
 
                 // A normal save needs no message.
-                case RunSaveAvailability.Available:
+                case RunSaveAvailability.AvailablePrimary:
                     statusMessage = string.Empty;
                     statusKind = MainMenuStatusKind.None;
                     return;
 
-                case RunSaveAvailability.BackupAvailable:
+                case RunSaveAvailability.AvailableBackup:
                     statusMessage = T(
                         "main_menu.status.backup_save",
                         "Будет использована резервная копия сохранения.");
@@ -656,7 +656,7 @@ namespace Raid.UI.MainMenu
                     statusKind = MainMenuStatusKind.Error;
                     return;
 
-                case RunSaveAvailability.Unavailable:
+                case RunSaveAvailability.ReadFailure:
                     statusMessage =
                         "Не удалось проверить сохранение.";
                     statusKind = MainMenuStatusKind.Error;
@@ -687,7 +687,7 @@ namespace Raid.UI.MainMenu
             if (_isDisposed)
                 return;
 
-            if (_runState != AppRunState.MainMenuReady)
+            if (_runState != AppRunState.Host)
                 return;
 
             SetStatusOverride(
@@ -730,8 +730,8 @@ namespace Raid.UI.MainMenu
         /// </summary>
         private bool IsContinueAvailable =>
             _saveAvailability is
-                RunSaveAvailability.Available or
-                RunSaveAvailability.BackupAvailable;
+                RunSaveAvailability.AvailablePrimary or
+                RunSaveAvailability.AvailableBackup;
 
         /// <summary>
         /// Unknown failure values fall back to a generic message instead of throwing.
@@ -744,23 +744,23 @@ namespace Raid.UI.MainMenu
                     return "Другая операция уже выполняется.";
                 case AppRunOperationFailure.Cancelled:
                     return "Операция была отменена.";
-                case AppRunOperationFailure.RunNotMainMenuReady:
+                case AppRunOperationFailure.HostUnavailable:
                     return "Главное меню доступно только в технической сцене приложения.";
-                case AppRunOperationFailure.RunAlreadyAssembled:
+                case AppRunOperationFailure.RunAlreadyActive:
                     return "Игровая сессия уже запущена.";
-                case AppRunOperationFailure.RunNotAssembled:
+                case AppRunOperationFailure.NoCurrentRun:
                     return "Активная игровая сессия отсутствует.";
                 case AppRunOperationFailure.SaveNotFound:
                     return "Сохранение не найдено.";
-                case AppRunOperationFailure.SaveInvalid:
+                case AppRunOperationFailure.InvalidSave:
                     return "Сохранение повреждено или несовместимо.";
-                case AppRunOperationFailure.SaveFailed:
+                case AppRunOperationFailure.SaveReadFailed:
                     return "Не удалось прочитать сохранение.";
-                case AppRunOperationFailure.TargetSceneInvalid:
+                case AppRunOperationFailure.InvalidSceneTarget:
                     return "Целевая игровая сцена недоступна.";
-                case AppRunOperationFailure.TargetSceneAlreadyActive:
+                case AppRunOperationFailure.SceneAlreadyActive:
                     return "Целевая игровая сцена уже активна.";
-                case AppRunOperationFailure.SceneLoadFailed:
+                case AppRunOperationFailure.SceneTransitionFailed:
                     return "Не удалось открыть игровую сцену.";
                 default:
                     return "Операция не выполнена.";

@@ -56,25 +56,25 @@ namespace Raid.UI.MetaProgression
 
             switch (modifier.Id)
             {
-                case MetaProgressionModifierId.HealthMultiplier:
-                case MetaProgressionModifierId.WeaponDamageMultiplier:
-                case MetaProgressionModifierId.CooldownMultiplier:
-                case MetaProgressionModifierId.CritChanceAdditive:
-                case MetaProgressionModifierId.CritMultiplierAdditive:
-                case MetaProgressionModifierId.MovementSpeedBaseMultiplier:
-                case MetaProgressionModifierId.MovementSpeedWhileAimingMultiplier:
-                case MetaProgressionModifierId.Sense360BaseMultiplier:
-                case MetaProgressionModifierId.Sense360WhileAimingMultiplier:
-                case MetaProgressionModifierId.Sense360OfficialMultiplier:
+                case MetaProgressionModifierId.MaxHealth:
+                case MetaProgressionModifierId.RangedDamage:
+                case MetaProgressionModifierId.RangedHealthCost:
+                case MetaProgressionModifierId.LaserDamage:
+                case MetaProgressionModifierId.LaserHealthCost:
+                case MetaProgressionModifierId.DodgeChance:
+                case MetaProgressionModifierId.BloodGain:
+                case MetaProgressionModifierId.LaserBloodCost:
+                case MetaProgressionModifierId.DashCooldown:
+                case MetaProgressionModifierId.MovementSpeed:
                     // Converted to percent.
                     return (value * 100.0f).ToString("0.#", culture);
-                case MetaProgressionModifierId.PenaltyDurationMultiplier:
+                case MetaProgressionModifierId.InvulnerabilityDuration:
                     // Kept as a raw factor with up to two decimals, e.g. 1.25 stays "1.25", not
                     // "125".
                     return value.ToString("0.##", culture);
-                case MetaProgressionModifierId.CapacityBonus:
-                case MetaProgressionModifierId.FireRateBonus:
-                case MetaProgressionModifierId.ProtectionClassBonus:
+                case MetaProgressionModifierId.SkillCapacity:
+                case MetaProgressionModifierId.BloodCapacity:
+                case MetaProgressionModifierId.BloodGuardCost:
                     // Integer bonuses.
                     return value.ToString("0", culture);
                 default:

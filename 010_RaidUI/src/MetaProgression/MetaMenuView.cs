@@ -498,7 +498,7 @@ namespace Raid.UI.MetaProgression
                 "meta-menu-branch-laser-nodes");
 
             BuildBranch(
-                MetaCardBranch.Skills,
+                MetaCardBranch.SkillCapacity,
                 "meta-menu-branch-skills-title",
                 "meta-menu-branch-skills-nodes");
 
@@ -1165,7 +1165,7 @@ namespace Raid.UI.MetaProgression
                     case MetaCardLoadoutFailure.None:
                         return learnHint;
 
-                    case MetaCardLoadoutFailure.PrerequisiteMissing:
+                    case MetaCardLoadoutFailure.PrerequisiteLocked:
                         return CombineTooltipHint(
                             learnHint,
                             FormatPrerequisiteHint(
@@ -1187,7 +1187,7 @@ namespace Raid.UI.MetaProgression
 
             // An unlocked Skills card never gets a toggle hint. It always reports a permanent
             // effect, whatever its ToggleFailure.
-            if (definition.Branch == MetaCardBranch.Skills)
+            if (definition.Branch == MetaCardBranch.SkillCapacity)
             {
                 return T(
                     "meta_menu.hint.permanent",
@@ -1215,21 +1215,21 @@ namespace Raid.UI.MetaProgression
                             "meta_menu.hint.activate_prerequisite",
                             "Сначала активируйте: {0}"));
 
-                case MetaCardLoadoutFailure.InsufficientSkillPoints:
+                case MetaCardLoadoutFailure.InsufficientSkillCapacity:
                     return CombineTooltipHint(
                         action,
                         T(
                             "meta_menu.hint.insufficient_capacity",
                             "Недостаточно Skill Capacity"));
 
-                case MetaCardLoadoutFailure.DependentSkillActive:
+                case MetaCardLoadoutFailure.DependentCardActive:
                     return CombineTooltipHint(
                         action,
                         T(
                             "meta_menu.hint.dependent_active",
                             "Сначала деактивируйте следующий уровень"));
 
-                case MetaCardLoadoutFailure.PermanentSkill:
+                case MetaCardLoadoutFailure.PermanentCard:
                     return T(
                         "meta_menu.hint.permanent",
                         "Постоянный эффект");
@@ -1295,7 +1295,7 @@ namespace Raid.UI.MetaProgression
                 ? state.ToggleFailure !=
                   MetaCardLoadoutFailure.None &&
                   state.ToggleFailure !=
-                  MetaCardLoadoutFailure.PermanentSkill
+                  MetaCardLoadoutFailure.PermanentCard
                 : state.UnlockFailure !=
                   MetaCardLoadoutFailure.None;
         }

@@ -87,7 +87,7 @@ namespace Raid.UI.Motion
             if (_runtimeMaterial != null)
             {
                 // Destroy is not allowed outside play mode, hence DestroyImmediate there.
-                if (Application.isPlaying)
+                if (UnityEngine.Application.isPlaying)
                     UnityEngine.Object.Destroy(_runtimeMaterial);
                 else
                     UnityEngine.Object.DestroyImmediate(_runtimeMaterial);

@@ -176,7 +176,7 @@ namespace Raid.UI.Narrative
             // lines or choice lists while open stays silent.
             if (!wasVisible)
             {
-                _audioCuePlayer.Play(AudioCueId.DialogueWindowOpened);
+                _audioCuePlayer.Play(AudioCueId.UiOpen);
             }
         }
 
@@ -199,7 +199,7 @@ namespace Raid.UI.Narrative
             RefreshCurrentContent();
             if (!wasVisible)
             {
-                _audioCuePlayer.Play(AudioCueId.DialogueWindowOpened);
+                _audioCuePlayer.Play(AudioCueId.UiOpen);
             }
         }
 
@@ -235,7 +235,7 @@ namespace Raid.UI.Narrative
             // calls stay silent.
             if (wasVisible)
             {
-                _audioCuePlayer.Play(AudioCueId.DialogueWindowClosed);
+                _audioCuePlayer.Play(AudioCueId.UiClose);
             }
         }
 
@@ -831,7 +831,7 @@ namespace Raid.UI.Narrative
                 return;
             }
 
-            _audioCuePlayer.Play(AudioCueId.DialogueTypingTick);
+            _audioCuePlayer.Play(AudioCueId.DialogueVoice);
             // The counter advances only when a sound actually plays. After skipped punctuation or
             // spaces, the next letter can still trigger a tick.
             _lastVoiceSoundVisibleCharacter = visibleCharacters;

@@ -225,9 +225,9 @@ namespace Raid.UI.PlayerDeath
                 return;
             }
 
-            // A run that is being cancelled ends any terminal flow. A pending confirmation
+            // A return to the host ends the run and any terminal flow. A pending confirmation
             // resolves as "no", the state resets, and the leases are released.
-            if (state == AppRunState.Cancelling)
+            if (state == AppRunState.Host)
             {
                 _manualRestartDecisionSource?.TrySetResult(false);
                 ResetTerminalFlow();
@@ -237,7 +237,7 @@ namespace Raid.UI.PlayerDeath
 
             // Resets on Idle only when no screen is showing and no operation is in flight.
             // Otherwise it would erase mode and statistics that a screen or task still uses.
-            if (state == AppRunState.Idle &&
+            if (state == AppRunState.Host &&
                 !_isOpen &&
                 _activeOperation.IsCompleted)
             {
@@ -253,8 +253,8 @@ namespace Raid.UI.PlayerDeath
             // This is read before CloseScreen and before the await, because ResetTerminalFlow
             // later sets the mode back to Death.
             RunRestartReason restartReason = _terminalMode == PlayerRunTerminalMode.Completed
-                ? RunRestartReason.PlayerRestartAfterCompletion
-                : RunRestartReason.PlayerDeathRestart;
+                ? RunRestartReason.Completed
+                : RunRestartReason.Death;
 
             // Input, freeze and cancel leases are released before the scene operation starts. On
             // failure, OpenScreen takes them again and shows the error.
@@ -514,8 +514,8 @@ namespace Raid.UI.PlayerDeath
             // and the exception is rethrown.
             try
             {
-                inputLease = _inputGate.Acquire(InputBlockReason.PlayerDeath);
-                freezeLease = _gameFreeze.Acquire(GameFreezeReason.PlayerDeath);
+                inputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
 
                 // Only the manual-restart confirmation lets Escape cancel. Death and completion
                 // screens block Escape.
@@ -661,11 +661,10 @@ namespace Raid.UI.PlayerDeath
                 case AppRunOperationFailure.Cancelled:
                     return T("death.error.cancelled", "Перезапуск был отменён.");
 
-                case AppRunOperationFailure.NoActiveSession:
+                case AppRunOperationFailure.NoCurrentRun:
                     return T("death.error.no_run", "Активная игровая сессия отсутствует.");
 
-                case AppRunOperationFailure.InvalidSceneConfiguration:
-                case AppRunOperationFailure.MissingStartScene:
+                case AppRunOperationFailure.InvalidSceneTarget:
                     return T("death.error.invalid_scene", "Стартовая игровая сцена недоступна.");
 
                 case AppRunOperationFailure.SceneTransitionFailed:
@@ -688,10 +687,10 @@ namespace Raid.UI.PlayerDeath
                 case AppRunOperationFailure.Cancelled:
                     return T("death.error.cancelled", "Операция была отменена.");
 
-                case AppRunOperationFailure.NoActiveSession:
+                case AppRunOperationFailure.NoCurrentRun:
                     return T("death.error.no_run", "Активная игровая сессия отсутствует.");
 
-                case AppRunOperationFailure.HostSceneUnavailable:
+                case AppRunOperationFailure.HostUnavailable:
                     return T("death.error.host_unavailable", "Главное меню недоступно.");
 
                 case AppRunOperationFailure.SceneTransitionFailed:

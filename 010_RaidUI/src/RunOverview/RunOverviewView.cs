@@ -716,11 +716,11 @@ namespace Raid.UI.RunOverview
                 case RunCardSlot.Dash:
                     // These slot labels are fixed strings and are not localized.
                     return "DASH";
-                case RunCardSlot.Universal1:
+                case RunCardSlot.Utility1:
                     return "U1";
-                case RunCardSlot.Universal2:
+                case RunCardSlot.Utility2:
                     return "U2";
-                case RunCardSlot.Universal3:
+                case RunCardSlot.Utility3:
                     return "U3";
                 // Every slot returned by RunCardSlotRules for indices 0 to 5 must have a case, or
                 // rendering throws here.

@@ -283,7 +283,7 @@ namespace Raid.UI.RunProgression
             }
 
             // Falls back to Ru when no localization has been set yet.
-            var language = _localization?.CurrentLanguage ?? GameLanguage.Ru;
+            var language = _localization?.CurrentLanguage ?? GameLanguage.Russian;
             // The title and all card texts are started before any await so they load at the same
             // time. The card array keeps the order of the offer.
             Task<string> titleTask = _localizationTextLoader.LoadAsync("UI", TitleLocalizationKey, TitleFallback);
@@ -510,7 +510,7 @@ namespace Raid.UI.RunProgression
                 }
                 else
                 {
-                    choice.SetSelectionVisualState(false, rejected: true);
+                    choice.SetSelectionVisualState(false, isSuppressed: true);
                 }
 
                 choice.SetInteractionEnabled(false);
@@ -521,7 +521,7 @@ namespace Raid.UI.RunProgression
                 return;
             }
 
-            selected.SetSelectionVisualState(true, rejected: false);
+            selected.SetSelectionVisualState(true, isSuppressed: false);
             if (!await WaitMotionAsync(version, SelectionSettleSeconds))
             {
                 return;

@@ -126,8 +126,8 @@ namespace Raid.UI.Settings
 
             try
             {
-                inputLease = _inputGate.Acquire(InputBlockReason.Settings);
-                freezeLease = _gameFreeze.Acquire(GameFreezeReason.Settings);
+                inputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
                 cancelRouteLease = _cancelRouter.Register(
                     UiCancelRoute.Handle(OnCancelRequested));
 
@@ -227,7 +227,7 @@ namespace Raid.UI.Settings
             // Wiping is allowed only from the main menu and only when no other operation is
             // pending.
             if (!CanEditDraft
-                || _appRunCoordinator.State != AppRunState.MainMenu
+                || _appRunCoordinator.State != AppRunState.Host
                 || !_activeOperation.IsCompleted)
             {
                 return;
@@ -278,7 +278,7 @@ namespace Raid.UI.Settings
                             "Настройки останутся без изменений. Это действие нельзя отменить."),
                         T("confirm.wipe_progress.accept", "Стереть"),
                         T("common.cancel", "Отмена"),
-                        destructive: true),
+                        isDestructive: true),
                     _sessionCancellationToken);
 
                 // The confirm await can outlive the session (cancel, Dispose); if it has gone, the
@@ -295,7 +295,7 @@ namespace Raid.UI.Settings
 
                 // The run state is checked again after the confirmation, because it may have left
                 // the main menu while the prompt was open.
-                if (_appRunCoordinator.State != AppRunState.MainMenu)
+                if (_appRunCoordinator.State != AppRunState.Host)
                 {
                     _isBusy = false;
                     _isStatusError = true;
@@ -485,7 +485,7 @@ namespace Raid.UI.Settings
                 isVisible: true,
                 isBusy: _isBusy,
                 canApply: !_isBusy && !_draftAudio.Equals(_committedAudio),
-                canWipeProgress: _appRunCoordinator.State == AppRunState.MainMenu,
+                canWipeProgress: _appRunCoordinator.State == AppRunState.Host,
                 audio: _draftAudio,
                 statusMessage: _statusMessage,
                 isStatusError: _isStatusError));
@@ -539,10 +539,10 @@ namespace Raid.UI.Settings
         private string GetWipeFailureMessage(ProgressDataWipeFailure failure) =>
             failure switch
             {
-                ProgressDataWipeFailure.RunWipeFailed => T(
+                ProgressDataWipeFailure.RunDeleteFailed => T(
                     "settings.wipe_progress.error.run",
                     "Не удалось удалить сохранение забега."),
-                ProgressDataWipeFailure.MetaWipeIncomplete => T(
+                ProgressDataWipeFailure.MetaDeleteFailed => T(
                     "settings.wipe_progress.error.meta",
                     "Сохранение забега удалено, но не удалось полностью очистить Meta-прогрессию."),
                 _ => T("settings.wipe_progress.error.generic", "Не удалось удалить прогресс.")
@@ -551,11 +551,11 @@ namespace Raid.UI.Settings
         private static string GetSaveFailureMessage(AppSettingsSaveFailure failure) =>
             failure switch
             {
-                AppSettingsSaveFailure.LogicalPathUnavailable =>
+                AppSettingsSaveFailure.SerializationFailed =>
                     "Не удалось подготовить настройки к сохранению.",
-                AppSettingsSaveFailure.FileAccessDenied =>
+                AppSettingsSaveFailure.AccessDenied =>
                     "Недостаточно прав для сохранения настроек.",
-                AppSettingsSaveFailure.PersistenceFailed =>
+                AppSettingsSaveFailure.IoFailure =>
                     "Не удалось записать файл настроек.",
                 _ => "Не удалось сохранить настройки."
             };

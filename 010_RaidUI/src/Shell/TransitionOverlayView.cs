@@ -193,7 +193,7 @@ namespace Raid.UI.Shell
                     return;
 
                 IAudioCueLoopHandle handle;
-                if (!_audioCuePlayer.TryPlayLoop(AudioCueId.UiLoadingScreenLoop, out handle))
+                if (!_audioCuePlayer.TryPlayLoop(AudioCueId.UiLoading, out handle))
                     return;
 
                 _loadingSoundLoop = handle;
@@ -374,7 +374,7 @@ namespace Raid.UI.Shell
         {
             // Only one lease is held at a time. A later transition takes over ownership of the
             // existing lease instead of acquiring another.
-            _visibilityFreezeLease ??= _gameFreeze.Acquire(GameFreezeReason.ContentTransition);
+            _visibilityFreezeLease ??= _gameFreeze.Acquire(GameFreezeReason.SceneTransition);
             _visibilityFreezeOwnerTransitionId = transitionId;
         }
 
@@ -807,35 +807,35 @@ namespace Raid.UI.Shell
         {
             return stage switch
             {
-                SceneTransitionStage.Preparing => T("transition.stage.preparing", "Подготовка перехода..."),
+                SceneTransitionStage.PreparingTransition => T("transition.stage.preparing", "Подготовка перехода..."),
                 SceneTransitionStage.LoadingScene => T("transition.stage.loading_scene", "Загрузка сцены..."),
                 SceneTransitionStage.PreparingScene => T("transition.stage.preparing_scene", "Подготовка сцены..."),
                 SceneTransitionStage.ActivatingScene => T("transition.stage.activating_scene", "Активация сцены..."),
-                SceneTransitionStage.ReturningToMenu => T("transition.stage.returning_to_menu", "Возвращение в главное меню..."),
+                SceneTransitionStage.ReturningToMainMenu => T("transition.stage.returning_to_menu", "Возвращение в главное меню..."),
                 _ => throw new ArgumentOutOfRangeException(nameof(stage), stage, "Неизвестная стадия перехода.")
             };
         }
 
         private static bool IsCriticalFailure(SceneTransitionFailure failure)
         {
-            return failure == SceneTransitionFailure.RecoveryFailed ||
-                   failure == SceneTransitionFailure.SceneCleanupFailed;
+            return failure == SceneTransitionFailure.RollbackFailed ||
+                   failure == SceneTransitionFailure.PreviousCleanupFailed;
         }
 
         private static string GetFailureMessage(SceneTransitionFailure failure)
         {
             return failure switch
             {
-                SceneTransitionFailure.TransitionAlreadyInProgress => "Другой переход уже выполняется.",
+                SceneTransitionFailure.Busy => "Другой переход уже выполняется.",
                 SceneTransitionFailure.Cancelled => "Переход был отменён.",
-                SceneTransitionFailure.SourceSceneUnavailable => "Исходная сцена недоступна.",
-                SceneTransitionFailure.BootSceneUnavailable => "Техническая сцена приложения недоступна.",
-                SceneTransitionFailure.OverlayUnavailable => "Не удалось подготовить интерфейс перехода.",
-                SceneTransitionFailure.LoadRejected => "Не удалось загрузить целевую сцену.",
-                SceneTransitionFailure.ActivationRejected => "Целевая сцена не завершила подготовку.",
-                SceneTransitionFailure.SceneActivationFailed => "Не удалось активировать целевую сцену.",
-                SceneTransitionFailure.RecoveryFailed => "Не удалось восстановить исходное состояние. Перезапустите приложение.",
-                SceneTransitionFailure.SceneCleanupFailed => "Не удалось завершить очистку предыдущей сцены. Перезапустите приложение.",
+                SceneTransitionFailure.SourceUnavailable => "Исходная сцена недоступна.",
+                SceneTransitionFailure.HostUnavailable => "Техническая сцена приложения недоступна.",
+                SceneTransitionFailure.OverlayFailed => "Не удалось подготовить интерфейс перехода.",
+                SceneTransitionFailure.TargetLoadFailed => "Не удалось загрузить целевую сцену.",
+                SceneTransitionFailure.TargetBootstrapFailed => "Целевая сцена не завершила подготовку.",
+                SceneTransitionFailure.CommitFailed => "Не удалось активировать целевую сцену.",
+                SceneTransitionFailure.RollbackFailed => "Не удалось восстановить исходное состояние. Перезапустите приложение.",
+                SceneTransitionFailure.PreviousCleanupFailed => "Не удалось завершить очистку предыдущей сцены. Перезапустите приложение.",
                 _ => "Не удалось выполнить переход сцены."
             };
         }

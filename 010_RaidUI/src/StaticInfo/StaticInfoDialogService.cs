@@ -107,8 +107,8 @@ namespace Raid.UI.StaticInfo
 
             try
             {
-                inputLease = _inputGate.Acquire(InputBlockReason.Popup);
-                freezeLease = _gameFreeze.Acquire(GameFreezeReason.StaticInfo);
+                inputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
                 cancelRouteLease = _cancelRouter.Register(
                     UiCancelRoute.Handle(OnCloseRequested));
 

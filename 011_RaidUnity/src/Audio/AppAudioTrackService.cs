@@ -209,9 +209,9 @@ namespace Raid.Unity.Audio
                     return PlayAmbience(type, cue, ownerId);
 
                 case AudioTrackType.Menu:
-                case AudioTrackType.Village:
-                case AudioTrackType.Labyrinth:
-                case AudioTrackType.PostCycle:
+                case AudioTrackType.Exploring:
+                case AudioTrackType.Battle:
+                case AudioTrackType.PauseMenu:
                     return PlayMusic(type, cue, ownerId);
 
                 case AudioTrackType.None:
@@ -446,9 +446,9 @@ namespace Raid.Unity.Audio
                         nameof(type));
 
                 case AudioTrackType.Menu:
-                case AudioTrackType.Village:
-                case AudioTrackType.Labyrinth:
-                case AudioTrackType.PostCycle:
+                case AudioTrackType.Exploring:
+                case AudioTrackType.Battle:
+                case AudioTrackType.PauseMenu:
                 case AudioTrackType.Ambience:
                     break;
 

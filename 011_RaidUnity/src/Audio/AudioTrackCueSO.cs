@@ -105,7 +105,7 @@ namespace Raid.Unity.Audio
             switch (order)
             {
                 case AudioTrackOrder.Sequential:
-                case AudioTrackOrder.Shuffled:
+                case AudioTrackOrder.Shuffle:
                     return;
                 default:
                     throw new InvalidOperationException($"Неизвестный порядок track cue '{order}'.");

@@ -158,15 +158,12 @@ namespace Raid.Unity.Audio
         {
             switch (type)
             {
-                case AudioTrackType.Alert:
-                case AudioTrackType.Victory:
                 case AudioTrackType.Exploring:
                     return;
 
-                // Battle types are rejected here even when the list contains them; scene code may
-                // only request Alert, Victory or Exploring.
-                case AudioTrackType.BattleMedium:
-                case AudioTrackType.BattleHard:
+                // Battle is rejected here even when the list contains it; scene code may only
+                // request Exploring.
+                case AudioTrackType.Battle:
                     throw new InvalidOperationException(
                         $"Scene audio не должно напрямую запрашивать App-owned тип '{type}'.");
 

@@ -189,7 +189,7 @@ namespace Raid.Unity.Audio
             runtimeState = GetRuntimeState(cueId);
             // Unscaled realtime is used so that cooldowns still elapse while Time.timeScale is
             // zero.
-            realtime = Time.realtimeSinceStartupAsDouble;
+            realtime = UnityEngine.Time.realtimeSinceStartupAsDouble;
             if (!runtimeState.CanPlay(realtime))
             {
                 return false;

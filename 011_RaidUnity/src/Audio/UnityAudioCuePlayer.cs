@@ -114,7 +114,7 @@ namespace Raid.Unity.Audio
             ValidatePlaybackMode(cue, expectedMode);
             runtimeState = GetRuntimeState(cueId);
             // Cooldowns run on unscaled realtime, so pausing through timeScale does not stop them.
-            realtime = Time.realtimeSinceStartupAsDouble;
+            realtime = UnityEngine.Time.realtimeSinceStartupAsDouble;
             if (!runtimeState.CanPlay(realtime))
             {
                 return false;

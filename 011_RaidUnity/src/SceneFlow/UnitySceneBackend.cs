@@ -75,10 +75,10 @@ namespace Raid.Unity.SceneFlow
             CancellationToken cancellationToken)
         {
             if (!sceneId.IsInitialized)
-                return Failure(SceneOperationError.UnknownScene);
+                return Failure(SceneOperationError.SceneNotFound);
 
             if (!transitionId.IsInitialized)
-                return Failure(SceneOperationError.InvalidState);
+                return Failure(SceneOperationError.InvalidHandle);
 
             if (cancellationToken.IsCancellationRequested)
                 return Failure(SceneOperationError.Cancelled);
@@ -87,7 +87,7 @@ namespace Raid.Unity.SceneFlow
                     sceneId,
                     out SceneCatalogEntry catalogEntry))
             {
-                return Failure(SceneOperationError.UnknownScene);
+                return Failure(SceneOperationError.SceneNotFound);
             }
 
             string scenePath = catalogEntry.ScenePath;
@@ -140,7 +140,7 @@ namespace Raid.Unity.SceneFlow
                             LoadSceneMode.Additive);
 
                     if (operation == null)
-                        return Failure(SceneOperationError.UnknownScene);
+                        return Failure(SceneOperationError.SceneNotFound);
 
                     await UnityAsyncOperation.WaitAsync(operation);
                 }
@@ -168,7 +168,7 @@ namespace Raid.Unity.SceneFlow
             }
             catch (ArgumentException)
             {
-                return Failure(SceneOperationError.UnknownScene);
+                return Failure(SceneOperationError.SceneNotFound);
             }
             catch (Exception exception)
             {
@@ -195,13 +195,13 @@ namespace Raid.Unity.SceneFlow
             CancellationToken cancellationToken)
         {
             if (!scene.IsInitialized || !transitionId.IsInitialized)
-                return CompletedFailure(SceneOperationError.InvalidState);
+                return CompletedFailure(SceneOperationError.InvalidHandle);
 
             if (cancellationToken.IsCancellationRequested)
                 return CompletedFailure(SceneOperationError.Cancelled);
 
             if (!_sceneRegistry.TryGetScene(scene, out Scene unityScene))
-                return CompletedFailure(SceneOperationError.InvalidState);
+                return CompletedFailure(SceneOperationError.InvalidHandle);
 
             // SetActiveScene reports failure by returning false rather than throwing.
             if (!SceneManager.SetActiveScene(unityScene))
@@ -216,7 +216,7 @@ namespace Raid.Unity.SceneFlow
             CancellationToken cancellationToken)
         {
             if (!scene.IsInitialized || !transitionId.IsInitialized)
-                return Failure(SceneOperationError.InvalidState);
+                return Failure(SceneOperationError.InvalidHandle);
 
             if (cancellationToken.IsCancellationRequested)
                 return Failure(SceneOperationError.Cancelled);
@@ -224,7 +224,7 @@ namespace Raid.Unity.SceneFlow
             // An unknown handle, or one whose scene is no longer loaded, is rejected before any
             // unload starts.
             if (!_sceneRegistry.TryGetScene(scene, out Scene unityScene))
-                return Failure(SceneOperationError.InvalidState);
+                return Failure(SceneOperationError.InvalidHandle);
 
             try
             {

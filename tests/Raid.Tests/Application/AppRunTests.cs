@@ -83,7 +83,7 @@ namespace Raid.Tests.Application
         /// <summary>
         /// The active scene is the host until the flow enters a scene, then the last one entered.
         /// </summary>
-        private sealed class SceneBackend : ISceneBackend
+        internal sealed class SceneBackend : ISceneBackend
         {
             private readonly RecordingSceneFlow _flow;
 
@@ -110,7 +110,7 @@ namespace Raid.Tests.Application
                 throw new NotSupportedException();
         }
 
-        private sealed class CheckpointGateway : ICurrentRunCheckpointGateway
+        internal sealed class CheckpointGateway : ICurrentRunCheckpointGateway
         {
             public List<RunCheckpointSaveReason> Reasons { get; } = new List<RunCheckpointSaveReason>();
 

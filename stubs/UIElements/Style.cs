@@ -1,0 +1,326 @@
+// Stand-in for the UI Toolkit style types: the inline style (IStyle) whose values are kept as data, the
+// resolved style read back from it (no style sheets are applied, no layout runs), and the style value
+// types the views assign (StyleEnum, StyleFloat, StyleLength, StyleBackground, StyleScale,
+// StyleMaterialDefinition and their keywords).
+using System;
+
+namespace UnityEngine.UIElements
+{
+    public enum StyleKeyword
+    {
+        Undefined = 0,
+        Null = 1,
+        Auto = 2,
+        None = 3,
+        Initial = 4
+    }
+
+    public enum DisplayStyle
+    {
+        Flex = 0,
+        None = 1
+    }
+
+    public enum Visibility
+    {
+        Visible = 0,
+        Hidden = 1
+    }
+
+    public enum LengthUnit
+    {
+        Pixel = 0,
+        Percent = 1
+    }
+
+    public struct Length
+    {
+        public Length(float value, LengthUnit unit = LengthUnit.Pixel)
+        {
+            this.value = value;
+            this.unit = unit;
+        }
+
+        public float value { get; set; }
+
+        public LengthUnit unit { get; set; }
+    }
+
+    public struct Scale
+    {
+        public Scale(Vector2 scale)
+        {
+            value = new Vector3(scale.x, scale.y, 1f);
+        }
+
+        public Scale(Vector3 scale)
+        {
+            value = scale;
+        }
+
+        public Vector3 value { get; set; }
+    }
+
+    public struct Background
+    {
+        public Sprite sprite { get; set; }
+
+        public static Background FromSprite(Sprite sprite) => new Background { sprite = sprite };
+    }
+
+    public struct MaterialDefinition : IEquatable<MaterialDefinition>
+    {
+        public Material material { get; set; }
+
+        public static MaterialDefinition FromMaterial(Material material) => new MaterialDefinition { material = material };
+
+        public bool IsEmpty() => material == null;
+
+        public bool Equals(MaterialDefinition other) => material == other.material;
+
+        public override bool Equals(object obj) => obj is MaterialDefinition other && Equals(other);
+
+        public override int GetHashCode() => material == null ? 0 : material.GetHashCode();
+
+        public static implicit operator MaterialDefinition(Material material) => FromMaterial(material);
+
+        public static bool operator ==(MaterialDefinition left, MaterialDefinition right) => left.Equals(right);
+
+        public static bool operator !=(MaterialDefinition left, MaterialDefinition right) => !left.Equals(right);
+    }
+
+    public struct StyleEnum<T> where T : struct, Enum
+    {
+        public StyleEnum(T value)
+        {
+            this.value = value;
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleEnum(StyleKeyword keyword)
+        {
+            value = default;
+            this.keyword = keyword;
+        }
+
+        public T value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleEnum<T>(T value) => new StyleEnum<T>(value);
+
+        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T>(keyword);
+    }
+
+    public struct StyleFloat
+    {
+        public StyleFloat(float value)
+        {
+            this.value = value;
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleFloat(StyleKeyword keyword)
+        {
+            value = 0f;
+            this.keyword = keyword;
+        }
+
+        public float value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleFloat(float value) => new StyleFloat(value);
+
+        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat(keyword);
+    }
+
+    public struct StyleLength
+    {
+        public StyleLength(Length value)
+        {
+            this.value = value;
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleLength(StyleKeyword keyword)
+        {
+            value = default;
+            this.keyword = keyword;
+        }
+
+        public Length value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleLength(float value) => new StyleLength(new Length(value));
+
+        public static implicit operator StyleLength(Length value) => new StyleLength(value);
+
+        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
+    }
+
+    public struct StyleBackground
+    {
+        public StyleBackground(Sprite sprite)
+        {
+            value = Background.FromSprite(sprite);
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleBackground(StyleKeyword keyword)
+        {
+            value = default;
+            this.keyword = keyword;
+        }
+
+        public Background value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground(keyword);
+    }
+
+    public struct StyleScale
+    {
+        public StyleScale(Scale value)
+        {
+            this.value = value;
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleScale(StyleKeyword keyword)
+        {
+            value = new Scale(Vector3.one);
+            this.keyword = keyword;
+        }
+
+        public Scale value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleScale(Scale value) => new StyleScale(value);
+
+        public static implicit operator StyleScale(StyleKeyword keyword) => new StyleScale(keyword);
+    }
+
+    public struct StyleMaterialDefinition
+    {
+        public StyleMaterialDefinition(MaterialDefinition value)
+        {
+            this.value = value;
+            keyword = StyleKeyword.Undefined;
+        }
+
+        public StyleMaterialDefinition(StyleKeyword keyword)
+        {
+            value = default;
+            this.keyword = keyword;
+        }
+
+        public MaterialDefinition value { get; set; }
+
+        public StyleKeyword keyword { get; set; }
+
+        public static implicit operator StyleMaterialDefinition(StyleKeyword keyword) => new StyleMaterialDefinition(keyword);
+    }
+
+    public interface IStyle
+    {
+        StyleEnum<DisplayStyle> display { get; set; }
+
+        StyleEnum<Visibility> visibility { get; set; }
+
+        StyleFloat opacity { get; set; }
+
+        StyleLength width { get; set; }
+
+        StyleLength left { get; set; }
+
+        StyleLength top { get; set; }
+
+        StyleBackground backgroundImage { get; set; }
+
+        StyleScale scale { get; set; }
+
+        StyleMaterialDefinition unityMaterial { get; set; }
+    }
+
+    internal sealed class InlineStyle : IStyle
+    {
+        public StyleEnum<DisplayStyle> display { get; set; } = StyleKeyword.Null;
+
+        public StyleEnum<Visibility> visibility { get; set; } = StyleKeyword.Null;
+
+        public StyleFloat opacity { get; set; } = StyleKeyword.Null;
+
+        public StyleLength width { get; set; } = StyleKeyword.Null;
+
+        public StyleLength left { get; set; } = StyleKeyword.Null;
+
+        public StyleLength top { get; set; } = StyleKeyword.Null;
+
+        public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
+
+        public StyleScale scale { get; set; } = StyleKeyword.Null;
+
+        public StyleMaterialDefinition unityMaterial { get; set; } = StyleKeyword.Null;
+    }
+
+    public interface IResolvedStyle
+    {
+        DisplayStyle display { get; }
+
+        Visibility visibility { get; }
+
+        float opacity { get; }
+
+        float width { get; }
+
+        float height { get; }
+
+        Color color { get; }
+
+        MaterialDefinition unityMaterial { get; }
+    }
+
+    /// <summary>The inline style with the defaults filled in (no style sheet is applied): a width is NaN unless set in pixels and a height always (no layout runs); text is white.</summary>
+    internal sealed class ResolvedStyle : IResolvedStyle
+    {
+        private readonly VisualElement _owner;
+
+        public ResolvedStyle(VisualElement owner)
+        {
+            _owner = owner;
+        }
+
+        public DisplayStyle display => _owner.style.display.keyword == StyleKeyword.Undefined ? _owner.style.display.value : DisplayStyle.Flex;
+
+        public Visibility visibility => _owner.style.visibility.keyword == StyleKeyword.Undefined ? _owner.style.visibility.value : Visibility.Visible;
+
+        public float opacity => _owner.style.opacity.keyword == StyleKeyword.Undefined ? _owner.style.opacity.value : 1f;
+
+        public float width => Pixels(_owner.style.width);
+
+        public float height => float.NaN;
+
+        public Color color => Color.white;
+
+        public MaterialDefinition unityMaterial => _owner.style.unityMaterial.value;
+
+        private static float Pixels(StyleLength length)
+        {
+            return length.keyword == StyleKeyword.Undefined && length.value.unit == LengthUnit.Pixel ? length.value.value : float.NaN;
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum ScaleMode
+    {
+        StretchToFill = 0,
+        ScaleAndCrop = 1,
+        ScaleToFit = 2
+    }
+}

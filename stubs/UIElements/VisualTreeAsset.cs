@@ -1,0 +1,106 @@
+// Stand-in for UnityEngine.UIElements.VisualTreeAsset: a UXML document. CloneTree builds its elements
+// under a target: each tag becomes the element type of that name (UI Toolkit's own, or a
+// [UxmlElement] class named by the tag's XML namespace and name), with its name, class and text
+// attributes (and a slider's low-value and high-value); Style and Template tags are skipped. UnityEngine.StandIn.Uxml.Load reads a .uxml file
+// into an asset, as the editor's importer would.
+using System;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace UnityEngine.UIElements
+{
+    public class VisualTreeAsset : ScriptableObject
+    {
+        internal XElement Document { get; set; }
+
+        public void CloneTree(VisualElement target)
+        {
+            if (target == null)
+            {
+                throw new ArgumentNullException(nameof(target));
+            }
+
+            foreach (XElement child in Document.Elements())
+            {
+                AddElement(target, child);
+            }
+        }
+
+        private static void AddElement(VisualElement parent, XElement node)
+        {
+            string tag = node.Name.LocalName;
+            if (tag == "Style" || tag == "Template")
+            {
+                return;
+            }
+
+            VisualElement element = (VisualElement)Activator.CreateInstance(ResolveType(node.Name));
+            element.name = (string)node.Attribute("name") ?? string.Empty;
+            string classes = (string)node.Attribute("class");
+            if (classes != null)
+            {
+                foreach (string className in classes.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    element.AddToClassList(className);
+                }
+            }
+
+            string text = (string)node.Attribute("text");
+            if (text != null && element is TextElement textElement)
+            {
+                textElement.text = text;
+            }
+
+            if (element is Slider slider)
+            {
+                slider.lowValue = ReadFloat(node, "low-value", slider.lowValue);
+                slider.highValue = ReadFloat(node, "high-value", slider.highValue);
+            }
+
+            parent.Add(element);
+            foreach (XElement child in node.Elements())
+            {
+                AddElement(element, child);
+            }
+        }
+
+        private static float ReadFloat(XElement node, string attribute, float fallback)
+        {
+            string value = (string)node.Attribute(attribute);
+            return value == null ? fallback : float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static Type ResolveType(XName name)
+        {
+            string ns = name.NamespaceName;
+            string fullName = string.IsNullOrEmpty(ns) || ns == "UnityEngine.UIElements"
+                ? name.LocalName
+                : ns + "." + name.LocalName;
+            Type own = typeof(VisualElement).Assembly.GetType("UnityEngine.UIElements." + fullName);
+            if (own != null)
+            {
+                return own;
+            }
+
+            Type custom = AppDomain.CurrentDomain.GetAssemblies()
+                .Select(assembly => assembly.GetType(fullName))
+                .FirstOrDefault(type => type != null && typeof(VisualElement).IsAssignableFrom(type));
+            return custom ?? throw new InvalidOperationException("Unknown UXML element type '" + fullName + "'.");
+        }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>Part of the UI Toolkit stand-in with no counterpart in Unity's API: the host's UXML import.</summary>
+    public static class Uxml
+    {
+        public static UIElements.VisualTreeAsset Load(string path)
+        {
+            var asset = ScriptableObject.CreateInstance<UIElements.VisualTreeAsset>();
+            asset.name = System.IO.Path.GetFileNameWithoutExtension(path);
+            asset.Document = XDocument.Load(path).Root;
+            return asset;
+        }
+    }
+}

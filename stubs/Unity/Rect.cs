@@ -1,0 +1,32 @@
+// Stand-in for UnityEngine.Rect: a 2D rectangle by position and size.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+
+        public float x { get; set; }
+
+        public float y { get; set; }
+
+        public float width { get; set; }
+
+        public float height { get; set; }
+
+        public float xMin => x;
+
+        public float yMin => y;
+
+        public float xMax => x + width;
+
+        public float yMax => y + height;
+
+        public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
+    }
+}

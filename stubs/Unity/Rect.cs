@@ -22,7 +22,13 @@ namespace UnityEngine
 
         public float height { get; set; }
 
+        public float xMin => x;
+
+        public float yMin => y;
+
         public float xMax => x + width;
+
+        public float yMax => y + height;
 
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
     }

@@ -174,14 +174,13 @@ namespace Raid.Gameplay.Rooms
                 new CreatureAttackId(Guid.NewGuid()),
                 sourceEntityId: default,
                 sourceFaction: CreatureFaction.Neutral,
-                target: enemyEntityId,
-                damageAmount: float.MaxValue,
-                knockbackSpeed: 0f,
-                bypassesInvincibilityFrames: false,
-                staggerDurationSeconds: 0f,
+                intendedTargetId: enemyEntityId,
+                outgoingDamage: float.MaxValue,
+                baseKnockbackVelocity: 0f,
+                hitStunDuration: 0f,
                 bloodCrystalDrop: default,
-                damagePolicy: CreatureDamagePolicy.UseTargetFactionPolicy,
-                null);
+                damagePolicy: CreatureDamagePolicy.Standard,
+                appliedEffect: null);
 
             // The hit direction is a fixed upward vector, since the hazard has no meaningful
             // source position.

@@ -72,7 +72,7 @@ namespace Raid.Gameplay.Rooms
         /// load rather than during play. The scene is passed in so every referenced object can be
         /// checked against that same scene.
         /// </summary>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {
@@ -135,7 +135,7 @@ namespace Raid.Gameplay.Rooms
             ValidateHazards(expectedScene);
         }
 
-        private void ValidateCameraBounds(Scene expectedScene)
+        private void ValidateCameraBounds(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (_cameraBounds == null)
             {
@@ -249,7 +249,7 @@ namespace Raid.Gameplay.Rooms
             ValidateCameraBoundsSources(expectedScene, bodyToValidate);
         }
 
-        private void ValidateGrid(Scene expectedScene)
+        private void ValidateGrid(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (_grid == null)
             {
@@ -293,7 +293,7 @@ namespace Raid.Gameplay.Rooms
         private void ValidateTilemap(
             Tilemap tilemap,
             string fieldName,
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (tilemap == null)
             {
@@ -405,7 +405,7 @@ namespace Raid.Gameplay.Rooms
             }
         }
 
-        private void ValidateParallaxLayers(Scene expectedScene)
+        private void ValidateParallaxLayers(UnityEngine.SceneManagement.Scene expectedScene)
         {
             ParallaxLayer2D[] configured =
                 _parallaxLayers ?? Array.Empty<ParallaxLayer2D>();
@@ -497,7 +497,7 @@ namespace Raid.Gameplay.Rooms
         /// Uses the same list-versus-hierarchy matching as ValidateParallaxLayers, without the
         /// nesting rule.
         /// </summary>
-        private void ValidateHazards(Scene expectedScene)
+        private void ValidateHazards(UnityEngine.SceneManagement.Scene expectedScene)
         {
             RespawnHazard2D[] configured =
                 _hazards ?? Array.Empty<RespawnHazard2D>();
@@ -559,7 +559,7 @@ namespace Raid.Gameplay.Rooms
             }
         }
 
-        private void ValidateExits(Scene expectedScene)
+        private void ValidateExits(UnityEngine.SceneManagement.Scene expectedScene)
         {
             RoomExitEntry[] configured = _exits ?? Array.Empty<RoomExitEntry>();
             RoomExit2D[] actual = GetComponentsInChildren<RoomExit2D>(true);
@@ -604,7 +604,7 @@ namespace Raid.Gameplay.Rooms
             }
         }
 
-        private void ValidatePlayerSpawner(Scene expectedScene)
+        private void ValidatePlayerSpawner(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (_playerSpawner == null)
             {
@@ -636,7 +636,7 @@ namespace Raid.Gameplay.Rooms
         }
 
         private void ValidateCameraBoundsSources(
-            Scene expectedScene,
+            UnityEngine.SceneManagement.Scene expectedScene,
             Rigidbody2D body)
         {
             // The true (includeInactive) flag includes the root composite and inactive children.

@@ -71,7 +71,7 @@ namespace Raid.Gameplay.Rooms
         }
 
         public void ValidateConfiguration(
-            Scene expectedScene,
+            UnityEngine.SceneManagement.Scene expectedScene,
             RoomAuthoring ownerRoom)
         {
             if (!expectedScene.IsValid())

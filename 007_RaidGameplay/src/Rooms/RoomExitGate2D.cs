@@ -76,7 +76,7 @@ namespace Raid.Gameplay.Rooms
         }
 
         public void ValidateConfiguration(
-            Scene expectedScene,
+            UnityEngine.SceneManagement.Scene expectedScene,
             RoomExit2D ownerExit
         )
         {
@@ -127,7 +127,7 @@ namespace Raid.Gameplay.Rooms
             ValidateBlockingCollider(expectedScene, ownerExit);
         }
 
-        void ValidateApproachTrigger(Scene expectedScene)
+        void ValidateApproachTrigger(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (_approachTrigger == null)
             {
@@ -172,7 +172,7 @@ namespace Raid.Gameplay.Rooms
             }
         }
 
-        void ValidateAnimator(Scene expectedScene, RoomExit2D ownerExit)
+        void ValidateAnimator(UnityEngine.SceneManagement.Scene expectedScene, RoomExit2D ownerExit)
         {
             if (_animator == null)
             {
@@ -226,7 +226,7 @@ namespace Raid.Gameplay.Rooms
             }
         }
 
-        void ValidateBlockingCollider(Scene expectedScene, RoomExit2D ownerExit)
+        void ValidateBlockingCollider(UnityEngine.SceneManagement.Scene expectedScene, RoomExit2D ownerExit)
         {
             if (_blockingCollider == null)
             {

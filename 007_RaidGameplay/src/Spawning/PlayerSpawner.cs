@@ -235,7 +235,7 @@ namespace Raid.Gameplay.Spawning
             // Fresh spawn: no restored progression, health or effects, so the world uses the
             // compiled definition's starting state.
             return SpawnCore(
-                restoredProgressionModifierSources: null,
+                restoredProgressionModifierSources: CreatureProgressionModifierSources.Empty,
                 restoredCurrentHealth: null,
                 restoredEffectCatalog: null,
                 restoredPersistentEffects: null);
@@ -566,9 +566,9 @@ namespace Raid.Gameplay.Spawning
 
         /// <summary>
         /// Collects a failure and returns false rather than throwing, so later steps of a
-        /// multi-step rollback still run.
+        /// multi-step rollback still run. EnemySpawner rolls back the same way.
         /// </summary>
-        private static bool TryRollbackStep(
+        internal static bool TryRollbackStep(
             Action action,
             ICollection<Exception> failures)
         {

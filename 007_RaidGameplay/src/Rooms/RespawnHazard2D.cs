@@ -10,6 +10,7 @@ using Raid.Gameplay.Unity.Runtime;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Raid.Core.Space;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Rooms
 {

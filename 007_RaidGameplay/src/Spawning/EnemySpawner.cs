@@ -16,6 +16,7 @@ using Raid.Gameplay.Unity.Projectiles.Homing;
 using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Unity.Spawning;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Gameplay.Spawning
 {

@@ -22,6 +22,7 @@ using Raid.Gameplay.Weapons;
 using Raid.Gameplay.Weapons.PlayerRanged;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 
 namespace Raid.Gameplay.Spawning

@@ -66,7 +66,7 @@ namespace Raid.Gameplay.Unity.ExplosiveBarrels
 
         public bool IsInitialized => _isSceneWorldBound && _entityId.IsInitialized;
 
-        public CreatureFaction Faction => CreatureFaction.Player;
+        public CreatureFaction Faction => CreatureFaction.Neutral;
 
         public Rigidbody2D Rigidbody => _rigidbody;
 

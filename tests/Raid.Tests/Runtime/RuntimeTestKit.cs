@@ -90,7 +90,9 @@ namespace Raid.Tests.Runtime
             BloodCrystals.Initialize(Runner.RuntimeInputs);
             Input.Initialize();
 
-            Player = Object.Instantiate(PlayerPrefab(), Vector3.zero, Quaternion.identity, RuntimeRoot);
+            GameObject bullet = Engine.CreateAsset("Bullet");
+            Bullet = bullet.AddComponent<ProjectileRuntime2D>();
+            Player = Object.Instantiate(PlayerPrefab(Bullet), Vector3.zero, Quaternion.identity, RuntimeRoot);
             var definition = new PlayerDefinition(
                 new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f),
                 CreatureStatsDefinition.PlayerDefault,
@@ -110,6 +112,7 @@ namespace Raid.Tests.Runtime
         public HomingProjectilePoolRuntime2D HomingProjectiles { get; }
         public ExplosiveProjectilePoolRuntime2D Explosives { get; }
         public BloodCrystalPoolRuntime2D BloodCrystals { get; }
+        public ProjectileRuntime2D Bullet { get; }
         public PlayerRuntime Player { get; }
 
         private EnemyRuntimePool _enemies;
@@ -252,18 +255,15 @@ namespace Raid.Tests.Runtime
             return enemy;
         }
 
-        private static PlayerRuntime PlayerPrefab()
+        private static PlayerRuntime PlayerPrefab(ProjectileRuntime2D bullet)
         {
-            GameObject projectile = Engine.CreateAsset("Bullet");
-            projectile.AddComponent<ProjectileRuntime2D>();
-
             GameObject root = Engine.CreateAsset("Player");
             GameObject weapon = new GameObject("Ranged");
             PlayerRuntime player = Creature<PlayerRuntime>(root);
             weapon.transform.SetParent(player.Anchors.WeaponMount, false);
             PlayerRangedWeaponRuntime2D ranged = Add<PlayerRangedWeaponRuntime2D>(
                 weapon,
-                ("_projectilePrefab", projectile.GetComponent<ProjectileRuntime2D>()));
+                ("_projectilePrefab", bullet));
             Engine.SetSerializedField(player, "_runtimeControllers", new PlayerRuntimeController2D[] { ranged });
             return player;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Raid.Unity.SceneFlow;
 using UnityEngine;
@@ -255,9 +256,16 @@ namespace Raid.Host
             }
         }
 
+        /// <summary>
+        /// Shown unless its display is None, its visibility Hidden, or it carries a "--hidden" modifier
+        /// class (the views hide screens by class; the style sheets that make those display: none are
+        /// not in the repository).
+        /// </summary>
         private static bool IsDisplayed(VisualElement element)
         {
-            return element.resolvedStyle.display != DisplayStyle.None && element.resolvedStyle.visibility != Visibility.Hidden;
+            return element.resolvedStyle.display != DisplayStyle.None &&
+                element.resolvedStyle.visibility != Visibility.Hidden &&
+                !element.GetClasses().Any(className => className.EndsWith("--hidden", StringComparison.Ordinal));
         }
 
         /// <summary>The displayed element of that name, searched through the displayed tree only.</summary>

@@ -13,6 +13,9 @@ namespace Raid.Application.Save
         KnockbackResistance = 6,
         HitReactionResistance = 7,
         MovementSpeedMultiplier = 8,
-        DashDistanceMultiplier = 9
+        DashDistanceMultiplier = 9,
+        DodgeChance = 10,
+        ExtraBloodCrystalDropsOnKill = 11,
+        KillShieldDuration = 12
     }
 }

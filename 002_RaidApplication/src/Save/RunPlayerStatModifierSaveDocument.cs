@@ -56,10 +56,10 @@ namespace Raid.Application.Save
 
         private static void EnsureKnownStatId(RunPlayerStatId statId)
         {
-            // Accepts the whole range between MaxHealth and DashDistanceMultiplier, so this depends
+            // Accepts the whole range between MaxHealth and KillShieldDuration, so this depends
             // on the enum values being contiguous and in that order.
             if (statId >= RunPlayerStatId.MaxHealth &&
-                statId <= RunPlayerStatId.DashDistanceMultiplier)
+                statId <= RunPlayerStatId.KillShieldDuration)
             {
                 return;
             }

@@ -64,7 +64,7 @@ namespace Raid.Composition.Save
                     Result<
                         RunSessionSaveResult,
                         RunSessionOperationFailure>.Failure(
-                        RunSessionOperationFailure.RunInactive));
+                        RunSessionOperationFailure.NoCurrentRun));
             }
 
             if (!_sceneBackend.TryGetActiveScene(
@@ -75,7 +75,7 @@ namespace Raid.Composition.Save
                         RunSessionSaveResult,
                         RunSessionOperationFailure>.Failure(
                         RunSessionOperationFailure
-                            .SceneStateUnavailable));
+                            .ActiveSceneUnavailable));
             }
 
             // The save is tied to the scene that is active now, so a checkpoint reloads into the

@@ -192,23 +192,28 @@ namespace Raid.Composition.Save
             {
                 case CreatureStatId.MaxHealth:
                     return RunPlayerStatId.MaxHealth;
-                case CreatureStatId.MaxMana:
-                    return RunPlayerStatId.MaxMana;
-                case CreatureStatId.MaxShield:
-                    return RunPlayerStatId.MaxShield;
-                case CreatureStatId.ManaRegeneration:
-                    return RunPlayerStatId.ManaRegeneration;
-                case CreatureStatId.Speed:
-                    return RunPlayerStatId.Speed;
-                case CreatureStatId.VisionRange:
-                    return RunPlayerStatId.VisionRange;
-                case CreatureStatId.AttackDamage:
-                    return RunPlayerStatId.AttackDamage;
-                case CreatureStatId.AttackRange:
-                    return
-                        RunPlayerStatId.AttackRange;
-                case CreatureStatId.AttackCooldown:
-                    return RunPlayerStatId.AttackCooldown;
+                case CreatureStatId.GeneralDamageMultiplier:
+                    return RunPlayerStatId.GeneralDamageMultiplier;
+                case CreatureStatId.MeleeDamageMultiplier:
+                    return RunPlayerStatId.MeleeDamageMultiplier;
+                case CreatureStatId.RangedDamageMultiplier:
+                    return RunPlayerStatId.RangedDamageMultiplier;
+                case CreatureStatId.InvulnerabilityDuration:
+                    return RunPlayerStatId.InvulnerabilityDuration;
+                case CreatureStatId.KnockbackResistance:
+                    return RunPlayerStatId.KnockbackResistance;
+                case CreatureStatId.HitReactionResistance:
+                    return RunPlayerStatId.HitReactionResistance;
+                case CreatureStatId.MovementSpeedMultiplier:
+                    return RunPlayerStatId.MovementSpeedMultiplier;
+                case CreatureStatId.DashDistanceMultiplier:
+                    return RunPlayerStatId.DashDistanceMultiplier;
+                case CreatureStatId.DodgeChance:
+                    return RunPlayerStatId.DodgeChance;
+                case CreatureStatId.ExtraBloodCrystalDropsOnKill:
+                    return RunPlayerStatId.ExtraBloodCrystalDropsOnKill;
+                case CreatureStatId.KillShieldDuration:
+                    return RunPlayerStatId.KillShieldDuration;
                 default:
                     throw new ArgumentOutOfRangeException(
                         nameof(statId),
@@ -227,12 +232,12 @@ namespace Raid.Composition.Save
             {
                 case CreatureStatModifierMode.Flat:
                     return RunPlayerStatModifierMode.Flat;
-                case CreatureStatModifierMode.PercentMultiplier:
+                case CreatureStatModifierMode.Multiplier:
                     return
-                        RunPlayerStatModifierMode.PercentMultiplier;
-                case CreatureStatModifierMode.PercentBonus:
+                        RunPlayerStatModifierMode.Multiplier;
+                case CreatureStatModifierMode.PercentAdd:
                     return
-                        RunPlayerStatModifierMode.PercentBonus;
+                        RunPlayerStatModifierMode.PercentAdd;
                 default:
                     throw new ArgumentOutOfRangeException(
                         nameof(mode),

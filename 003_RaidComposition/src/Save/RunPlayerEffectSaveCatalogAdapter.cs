@@ -48,7 +48,7 @@ namespace Raid.Composition.Save
                 source.Duration,
                 source.MaximumStacks,
                 source.PersistencePolicy ==
-                    CreatureEffectPersistencePolicy.PersistsOnSave,
+                    CreatureEffectPersistencePolicy.PersistWithinRun,
                 source.HasPeriodicDamage
                     ? source.PeriodicDamage.Interval
                     : 0f);

@@ -21,7 +21,6 @@ using Raid.Core.Narrative;
 using Raid.Gameplay.BloodCrystals;
 using Raid.Gameplay.Creatures;
 using Raid.Gameplay.Effects;
-using Raid.Gameplay.Input;
 using Raid.Gameplay.MetaProgression;
 using Raid.Gameplay.Player;
 using Raid.Gameplay.Rooms;
@@ -221,7 +220,8 @@ namespace Raid.Composition.Scene
         private bool _isSceneSoundActivated;
 
         /// <summary>
-        /// Not read or written anywhere in this class.
+        /// Set by CleanupSceneRuntime, so a Dispose after a fail-stop rollback tears nothing down
+        /// twice.
         /// </summary>
         private bool _isSceneRuntimeCleanedUp;
 
@@ -1038,7 +1038,7 @@ namespace Raid.Composition.Scene
                     "TutorialSceneController в SceneRefs.");
             }
             var isActiveTutorialTutorialScene = _runRouteState.IsInitialized &&
-                                                _runRouteState.Current.Kind == RunRouteEntryKind.TutorialRun &&
+                                                _runRouteState.Current.Kind == RunRouteEntryKind.Tutorial &&
                                                 _runRouteState.Current.SceneId == activeSceneId;
             NarrativeInteractionId? completionInteractionId = isActiveTutorialTutorialScene
                 ? _runRouteDefinition.TutorialCompletionInteractionId.Value

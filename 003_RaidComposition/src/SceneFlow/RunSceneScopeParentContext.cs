@@ -28,11 +28,11 @@ namespace Raid.Composition.SceneFlow
             // scope.
             switch (runParent)
             {
-                case RunSceneParent.Candidate:
+                case RunSceneParent.CandidateRun:
                     return _runScopeHost.TryGetCandidate(out var candidate) &&
                         TryEnterScope(candidate, out parentContext);
 
-                case RunSceneParent.Current:
+                case RunSceneParent.CurrentRun:
                     return _runScopeHost.TryGetCurrent(out var current) &&
                         TryEnterScope(current, out parentContext);
 

@@ -39,12 +39,12 @@ namespace Raid.Composition.SceneFlow
             // a request error rather than a bootstrap failure.
             if (!transitionId.IsInitialized || !scene.IsInitialized)
             {
-                return Failure(SceneOperationError.InvalidRequest);
+                return Failure(SceneOperationError.InvalidHandle);
             }
 
             if (!_sceneRegistry.TryGetScene(scene, out UnityEngine.SceneManagement.Scene targetScene))
             {
-                return Failure(SceneOperationError.InvalidRequest);
+                return Failure(SceneOperationError.InvalidHandle);
             }
 
             // Zero or more than one SceneLifetimeScope in the scene both count as a bootstrap
@@ -164,7 +164,7 @@ namespace Raid.Composition.SceneFlow
             }
 
             return Time.realtimeSinceStartupAsDouble >= timeoutAt
-                ? SceneOperationError.Timeout
+                ? SceneOperationError.BootstrapTimedOut
                 : SceneOperationError.None;
         }
 

@@ -81,17 +81,17 @@ namespace Raid.Composition.Startup
 
         private void ApplyState(AppRunState state)
         {
-            // Only the transition into Starting switches tracks; every other state leaves playback
-            // as it is.
-            if (state != AppRunState.Starting)
+            // Only the transition into Transition switches tracks; every other state leaves
+            // playback as it is.
+            if (state != AppRunState.Transition)
             {
                 return;
             }
 
-            // Ambience главного меню заменяется на BackgroundMusic
+            // Ambience главного меню заменяется на фоновую музыку Menu
             // при старте Run.
             _audioTrackService.StopAmbience();
-            _audioTrackService.Play(AudioTrackType.BackgroundMusic);
+            _audioTrackService.Play(AudioTrackType.Menu);
         }
     }
 }

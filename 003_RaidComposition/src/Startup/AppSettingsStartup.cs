@@ -52,13 +52,13 @@ namespace Raid.Composition.Startup
                 // Only the two failure statuses log; any other status is silent.
                 switch (_coordinator.LastLoadStatus)
                 {
-                    case AppSettingsLoadStatus.Corrupted:
+                    case AppSettingsLoadStatus.Invalid:
                         Debug.LogWarning(
                             "Файл пользовательских настроек повреждён или несовместим. " +
                             "Применены значения по умолчанию.");
                         break;
 
-                    case AppSettingsLoadStatus.AccessFailed:
+                    case AppSettingsLoadStatus.ReadFailure:
                         Debug.LogWarning(
                             "Не удалось прочитать файл пользовательских настроек. " +
                             "Применены значения по умолчанию.");

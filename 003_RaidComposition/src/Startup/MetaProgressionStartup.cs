@@ -51,18 +51,18 @@ namespace Raid.Composition.Startup
                 {
                     default:
                         return;
-                    case MetaProgressionLoadStatus.RecoveredFromBackup:
+                    case MetaProgressionLoadStatus.LoadedBackup:
                         Debug.LogWarning(
                             "Permanent Meta Progression восстановлен из backup.");
                         return;
 
-                    case MetaProgressionLoadStatus.MissingOrCorrupted:
+                    case MetaProgressionLoadStatus.Invalid:
                         Debug.LogWarning(
                             "Permanent Meta Progression повреждён или несовместим. " +
                             "Использовано пустое состояние.");
                         return;
 
-                    case MetaProgressionLoadStatus.AccessFailed:
+                    case MetaProgressionLoadStatus.ReadFailure:
                         Debug.LogWarning(
                             "Не удалось прочитать Permanent Meta Progression. " +
                             "Использовано пустое состояние.");

@@ -81,17 +81,17 @@ namespace Raid.Composition.Startup
             switch (state)
             {
                 // Hide and reset before a run, so a new run never shows the previous run's values.
-                case AppRunState.NotStarted:
-                case AppRunState.Starting:
+                case AppRunState.Unavailable:
+                case AppRunState.Host:
                     _view.Hide();
                     _view.ResetState();
                     break;
 
-                case AppRunState.Pending:
+                case AppRunState.Transition:
                     // Видимость HUD не меняется.
                     break;
 
-                case AppRunState.Active:
+                case AppRunState.Run:
                     _view.Show();
                     break;
 

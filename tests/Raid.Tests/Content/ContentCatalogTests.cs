@@ -111,7 +111,7 @@ namespace Raid.Tests.Content
                 BloodCrystalProfileDefinitionCompiler.Compile(profile, catalog));
         }
 
-        private static T Catalog<T>(string field, params object[] entries)
+        internal static T Catalog<T>(string field, params object[] entries)
             where T : ScriptableObject
         {
             Type entryType = typeof(T).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
@@ -129,7 +129,7 @@ namespace Raid.Tests.Content
             return Engine.SetSerializedField(modifier, "_value", 0.5f);
         }
 
-        private static CreatureEffectDefinitionSO Effect(string id)
+        internal static CreatureEffectDefinitionSO Effect(string id)
         {
             var effect = ScriptableObject.CreateInstance<CreatureEffectDefinitionSO>();
             Engine.SetSerializedField(effect, "_effectId", id);
@@ -139,7 +139,7 @@ namespace Raid.Tests.Content
             return effect;
         }
 
-        private static RunCardDefinitionSO RunCard(string id, RunCardTypeAuthoring type, params CreatureEffectDefinitionSO[] effects)
+        internal static RunCardDefinitionSO RunCard(string id, RunCardTypeAuthoring type, params CreatureEffectDefinitionSO[] effects)
         {
             var card = ScriptableObject.CreateInstance<RunCardDefinitionSO>();
             Engine.SetSerializedField(card, "_cardId", id);
@@ -150,7 +150,7 @@ namespace Raid.Tests.Content
         }
 
         /// <summary>Five branches of four tiers, each tier after the first requiring the one below.</summary>
-        private static MetaCardDefinitionSO[] MetaTree()
+        internal static MetaCardDefinitionSO[] MetaTree()
         {
             return Enum.GetValues<MetaCardBranchAuthoring>()
                 .SelectMany(branch => Enumerable.Range(1, 4).Select(tier =>
@@ -165,7 +165,7 @@ namespace Raid.Tests.Content
                 .ToArray();
         }
 
-        private static DialogueDefinitionSO Dialogue(string id)
+        internal static DialogueDefinitionSO Dialogue(string id)
         {
             var line = new DialogueDefinitionSO.LineAuthoring();
             Engine.SetSerializedField(line, "_speakerLocalizationKey", "speaker.elder");

@@ -43,7 +43,15 @@ namespace Raid.Tests.UI
     {
         public const string MusicVolumeParameter = "MusicVolumeDb";
 
-        private static readonly string UxmlDirectory = Path.Combine(FindRepositoryRoot(), "010_RaidUI", "uxml");
+        /// <summary>Every shader property the UI's materials read.</summary>
+        private static readonly string[] MaterialProperties =
+        {
+            "_Active01", "_Blood01", "_CircularShape", "_FlowOffset", "_GainImpulse", "_LoadingTexture", "_LoadingTextureAspect",
+            "_Locked01", "_Mode", "_Progress", "_Remaining01", "_RoleStrength", "_SpendImpulse", "_TargetAspect", "_UnlockFlash",
+            "_UnlockProgress", "_DissolveProgress", "_MaterialPhase", "_CardScreenBottom", "_CardScreenInvHeight", "_DissolveReverseY"
+        };
+
+        internal static readonly string UxmlDirectory = Path.Combine(FindRepositoryRoot(), "010_RaidUI", "uxml");
 
         private readonly string _previousDataPath;
 
@@ -94,17 +102,8 @@ namespace Raid.Tests.UI
                 new AppSceneHost(new SceneId("App")), runHost, session, session,
                 new AppRunTests.CheckpointGateway(), Fixture.Meta);
 
-            Mixer = ScriptableObject.CreateInstance<AudioMixer>();
-            Engine.SetSerializedField(Mixer, "_exposedParameters",
-                new[] { "MasterVolumeDb", MusicVolumeParameter, "SfxVolumeDb", "AmbienceVolumeDb", "UiVolumeDb" });
-            var routing = ScriptableObject.CreateInstance<AudioMixerRoutingSO>();
-            Engine.SetSerializedField(routing, "_mixer", Mixer);
-            foreach (string group in new[] { "_musicGroup", "_sfxGroup", "_ambienceGroup", "_uiGroup" })
-            {
-                var mixerGroup = ScriptableObject.CreateInstance<AudioMixerGroup>();
-                Engine.SetSerializedField(mixerGroup, "_audioMixer", Mixer);
-                Engine.SetSerializedField(routing, group, mixerGroup);
-            }
+            AudioMixerRoutingSO routing = CreateRouting();
+            Mixer = routing.Mixer;
 
             SettingsCoordinator = new AppSettingsCoordinator(
                 new FileAppSettingsRepository(Path.Combine(Fixture.Root, "Raid", "Settings")),
@@ -147,24 +146,35 @@ namespace Raid.Tests.UI
 
         public T Find<T>(string name) where T : VisualElement
         {
-            return RootView.ScreenLayer.parent.Q<T>(name) ?? throw new InvalidOperationException("No element '" + name + "'.");
+            return Find<T>(RootView, name);
         }
 
-        /// <summary>Clicks a button as a player would: it must be shown (no hidden ancestor).</summary>
         public void Click(string name)
         {
-            var button = Find<Button>(name);
-            for (VisualElement element = button; element != null; element = element.parent)
-            {
-                Assert.NotEqual(DisplayStyle.None, element.resolvedStyle.display);
-            }
-
-            button.SendEvent(ClickEvent.GetPooled());
+            Click(RootView, name);
         }
 
         public bool IsShown(string name)
         {
-            for (VisualElement element = Find<VisualElement>(name); element != null; element = element.parent)
+            return IsShown(RootView, name);
+        }
+
+        internal static T Find<T>(AppUiRootView rootView, string name) where T : VisualElement
+        {
+            return rootView.ScreenLayer.parent.Q<T>(name) ?? throw new InvalidOperationException("No element '" + name + "'.");
+        }
+
+        /// <summary>Clicks a button as a player would: it must be shown (no hidden ancestor).</summary>
+        internal static void Click(AppUiRootView rootView, string name)
+        {
+            var button = Find<Button>(rootView, name);
+            Assert.True(IsShown(rootView, name));
+            button.SendEvent(ClickEvent.GetPooled());
+        }
+
+        internal static bool IsShown(AppUiRootView rootView, string name)
+        {
+            for (VisualElement element = Find<VisualElement>(rootView, name); element != null; element = element.parent)
             {
                 if (element.resolvedStyle.display == DisplayStyle.None)
                 {
@@ -200,41 +210,58 @@ namespace Raid.Tests.UI
             Fixture.Dispose();
         }
 
-        /// <summary>Fills the registry's private tables as the asset would be loaded: every template and the menu background.</summary>
-        private static UiAssetRegistrySO CreateRegistry()
+        /// <summary>The mixer routing asset as loaded: a mixer exposing the volume parameters, and its four groups.</summary>
+        internal static AudioMixerRoutingSO CreateRouting()
         {
-            var registry = ScriptableObject.CreateInstance<UiAssetRegistrySO>();
-            Type assetEntry = typeof(UiAssetRegistrySO).GetNestedType("UiAssetEntry", BindingFlags.NonPublic);
-            var assets = Array.CreateInstance(assetEntry, 0);
-            foreach (UiAssetId id in Enum.GetValues<UiAssetId>())
+            var mixer = ScriptableObject.CreateInstance<AudioMixer>();
+            Engine.SetSerializedField(mixer, "_exposedParameters",
+                new[] { "MasterVolumeDb", MusicVolumeParameter, "SfxVolumeDb", "AmbienceVolumeDb", "UiVolumeDb" });
+            var routing = ScriptableObject.CreateInstance<AudioMixerRoutingSO>();
+            Engine.SetSerializedField(routing, "_mixer", mixer);
+            foreach (string group in new[] { "_musicGroup", "_sfxGroup", "_ambienceGroup", "_uiGroup" })
             {
-                string path = Path.Combine(UxmlDirectory, id + ".uxml");
-                if (!File.Exists(path))
-                {
-                    continue;
-                }
-
-                object entry = Activator.CreateInstance(assetEntry, true);
-                Engine.SetSerializedField(entry, "_assetId", id);
-                Engine.SetSerializedField(entry, "_visualTreeAsset", Uxml.Load(path));
-                var grown = Array.CreateInstance(assetEntry, assets.Length + 1);
-                assets.CopyTo(grown, 0);
-                grown.SetValue(entry, assets.Length);
-                assets = grown;
+                var mixerGroup = ScriptableObject.CreateInstance<AudioMixerGroup>();
+                Engine.SetSerializedField(mixerGroup, "_audioMixer", mixer);
+                Engine.SetSerializedField(routing, group, mixerGroup);
             }
 
-            Type spriteEntry = typeof(UiAssetRegistrySO).GetNestedType("UiSpriteEntry", BindingFlags.NonPublic);
-            object background = Activator.CreateInstance(spriteEntry, true);
-            Engine.SetSerializedField(background, "_spriteId", UiSpriteId.MainMenuBackground);
-            Engine.SetSerializedField(background, "_sprite",
-                Sprite.Create(new Texture2D(1920, 1080), new Rect(0f, 0f, 1920f, 1080f), new Vector2(0.5f, 0.5f)));
-            var sprites = Array.CreateInstance(spriteEntry, 1);
-            sprites.SetValue(background, 0);
+            return routing;
+        }
 
-            Engine.SetSerializedField(registry, "_assets", assets);
-            Engine.SetSerializedField(registry, "_sprites", sprites);
+        /// <summary>Fills the registry's private tables as the asset would be loaded: every template, sprite and material.</summary>
+        internal static UiAssetRegistrySO CreateRegistry()
+        {
+            var registry = ScriptableObject.CreateInstance<UiAssetRegistrySO>();
+            Engine.SetSerializedField(registry, "_assets", Entries<UiAssetId>("UiAssetEntry", "_assetId", "_visualTreeAsset", id =>
+                File.Exists(Path.Combine(UxmlDirectory, id + ".uxml")) ? Uxml.Load(Path.Combine(UxmlDirectory, id + ".uxml")) : null));
+            Engine.SetSerializedField(registry, "_sprites", Entries<UiSpriteId>("UiSpriteEntry", "_spriteId", "_sprite", _ =>
+                Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f))));
+            Engine.SetSerializedField(registry, "_materials", Entries<UiMaterialId>("UiMaterialEntry", "_materialId", "_material", _ =>
+                new Material(MaterialProperties)));
             registry.ValidateConfiguration();
             return registry;
+        }
+
+        /// <summary>One private nested entry per id but None that has an asset.</summary>
+        private static Array Entries<TId>(string entryType, string idField, string assetField, Func<TId, object> asset)
+            where TId : struct, Enum
+        {
+            Type type = typeof(UiAssetRegistrySO).GetNestedType(entryType, BindingFlags.NonPublic);
+            var entries = new System.Collections.Generic.List<object>();
+            foreach (TId id in Enum.GetValues<TId>())
+            {
+                object value = Convert.ToInt32(id) == 0 ? null : asset(id);
+                if (value != null)
+                {
+                    object entry = Activator.CreateInstance(type, true);
+                    Engine.SetSerializedField(entry, idField, id);
+                    entries.Add(Engine.SetSerializedField(entry, assetField, value));
+                }
+            }
+
+            var array = Array.CreateInstance(type, entries.Count);
+            Array.Copy(entries.ToArray(), array, entries.Count);
+            return array;
         }
 
         private static string FindRepositoryRoot()

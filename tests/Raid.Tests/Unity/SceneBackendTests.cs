@@ -51,7 +51,7 @@ namespace Raid.Tests.Unity
             return catalog;
         }
 
-        private static SceneCatalogEntry Entry(string sceneId, string path, SceneKind kind)
+        internal static SceneCatalogEntry Entry(string sceneId, string path, SceneKind kind)
         {
             var entry = new SceneCatalogEntry();
             Engine.SetSerializedField(entry, "_sceneId", sceneId);

@@ -273,7 +273,7 @@ namespace Raid.Composition.Gameplay.Interaction
             // The cue plays only when the object reports the focus change took effect.
             if (_focusedInteractable.SetInteractionFocused(true))
             {
-                _audioCuePlayer.Play(AudioCueId.InteractionReveal);
+                _audioCuePlayer.Play(AudioCueId.InteractionPromptShow);
             }
         }
 

@@ -40,7 +40,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
             _isBound = false;
         }
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {

@@ -144,7 +144,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                             // A Skill card is switched on as part of its unlock, in the same
                             // commit, so unlocking one changes the active set. Cards in other
                             // branches are only unlocked.
-                            if (definition.Branch == MetaCardBranch.Skill &&
+                            if (definition.Branch == MetaCardBranch.SkillCapacity &&
                                 !state.ActivateCard(cardId))
                             {
                                 throw new InvalidOperationException(
@@ -155,7 +155,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
 
                 // Listeners hear about an unlock only when it was a Skill card, because only that
                 // branch changes the active set. A rejected or failed save raises no event.
-                if (result.IsSuccess && definition.Branch == MetaCardBranch.Skill)
+                if (result.IsSuccess && definition.Branch == MetaCardBranch.SkillCapacity)
                 {
                     NotifyActiveLoadoutChanged();
                 }

@@ -109,7 +109,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
             }
             // This is checked before the coordinator await to skip needless work. It is checked
             // again afterwards because the run state or input gate can change during that await.
-            if (_appRunCoordinator.State != AppRunState.Exploration ||
+            if (_appRunCoordinator.State != AppRunState.Run ||
                 _inputGate.IsBlocked)
             {
                 return false;
@@ -127,7 +127,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
             {
                 await _metaCoordinator.InitializeAsync(token);
                 token.ThrowIfCancellationRequested();
-                if (_appRunCoordinator.State != AppRunState.Exploration ||
+                if (_appRunCoordinator.State != AppRunState.Run ||
                     _inputGate.IsBlocked)
                 {
                     return false;
@@ -135,8 +135,8 @@ namespace Raid.Composition.Gameplay.MetaProgression
                 // Leases are acquired as input, then freeze, then cancel route, and are always
                 // released in reverse order. If a later Acquire throws, the catch block disposes
                 // the ones already taken.
-                inputLease = _inputGate.Acquire(InputBlockReason.MetaMenu);
-                freezeLease = _gameFreeze.Acquire(GameFreezeReason.MetaMenu);
+                inputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                freezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
                 cancelRouteLease = _cancelRouter.Register(
                     UiCancelRoute.Handle(OnCancelWhileOpen));
                 // Fields are set only after all three leases exist, so CloseCoreAsync and Dispose
@@ -150,7 +150,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                 var opening = _view.ShowAsync(viewState);
                 if (_view.IsVisible)
                 {
-                    _audioCuePlayer.Play(AudioCueId.MetaMenuOpened);
+                    _audioCuePlayer.Play(AudioCueId.UiOpen);
                 }
                 await opening;
                 token.ThrowIfCancellationRequested();
@@ -271,7 +271,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
             _view.PlayRejectMotion(cardId);
             switch (failure)
             {
-                case MetaCardLoadoutFailure.UnlockPrerequisiteRequired:
+                case MetaCardLoadoutFailure.PrerequisiteLocked:
                     // The list is ordered from the deepest locked ancestor toward the card. For
                     // example, if C needs B, B needs A, and both are locked, the result is [A, B].
                     // Index 0 is the card to unlock first.
@@ -288,14 +288,14 @@ namespace Raid.Composition.Gameplay.MetaProgression
                     // The experience hint plays only when the first card in the chain is blocked
                     // by experience, not by something else.
                     if (_loadoutService.GetUnlockFailure(missingPrerequisites[0]) ==
-                        MetaCardLoadoutFailure.ExperienceBalanceInsufficient)
+                        MetaCardLoadoutFailure.InsufficientExperience)
                     {
-                        _audioCuePlayer.Play(AudioCueId.MetaExperienceFeedback);
+                        _audioCuePlayer.Play(AudioCueId.UiReject);
                         _view.PulseExperience();
                     }
                     return;
-                case MetaCardLoadoutFailure.ExperienceBalanceInsufficient:
-                    _audioCuePlayer.Play(AudioCueId.MetaExperienceFeedback);
+                case MetaCardLoadoutFailure.InsufficientExperience:
+                    _audioCuePlayer.Play(AudioCueId.UiReject);
                     _view.PulseExperience();
                     return;
             }
@@ -310,10 +310,10 @@ namespace Raid.Composition.Gameplay.MetaProgression
             switch (failure)
             {
                 case MetaCardLoadoutFailure.InsufficientSkillCapacity:
-                    _audioCuePlayer.Play(AudioCueId.MetaExperienceFeedback);
+                    _audioCuePlayer.Play(AudioCueId.UiReject);
                     _view.PulseSkillCapacity();
                     return;
-                case MetaCardLoadoutFailure.ActivationPrerequisiteRequired:
+                case MetaCardLoadoutFailure.PrerequisiteInactive:
                     var missingPrerequisites = new List<MetaCardId>();
                     CollectInactivePrerequisites(cardId, missingPrerequisites);
                     for (var index = 0; index < missingPrerequisites.Count; index++)
@@ -321,7 +321,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                         _view.PlayAttentionPulse(missingPrerequisites[index]);
                     }
                     return;
-                case MetaCardLoadoutFailure.DeactivationDependentsActive:
+                case MetaCardLoadoutFailure.DependentCardActive:
                     var activeDependents = new List<MetaCardId>();
                     CollectActiveDependents(cardId, activeDependents);
                     for (var index = 0; index < activeDependents.Count; index++)
@@ -330,7 +330,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                     }
                     return;
                 // A toggle on a locked card gets only the reject motion, with no sound or pulse.
-                case MetaCardLoadoutFailure.CardNotUnlocked:
+                case MetaCardLoadoutFailure.NotUnlocked:
                     return;
             }
         }
@@ -464,7 +464,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
         /// </summary>
         private void OnAppRunStateChanged(AppRunState state)
         {
-            if (_isDisposed || state == AppRunState.Exploration)
+            if (_isDisposed || state == AppRunState.Run)
             {
                 return;
             }
@@ -507,7 +507,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                 }
                 else
                 {
-                    _audioCuePlayer.Play(AudioCueId.MetaCardUnlocked);
+                    _audioCuePlayer.Play(AudioCueId.UiProgression);
                 }
                 // The view is rebuilt from state after both success and failure, so nodes reflect
                 // what was actually saved.
@@ -577,7 +577,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                 else if (!isActive)
                 {
                     // Only activation plays a cue. Deactivation succeeds silently.
-                    _audioCuePlayer.Play(AudioCueId.MetaCardUnlocked);
+                    _audioCuePlayer.Play(AudioCueId.UiProgression);
                 }
                 _view.ApplyState(BuildViewState());
             }
@@ -640,7 +640,7 @@ namespace Raid.Composition.Gameplay.MetaProgression
                 _view.SetInteractionEnabled(false);
                 if (_view.IsVisible)
                 {
-                    _audioCuePlayer.Play(AudioCueId.MetaMenuClosed);
+                    _audioCuePlayer.Play(AudioCueId.UiClose);
                     await _view.HideAsync();
                 }
             }

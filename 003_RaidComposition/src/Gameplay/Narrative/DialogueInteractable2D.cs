@@ -68,7 +68,7 @@ namespace Raid.Composition.Gameplay.Narrative
         /// Проверяет авторинговую связь с текущим Dialogue controller.
         /// </summary>
         /// <param name="expectedScene">Gameplay-сцена, которой обязан принадлежать agent.</param>
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {

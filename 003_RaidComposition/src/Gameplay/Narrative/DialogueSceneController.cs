@@ -255,10 +255,10 @@ namespace Raid.Composition.Gameplay.Narrative
                 // Leases are held in locals until all three succeed; if one throws, the catch
                 // releases only the ones already taken.
                 inputLease = _inputGate.Acquire(
-                    InputBlockReason.DialogueUi
+                    InputBlockReason.ModalUi
                 );
                 freezeLease = _gameFreeze.Acquire(
-                    GameFreezeReason.DialogueUi
+                    GameFreezeReason.ModalUi
                 );
                 cancelRouteLease = _cancelRouter.Register(
                     UiCancelRoute.Handle(OnCancelWhileOpen)
@@ -497,10 +497,10 @@ namespace Raid.Composition.Gameplay.Narrative
 
             switch (definition.EndBehaviour)
             {
-                case DialogueEndBehaviour.CloseDialogue:
+                case DialogueEndBehaviour.Close:
                     CloseSession();
                     break;
-                case DialogueEndBehaviour.ReturnToChoices:
+                case DialogueEndBehaviour.ReturnToChoiceList:
                     ShowAvailableChoicesOrClose();
                     break;
                 default:

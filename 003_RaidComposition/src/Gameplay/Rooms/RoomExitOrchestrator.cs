@@ -451,7 +451,7 @@ namespace Raid.Composition.Gameplay.Rooms
             return condition switch
             {
                 RoomExitCondition.None => true,
-                RoomExitCondition.RoomCleared => _roomCombatState.IsCleared,
+                RoomExitCondition.ClearRoom => _roomCombatState.IsCleared,
 
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(condition),
@@ -484,7 +484,7 @@ namespace Raid.Composition.Gameplay.Rooms
 
             // Initialize guarantees the sound service is non-null whenever the instance is
             // initialized.
-            _sceneSoundService!.PlayAt(AudioCueId.DoorAccess, gate.BlockingCollider.bounds.center);
+            _sceneSoundService!.PlayAt(AudioCueId.RoomExit, gate.BlockingCollider.bounds.center);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ namespace Raid.Composition.Gameplay.Rooms
                     continue;
                 }
 
-                if (state.Entry.Condition == RoomExitCondition.RoomCleared)
+                if (state.Entry.Condition == RoomExitCondition.ClearRoom)
                 {
                     hasLockedClearCondition = true;
                 }

@@ -115,7 +115,7 @@ namespace Raid.Composition.Gameplay.RunOverview
 
             // Opening needs a running run and no other input block, so the overview cannot open
             // over another modal or a defeat lock.
-            if (_appRunCoordinator.State != AppRunState.Running || _inputGate.IsBlocked)
+            if (_appRunCoordinator.State != AppRunState.Run || _inputGate.IsBlocked)
                 return;
 
             // Until the player bootstrap is published there is nothing to show, and the request is
@@ -129,7 +129,7 @@ namespace Raid.Composition.Gameplay.RunOverview
         private void OnRunStateChanged(AppRunState state)
         {
             // Any state other than Running, such as defeat or restore, closes the overview.
-            if (_isDisposed || state == AppRunState.Running)
+            if (_isDisposed || state == AppRunState.Run)
                 return;
 
             Close();
@@ -165,8 +165,8 @@ namespace Raid.Composition.Gameplay.RunOverview
             IDisposable acquiredCancelLease = null;
             try
             {
-                acquiredInputLease = _inputGate.Acquire(InputBlockReason.RunCardSelection);
-                acquiredFreezeLease = _gameFreeze.Acquire(GameFreezeReason.RunCardSelection);
+                acquiredInputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                acquiredFreezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
                 // The cancel route is registered last and closes the overview when cancel is
                 // pressed while it is open.
                 acquiredCancelLease = _cancelRouter.Register(

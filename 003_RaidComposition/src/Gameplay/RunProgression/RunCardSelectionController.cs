@@ -112,8 +112,8 @@ namespace Raid.Composition.Gameplay.RunProgression
             IDisposable acquiredFreezeLease = null;
             try
             {
-                acquiredInputLease = _inputGate.Acquire(InputBlockReason.RunCardSelection);
-                acquiredFreezeLease = _gameFreeze.Acquire(GameFreezeReason.RunCardSelection);
+                acquiredInputLease = _inputGate.Acquire(InputBlockReason.ModalUi);
+                acquiredFreezeLease = _gameFreeze.Acquire(GameFreezeReason.ModalUi);
 
                 // Fields are published only after both leases exist, so the controller never holds
                 // half a modal state.

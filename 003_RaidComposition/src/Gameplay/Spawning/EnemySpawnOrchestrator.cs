@@ -13,6 +13,7 @@ using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Unity.Spawning;
 using Raid.Composition.Scene;
 using UnityEngine;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Composition.Gameplay.Spawning
 {

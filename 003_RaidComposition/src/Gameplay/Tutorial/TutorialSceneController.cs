@@ -10,6 +10,7 @@ using Raid.Gameplay.Creatures;
 using Raid.Gameplay.Spawning;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Composition.Gameplay.Tutorial
 {
@@ -83,7 +84,7 @@ namespace Raid.Composition.Gameplay.Tutorial
         private bool _isDisposed;
         public bool IsInitialized => _isInitialized && !_isDisposed;
 
-        public void ValidateConfiguration(Scene expectedScene)
+        public void ValidateConfiguration(UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (!expectedScene.IsValid())
             {
@@ -103,22 +104,22 @@ namespace Raid.Composition.Gameplay.Tutorial
             ValidateSceneComponent(_view, nameof(_view), expectedScene);
             ValidateCheckpoint(
                 _movementEndTrigger,
-                TutorialCheckpointId.Movement,
+                TutorialCheckpointId.MovementEnd,
                 nameof(_movementEndTrigger),
                 expectedScene);
             ValidateCheckpoint(
                 _jumpEndTrigger,
-                TutorialCheckpointId.Jump,
+                TutorialCheckpointId.JumpEnd,
                 nameof(_jumpEndTrigger),
                 expectedScene);
             ValidateCheckpoint(
                 _platformDropEndTrigger,
-                TutorialCheckpointId.PlatformDrop,
+                TutorialCheckpointId.PlatformDropEnd,
                 nameof(_platformDropEndTrigger),
                 expectedScene);
             ValidateCheckpoint(
                 _dashEndTrigger,
-                TutorialCheckpointId.Dash,
+                TutorialCheckpointId.DashEnd,
                 nameof(_dashEndTrigger),
                 expectedScene);
             ValidateSceneComponent(_dashShooter, nameof(_dashShooter), expectedScene);
@@ -385,28 +386,28 @@ namespace Raid.Composition.Gameplay.Tutorial
             switch (_currentStep)
             {
                 case TutorialStep.Movement:
-                    if (checkpointId == TutorialCheckpointId.Movement)
+                    if (checkpointId == TutorialCheckpointId.MovementEnd)
                     {
                         EnterStep(TutorialStep.Jump);
                     }
                     break;
 
                 case TutorialStep.Jump:
-                    if (checkpointId == TutorialCheckpointId.Jump)
+                    if (checkpointId == TutorialCheckpointId.JumpEnd)
                     {
                         EnterStep(TutorialStep.PlatformDrop);
                     }
                     break;
 
                 case TutorialStep.PlatformDrop:
-                    if (checkpointId == TutorialCheckpointId.PlatformDrop)
+                    if (checkpointId == TutorialCheckpointId.PlatformDropEnd)
                     {
                         EnterStep(TutorialStep.DashProjectile);
                     }
                     break;
 
                 case TutorialStep.DashProjectile:
-                    if (checkpointId == TutorialCheckpointId.Dash)
+                    if (checkpointId == TutorialCheckpointId.DashEnd)
                     {
                         EnterStep(TutorialStep.BloodClot);
                     }
@@ -654,7 +655,7 @@ namespace Raid.Composition.Gameplay.Tutorial
             TutorialCheckpointTrigger2D trigger,
             TutorialCheckpointId expectedId,
             string fieldName,
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
         {
             ValidateSceneComponent(trigger, fieldName, expectedScene);
             trigger.ValidateConfiguration(expectedScene);
@@ -672,7 +673,7 @@ namespace Raid.Composition.Gameplay.Tutorial
         private static void ValidateSceneObject(
             GameObject sceneObject,
             string fieldName,
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
         {
             if (sceneObject == null)
             {
@@ -690,7 +691,7 @@ namespace Raid.Composition.Gameplay.Tutorial
         private static void ValidateSceneComponent<TComponent>(
             TComponent component,
             string fieldName,
-            Scene expectedScene)
+            UnityEngine.SceneManagement.Scene expectedScene)
             where TComponent : Component
         {
             if (component == null)

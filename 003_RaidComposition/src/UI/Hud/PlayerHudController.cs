@@ -163,12 +163,12 @@ namespace Raid.Composition.UI.Hud
             // slot depends on both weapons.
             PlayerHudViewState state = new(
                 currentHealth: playerFrame.CombatState.CurrentHealth,
-                maxHealth: playerFrame.EffectiveStats.MaxHealth,
-                primaryWeapon: CreateLaserWeaponState(
+                maximumHealth: playerFrame.EffectiveStats.MaxHealth,
+                laserWeapon: CreateLaserWeaponState(
                     laserFrame,
                     rangedFrame,
                     combatFrame.WeaponRecovery),
-                secondaryWeapon: CreateRangedWeaponState(
+                rangedWeapon: CreateRangedWeaponState(
                     rangedFrame,
                     laserFrame,
                     combatFrame.WeaponRecovery,
@@ -177,7 +177,7 @@ namespace Raid.Composition.UI.Hud
                 bloodEffect: bloodState,
                 freezeEffect: freezeState,
                 hasLaserDamageTick: laserFrame.HasDamageTick,
-                isLaserBloodChargeAvailable: isLaserBloodChargeAvailable);
+                isLaserBloodReady: isLaserBloodChargeAvailable);
 
             _view.ApplyState(state);
         }

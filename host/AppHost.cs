@@ -70,6 +70,7 @@ namespace Raid.Host
             string[] words = (line ?? "quit").Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             string command = words.Length > 0 ? words[0] : string.Empty;
             string argument = words.Length > 1 ? words[1].Trim() : string.Empty;
+            bool isDone;
             switch (command)
             {
                 case "":
@@ -77,13 +78,13 @@ namespace Raid.Host
                 case "quit":
                     return false;
                 case "click":
-                    Click(argument);
+                    isDone = Click(argument);
                     break;
                 case "set":
-                    Set(argument);
+                    isDone = Set(argument);
                     break;
                 case "press":
-                    Press(argument);
+                    isDone = Press(argument);
                     break;
                 case "wait" when int.TryParse(argument, out int frames) && frames >= 0:
                     for (int frame = 0; frame < frames && !Engine.IsQuitRequested; frame++)
@@ -98,8 +99,12 @@ namespace Raid.Host
                     return true;
             }
 
-            Settle();
-            Print();
+            if (isDone)
+            {
+                Settle();
+                Print();
+            }
+
             return !Engine.IsQuitRequested;
         }
 
@@ -109,46 +114,49 @@ namespace Raid.Host
             Engine.Reset();
         }
 
-        private void Click(string name)
+        private bool Click(string name)
         {
-            if (Find(name) is Button button)
-            {
-                button.SendEvent(ClickEvent.GetPooled());
-            }
-            else
+            if (Find(name) is not Button button)
             {
                 _output.WriteLine($"No displayed button '{name}'.");
+                return false;
             }
+
+            button.SendEvent(ClickEvent.GetPooled());
+            return true;
         }
 
-        private void Set(string argument)
+        private bool Set(string argument)
         {
             string[] parts = argument.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             VisualElement element = parts.Length == 2 ? Find(parts[0]) : null;
             if (element is Slider slider && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
             {
                 slider.value = number;
+                return true;
             }
-            else if (element is Toggle toggle && bool.TryParse(parts[1], out bool flag))
+
+            if (element is Toggle toggle && bool.TryParse(parts[1], out bool flag))
             {
                 toggle.value = flag;
+                return true;
             }
-            else
-            {
-                _output.WriteLine($"No displayed slider or toggle '{(parts.Length > 0 ? parts[0] : string.Empty)}' taking '{(parts.Length > 1 ? parts[1] : string.Empty)}'.");
-            }
+
+            _output.WriteLine($"No displayed slider or toggle '{(parts.Length > 0 ? parts[0] : string.Empty)}' taking '{(parts.Length > 1 ? parts[1] : string.Empty)}'.");
+            return false;
         }
 
-        private void Press(string action)
+        private bool Press(string action)
         {
             if (!InputDriver.Press(action))
             {
                 _output.WriteLine($"No enabled input action '{action}'.");
-                return;
+                return false;
             }
 
             Engine.Frame();
             InputDriver.Release(action);
+            return true;
         }
 
         /// <summary>Runs frames until the screen has stayed the same for SettleSeconds (or the program quits).</summary>

@@ -50,6 +50,7 @@ namespace Raid.Host
             Engine.Reset();
             Engine.LogReceived += (type, message) => _output.WriteLine($"[{type}] {message}");
             LocalizationData.Load(Path.Combine(_projectRoot, StringTablesPath));
+            Uxml.AssetResolver = path => (UnityEngine.Object)_assets.Load(path);
             foreach (string file in Directory.EnumerateFiles(Path.Combine(_projectRoot, ScenesFolder), "*.json", SearchOption.AllDirectories))
             {
                 string sceneFile = Path.GetRelativePath(_projectRoot, file).Replace('\\', '/');
@@ -264,16 +265,11 @@ namespace Raid.Host
             }
         }
 
-        /// <summary>
-        /// Shown unless its display is None, its visibility Hidden, or it carries a "--hidden" modifier
-        /// class (the views hide screens by class; the style sheets that make those display: none are
-        /// not in the repository).
-        /// </summary>
+        /// <summary>Shown unless its display is None or its visibility Hidden.</summary>
         private static bool IsDisplayed(VisualElement element)
         {
             return element.resolvedStyle.display != DisplayStyle.None &&
-                element.resolvedStyle.visibility != Visibility.Hidden &&
-                !element.GetClasses().Any(className => className.EndsWith("--hidden", StringComparison.Ordinal));
+                element.resolvedStyle.visibility != Visibility.Hidden;
         }
 
         /// <summary>The displayed element of that name, searched through the displayed tree only.</summary>

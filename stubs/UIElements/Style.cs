@@ -3,6 +3,7 @@
 // types the views assign (StyleEnum, StyleFloat, StyleLength, StyleBackground, StyleScale,
 // StyleMaterialDefinition and their keywords).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
@@ -284,7 +285,7 @@ namespace UnityEngine.UIElements
         MaterialDefinition unityMaterial { get; }
     }
 
-    /// <summary>The inline style with the defaults filled in (no style sheet is applied): a width is NaN unless set in pixels and a height always (no layout runs); text is white.</summary>
+    /// <summary>The inline style, else the style sheets' display and -unity-material, with the defaults filled in: a width is NaN unless set in pixels and a height always (no layout runs); text is white.</summary>
     internal sealed class ResolvedStyle : IResolvedStyle
     {
         private readonly VisualElement _owner;
@@ -294,7 +295,9 @@ namespace UnityEngine.UIElements
             _owner = owner;
         }
 
-        public DisplayStyle display => _owner.style.display.keyword == StyleKeyword.Undefined ? _owner.style.display.value : DisplayStyle.Flex;
+        public DisplayStyle display => _owner.style.display.keyword == StyleKeyword.Undefined
+            ? _owner.style.display.value
+            : SheetValue("display") as string == "none" ? DisplayStyle.None : DisplayStyle.Flex;
 
         public Visibility visibility => _owner.style.visibility.keyword == StyleKeyword.Undefined ? _owner.style.visibility.value : Visibility.Visible;
 
@@ -306,7 +309,28 @@ namespace UnityEngine.UIElements
 
         public Color color => Color.white;
 
-        public MaterialDefinition unityMaterial => _owner.style.unityMaterial.value;
+        public MaterialDefinition unityMaterial => _owner.style.unityMaterial.keyword == StyleKeyword.Undefined
+            ? _owner.style.unityMaterial.value
+            : MaterialDefinition.FromMaterial(SheetValue("-unity-material") as Material);
+
+        /// <summary>Sheets apply to the element that holds them and below it; the nearest holder's last matching rule wins.</summary>
+        private object SheetValue(string property)
+        {
+            for (VisualElement holder = _owner; holder != null; holder = holder.parent)
+            {
+                IReadOnlyList<StyleSheet> sheets = holder.styleSheets.Sheets;
+                for (int index = sheets.Count - 1; index >= 0; index--)
+                {
+                    object value = sheets[index].Find(_owner, property);
+                    if (value != null)
+                    {
+                        return value;
+                    }
+                }
+            }
+
+            return null;
+        }
 
         private static float Pixels(StyleLength length)
         {

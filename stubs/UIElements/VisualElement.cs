@@ -187,11 +187,6 @@ namespace UnityEngine.UIElements
             return _classes.Contains(className);
         }
 
-        public IEnumerable<string> GetClasses()
-        {
-            return _classes;
-        }
-
         public void SetEnabled(bool value)
         {
             _enabledSelf = value;

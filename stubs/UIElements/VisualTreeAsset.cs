@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.UIElements.VisualTreeAsset: a UXML document. CloneTree builds its elements
 // under a target: each tag becomes the element type of that name (UI Toolkit's own, or a
 // [UxmlElement] class named by the tag's XML namespace and name), with its name, class and text
-// attributes (and a slider's low-value and high-value); Style and Template tags are skipped. UnityEngine.StandIn.Uxml.Load reads a .uxml file
+// attributes (and a slider's low-value and high-value); a Style tag adds its .uss file to the
+// element it stands in (the target, at the top), and Template tags are skipped. UnityEngine.StandIn.Uxml.Load reads a .uxml file
 // into an asset, as the editor's importer would.
 using System;
 using System.Linq;
@@ -12,6 +13,8 @@ namespace UnityEngine.UIElements
     public class VisualTreeAsset : ScriptableObject
     {
         internal XElement Document { get; set; }
+
+        internal string SourceDirectory { get; set; }
 
         public void CloneTree(VisualElement target)
         {
@@ -26,10 +29,16 @@ namespace UnityEngine.UIElements
             }
         }
 
-        private static void AddElement(VisualElement parent, XElement node)
+        private void AddElement(VisualElement parent, XElement node)
         {
             string tag = node.Name.LocalName;
-            if (tag == "Style" || tag == "Template")
+            if (tag == "Style")
+            {
+                parent.styleSheets.Add(StandIn.Uss.Load(System.IO.Path.Combine(SourceDirectory, (string)node.Attribute("src"))));
+                return;
+            }
+
+            if (tag == "Template")
             {
                 return;
             }
@@ -95,10 +104,14 @@ namespace UnityEngine.StandIn
     /// <summary>Part of the UI Toolkit stand-in with no counterpart in Unity's API: the host's UXML import.</summary>
     public static class Uxml
     {
+        /// <summary>The host's asset lookup by full file path, for url() references in style sheets (none: they stay unset).</summary>
+        public static Func<string, Object> AssetResolver { get; set; }
+
         public static UIElements.VisualTreeAsset Load(string path)
         {
             var asset = ScriptableObject.CreateInstance<UIElements.VisualTreeAsset>();
             asset.name = System.IO.Path.GetFileNameWithoutExtension(path);
+            asset.SourceDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path));
             asset.Document = XDocument.Load(path).Root;
             return asset;
         }

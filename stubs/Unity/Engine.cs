@@ -44,6 +44,7 @@ namespace UnityEngine.StandIn
             Time.Reset();
             PlayerPrefs.Reset();
             LocalizationData.Reset();
+            Uxml.AssetResolver = null;
             IsQuitRequested = false;
             LogReceived = null;
             Context = new MainThreadSynchronizationContext();

@@ -51,13 +51,12 @@ namespace Raid.Tests.Composition
             File.WriteAllText(strings, "{ \"UI\": { \"en\": { \"pause.title\": \"Paused\" }, \"ru\": { \"pause.title\": \"Пауза\" } } }");
             LocalizationData.Load(strings);
 
+            // The root's style sheet gives the transition curtain its material.
+            Uxml.AssetResolver = _ => new Material("_Progress", "_Mode");
             Engine.SetSceneContent(AppPath, _ => Scope = CreateAppScope());
             SceneManager.LoadSceneAsync(AppPath, LoadSceneMode.Single);
             Engine.Frame();
             Engine.Frame();
-            // The curtain's material comes from the root's style sheet.
-            Find<VisualElement>("transition-curtain").style.unityMaterial = new StyleMaterialDefinition(
-                MaterialDefinition.FromMaterial(new Material("_Progress", "_Mode")));
         }
 
         public AppLifetimeScope Scope { get; private set; }

@@ -63,13 +63,14 @@ namespace Raid.Tests.Runtime
     /// A scene joined the way SceneOrchestrator and PlayerSpawner join it: SceneWorld, runtime
     /// bindings and WorldRunner, the projectile pools initialized with the runner's input sink, and
     /// a player instantiated from a prefab, created in the world from its spawn body, registered
-    /// and its controllers bound. Input comes from the Unity gameplay input source.
+    /// and its controllers bound (without withPlayer, none: a spawner places it). Input comes from
+    /// the Unity gameplay input source.
     /// </summary>
     internal sealed class RuntimeTestKit
     {
         public const float Step = 0.02f;
 
-        public RuntimeTestKit(PlayerRangedWeaponDefinition? rangedWeapon = null)
+        public RuntimeTestKit(PlayerRangedWeaponDefinition? rangedWeapon = null, bool withPlayer = true)
         {
             Engine.Reset();
             Runner = new WorldRunner(World, Bindings);
@@ -92,6 +93,11 @@ namespace Raid.Tests.Runtime
 
             GameObject bullet = Engine.CreateAsset("Bullet");
             Bullet = bullet.AddComponent<ProjectileRuntime2D>();
+            if (!withPlayer)
+            {
+                return;
+            }
+
             Player = Object.Instantiate(PlayerPrefab(Bullet), Vector3.zero, Quaternion.identity, RuntimeRoot);
             var definition = new PlayerDefinition(
                 new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f),
@@ -243,7 +249,7 @@ namespace Raid.Tests.Runtime
                 ("_pickupTargetLayers", (LayerMask)(1 << LayerMask.NameToLayer("Player") | 1 << LayerMask.NameToLayer("PlayerDash"))));
         }
 
-        private static EnemyRuntime MeleeEnemyPrefab()
+        internal static EnemyRuntime MeleeEnemyPrefab()
         {
             GameObject root = Engine.CreateAsset("Enemy");
             EnemyRuntime enemy = Creature<EnemyRuntime>(root);
@@ -255,7 +261,7 @@ namespace Raid.Tests.Runtime
             return enemy;
         }
 
-        private static PlayerRuntime PlayerPrefab(ProjectileRuntime2D bullet)
+        internal static PlayerRuntime PlayerPrefab(ProjectileRuntime2D bullet)
         {
             GameObject root = Engine.CreateAsset("Player");
             GameObject weapon = new GameObject("Ranged");

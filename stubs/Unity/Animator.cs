@@ -1,53 +1,35 @@
-// Stand-in for UnityEngine.Animator, RuntimeAnimatorController and AnimatorControllerParameter: an
-// animator keeps the parameter values it is given (no state machine runs); its controller names the
-// parameters.
-using System.Collections.Generic;
+// Stand-in for UnityEngine.Animator, RuntimeAnimatorController and AnimatorControllerParameter: no state
+// machine runs, so an animator takes parameter values and keeps none; its controller is the one its
+// serialized field was given, and it reports no parameters.
+using System;
 
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
         Bool = 4,
         Trigger = 9
     }
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
+        public AnimatorControllerParameterType type { get; }
 
-        public AnimatorControllerParameterType type { get; set; }
-
-        public int nameHash => Animator.StringToHash(name);
+        public int nameHash { get; }
     }
 
     public class RuntimeAnimatorController : Object
     {
-        /// <summary>Part of the stand-in: a controller declaring these parameters.</summary>
-        public RuntimeAnimatorController(params AnimatorControllerParameter[] parameters)
-        {
-            Parameters = parameters;
-        }
-
-        internal AnimatorControllerParameter[] Parameters { get; }
     }
 
     public class Animator : Behaviour
     {
         [SerializeField] private RuntimeAnimatorController _runtimeAnimatorController;
-        private readonly Dictionary<int, float> _values = new Dictionary<int, float>();
 
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get => _runtimeAnimatorController;
-            set => _runtimeAnimatorController = value;
-        }
+        public RuntimeAnimatorController runtimeAnimatorController => _runtimeAnimatorController;
 
-        public AnimatorControllerParameter[] parameters =>
-            _runtimeAnimatorController == null
-                ? new AnimatorControllerParameter[0]
-                : (AnimatorControllerParameter[])_runtimeAnimatorController.Parameters.Clone();
+        public AnimatorControllerParameter[] parameters => Array.Empty<AnimatorControllerParameter>();
 
         public static int StringToHash(string name)
         {
@@ -56,22 +38,18 @@ namespace UnityEngine
 
         public void SetBool(int id, bool value)
         {
-            _values[id] = value ? 1f : 0f;
         }
 
         public void SetFloat(int id, float value)
         {
-            _values[id] = value;
         }
 
         public void SetTrigger(int id)
         {
-            _values[id] = 1f;
         }
 
         public void ResetTrigger(int id)
         {
-            _values[id] = 0f;
         }
     }
 }

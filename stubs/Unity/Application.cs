@@ -23,7 +23,7 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
 
-        public static bool runInBackground { get; set; }
+        public static bool runInBackground { get; }
 
         public static void Quit()
         {

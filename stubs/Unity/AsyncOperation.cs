@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress => isDone ? 1f : 0f;
-
         public event Action<AsyncOperation> completed
         {
             add

@@ -22,10 +22,7 @@ namespace UnityEngine
     {
         public HeaderAttribute(string header)
         {
-            this.header = header;
         }
-
-        public string header { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -33,10 +30,7 @@ namespace UnityEngine
     {
         public MinAttribute(float min)
         {
-            this.min = min;
         }
-
-        public float min { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -44,13 +38,7 @@ namespace UnityEngine
     {
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
-
-        public float min { get; }
-
-        public float max { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -58,10 +46,7 @@ namespace UnityEngine
     {
         public TooltipAttribute(string tooltip)
         {
-            this.tooltip = tooltip;
         }
-
-        public string tooltip { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -96,8 +81,6 @@ namespace UnityEngine
         public string fileName { get; set; }
 
         public string menuName { get; set; }
-
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -118,7 +101,6 @@ namespace UnityEngine
 
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad = 0,
         BeforeSceneLoad = 1
     }
 
@@ -127,10 +109,7 @@ namespace UnityEngine
     {
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
-            this.loadType = loadType;
         }
-
-        public RuntimeInitializeLoadType loadType { get; }
     }
 }
 
@@ -141,9 +120,6 @@ namespace UnityEngine.Serialization
     {
         public FormerlySerializedAsAttribute(string oldName)
         {
-            this.oldName = oldName;
         }
-
-        public string oldName { get; }
     }
 }

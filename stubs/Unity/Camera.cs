@@ -7,11 +7,7 @@ namespace UnityEngine
         [SerializeField] private float _orthographicSize = 5f;
         [SerializeField] private float _nearClipPlane = 0.3f;
 
-        public float nearClipPlane
-        {
-            get => _nearClipPlane;
-            set => _nearClipPlane = value;
-        }
+        public float nearClipPlane => _nearClipPlane;
 
         public Vector3 ScreenToViewportPoint(Vector3 position)
         {

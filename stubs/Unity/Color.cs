@@ -39,13 +39,5 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
-
-        public static bool operator !=(Color a, Color b) => !(a == b);
-
-        public override bool Equals(object other) => other is Color color && this == color;
-
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     }
 }

@@ -1,7 +1,5 @@
 // Stand-in for UnityEngine.Component: a part of a GameObject, with shortcuts to its GameObject's
-// transform, tag and component lookups.
-using System;
-
+// transform and component lookups.
 namespace UnityEngine
 {
     public class Component : Object
@@ -12,25 +10,9 @@ namespace UnityEngine
 
         public Transform transform => _gameObject?.transform;
 
-        public string tag
-        {
-            get => _gameObject.tag;
-            set => _gameObject.tag = value;
-        }
-
         internal void Attach(GameObject owner)
         {
             _gameObject = owner;
-        }
-
-        public bool CompareTag(string tag)
-        {
-            return _gameObject.CompareTag(tag);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return _gameObject.GetComponent(type);
         }
 
         public T GetComponent<T>()

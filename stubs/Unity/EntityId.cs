@@ -17,11 +17,5 @@ namespace UnityEngine
         public override bool Equals(object other) => other is EntityId id && Equals(id);
 
         public override int GetHashCode() => _value;
-
-        public static bool operator ==(EntityId a, EntityId b) => a._value == b._value;
-
-        public static bool operator !=(EntityId a, EntityId b) => a._value != b._value;
-
-        public override string ToString() => _value.ToString();
     }
 }

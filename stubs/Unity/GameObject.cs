@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.GameObject: active self/in hierarchy, components (Add/Get/TryGet, with
-// RequireComponent), SetActive, layer, tag and the scene the object lives in. Lifecycle messages run
+// RequireComponent), SetActive, layer and the scene the object lives in. Lifecycle messages run
 // through EngineWorld.
 using System;
 using System.Collections.Generic;
@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy =>
@@ -42,14 +40,7 @@ namespace UnityEngine
 
         public int layer { get; set; }
 
-        public string tag { get; set; } = "Untagged";
-
         public Scene scene => new Scene(transform.root.gameObject.SceneHandle);
-
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
 
         public void SetActive(bool value)
         {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Material, MaterialPropertyBlock and Shader: a material asset keeping its
-// shader property values by property id (nothing is drawn), a renderer's per-renderer values, and the
-// shader property ids and global values.
+// shader property values by property id (nothing is drawn), and the shader property ids. Per-renderer
+// blocks and global values are read back by nothing, so they are not kept.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -38,7 +38,6 @@ namespace UnityEngine
     public static class Shader
     {
         private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        private static readonly Dictionary<int, float> GlobalFloats = new Dictionary<int, float>();
 
         public static int PropertyToID(string name)
         {
@@ -54,53 +53,23 @@ namespace UnityEngine
             }
         }
 
-        public static void SetGlobalFloat(int nameID, float value) => GlobalFloats[nameID] = value;
+        public static void SetGlobalFloat(int nameID, float value)
+        {
+        }
     }
 
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
-
-        public bool isEmpty => _floats.Count == 0 && _colors.Count == 0;
-
         public void Clear()
         {
-            _floats.Clear();
-            _colors.Clear();
         }
 
         public void SetFloat(int nameID, float value)
         {
-            _floats[nameID] = value;
         }
-
-        public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float value) ? value : 0f;
 
         public void SetColor(int nameID, Color value)
         {
-            _colors[nameID] = value;
-        }
-
-        public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color value) ? value : default;
-
-        internal void CopyFrom(MaterialPropertyBlock source)
-        {
-            Clear();
-            if (source == null)
-            {
-                return;
-            }
-
-            foreach (KeyValuePair<int, float> pair in source._floats)
-            {
-                _floats[pair.Key] = pair.Value;
-            }
-
-            foreach (KeyValuePair<int, Color> pair in source._colors)
-            {
-                _colors[pair.Key] = pair.Value;
-            }
         }
     }
 }

@@ -67,7 +67,6 @@ namespace UnityEngine
             }
 
             clone.layer = source.layer;
-            clone.tag = source.tag;
             map[source] = clone;
             map[source.transform] = clone.transform;
             clone.transform.localPosition = source.transform.localPosition;

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.ParticleSystem: play state, emitted-particle count and the module settings
-// the game checks (no particles are simulated).
+// Stand-in for UnityEngine.ParticleSystem: play state and the module settings the game checks, read
+// from the serialized settings (no particles are simulated, so emitting adds none).
 using System;
 
 namespace UnityEngine
@@ -7,16 +7,12 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemStopAction
     {
-        None = 0,
-        Disable = 1,
-        Destroy = 2,
-        Callback = 3
+        None = 0
     }
 
     public enum ParticleSystemStopBehavior
@@ -36,52 +32,38 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
 
-        public bool isEmitting { get; private set; }
+        public MainModule main => new MainModule
+        {
+            simulationSpace = _simulationSpace,
+            loop = _loop,
+            playOnAwake = _playOnAwake,
+            stopAction = _stopAction
+        };
 
-        /// <summary>Particles emitted since the last clear (the stand-in keeps them until cleared).</summary>
-        public int particleCount { get; private set; }
+        public EmissionModule emission => new EmissionModule { enabled = _emissionEnabled };
 
-        public MainModule main => new MainModule(this);
-
-        public EmissionModule emission => new EmissionModule(this);
-
-        public ShapeModule shape => new ShapeModule(this);
+        public ShapeModule shape => new ShapeModule { enabled = _shapeEnabled };
 
         public void Play(bool withChildren = true)
         {
-            ForEach(withChildren, system =>
-            {
-                system.isPlaying = true;
-                system.isEmitting = true;
-            });
+            ForEach(withChildren, system => system.isPlaying = true);
         }
 
+        /// <summary>Stopping without a clear leaves the system playing, as while its last particles live on.</summary>
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            ForEach(withChildren, system =>
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
             {
-                system.isEmitting = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                {
-                    system.isPlaying = false;
-                    system.particleCount = 0;
-                }
-            });
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            ForEach(withChildren, system => system.particleCount = 0);
+                ForEach(withChildren, system => system.isPlaying = false);
+            }
         }
 
         public void Emit(int count)
         {
-            particleCount += count;
         }
 
         public void Emit(EmitParams emitParams, int count)
         {
-            particleCount += count;
         }
 
         private void ForEach(bool withChildren, Action<ParticleSystem> action)
@@ -100,68 +82,23 @@ namespace UnityEngine
 
         public struct MainModule
         {
-            private readonly ParticleSystem _system;
+            public ParticleSystemSimulationSpace simulationSpace { get; internal set; }
 
-            internal MainModule(ParticleSystem system)
-            {
-                _system = system;
-            }
+            public bool loop { get; internal set; }
 
-            public ParticleSystemSimulationSpace simulationSpace
-            {
-                get => _system._simulationSpace;
-                set => _system._simulationSpace = value;
-            }
+            public bool playOnAwake { get; internal set; }
 
-            public bool loop
-            {
-                get => _system._loop;
-                set => _system._loop = value;
-            }
-
-            public bool playOnAwake
-            {
-                get => _system._playOnAwake;
-                set => _system._playOnAwake = value;
-            }
-
-            public ParticleSystemStopAction stopAction
-            {
-                get => _system._stopAction;
-                set => _system._stopAction = value;
-            }
+            public ParticleSystemStopAction stopAction { get; internal set; }
         }
 
         public struct EmissionModule
         {
-            private readonly ParticleSystem _system;
-
-            internal EmissionModule(ParticleSystem system)
-            {
-                _system = system;
-            }
-
-            public bool enabled
-            {
-                get => _system._emissionEnabled;
-                set => _system._emissionEnabled = value;
-            }
+            public bool enabled { get; internal set; }
         }
 
         public struct ShapeModule
         {
-            private readonly ParticleSystem _system;
-
-            internal ShapeModule(ParticleSystem system)
-            {
-                _system = system;
-            }
-
-            public bool enabled
-            {
-                get => _system._shapeEnabled;
-                set => _system._shapeEnabled = value;
-            }
+            public bool enabled { get; internal set; }
         }
 
         public struct EmitParams

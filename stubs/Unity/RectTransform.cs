@@ -4,8 +4,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Component
     {
-        [SerializeField] private Vector2 _sizeDelta;
-
-        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 sizeDelta { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Renderer, SpriteRenderer, LineRenderer and TrailRenderer: components that
-// keep what they would draw (no renderer). State is serialized, so Instantiate copies it like the engine.
-using System;
-
+// keep what they would draw as far as the game reads it back (no renderer; line points are not kept).
+// What is read back is serialized, so Instantiate copies it like the engine.
 namespace UnityEngine
 {
     public class Renderer : Component
@@ -10,7 +9,6 @@ namespace UnityEngine
         [SerializeField] private Material _sharedMaterial;
         [SerializeField] private int _sortingLayerID;
         [SerializeField] private int _sortingOrder;
-        private MaterialPropertyBlock _propertyBlock;
 
         public bool enabled { get => _enabled; set => _enabled = value; }
 
@@ -20,49 +18,34 @@ namespace UnityEngine
 
         public int sortingOrder { get => _sortingOrder; set => _sortingOrder = value; }
 
-        /// <summary>Copies the renderer's per-renderer values into the block (an empty block when none were set).</summary>
+        /// <summary>The stand-in keeps no per-renderer values: the block is left as it is.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
-            properties.CopyFrom(_propertyBlock);
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            if (properties == null)
-            {
-                _propertyBlock = null;
-                return;
-            }
-
-            _propertyBlock ??= new MaterialPropertyBlock();
-            _propertyBlock.CopyFrom(properties);
         }
     }
 
     public enum SpriteDrawMode
     {
-        Simple = 0,
-        Sliced = 1,
-        Tiled = 2
+        Simple = 0
     }
 
     public enum SpriteTileMode
     {
-        Continuous = 0,
-        Adaptive = 1
+        Continuous = 0
     }
 
     public enum SpriteMaskInteraction
     {
-        None = 0,
-        VisibleInsideMask = 1,
-        VisibleOutsideMask = 2
+        None = 0
     }
 
     public enum SpriteSortPoint
     {
-        Center = 0,
-        Pivot = 1
+        Center = 0
     }
 
     public class SpriteRenderer : Renderer
@@ -101,65 +84,46 @@ namespace UnityEngine
 
     public enum LineTextureMode
     {
-        Stretch = 0,
-        Tile = 1
+        Stretch = 0
     }
 
     public class LineRenderer : Renderer
     {
-        [SerializeField] private Vector3[] _positions = Array.Empty<Vector3>();
-        [SerializeField] private bool _useWorldSpace = true;
-        [SerializeField] private bool _loop;
-        [SerializeField] private float _startWidth = 1f;
-        [SerializeField] private float _endWidth = 1f;
         [SerializeField] private Color _startColor = Color.white;
         [SerializeField] private Color _endColor = Color.white;
-        [SerializeField] private int _numCornerVertices;
-        [SerializeField] private int _numCapVertices;
-        [SerializeField] private LineTextureMode _textureMode;
 
-        public int positionCount
-        {
-            get => _positions.Length;
-            set => Array.Resize(ref _positions, value);
-        }
+        public int positionCount { get; set; }
 
-        public bool useWorldSpace { get => _useWorldSpace; set => _useWorldSpace = value; }
+        public bool useWorldSpace { get; set; }
 
-        public bool loop { get => _loop; set => _loop = value; }
+        public bool loop { get; set; }
 
-        public float startWidth { get => _startWidth; set => _startWidth = value; }
+        public float startWidth { get; set; }
 
-        public float endWidth { get => _endWidth; set => _endWidth = value; }
+        public float endWidth { get; set; }
 
         public Color startColor { get => _startColor; set => _startColor = value; }
 
         public Color endColor { get => _endColor; set => _endColor = value; }
 
-        public int numCornerVertices { get => _numCornerVertices; set => _numCornerVertices = value; }
+        public int numCornerVertices { get; set; }
 
-        public int numCapVertices { get => _numCapVertices; set => _numCapVertices = value; }
+        public int numCapVertices { get; set; }
 
-        public LineTextureMode textureMode { get => _textureMode; set => _textureMode = value; }
-
-        public Vector3 GetPosition(int index) => _positions[index];
+        public LineTextureMode textureMode { get; set; }
 
         public void SetPosition(int index, Vector3 position)
         {
-            _positions[index] = position;
         }
 
         public void SetPositions(Vector3[] positions)
         {
-            Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
         }
     }
 
     public class TrailRenderer : Renderer
     {
-        [SerializeField] private bool _emitting = true;
-
-        public bool emitting { get => _emitting; set => _emitting = value; }
+        public bool emitting { get; set; }
 
         /// <summary>Drops the trail's points (the stand-in keeps none).</summary>
         public void Clear()

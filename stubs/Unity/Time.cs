@@ -10,7 +10,7 @@ namespace UnityEngine
 
         public static float unscaledDeltaTime { get; private set; }
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; private set; } = 0.02f;
 
         public static float time { get; private set; }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector3: a 3D float vector (equality within the engine's 1e-5 tolerance).
+// Stand-in for UnityEngine.Vector3: a 3D float vector.
 using System;
 
 namespace UnityEngine
@@ -30,22 +30,11 @@ namespace UnityEngine
 
         public static Vector3 down => new Vector3(0f, -1f, 0f);
 
-        public static Vector3 right => new Vector3(1f, 0f, 0f);
-
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
 
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-
-        public Vector3 normalized
-        {
-            get
-            {
-                float length = magnitude;
-                return length > 1E-05f ? this / length : zero;
-            }
-        }
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
@@ -55,17 +44,9 @@ namespace UnityEngine
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
 
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
-
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
-
-        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
 

@@ -19,9 +19,7 @@ namespace UnityEngine
         {
             None = 0,
             Merge = 1,
-            Intersect = 2,
-            Difference = 3,
-            Flip = 4
+            Difference = 3
         }
 
         public bool isTrigger
@@ -36,23 +34,11 @@ namespace UnityEngine
             set => _offset = value;
         }
 
-        public bool usedByEffector
-        {
-            get => _usedByEffector;
-            set => _usedByEffector = value;
-        }
+        public bool usedByEffector => _usedByEffector;
 
-        public CompositeOperation compositeOperation
-        {
-            get => _compositeOperation;
-            set => _compositeOperation = value;
-        }
+        public CompositeOperation compositeOperation => _compositeOperation;
 
-        public int compositeOrder
-        {
-            get => _compositeOrder;
-            set => _compositeOrder = value;
-        }
+        public int compositeOrder => _compositeOrder;
 
         public virtual bool compositeCapable => true;
 

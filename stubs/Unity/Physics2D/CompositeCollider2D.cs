@@ -17,21 +17,12 @@ namespace UnityEngine
 
         public enum GenerationType
         {
-            Synchronous = 0,
-            Manual = 1
+            Synchronous = 0
         }
 
-        public GeometryType geometryType
-        {
-            get => _geometryType;
-            set => _geometryType = value;
-        }
+        public GeometryType geometryType => _geometryType;
 
-        public GenerationType generationType
-        {
-            get => _generationType;
-            set => _generationType = value;
-        }
+        public GenerationType generationType => _generationType;
 
         public override bool compositeCapable => false;
 

@@ -14,7 +14,7 @@ namespace UnityEngine
             "EnemyDamage", "OneWayPlatform", "EnemyNoHit", "Explosive", "DamageableObject", "RoomExit"
         };
 
-        public int value { get; set; }
+        public int value { get; private set; }
 
         public static int NameToLayer(string layerName)
         {

@@ -40,17 +40,6 @@ namespace UnityEngine
             return 0;
         }
 
-        public static int OverlapCapsule(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, ContactFilter2D contactFilter, List<Collider2D> results)
-        {
-            results.Clear();
-            return 0;
-        }
-
-        public static int OverlapCircle(Vector2 point, float radius, ContactFilter2D contactFilter, Collider2D[] results)
-        {
-            return 0;
-        }
-
         public static int OverlapCircle(Vector2 point, float radius, ContactFilter2D contactFilter, List<Collider2D> results)
         {
             results.Clear();

@@ -5,10 +5,6 @@ namespace UnityEngine
     {
         [SerializeField] private bool _useOneWay = true;
 
-        public bool useOneWay
-        {
-            get => _useOneWay;
-            set => _useOneWay = value;
-        }
+        public bool useOneWay => _useOneWay;
     }
 }

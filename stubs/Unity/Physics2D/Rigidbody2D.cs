@@ -11,11 +11,7 @@ namespace UnityEngine
         [SerializeField] private RigidbodyConstraints2D _constraints;
         [SerializeField] private CollisionDetectionMode2D _collisionDetectionMode = CollisionDetectionMode2D.Discrete;
 
-        public RigidbodyType2D bodyType
-        {
-            get => _bodyType;
-            set => _bodyType = value;
-        }
+        public RigidbodyType2D bodyType => _bodyType;
 
         public bool simulated
         {
@@ -29,23 +25,11 @@ namespace UnityEngine
             set => _gravityScale = value;
         }
 
-        public float linearDamping
-        {
-            get => _linearDamping;
-            set => _linearDamping = value;
-        }
+        public float linearDamping => _linearDamping;
 
-        public RigidbodyConstraints2D constraints
-        {
-            get => _constraints;
-            set => _constraints = value;
-        }
+        public RigidbodyConstraints2D constraints => _constraints;
 
-        public CollisionDetectionMode2D collisionDetectionMode
-        {
-            get => _collisionDetectionMode;
-            set => _collisionDetectionMode = value;
-        }
+        public CollisionDetectionMode2D collisionDetectionMode => _collisionDetectionMode;
 
         public Vector2 linearVelocity { get; set; }
 

@@ -1,7 +1,6 @@
-// Stand-in for UnityEngine.SceneManagement.Scene: a handle to an open scene (path, name, whether it is
+// Stand-in for UnityEngine.SceneManagement.Scene: a handle to an open scene (path, whether it is
 // loaded, its root objects). Two loads of one path are two scenes.
 using System;
-using System.IO;
 
 namespace UnityEngine.SceneManagement
 {
@@ -16,11 +15,7 @@ namespace UnityEngine.SceneManagement
 
         public string path => EngineWorld.FindScene(handle)?.Path;
 
-        public string name => path == null ? null : Path.GetFileNameWithoutExtension(path);
-
         public bool isLoaded => EngineWorld.FindScene(handle)?.IsLoaded ?? false;
-
-        public int rootCount => EngineWorld.FindScene(handle)?.Roots.Count ?? 0;
 
         public bool IsValid()
         {

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.SceneManagement.SceneManager: the open scenes, the active one, and
 // LoadSceneAsync/UnloadSceneAsync carried out by the next frame (sceneLoaded after the new scene's
-// Awake/OnEnable; sceneUnloaded after its objects are destroyed). A loaded scene holds what the host
-// gave for its path (UnityEngine.StandIn.Engine.SetSceneContent), or nothing.
+// Awake/OnEnable; an unloaded scene's objects are destroyed). A loaded scene holds what the host gave
+// for its path (UnityEngine.StandIn.Engine.SetSceneContent), or nothing.
 using System;
 using System.Collections.Generic;
 
@@ -12,8 +12,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly List<Action> PendingOperations = new List<Action>();
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-
-        public static event Action<Scene> sceneUnloaded;
 
         public static event Action<Scene, Scene> activeSceneChanged;
 
@@ -113,22 +111,18 @@ namespace UnityEngine.SceneManagement
 
             data.IsLoaded = false;
             EngineWorld.Scenes.Remove(data);
-            var unloaded = new Scene(data.Handle);
             if (EngineWorld.ActiveSceneHandle == data.Handle)
             {
                 SceneData next = EngineWorld.Scenes.Find(other => other.IsLoaded);
                 EngineWorld.ActiveSceneHandle = next?.Handle ?? 0;
-                activeSceneChanged?.Invoke(unloaded, new Scene(EngineWorld.ActiveSceneHandle));
+                activeSceneChanged?.Invoke(new Scene(data.Handle), new Scene(EngineWorld.ActiveSceneHandle));
             }
-
-            sceneUnloaded?.Invoke(unloaded);
         }
 
         internal static void ResetEvents()
         {
             PendingOperations.Clear();
             sceneLoaded = null;
-            sceneUnloaded = null;
             activeSceneChanged = null;
         }
     }

@@ -5,10 +5,6 @@ namespace UnityEngine
     {
         [SerializeField] private Vector3 _cellSize = new Vector3(1f, 1f, 0f);
 
-        public Vector3 cellSize
-        {
-            get => _cellSize;
-            set => _cellSize = value;
-        }
+        public Vector3 cellSize => _cellSize;
     }
 }

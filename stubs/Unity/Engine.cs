@@ -15,7 +15,7 @@ namespace UnityEngine.StandIn
 {
     public static class Engine
     {
-        public const float DefaultFrameTime = 1f / 60f;
+        private const float FrameTime = 1f / 60f;
 
         private static readonly Dictionary<string, Action<Scene>> SceneContents = new Dictionary<string, Action<Scene>>();
 
@@ -93,10 +93,11 @@ namespace UnityEngine.StandIn
             throw new MissingFieldException(target.GetType().FullName, fieldName);
         }
 
-        public static void Frame(float deltaTime = DefaultFrameTime)
+        /// <summary>Runs one frame of 1/60 s.</summary>
+        public static void Frame()
         {
             SynchronizationContext.SetSynchronizationContext(Context);
-            Time.Advance(deltaTime);
+            Time.Advance(FrameTime);
             int nextFrameCount = Awaitable.NextFrame.Count;
 
             foreach (Action operation in SceneManager.PendingOperations.ToArray())
@@ -144,7 +145,7 @@ namespace UnityEngine.StandIn
         /// Runs frames until the condition holds; TimeoutException past maxFrames. Between frames with
         /// nothing queued on the main thread it waits up to 2 ms for work on other threads (file I/O).
         /// </summary>
-        public static void RunUntil(Func<bool> condition, int maxFrames = 1000, float deltaTime = DefaultFrameTime)
+        public static void RunUntil(Func<bool> condition, int maxFrames = 1000)
         {
             for (int frame = 0; !condition(); frame++)
             {
@@ -153,7 +154,7 @@ namespace UnityEngine.StandIn
                     throw new TimeoutException($"Условие не выполнилось за {maxFrames} кадров.");
                 }
 
-                Frame(deltaTime);
+                Frame();
                 if (!condition())
                 {
                     Context.WaitForPost(2);
@@ -162,15 +163,15 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Runs frames until the task ends, then returns its result (or throws its exception).</summary>
-        public static T Wait<T>(Task<T> task, int maxFrames = 1000)
+        public static T Wait<T>(Task<T> task)
         {
-            RunUntil(() => task.IsCompleted, maxFrames);
+            RunUntil(() => task.IsCompleted);
             return task.GetAwaiter().GetResult();
         }
 
-        public static void Wait(Task task, int maxFrames = 1000)
+        public static void Wait(Task task)
         {
-            RunUntil(() => task.IsCompleted, maxFrames);
+            RunUntil(() => task.IsCompleted);
             task.GetAwaiter().GetResult();
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.MonoBehaviour: a script component. The engine messages (Awake, OnEnable,
-// Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationFocus/Pause) are found by
-// name, as the engine does, and sent by EngineWorld and the frame loop in UnityEngine.StandIn.Engine.
+// Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy) are found by name, as the engine does,
+// and sent by EngineWorld and the frame loop in UnityEngine.StandIn.Engine.
 namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour

@@ -9,10 +9,7 @@ namespace Unity.Cinemachine
     {
         public enum Stage
         {
-            Body = 0,
-            Aim = 1,
-            Noise = 2,
-            Finalize = 3
+            Body = 0
         }
 
         public static readonly BrainEvent CameraUpdatedEvent = new BrainEvent();

@@ -42,17 +42,12 @@ namespace DG.Tweening
             return TweenRunner.Play(new Tweener(
                 duration,
                 () => startValue = getter(),
-                t => setter(LerpUnclamped(startValue, endValue, t))));
+                t => setter(Color.Lerp(startValue, endValue, t))));
         }
 
         public static Sequence Sequence()
         {
             return TweenRunner.Play(new Sequence());
-        }
-
-        internal static Color LerpUnclamped(Color a, Color b, float t)
-        {
-            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
     }
 
@@ -64,7 +59,7 @@ namespace DG.Tweening
             return TweenRunner.Play(new Tweener(
                 duration,
                 () => startValue = target.localScale,
-                t => target.localScale = startValue + (endValue - startValue) * t)).SetTarget(target);
+                t => target.localScale = startValue + (endValue - startValue) * t));
         }
 
         public static Tweener DOFade(this SpriteRenderer target, float endValue, float duration)
@@ -78,7 +73,7 @@ namespace DG.Tweening
                     Color color = target.color;
                     color.a = startValue + (endValue - startValue) * t;
                     target.color = color;
-                })).SetTarget(target);
+                }));
         }
     }
 

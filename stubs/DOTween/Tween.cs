@@ -16,8 +16,6 @@ namespace DG.Tweening
     public enum Ease
     {
         Linear = 1,
-        InSine = 2,
-        OutSine = 3,
         InOutSine = 4,
         OutQuad = 6,
         InCubic = 8,
@@ -27,7 +25,6 @@ namespace DG.Tweening
 
     public enum LoopType
     {
-        Restart = 0,
         Yoyo = 1
     }
 
@@ -37,7 +34,6 @@ namespace DG.Tweening
         internal int Loops = 1;
         internal LoopType LoopKind;
         internal TweenCallback Completed;
-        internal object Target;
         internal bool Active = true;
         internal bool InSequence;
         private bool _started;
@@ -63,10 +59,6 @@ namespace DG.Tweening
             if (reachedEnd || Duration <= 0f)
             {
                 progress = 1f;
-                if (LoopKind == LoopType.Yoyo && Loops > 0 && Loops % 2 == 0)
-                {
-                    progress = 0f;
-                }
             }
             else
             {
@@ -105,10 +97,6 @@ namespace DG.Tweening
             {
                 case Ease.Linear:
                     return t;
-                case Ease.InSine:
-                    return 1f - (float)Math.Cos(t * Math.PI / 2d);
-                case Ease.OutSine:
-                    return (float)Math.Sin(t * Math.PI / 2d);
                 case Ease.InOutSine:
                     return -((float)Math.Cos(Math.PI * t) - 1f) / 2f;
                 case Ease.InCubic:
@@ -205,14 +193,14 @@ namespace DG.Tweening
 
         public static T SetLoops<T>(this T tween, int loops, LoopType loopType) where T : Tween
         {
-            tween.Loops = loops == 0 ? 1 : loops;
+            tween.Loops = loops;
             tween.LoopKind = loopType;
             return tween;
         }
 
+        /// <summary>Nothing here looks tweens up by their target, so it is not kept.</summary>
         public static T SetTarget<T>(this T tween, object target) where T : Tween
         {
-            tween.Target = target;
             return tween;
         }
 

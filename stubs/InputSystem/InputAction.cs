@@ -28,28 +28,21 @@ namespace UnityEngine.InputSystem
 
         public InputActionMap actionMap { get; internal set; }
 
-        public bool enabled { get; private set; }
-
         public IReadOnlyList<InputBinding> bindings => _bindings;
 
         internal static IReadOnlyList<InputAction> EnabledActions => Enabled;
 
         public void Enable()
         {
-            if (!enabled)
+            if (!Enabled.Contains(this))
             {
-                enabled = true;
                 Enabled.Add(this);
             }
         }
 
         public void Disable()
         {
-            if (enabled)
-            {
-                enabled = false;
-                Enabled.Remove(this);
-            }
+            Enabled.Remove(this);
         }
 
         public int GetBindingIndexForControl(InputControl control)
@@ -65,9 +58,9 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        internal void Fire(InputActionPhase phase, object value, InputControl control)
+        internal void Fire(InputActionPhase phase, object value)
         {
-            var context = new CallbackContext(phase, value, control);
+            var context = new CallbackContext(phase, value);
             switch (phase)
             {
                 case InputActionPhase.Started:
@@ -84,24 +77,23 @@ namespace UnityEngine.InputSystem
 
         public readonly struct CallbackContext
         {
+            private readonly InputActionPhase _phase;
             private readonly object _value;
 
-            internal CallbackContext(InputActionPhase phase, object value, InputControl control)
+            internal CallbackContext(InputActionPhase phase, object value)
             {
-                this.phase = phase;
+                _phase = phase;
                 _value = value;
-                this.control = control;
             }
 
-            public InputActionPhase phase { get; }
+            public bool started => _phase == InputActionPhase.Started;
 
-            public bool started => phase == InputActionPhase.Started;
+            public bool performed => _phase == InputActionPhase.Performed;
 
-            public bool performed => phase == InputActionPhase.Performed;
+            public bool canceled => _phase == InputActionPhase.Canceled;
 
-            public bool canceled => phase == InputActionPhase.Canceled;
-
-            public InputControl control { get; }
+            /// <summary>No device is polled, so no control fired the action.</summary>
+            public InputControl control => null;
 
             public TValue ReadValue<TValue>() where TValue : struct
             {
@@ -112,8 +104,6 @@ namespace UnityEngine.InputSystem
 
     public enum InputActionPhase
     {
-        Disabled,
-        Waiting,
         Started,
         Performed,
         Canceled

@@ -21,11 +21,8 @@ namespace UnityEngine.InputSystem
 
         public IReadOnlyList<InputAction> actions => _actions;
 
-        public bool enabled { get; private set; }
-
         public void Enable()
         {
-            enabled = true;
             foreach (InputAction action in _actions)
             {
                 action.Enable();
@@ -34,7 +31,6 @@ namespace UnityEngine.InputSystem
 
         public void Disable()
         {
-            enabled = false;
             foreach (InputAction action in _actions)
             {
                 action.Disable();

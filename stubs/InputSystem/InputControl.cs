@@ -1,4 +1,5 @@
-// Stand-in for the Input System's controls: a control with a path, a button that is pressed or not, and a 2D vector control.
+// Stand-in for the Input System's controls: a control with a path, a button (never pressed: no device is
+// polled), and a 2D vector control that reads zero.
 namespace UnityEngine.InputSystem
 {
     public class InputControl
@@ -21,20 +22,16 @@ namespace UnityEngine.InputSystem.Controls
         {
         }
 
-        public bool isPressed { get; internal set; }
+        public bool isPressed { get; }
     }
 
     public sealed class Vector2Control : InputControl
     {
-        private Vector2 _value;
-
         public Vector2Control(string path)
             : base(path)
         {
         }
 
-        public Vector2 ReadValue() => _value;
-
-        internal void SetValue(Vector2 value) => _value = value;
+        public Vector2 ReadValue() => Vector2.zero;
     }
 }

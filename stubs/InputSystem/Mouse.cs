@@ -1,4 +1,4 @@
-// Stand-in for the Input System's Mouse: one mouse whose pointer position the host sets through InputDriver.
+// Stand-in for the Input System's Mouse: one mouse whose pointer stays at the screen's origin (no device is polled).
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem

@@ -7,7 +7,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public enum AsyncOperationStatus
     {
-        None = 0,
         Succeeded = 1,
         Failed = 2
     }
@@ -20,7 +19,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             Result = result;
         }
 
-        public bool IsDone => Status != AsyncOperationStatus.None;
+        public bool IsDone => true;
 
         public AsyncOperationStatus Status { get; }
 

@@ -13,9 +13,7 @@ namespace TMPro
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
-        Ellipsis = 1,
-        Truncate = 3
+        Overflow = 0
     }
 
     [System.Serializable]

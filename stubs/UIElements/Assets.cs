@@ -54,14 +54,12 @@ namespace UnityEngine.UIElements
 
     public enum FillRule
     {
-        NonZero = 0,
-        OddEven = 1
+        NonZero = 0
     }
 
     public enum ArcDirection
     {
-        Clockwise = 0,
-        CounterClockwise = 1
+        Clockwise = 0
     }
 
     public sealed class MeshGenerationContext
@@ -94,16 +92,10 @@ namespace UnityEngine.UIElements
         }
     }
 
+    /// <summary>Painter2D draws nothing, so an angle keeps no value.</summary>
     public struct Angle
     {
-        public Angle(float value)
-        {
-            this.value = value;
-        }
-
-        public float value { get; set; }
-
-        public static Angle Degrees(float value) => new Angle(value);
+        public static Angle Degrees(float value) => default;
     }
 }
 

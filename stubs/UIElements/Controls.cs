@@ -64,7 +64,7 @@ namespace UnityEngine.UIElements
                 SetValueWithoutNotify(value);
                 if (!Equals(previous, _value))
                 {
-                    SendEvent(ChangeEvent<TValueType>.GetPooled(previous, _value));
+                    SendEvent(ChangeEvent<TValueType>.GetPooled());
                 }
             }
         }

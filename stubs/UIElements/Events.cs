@@ -17,19 +17,12 @@ namespace UnityEngine.UIElements
 
     public enum MouseButton
     {
-        LeftMouse = 0,
-        RightMouse = 1,
-        MiddleMouse = 2
+        LeftMouse = 0
     }
 
-    public interface IEventHandler
+    public abstract class EventBase
     {
-        void SendEvent(EventBase e);
-    }
-
-    public abstract class EventBase : IDisposable
-    {
-        public IEventHandler target { get; set; }
+        public CallbackEventHandler target { get; set; }
 
         public bool bubbles { get; protected set; } = true;
 
@@ -42,10 +35,6 @@ namespace UnityEngine.UIElements
         public void StopPropagation()
         {
             isPropagationStopped = true;
-        }
-
-        public void Dispose()
-        {
         }
     }
 
@@ -65,11 +54,10 @@ namespace UnityEngine.UIElements
 
         internal override bool NeedsEnabledTarget => true;
 
-        public static T GetPooled(int pointerId, int button = 0)
+        public static T GetPooled(int pointerId)
         {
             T evt = GetPooled();
             evt.pointerId = pointerId;
-            evt.button = button;
             return evt;
         }
     }
@@ -122,20 +110,9 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
-
-        public T newValue { get; private set; }
-
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
-        {
-            ChangeEvent<T> evt = GetPooled();
-            evt.previousValue = previousValue;
-            evt.newValue = newValue;
-            return evt;
-        }
     }
 
-    public abstract class CallbackEventHandler : IEventHandler
+    public abstract class CallbackEventHandler
     {
         private readonly List<(Type Type, Delegate Callback, Action<EventBase> Invoke, TrickleDown Phase)> _callbacks =
             new List<(Type, Delegate, Action<EventBase>, TrickleDown)>();
@@ -160,7 +137,7 @@ namespace UnityEngine.UIElements
         public void SendEvent(EventBase e)
         {
             e.target ??= this;
-            var target = (CallbackEventHandler)e.target;
+            CallbackEventHandler target = e.target;
             if (!target.CanReceive(e))
             {
                 return;
@@ -221,11 +198,11 @@ namespace UnityEngine.UIElements
     /// <summary>Pointer capture by pointer id: the capturing element is only recorded (no pointer routing here).</summary>
     public static class PointerCaptureHelper
     {
-        private static readonly Dictionary<int, IEventHandler> Captures = new Dictionary<int, IEventHandler>();
+        private static readonly Dictionary<int, CallbackEventHandler> Captures = new Dictionary<int, CallbackEventHandler>();
 
-        public static void CapturePointer(this IEventHandler handler, int pointerId)
+        public static void CapturePointer(this CallbackEventHandler handler, int pointerId)
         {
-            if (Captures.TryGetValue(pointerId, out IEventHandler previous) && previous != handler)
+            if (Captures.TryGetValue(pointerId, out CallbackEventHandler previous) && previous != handler)
             {
                 ReleasePointer(previous, pointerId);
             }
@@ -233,12 +210,12 @@ namespace UnityEngine.UIElements
             Captures[pointerId] = handler;
         }
 
-        public static bool HasPointerCapture(this IEventHandler handler, int pointerId)
+        public static bool HasPointerCapture(this CallbackEventHandler handler, int pointerId)
         {
-            return Captures.TryGetValue(pointerId, out IEventHandler captured) && captured == handler;
+            return Captures.TryGetValue(pointerId, out CallbackEventHandler captured) && captured == handler;
         }
 
-        public static void ReleasePointer(this IEventHandler handler, int pointerId)
+        public static void ReleasePointer(this CallbackEventHandler handler, int pointerId)
         {
             if (!HasPointerCapture(handler, pointerId))
             {

@@ -1,7 +1,7 @@
 // Stand-in for a UI Toolkit panel (IPanel) and RuntimePanelUtils: the panel owns the root of the tree
 // a PanelRenderer shows, runs the scheduled items of its elements on update, and maps screen points
 // (origin bottom-left) to panel points (origin top-left) at a scale of one.
-using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.UIElements
 {
@@ -22,27 +22,16 @@ namespace UnityEngine.UIElements
 
         public void Update()
         {
-            var items = new List<ScheduledItem>();
-            Collect(visualTree, items);
+            ScheduledItem[] items = visualTree.Query<VisualElement>().ToList()
+                .Where(element => element.Scheduler != null)
+                .SelectMany(element => element.Scheduler.Items)
+                .ToArray();
             foreach (ScheduledItem item in items)
             {
                 if (item.element.panel == this)
                 {
                     item.Tick();
                 }
-            }
-        }
-
-        private static void Collect(VisualElement element, List<ScheduledItem> items)
-        {
-            if (element.Scheduler != null)
-            {
-                items.AddRange(element.Scheduler.Items);
-            }
-
-            foreach (VisualElement child in element.ChildList.ToArray())
-            {
-                Collect(child, items);
             }
         }
     }

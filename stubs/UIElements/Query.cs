@@ -1,19 +1,19 @@
 // Stand-in for UI Toolkit queries: Q and Query find the element itself and its descendants, in tree
-// order, by type, name and class.
+// order, by type and name.
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
     public static class UQueryExtensions
     {
-        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        public static T Q<T>(this VisualElement e, string name = null) where T : VisualElement
         {
-            return e.Query<T>(name, className).First();
+            return e.Query<T>(name).First();
         }
 
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null) where T : VisualElement
         {
-            return new UQueryBuilder<T>(e, name, className);
+            return new UQueryBuilder<T>(e, name);
         }
     }
 
@@ -21,13 +21,11 @@ namespace UnityEngine.UIElements
     {
         private readonly VisualElement _root;
         private readonly string _name;
-        private readonly string _className;
 
-        public UQueryBuilder(VisualElement root, string name, string className)
+        public UQueryBuilder(VisualElement root, string name)
         {
             _root = root;
             _name = name;
-            _className = className;
         }
 
         public T First()
@@ -45,9 +43,7 @@ namespace UnityEngine.UIElements
 
         private void Collect(VisualElement element, List<T> result)
         {
-            if (element is T match &&
-                (_name == null || element.name == _name) &&
-                (_className == null || element.ClassListContains(_className)))
+            if (element is T match && (_name == null || element.name == _name))
             {
                 result.Add(match);
             }

@@ -1,6 +1,6 @@
 // Stand-in for the UI Toolkit style types: the inline style (IStyle) whose values are kept as data, the
-// resolved style read back from it (no style sheets are applied, no layout runs), and the style value
-// types the views assign (StyleEnum, StyleFloat, StyleLength, StyleBackground, StyleScale,
+// resolved style read back from it, else from the style sheets' display and -unity-material (no layout
+// runs), and the style value types the views assign (StyleEnum, StyleFloat, StyleLength, StyleBackground, StyleScale,
 // StyleMaterialDefinition and their keywords).
 using System;
 using System.Collections.Generic;
@@ -10,10 +10,7 @@ namespace UnityEngine.UIElements
     public enum StyleKeyword
     {
         Undefined = 0,
-        Null = 1,
-        Auto = 2,
-        None = 3,
-        Initial = 4
+        Null = 1
     }
 
     public enum DisplayStyle
@@ -69,7 +66,7 @@ namespace UnityEngine.UIElements
         public static Background FromSprite(Sprite sprite) => new Background { sprite = sprite };
     }
 
-    public struct MaterialDefinition : IEquatable<MaterialDefinition>
+    public struct MaterialDefinition
     {
         public Material material { get; set; }
 
@@ -77,17 +74,11 @@ namespace UnityEngine.UIElements
 
         public bool IsEmpty() => material == null;
 
-        public bool Equals(MaterialDefinition other) => material == other.material;
-
-        public override bool Equals(object obj) => obj is MaterialDefinition other && Equals(other);
-
-        public override int GetHashCode() => material == null ? 0 : material.GetHashCode();
-
         public static implicit operator MaterialDefinition(Material material) => FromMaterial(material);
 
-        public static bool operator ==(MaterialDefinition left, MaterialDefinition right) => left.Equals(right);
+        public static bool operator ==(MaterialDefinition left, MaterialDefinition right) => left.material == right.material;
 
-        public static bool operator !=(MaterialDefinition left, MaterialDefinition right) => !left.Equals(right);
+        public static bool operator !=(MaterialDefinition left, MaterialDefinition right) => !(left == right);
     }
 
     public struct StyleEnum<T> where T : struct, Enum
@@ -155,8 +146,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleLength(float value) => new StyleLength(new Length(value));
-
-        public static implicit operator StyleLength(Length value) => new StyleLength(value);
 
         public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
     }
@@ -274,8 +263,6 @@ namespace UnityEngine.UIElements
 
         Visibility visibility { get; }
 
-        float opacity { get; }
-
         float width { get; }
 
         float height { get; }
@@ -300,8 +287,6 @@ namespace UnityEngine.UIElements
             : SheetValue("display") as string == "none" ? DisplayStyle.None : DisplayStyle.Flex;
 
         public Visibility visibility => _owner.style.visibility.keyword == StyleKeyword.Undefined ? _owner.style.visibility.value : Visibility.Visible;
-
-        public float opacity => _owner.style.opacity.keyword == StyleKeyword.Undefined ? _owner.style.opacity.value : 1f;
 
         public float width => Pixels(_owner.style.width);
 
@@ -343,7 +328,6 @@ namespace UnityEngine
 {
     public enum ScaleMode
     {
-        StretchToFill = 0,
         ScaleAndCrop = 1,
         ScaleToFit = 2
     }

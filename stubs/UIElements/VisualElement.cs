@@ -81,67 +81,25 @@ namespace UnityEngine.UIElements
 
         public void Add(VisualElement child)
         {
-            Insert(_children.Count, child);
-        }
-
-        public void Insert(int index, VisualElement child)
-        {
-            if (child == null)
-            {
-                throw new ArgumentNullException(nameof(child));
-            }
-
-            if (child.parent == this)
-            {
-                int current = _children.IndexOf(child);
-                _children.RemoveAt(current);
-                if (current < index)
-                {
-                    index--;
-                }
-            }
-            else
-            {
-                child.RemoveFromHierarchy();
-            }
-
-            _children.Insert(index, child);
+            child.RemoveFromHierarchy();
+            _children.Add(child);
             child.parent = this;
-        }
-
-        public void Remove(VisualElement child)
-        {
-            if (child == null || child.parent != this)
-            {
-                throw new ArgumentException("The element is not a child of this element.", nameof(child));
-            }
-
-            RemoveAt(_children.IndexOf(child));
-        }
-
-        public void RemoveAt(int index)
-        {
-            VisualElement child = _children[index];
-            _children.RemoveAt(index);
-            child.parent = null;
         }
 
         public void Clear()
         {
-            while (_children.Count > 0)
+            foreach (VisualElement child in _children)
             {
-                RemoveAt(_children.Count - 1);
+                child.parent = null;
             }
+
+            _children.Clear();
         }
 
         public void RemoveFromHierarchy()
         {
-            parent?.Remove(this);
-        }
-
-        public int IndexOf(VisualElement element)
-        {
-            return _children.IndexOf(element);
+            parent?._children.Remove(this);
+            parent = null;
         }
 
         public IEnumerable<VisualElement> Children()
@@ -151,10 +109,7 @@ namespace UnityEngine.UIElements
 
         public void BringToFront()
         {
-            if (parent != null)
-            {
-                parent.Insert(parent._children.Count, this);
-            }
+            parent?.Add(this);
         }
 
         public void AddToClassList(string className)

@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.UIElements.VisualTreeAsset: a UXML document. CloneTree builds its elements
 // under a target: each tag becomes the element type of that name (UI Toolkit's own, or a
-// [UxmlElement] class named by the tag's XML namespace and name), with its name, class and text
-// attributes (and a slider's low-value and high-value); a Style tag adds its .uss file to the
-// element it stands in (the target, at the top), and Template tags are skipped. UnityEngine.StandIn.Uxml.Load reads a .uxml file
-// into an asset, as the editor's importer would.
+// [UxmlElement] class named by the tag's XML namespace and name), with its name attribute (and a
+// slider's low-value and high-value); a Style tag adds its .uss file to the element it stands in (the
+// target, at the top). UnityEngine.StandIn.Uxml.Load reads a .uxml file into an asset, as the
+// editor's importer would.
 using System;
 using System.Linq;
 using System.Xml.Linq;
@@ -18,11 +18,6 @@ namespace UnityEngine.UIElements
 
         public void CloneTree(VisualElement target)
         {
-            if (target == null)
-            {
-                throw new ArgumentNullException(nameof(target));
-            }
-
             foreach (XElement child in Document.Elements())
             {
                 AddElement(target, child);
@@ -31,35 +26,14 @@ namespace UnityEngine.UIElements
 
         private void AddElement(VisualElement parent, XElement node)
         {
-            string tag = node.Name.LocalName;
-            if (tag == "Style")
+            if (node.Name.LocalName == "Style")
             {
                 parent.styleSheets.Add(StandIn.Uss.Load(System.IO.Path.Combine(SourceDirectory, (string)node.Attribute("src"))));
                 return;
             }
 
-            if (tag == "Template")
-            {
-                return;
-            }
-
             VisualElement element = (VisualElement)Activator.CreateInstance(ResolveType(node.Name));
             element.name = (string)node.Attribute("name") ?? string.Empty;
-            string classes = (string)node.Attribute("class");
-            if (classes != null)
-            {
-                foreach (string className in classes.Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                {
-                    element.AddToClassList(className);
-                }
-            }
-
-            string text = (string)node.Attribute("text");
-            if (text != null && element is TextElement textElement)
-            {
-                textElement.text = text;
-            }
-
             if (element is Slider slider)
             {
                 slider.lowValue = ReadFloat(node, "low-value", slider.lowValue);

@@ -6,9 +6,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public enum LightType
         {
-            Parametric = 0,
-            Freeform = 1,
-            Sprite = 2,
             Point = 3,
             Global = 4
         }
@@ -32,6 +29,6 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class Vignette : VolumeComponent
     {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
+        public ClampedFloatParameter intensity = new ClampedFloatParameter();
     }
 }

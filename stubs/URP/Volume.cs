@@ -1,5 +1,6 @@
 // Stand-in for the render pipeline's post-processing volumes (UnityEngine.Rendering.Volume,
-// VolumeProfile, VolumeComponent, ClampedFloatParameter): settings kept, no image is processed.
+// VolumeProfile, VolumeComponent, ClampedFloatParameter with its override state): settings kept, no
+// image is processed.
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -47,14 +48,6 @@ namespace UnityEngine.Rendering
 
     public class ClampedFloatParameter
     {
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
-        {
-            this.value = value;
-            this.overrideState = overrideState;
-        }
-
-        public float value { get; set; }
-
         public bool overrideState { get; set; }
     }
 }

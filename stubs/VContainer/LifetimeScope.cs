@@ -12,14 +12,9 @@ namespace VContainer.Unity
     {
         private static readonly List<LifetimeScope> ParentStack = new List<LifetimeScope>();
 
-        [SerializeField]
-        public bool autoRun = true;
-
         private ScopedContainer _container;
 
         public IObjectResolver Container => _container;
-
-        public LifetimeScope Parent { get; private set; }
 
         /// <summary>Scopes built until the returned scope is disposed take this one as their parent.</summary>
         public static ParentOverrideScope EnqueueParent(LifetimeScope parent)
@@ -34,10 +29,7 @@ namespace VContainer.Unity
 
         protected virtual void Awake()
         {
-            if (autoRun)
-            {
-                Build();
-            }
+            Build();
         }
 
         protected virtual void OnDestroy()
@@ -51,15 +43,15 @@ namespace VContainer.Unity
 
         public void Build()
         {
-            Parent = ParentStack.Count > 0 ? ParentStack[ParentStack.Count - 1] : null;
-            if (Parent != null && Parent._container == null)
+            LifetimeScope parent = ParentStack.Count > 0 ? ParentStack[ParentStack.Count - 1] : null;
+            if (parent != null && parent._container == null)
             {
-                throw new VContainerException(Parent.GetType(), $"Parent scope is not built: {Parent.name}");
+                throw new VContainerException(parent.GetType(), $"The parent scope {parent.name} has no container yet.");
             }
 
             var builder = new ContainerBuilder();
             Configure(builder);
-            ScopedContainer container = builder.Build(Parent?._container);
+            ScopedContainer container = builder.Build(parent?._container);
             EntryPointDispatcher.Dispatch(container);
             _container = container;
         }

@@ -134,7 +134,7 @@ namespace VContainer
         }
     }
 
-    /// <summary>Collects registrations; Build makes a root container (LifetimeScope builds scoped ones).</summary>
+    /// <summary>Collects registrations; LifetimeScope builds its container from them.</summary>
     public sealed class ContainerBuilder : IContainerBuilder
     {
         internal readonly List<RegistrationBuilder> Registrations = new List<RegistrationBuilder>();
@@ -149,11 +149,6 @@ namespace VContainer
         public void RegisterBuildCallback(Action<IObjectResolver> callback)
         {
             BuildCallbacks.Add(callback);
-        }
-
-        public IObjectResolver Build()
-        {
-            return Build(null);
         }
 
         internal ScopedContainer Build(ScopedContainer parent)

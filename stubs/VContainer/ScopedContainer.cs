@@ -73,7 +73,7 @@ namespace VContainer
                 }
             }
 
-            throw new VContainerException(type, $"No such registration of type: {type}");
+            throw new VContainerException(type, $"Nothing is registered as {type}.");
         }
 
         /// <summary>Every registration of the type in this scope only, in registration order.</summary>
@@ -124,7 +124,7 @@ namespace VContainer
 
             if (registration.IsResolving)
             {
-                throw new VContainerException(source.ImplementationType, $"Circular dependency detected! type: {source.ImplementationType}");
+                throw new VContainerException(source.ImplementationType, $"{source.ImplementationType} depends on itself.");
             }
 
             registration.IsResolving = true;
@@ -154,7 +154,7 @@ namespace VContainer
                 .FirstOrDefault();
             if (constructor == null)
             {
-                throw new VContainerException(type, $"Type does not found injectable constructor, type: {type}");
+                throw new VContainerException(type, $"{type} has no public constructor.");
             }
 
             ParameterInfo[] parameters = constructor.GetParameters();
@@ -169,7 +169,7 @@ namespace VContainer
                 {
                     throw new VContainerException(
                         parameters[index].ParameterType,
-                        $"Failed to resolve {type} : {exception.Message}");
+                        $"{type} cannot be made: {exception.Message}");
                 }
             }
 

@@ -1,7 +1,7 @@
 // Stand-in for the UI Toolkit style types: the inline style (IStyle) whose values are kept as data, the
 // resolved style read back from it, else from the style sheets' display and -unity-material (no layout
-// runs), and the style value types the views assign (StyleEnum, StyleFloat, StyleLength, StyleBackground, StyleScale,
-// StyleMaterialDefinition and their keywords).
+// runs), and the style value types the views assign (StyleEnum, StyleFloat, StyleLength,
+// StyleBackground, StyleScale, StyleMaterialDefinition; StyleKeyword.Null marks a value unset).
 using System;
 using System.Collections.Generic;
 
@@ -100,8 +100,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleEnum<T>(T value) => new StyleEnum<T>(value);
-
-        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T>(keyword);
     }
 
     public struct StyleFloat
@@ -109,22 +107,11 @@ namespace UnityEngine.UIElements
         public StyleFloat(float value)
         {
             this.value = value;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleFloat(StyleKeyword keyword)
-        {
-            value = 0f;
-            this.keyword = keyword;
         }
 
         public float value { get; set; }
 
-        public StyleKeyword keyword { get; set; }
-
         public static implicit operator StyleFloat(float value) => new StyleFloat(value);
-
-        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat(keyword);
     }
 
     public struct StyleLength
@@ -146,8 +133,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleLength(float value) => new StyleLength(new Length(value));
-
-        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
     }
 
     public struct StyleBackground
@@ -155,20 +140,9 @@ namespace UnityEngine.UIElements
         public StyleBackground(Sprite sprite)
         {
             value = Background.FromSprite(sprite);
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleBackground(StyleKeyword keyword)
-        {
-            value = default;
-            this.keyword = keyword;
         }
 
         public Background value { get; set; }
-
-        public StyleKeyword keyword { get; set; }
-
-        public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground(keyword);
     }
 
     public struct StyleScale
@@ -176,22 +150,11 @@ namespace UnityEngine.UIElements
         public StyleScale(Scale value)
         {
             this.value = value;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleScale(StyleKeyword keyword)
-        {
-            value = new Scale(Vector3.one);
-            this.keyword = keyword;
         }
 
         public Scale value { get; set; }
 
-        public StyleKeyword keyword { get; set; }
-
         public static implicit operator StyleScale(Scale value) => new StyleScale(value);
-
-        public static implicit operator StyleScale(StyleKeyword keyword) => new StyleScale(keyword);
     }
 
     public struct StyleMaterialDefinition
@@ -211,8 +174,6 @@ namespace UnityEngine.UIElements
         public MaterialDefinition value { get; set; }
 
         public StyleKeyword keyword { get; set; }
-
-        public static implicit operator StyleMaterialDefinition(StyleKeyword keyword) => new StyleMaterialDefinition(keyword);
     }
 
     public interface IStyle
@@ -238,23 +199,23 @@ namespace UnityEngine.UIElements
 
     internal sealed class InlineStyle : IStyle
     {
-        public StyleEnum<DisplayStyle> display { get; set; } = StyleKeyword.Null;
+        public StyleEnum<DisplayStyle> display { get; set; } = new StyleEnum<DisplayStyle>(StyleKeyword.Null);
 
-        public StyleEnum<Visibility> visibility { get; set; } = StyleKeyword.Null;
+        public StyleEnum<Visibility> visibility { get; set; } = new StyleEnum<Visibility>(StyleKeyword.Null);
 
-        public StyleFloat opacity { get; set; } = StyleKeyword.Null;
+        public StyleFloat opacity { get; set; }
 
-        public StyleLength width { get; set; } = StyleKeyword.Null;
+        public StyleLength width { get; set; } = new StyleLength(StyleKeyword.Null);
 
-        public StyleLength left { get; set; } = StyleKeyword.Null;
+        public StyleLength left { get; set; } = new StyleLength(StyleKeyword.Null);
 
-        public StyleLength top { get; set; } = StyleKeyword.Null;
+        public StyleLength top { get; set; } = new StyleLength(StyleKeyword.Null);
 
-        public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
+        public StyleBackground backgroundImage { get; set; }
 
-        public StyleScale scale { get; set; } = StyleKeyword.Null;
+        public StyleScale scale { get; set; }
 
-        public StyleMaterialDefinition unityMaterial { get; set; } = StyleKeyword.Null;
+        public StyleMaterialDefinition unityMaterial { get; set; } = new StyleMaterialDefinition(StyleKeyword.Null);
     }
 
     public interface IResolvedStyle

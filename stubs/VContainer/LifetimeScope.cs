@@ -46,7 +46,7 @@ namespace VContainer.Unity
             LifetimeScope parent = ParentStack.Count > 0 ? ParentStack[ParentStack.Count - 1] : null;
             if (parent != null && parent._container == null)
             {
-                throw new VContainerException(parent.GetType(), $"The parent scope {parent.name} has no container yet.");
+                throw new VContainerException($"The parent scope {parent.name} has no container yet.");
             }
 
             var builder = new ContainerBuilder();

@@ -15,13 +15,10 @@ namespace VContainer
 
     public sealed class VContainerException : Exception
     {
-        public VContainerException(Type invalidType, string message)
+        public VContainerException(string message)
             : base(message)
         {
-            InvalidType = invalidType;
         }
-
-        public Type InvalidType { get; }
     }
 
     public interface IObjectResolver : IDisposable

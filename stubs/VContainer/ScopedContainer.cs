@@ -1,8 +1,8 @@
 // Stand-in for VContainer's container (its ScopedContainer): resolves by constructor injection (the
 // public constructor with the most parameters), makes one instance per registration in the scope that
-// registered it, looks in the parent scopes for what its own scope lacks, injects IEnumerable<T>/
-// IReadOnlyList<T> as every registration of T in the nearest scope that has one, and disposes the
-// IDisposable instances it made, last made first, with the scope.
+// registered it, looks in the parent scopes for what its own scope lacks, injects IEnumerable<T> as
+// every registration of T in the nearest scope that has one, and disposes the IDisposable instances
+// it made, last made first, with the scope.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,7 +73,7 @@ namespace VContainer
                 }
             }
 
-            throw new VContainerException(type, $"Nothing is registered as {type}.");
+            throw new VContainerException($"Nothing is registered as {type}.");
         }
 
         /// <summary>Every registration of the type in this scope only, in registration order.</summary>
@@ -124,7 +124,7 @@ namespace VContainer
 
             if (registration.IsResolving)
             {
-                throw new VContainerException(source.ImplementationType, $"{source.ImplementationType} depends on itself.");
+                throw new VContainerException($"{source.ImplementationType} depends on itself.");
             }
 
             registration.IsResolving = true;
@@ -154,24 +154,10 @@ namespace VContainer
                 .FirstOrDefault();
             if (constructor == null)
             {
-                throw new VContainerException(type, $"{type} has no public constructor.");
+                throw new VContainerException($"{type} has no public constructor.");
             }
 
-            ParameterInfo[] parameters = constructor.GetParameters();
-            var arguments = new object[parameters.Length];
-            for (int index = 0; index < parameters.Length; index++)
-            {
-                try
-                {
-                    arguments[index] = Resolve(parameters[index].ParameterType);
-                }
-                catch (VContainerException exception) when (exception.InvalidType == parameters[index].ParameterType)
-                {
-                    throw new VContainerException(
-                        parameters[index].ParameterType,
-                        $"{type} cannot be made: {exception.Message}");
-                }
-            }
+            object[] arguments = constructor.GetParameters().Select(parameter => Resolve(parameter.ParameterType)).ToArray();
 
             try
             {
@@ -192,9 +178,7 @@ namespace VContainer
             }
 
             Type definition = type.GetGenericTypeDefinition();
-            return definition == typeof(IEnumerable<>) || definition == typeof(IReadOnlyList<>)
-                ? type.GetGenericArguments()[0]
-                : null;
+            return definition == typeof(IEnumerable<>) ? type.GetGenericArguments()[0] : null;
         }
     }
 }

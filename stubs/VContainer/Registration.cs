@@ -15,13 +15,10 @@ namespace VContainer
 
     public sealed class VContainerException : Exception
     {
-        public VContainerException(Type invalidType, string message)
+        public VContainerException(string message)
             : base(message)
         {
-            InvalidType = invalidType;
         }
-
-        public Type InvalidType { get; }
     }
 
     public interface IObjectResolver : IDisposable
@@ -134,7 +131,7 @@ namespace VContainer
         }
     }
 
-    /// <summary>Collects registrations; Build makes a root container (LifetimeScope builds scoped ones).</summary>
+    /// <summary>Collects registrations; LifetimeScope builds its container from them.</summary>
     public sealed class ContainerBuilder : IContainerBuilder
     {
         internal readonly List<RegistrationBuilder> Registrations = new List<RegistrationBuilder>();
@@ -149,11 +146,6 @@ namespace VContainer
         public void RegisterBuildCallback(Action<IObjectResolver> callback)
         {
             BuildCallbacks.Add(callback);
-        }
-
-        public IObjectResolver Build()
-        {
-            return Build(null);
         }
 
         internal ScopedContainer Build(ScopedContainer parent)

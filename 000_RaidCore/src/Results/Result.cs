@@ -4,7 +4,7 @@ namespace Raid.Core.Results
 {
     /// <summary>
     /// Outcome of an operation: either a value or an error, never both.
-    /// default(Result) is neither and reads as an uninitialized failure.
+    /// default(Result) is neither: IsSuccess and IsFailure are both false.
     /// </summary>
     public readonly struct Result<TValue, TError>
     {
@@ -18,8 +18,6 @@ namespace Raid.Core.Results
             _error = error;
             _state = state;
         }
-
-        public bool IsInitialized => _state != 0;
 
         public bool IsSuccess => _state == 1;
 
@@ -56,7 +54,5 @@ namespace Raid.Core.Results
         public static Result<TValue, TError> Success(TValue value) => new Result<TValue, TError>(value, default, 1);
 
         public static Result<TValue, TError> Failure(TError error) => new Result<TValue, TError>(default, error, 2);
-
-        public override string ToString() => IsSuccess ? $"Success({_value})" : IsFailure ? $"Failure({_error})" : "Uninitialized";
     }
 }

@@ -22,11 +22,5 @@ namespace Raid.Core.Space
         public override bool Equals(object obj) => obj is WorldOffset2D other && Equals(other);
 
         public override int GetHashCode() => HashCode.Combine(X, Y);
-
-        public override string ToString() => $"({X}, {Y})";
-
-        public static bool operator ==(WorldOffset2D left, WorldOffset2D right) => left.Equals(right);
-
-        public static bool operator !=(WorldOffset2D left, WorldOffset2D right) => !left.Equals(right);
     }
 }

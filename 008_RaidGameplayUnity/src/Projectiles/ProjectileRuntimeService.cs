@@ -296,7 +296,7 @@ namespace Raid.Gameplay.Unity.Projectiles
             EnsurePositiveFinite(boxWidth, nameof(boxWidth));
             EnsurePositiveFinite(boxHeight, nameof(boxHeight));
 
-            // Faction None is rejected outright instead of matching nothing.
+            // Faction Neutral is rejected outright instead of matching nothing.
             if (interceptorFaction == CreatureFaction.Neutral)
             {
                 throw new ArgumentOutOfRangeException(

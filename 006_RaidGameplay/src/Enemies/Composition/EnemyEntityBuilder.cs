@@ -42,7 +42,11 @@ public abstract class EnemyEntityBuilder
             case EnemyThrowerSimulationDefinition thrower:
                 return new ThrowerEnemyEntityBuilder(definition, thrower);
             case EnemyBomberSimulationDefinition bomber:
-                return new BomberEnemyEntityBuilder(definition, bomber);
+                // Bomber throws its bomb like a thrower; the runtime applies the explosion and
+                // shards from the bomber weapon definition.
+                return new ThrowerEnemyEntityBuilder(
+                    definition,
+                    new EnemyThrowerSimulationDefinition(bomber.Ai, bomber.Weapon.DeliveryDefinition));
             case EnemySummonerSimulationDefinition summoner:
                 return new SummonerEnemyEntityBuilder(definition, summoner);
             default:

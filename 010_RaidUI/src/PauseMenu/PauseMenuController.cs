@@ -58,8 +58,6 @@ namespace Raid.UI.PauseMenu
             _appLifetime = appLifetime ?? throw new ArgumentNullException(nameof(appLifetime));
         }
 
-        public bool IsOpen => _isOpen;
-
         /// <summary>
         /// Repeat calls do nothing, so the handlers are subscribed once.
         /// </summary>

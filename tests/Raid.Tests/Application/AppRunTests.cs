@@ -21,7 +21,7 @@ namespace Raid.Tests.Application
             Guid storedRunId = Guid.NewGuid();
             await fixture.Repository.SaveAsync(
                 ApplicationFixture.CreateDocument(storedRunId, 2, 70f, 30), CancellationToken.None);
-            var (coordinator, flow, gateway) = CreateCoordinator(fixture);
+            var (coordinator, flow, gateway, _) = CreateCoordinator(fixture);
             int saved = 0;
             coordinator.RoomEntryCheckpointSaved += () => saved++;
 
@@ -41,11 +41,11 @@ namespace Raid.Tests.Application
         public async Task ContinueEntersTheSavedRoomAndAMissingSaveLeavesTheHost()
         {
             using var fixture = new ApplicationFixture();
-            var (missing, _, _) = CreateCoordinator(fixture);
+            var (missing, _, _, _) = CreateCoordinator(fixture);
             var notFound = await missing.ContinueAsync(CancellationToken.None);
             await fixture.Repository.SaveAsync(
                 ApplicationFixture.CreateDocument(Guid.NewGuid(), 2, 70f, 30), CancellationToken.None);
-            var (coordinator, _, gateway) = CreateCoordinator(fixture);
+            var (coordinator, _, gateway, _) = CreateCoordinator(fixture);
 
             var result = await coordinator.ContinueAsync(CancellationToken.None);
 
@@ -57,7 +57,11 @@ namespace Raid.Tests.Application
             Assert.Single(gateway.Reasons);
         }
 
-        private static (AppRunCoordinator, RecordingSceneFlow, CheckpointGateway) CreateCoordinator(
+        /// <summary>
+        /// The app run coordinator as the app scope joins it, over the fixture's saves and meta
+        /// progression, a recording scene flow and session host, and the run session it returns too.
+        /// </summary>
+        internal static (AppRunCoordinator, RecordingSceneFlow, CheckpointGateway, RunSessionCoordinator) CreateCoordinator(
             ApplicationFixture fixture)
         {
             var flow = new RecordingSceneFlow();
@@ -77,7 +81,7 @@ namespace Raid.Tests.Application
                 session,
                 gateway,
                 fixture.Meta);
-            return (coordinator, flow, gateway);
+            return (coordinator, flow, gateway, session);
         }
 
         /// <summary>

@@ -174,8 +174,6 @@ namespace Raid.Tests.Application
     {
         public RunCheckpointState CandidateCheckpoint { get; private set; }
 
-        public RunRoute CandidateRoute { get; private set; }
-
         public int CandidateRouteIndex { get; private set; }
 
         public RunPlayerSaveDocument CandidatePlayer { get; private set; }
@@ -199,11 +197,7 @@ namespace Raid.Tests.Application
             return CandidateCheckpoint;
         }
 
-        public void InitializeCandidateRoute(RunRoute route, int currentIndex)
-        {
-            CandidateRoute = route;
-            CandidateRouteIndex = currentIndex;
-        }
+        public void InitializeCandidateRoute(RunRoute route, int currentIndex) => CandidateRouteIndex = currentIndex;
 
         public bool TryGetCurrentRouteNextSceneId(out SceneId sceneId)
         {

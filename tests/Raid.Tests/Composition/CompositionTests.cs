@@ -85,8 +85,9 @@ namespace Raid.Tests.Composition
             using var kit = new CompositionTestKit();
             kit.EnterRun();
             Assert.True(Engine.Wait(kit.Resolve<IMetaMenuService>().OpenAsync(CancellationToken.None)));
-            var card = new MetaCardId("Health.1");
+            var card = new MetaCardId("meta.health.t1");
             var state = kit.Resolve<MetaProgressionState>();
+            state.Restore(100);
             // The branch lists its tiers from the top down: the first card is the last node.
             Button node = kit.Find<VisualElement>("meta-menu-branch-health-nodes").Children().Last().Q<Button>("meta-card-node-button");
             Button close = kit.Find<Button>("meta-menu-close");

@@ -2,7 +2,6 @@ using System;
 using Raid.Core.Space;
 using Raid.Gameplay.Combat;
 using Raid.Gameplay.Creatures;
-using Raid.Gameplay.Definitions;
 using Raid.Gameplay.Effects;
 using Raid.Gameplay.Entities;
 using Raid.Gameplay.MetaProgression;
@@ -69,10 +68,7 @@ namespace Raid.Tests.Gameplay
             var catalog = new RunCardCatalog(Array.Empty<RunCardDefinition>());
             var world = new Raid.Gameplay.Scene.SceneWorld();
             var playerId = world.CreatePlayer(
-                new PlayerDefinition(
-                    new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f),
-                    CreatureStatsDefinition.PlayerDefault,
-                    GameplayTestKit.BloodRangedWeapon()),
+                GameplayTestKit.Player(GameplayTestKit.BloodRangedWeapon()),
                 GameplayTestKit.Grounded(new WorldPosition2D(0f, 0f)),
                 new ScriptedInput(),
                 PreservedPlayerAimSource.Instance,

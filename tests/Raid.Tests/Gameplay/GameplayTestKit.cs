@@ -49,19 +49,26 @@ namespace Raid.Tests.Gameplay
         public GameplayTestKit(PlayerRangedWeaponDefinition? rangedWeapon = null, WorldPosition2D? playerPosition = null)
         {
             PlayerPosition = playerPosition ?? new WorldPosition2D(0f, 0f);
-            PlayerId = World.CreatePlayer(
-                new PlayerDefinition(
-                    new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f),
-                    CreatureStatsDefinition.PlayerDefault,
-                    rangedWeapon ?? PlayerRangedWeaponDefinition.Default),
-                Grounded(PlayerPosition),
-                Input);
+            PlayerId = World.CreatePlayer(Player(rangedWeapon ?? PlayerRangedWeaponDefinition.Default), Grounded(PlayerPosition), Input);
         }
 
         public SceneWorld World { get; } = new SceneWorld();
         public ScriptedInput Input { get; } = new ScriptedInput();
         public EntityId PlayerId { get; }
         public WorldPosition2D PlayerPosition { get; }
+
+        /// <summary>
+        /// The player and the enemy the kits put in their scenes.
+        /// </summary>
+        public static PlayerDefinition Player(PlayerRangedWeaponDefinition rangedWeapon) =>
+            new PlayerDefinition(new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f), CreatureStatsDefinition.PlayerDefault, rangedWeapon);
+
+        public static EnemyDefinition Enemy() =>
+            new EnemyDefinition(
+                new CreatureMovementDefinition(4f, 40f, 40f, 20f, 20f, 10f),
+                CreatureStatsDefinition.EnemyDefault,
+                EnemyContactAttackDefinition.Default,
+                metaExperienceReward: 3);
 
         public static BodyObservation Grounded(WorldPosition2D position) =>
             new BodyObservation(position, new LinearVelocity2D(0f, 0f), new BodyContacts2D(true, false, false, false));
@@ -98,12 +105,7 @@ namespace Raid.Tests.Gameplay
         /// </summary>
         public EntityId SpawnEnemy(EnemySimulationDefinition simulation, WorldPosition2D position)
         {
-            var definition = new EnemyDefinition(
-                new CreatureMovementDefinition(4f, 40f, 40f, 20f, 20f, 10f),
-                CreatureStatsDefinition.EnemyDefault,
-                EnemyContactAttackDefinition.Default,
-                metaExperienceReward: 3);
-            return World.CreateEnemy(EnemyEntityBuilder.Create(definition, simulation), Grounded(position));
+            return World.CreateEnemy(EnemyEntityBuilder.Create(Enemy(), simulation), Grounded(position));
         }
 
         /// <summary>

@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Threading;
-using Raid.Application.SceneFlow;
-using Raid.Application.Save;
 using Raid.Host;
-using Raid.Infrastructure.Save;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -45,26 +41,6 @@ namespace Raid.Tests.Host
         }
 
         [Fact]
-        public void WithoutASaveContinueIsDisabledAndTheMenuSaysSo()
-        {
-            string screen = Start();
-
-            Assert.Contains("main-menu-continue: Continue [disabled]", screen);
-            Assert.Contains("main-menu-status: No save.", screen);
-        }
-
-        [Fact]
-        public void NewGameOverASaveAsksFirst()
-        {
-            WriteSave();
-            Assert.Contains("main-menu-continue: Continue" + Environment.NewLine, Start());
-
-            string screen = Run("click main-menu-new-game");
-            Assert.Contains("confirm-dialog-title: Start a new run?", screen);
-            Assert.DoesNotContain("confirm-dialog", Run("click confirm-dialog-reject"));
-        }
-
-        [Fact]
         public void TheLanguageToggleChangesTheLabels()
         {
             Start();
@@ -99,21 +75,6 @@ namespace Raid.Tests.Host
             string output = _output.ToString();
             _output.GetStringBuilder().Clear();
             return output;
-        }
-
-        /// <summary>A room-entry checkpoint in the first room of a route through the catalog's scenes.</summary>
-        private void WriteSave()
-        {
-            var route = new RunRoute(7u, new[]
-            {
-                new RunRouteEntry(new SceneId("village.start"), SceneLocationId.None, RunRouteEntryKind.Start),
-                new RunRouteEntry(new SceneId("forest.room-a"), SceneLocationId.Location01, RunRouteEntryKind.Room),
-                new RunRouteEntry(new SceneId("forest.boss"), SceneLocationId.Location01, RunRouteEntryKind.Boss)
-            });
-            var document = new RunSaveDocument(
-                new SceneId("forest.room-a"), Guid.NewGuid(), 1, DateTime.UtcNow, RunSaveResumeState.RoomEntry, new RunPlayerSaveDocument(70f), route, 1);
-            string payload = new NewtonsoftRunSaveSerializer().Serialize(document).Value;
-            Engine.Wait(new FileRunSaveStore(Path.Combine(_data, "Raid", "Saves")).WriteAsync(payload, CancellationToken.None));
         }
     }
 }

@@ -8,7 +8,6 @@ using Raid.Gameplay.Definitions;
 using Raid.Gameplay.Enemies.Composition;
 using Raid.Gameplay.Enemies.Melee;
 using Raid.Gameplay.Scene;
-using Raid.Gameplay.Stats;
 using Raid.Gameplay.Unity;
 using Raid.Gameplay.Unity.Binding;
 using Raid.Gameplay.Unity.BloodCrystals;
@@ -99,10 +98,7 @@ namespace Raid.Tests.Runtime
             }
 
             Player = Object.Instantiate(PlayerPrefab(Bullet), Vector3.zero, Quaternion.identity, RuntimeRoot);
-            var definition = new PlayerDefinition(
-                new CreatureMovementDefinition(8f, 60f, 60f, 30f, 30f, 12f),
-                CreatureStatsDefinition.PlayerDefault,
-                rangedWeapon ?? GameplayTestKit.BloodRangedWeapon());
+            PlayerDefinition definition = GameplayTestKit.Player(rangedWeapon ?? GameplayTestKit.BloodRangedWeapon());
             Player.Initialize(World.CreatePlayer(definition, Player.PrepareForSpawn(), Input));
             Bindings.BindPlayer(Player);
             Player.BindRuntimeControllers(Runner.RuntimeInputs, Bindings, Projectiles, HomingProjectiles, Explosives);
@@ -146,11 +142,7 @@ namespace Raid.Tests.Runtime
             var simulation = new EnemyMeleeSimulationDefinition(
                 EnemyMeleeAiDefinition.Default,
                 new EnemyMeleeWeaponDefinition(9f, 0.1f, 0.1f, 0.2f, EnemyMeleeSweepDefinition.Default, 5f, 30f, 0.2f));
-            var definition = new EnemyDefinition(
-                new CreatureMovementDefinition(4f, 40f, 40f, 20f, 20f, 10f),
-                CreatureStatsDefinition.EnemyDefault,
-                EnemyContactAttackDefinition.Default,
-                metaExperienceReward: 3);
+            EnemyDefinition definition = GameplayTestKit.Enemy();
             EnemyRuntime enemy = (_enemies ??= new EnemyRuntimePool(RuntimeRoot)).Rent(MeleeEnemyPrefab(), position, Quaternion.identity);
             EntityId id = World.CreateEnemy(EnemyEntityBuilder.Create(definition, simulation), enemy.PrepareForSpawn());
             enemy.Initialize(id, definition.ContactAttack, Runner.RuntimeInputs);

@@ -19,7 +19,7 @@ namespace Raid.Tests.UI
             kit.Localization.ToggleLanguage();
 
             Assert.Equal(GameLanguage.Russian, kit.Localization.CurrentLanguage);
-            Assert.Equal("Нет сохранения.", kit.Find<Label>("main-menu-status").text);
+            Assert.Equal("Сохранение отсутствует.", kit.Find<Label>("main-menu-status").text);
             Assert.Equal(GameLanguage.Russian, new UnityLocalizationService().CurrentLanguage);
         }
     }

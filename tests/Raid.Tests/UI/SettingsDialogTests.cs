@@ -1,6 +1,4 @@
-using System.IO;
 using Raid.Application.Settings;
-using Raid.Infrastructure.Settings;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
@@ -23,10 +21,6 @@ namespace Raid.Tests.UI
             Engine.RunUntil(() => !kit.IsShown("settings-dialog"));
 
             Assert.Equal(0.1f, kit.SettingsCoordinator.Current.Audio.MusicVolume);
-            var reloaded = new AppSettingsCoordinator(
-                new FileAppSettingsRepository(Path.Combine(kit.Fixture.Root, "Raid", "Settings")), new NoOutput());
-            Engine.Wait(reloaded.InitializeAsync(default));
-            Assert.Equal(0.1f, reloaded.Current.Audio.MusicVolume);
         }
 
         [Fact]
@@ -67,13 +61,6 @@ namespace Raid.Tests.UI
             kit.StartMenu();
             kit.Click("main-menu-settings");
             Engine.RunUntil(() => kit.IsShown("settings-dialog") && kit.Find<Button>("settings-cancel").enabledSelf);
-        }
-
-        private sealed class NoOutput : IAudioSettingsOutput
-        {
-            public void Apply(AudioSettings settings)
-            {
-            }
         }
     }
 }

@@ -1,15 +1,13 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Raid.Application.Freeze;
 using Raid.Application.Input;
 using Raid.Application.Lifetime;
-using Raid.Application.Narrative;
 using Raid.Application.Progress;
 using Raid.Application.Run;
 using Raid.Application.Save;
-using Raid.Application.SceneFlow;
 using Raid.Application.Settings;
+using Raid.Host;
 using Raid.Infrastructure.Settings;
 using Raid.Tests.Application;
 using Raid.UI.Assets;
@@ -34,24 +32,15 @@ namespace Raid.Tests.UI
 {
     /// <summary>
     /// The app's UI joined as the app scope joins it: the root view on a PanelRenderer showing
-    /// 010_RaidUI/uxml/AppUiRoot.uxml, templates cloned from the other .uxml files through the
-    /// asset registry, the confirm, static info and settings dialogs, the main menu, Unity
-    /// localization over a string-table file, the UI cancel input and a run coordinator over a
-    /// recording scene flow. Preferences and files live in a temporary folder.
+    /// 010_RaidUI/uxml/AppUiRoot.uxml, templates cloned through the UI asset registry and the mixer
+    /// routing (both read from Assets/ by the host's asset loader), the confirm, static info and
+    /// settings dialogs, the main menu, Unity localization over the project's string tables, the
+    /// UI cancel input and a run coordinator over a recording scene flow. Preferences and files
+    /// live in a temporary folder.
     /// </summary>
     internal sealed class UiTestKit : IDisposable
     {
         public const string MusicVolumeParameter = "MusicVolumeDb";
-
-        /// <summary>Every shader property the UI's materials read.</summary>
-        private static readonly string[] MaterialProperties =
-        {
-            "_Active01", "_Blood01", "_CircularShape", "_FlowOffset", "_GainImpulse", "_LoadingTexture", "_LoadingTextureAspect",
-            "_Locked01", "_Mode", "_Progress", "_Remaining01", "_RoleStrength", "_SpendImpulse", "_TargetAspect", "_UnlockFlash",
-            "_UnlockProgress", "_DissolveProgress", "_MaterialPhase", "_CardScreenBottom", "_CardScreenInvHeight", "_DissolveReverseY"
-        };
-
-        internal static readonly string UxmlDirectory = Path.Combine(FindRepositoryRoot(), "010_RaidUI", "uxml");
 
         private readonly string _previousDataPath;
 
@@ -67,17 +56,14 @@ namespace Raid.Tests.UI
                     ApplicationFixture.CreateDocument(Guid.NewGuid(), 2, 70f, 30), System.Threading.CancellationToken.None));
             }
 
-            string strings = Path.Combine(Fixture.Root, "strings.json");
-            File.WriteAllText(strings,
-                "{ \"UI\": { \"en\": { \"main_menu.status.no_save\": \"No save.\" }, " +
-                "\"ru\": { \"main_menu.status.no_save\": \"Нет сохранения.\" } } }");
-            LocalizationData.Load(strings);
-
-            UiAssetRegistrySO registry = CreateRegistry();
+            string projectRoot = Program.FindProjectRoot();
+            LocalizationData.Load(Path.Combine(projectRoot, "Assets", "Localization", "StringTables.json"));
+            var assets = new AssetDatabase(projectRoot, typeof(GameObject).Assembly, typeof(UiAssetRegistrySO).Assembly);
+            var registry = (UiAssetRegistrySO)assets.Load("Assets/UI/UiAssetRegistry.json");
             var host = new GameObject("App UI");
             host.SetActive(false);
             var panelRenderer = host.AddComponent<PanelRenderer>();
-            panelRenderer.visualTreeAsset = Uxml.Load(Path.Combine(UxmlDirectory, "AppUiRoot.uxml"));
+            panelRenderer.visualTreeAsset = (VisualTreeAsset)assets.Load("010_RaidUI/uxml/AppUiRoot.uxml");
             RootView = host.AddComponent<AppUiRootView>();
             Engine.SetSerializedField(RootView, "_panelRenderer", panelRenderer);
             host.SetActive(true);
@@ -92,17 +78,12 @@ namespace Raid.Tests.UI
             var gameFreeze = new GameFreeze();
             Confirm = new UiConfirmService(new UiConfirmDialogView(RootView, templates), inputGate, gameFreeze, cancelRouter);
 
-            Flow = new RecordingSceneFlow();
-            var runHost = new RecordingRunSessionHost();
-            var routeFactory = new RunRouteFactory(ApplicationFixture.CreateRouteDefinition(), new NarrativeInteractionState());
-            var session = new RunSessionCoordinator(
-                Fixture.Repository, new RunSaveOperationGate(), Flow, runHost, routeFactory, Fixture.Meta);
-            Coordinator = new AppRunCoordinator(
-                new ApplicationFixture.SceneCatalog(), routeFactory, Flow, new AppRunTests.SceneBackend(Flow),
-                new AppSceneHost(new SceneId("App")), runHost, session, session,
-                new AppRunTests.CheckpointGateway(), Fixture.Meta);
+            (AppRunCoordinator coordinator, RecordingSceneFlow flow, _, RunSessionCoordinator session) =
+                AppRunTests.CreateCoordinator(Fixture);
+            Coordinator = coordinator;
+            Flow = flow;
 
-            AudioMixerRoutingSO routing = CreateRouting();
+            var routing = (AudioMixerRoutingSO)assets.Load("Assets/Audio/MixerRouting.json");
             Mixer = routing.Mixer;
 
             SettingsCoordinator = new AppSettingsCoordinator(
@@ -208,71 +189,6 @@ namespace Raid.Tests.UI
             Engine.Reset();
             Environment.SetEnvironmentVariable(UnityEngine.Application.PersistentDataPathVariable, _previousDataPath);
             Fixture.Dispose();
-        }
-
-        /// <summary>The mixer routing asset as loaded: a mixer exposing the volume parameters, and its four groups.</summary>
-        internal static AudioMixerRoutingSO CreateRouting()
-        {
-            var mixer = ScriptableObject.CreateInstance<AudioMixer>();
-            Engine.SetSerializedField(mixer, "_exposedParameters",
-                new[] { "MasterVolumeDb", MusicVolumeParameter, "SfxVolumeDb", "AmbienceVolumeDb", "UiVolumeDb" });
-            var routing = ScriptableObject.CreateInstance<AudioMixerRoutingSO>();
-            Engine.SetSerializedField(routing, "_mixer", mixer);
-            foreach (string group in new[] { "_musicGroup", "_sfxGroup", "_ambienceGroup", "_uiGroup" })
-            {
-                var mixerGroup = ScriptableObject.CreateInstance<AudioMixerGroup>();
-                Engine.SetSerializedField(mixerGroup, "_audioMixer", mixer);
-                Engine.SetSerializedField(routing, group, mixerGroup);
-            }
-
-            return routing;
-        }
-
-        /// <summary>Fills the registry's private tables as the asset would be loaded: every template, sprite and material.</summary>
-        internal static UiAssetRegistrySO CreateRegistry()
-        {
-            var registry = ScriptableObject.CreateInstance<UiAssetRegistrySO>();
-            Engine.SetSerializedField(registry, "_assets", Entries<UiAssetId>("UiAssetEntry", "_assetId", "_visualTreeAsset", id =>
-                File.Exists(Path.Combine(UxmlDirectory, id + ".uxml")) ? Uxml.Load(Path.Combine(UxmlDirectory, id + ".uxml")) : null));
-            Engine.SetSerializedField(registry, "_sprites", Entries<UiSpriteId>("UiSpriteEntry", "_spriteId", "_sprite", _ =>
-                Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f))));
-            Engine.SetSerializedField(registry, "_materials", Entries<UiMaterialId>("UiMaterialEntry", "_materialId", "_material", _ =>
-                new Material(MaterialProperties)));
-            registry.ValidateConfiguration();
-            return registry;
-        }
-
-        /// <summary>One private nested entry per id but None that has an asset.</summary>
-        private static Array Entries<TId>(string entryType, string idField, string assetField, Func<TId, object> asset)
-            where TId : struct, Enum
-        {
-            Type type = typeof(UiAssetRegistrySO).GetNestedType(entryType, BindingFlags.NonPublic);
-            var entries = new System.Collections.Generic.List<object>();
-            foreach (TId id in Enum.GetValues<TId>())
-            {
-                object value = Convert.ToInt32(id) == 0 ? null : asset(id);
-                if (value != null)
-                {
-                    object entry = Activator.CreateInstance(type, true);
-                    Engine.SetSerializedField(entry, idField, id);
-                    entries.Add(Engine.SetSerializedField(entry, assetField, value));
-                }
-            }
-
-            var array = Array.CreateInstance(type, entries.Count);
-            Array.Copy(entries.ToArray(), array, entries.Count);
-            return array;
-        }
-
-        private static string FindRepositoryRoot()
-        {
-            string directory = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(directory, "Raid.sln")))
-            {
-                directory = Path.GetDirectoryName(directory) ?? throw new InvalidOperationException("Raid.sln not found.");
-            }
-
-            return directory;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Raid.Tests.Runtime
             Assert.Equal(0, kit.Projectiles.ActiveCount);
             Assert.Equal(kit.Projectiles.OwnedCount, kit.Projectiles.AvailableCount);
         }
-    
+
         [Fact]
         public void EnemyRuntimeAppliesItsSimulationFrame()
         {
@@ -58,7 +58,7 @@ namespace Raid.Tests.Runtime
             // The enemy to the right of the player turns to face it.
             Assert.True(enemy.Anchors.FacingRoot.localScale.x < 0f);
         }
-    
+
         [Fact]
         public void KillByABloodShotSpawnsBloodCrystalsFromThePool()
         {
@@ -85,7 +85,7 @@ namespace Raid.Tests.Runtime
 
             Assert.Equal(1, kit.BloodCrystals.ActiveCount);
         }
-    
+
         [Fact]
         public void HitBarrelBurnsItsFuseThenDetonatesWithItsSound()
         {

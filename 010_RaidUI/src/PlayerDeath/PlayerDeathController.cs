@@ -235,7 +235,7 @@ namespace Raid.UI.PlayerDeath
                 return;
             }
 
-            // Resets on Idle only when no screen is showing and no operation is in flight.
+            // Resets on Host only when no screen is showing and no operation is in flight.
             // Otherwise it would erase mode and statistics that a screen or task still uses.
             if (state == AppRunState.Host &&
                 !_isOpen &&

@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.UIElements.VisualTreeAsset: a UXML document. CloneTree builds its elements
 // under a target: each tag becomes the element type of that name (UI Toolkit's own, or a
 // [UxmlElement] class named by the tag's XML namespace and name), with its name attribute (and a
-// slider's low-value and high-value); a Style tag adds its .uss file to the element it stands in (the
-// target, at the top). UnityEngine.StandIn.Uxml.Load reads a .uxml file into an asset, as the
-// editor's importer would.
+// text element's text, a slider's low-value and high-value); a Style tag adds its .uss file to the
+// element it stands in (the target, at the top). UnityEngine.StandIn.Uxml.Load reads a .uxml file
+// into an asset, as the editor's importer would.
 using System;
 using System.Linq;
 using System.Xml.Linq;
@@ -34,6 +34,11 @@ namespace UnityEngine.UIElements
 
             VisualElement element = (VisualElement)Activator.CreateInstance(ResolveType(node.Name));
             element.name = (string)node.Attribute("name") ?? string.Empty;
+            if (element is TextElement textElement)
+            {
+                textElement.text = (string)node.Attribute("text") ?? textElement.text;
+            }
+
             if (element is Slider slider)
             {
                 slider.lowValue = ReadFloat(node, "low-value", slider.lowValue);

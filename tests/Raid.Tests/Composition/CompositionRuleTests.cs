@@ -40,7 +40,7 @@ namespace Raid.Tests.Composition
         }
 
         [Fact]
-        public void RestartFromThePauseMenuAsksFirstAndOnYesRestartsTheRunFromItsStartScene()
+        public void RestartFromThePauseMenuAsksFirstAndOnYesRestartsTheRunFromItsFirstScene()
         {
             using var kit = new CompositionTestKit();
             kit.EnterRun();
@@ -61,7 +61,7 @@ namespace Raid.Tests.Composition
             kit.Click("player-death-restart");
             Engine.RunUntil(() => loaded.Count > 0);
             Assert.False(kit.IsShown("pause-menu"));
-            Assert.Equal(CompositionTestKit.StartPath, loaded[0]);
+            Assert.Equal(CompositionTestKit.FirstScenePath, loaded[0]);
         }
 
         [Fact]

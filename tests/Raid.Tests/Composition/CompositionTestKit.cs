@@ -25,7 +25,8 @@ namespace Raid.Tests.Composition
     internal sealed class CompositionTestKit : IDisposable
     {
         public const string AppPath = "Assets/Scenes/App.unity";
-        public const string StartPath = "Assets/Scenes/Village/Start.unity";
+        /// <summary>The first scene of a new route: the tutorial, until it is completed.</summary>
+        public const string FirstScenePath = "Assets/Scenes/Village/Tutorial.unity";
 
         private readonly string _root = Path.Combine(Path.GetTempPath(), "raid-composition-" + Guid.NewGuid().ToString("N"));
         private readonly string _previousDataPath;

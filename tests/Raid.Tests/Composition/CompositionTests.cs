@@ -43,7 +43,7 @@ namespace Raid.Tests.Composition
 
             var result = Engine.Wait(coordinator.StartNewAsync(CancellationToken.None));
 
-            Assert.Equal(new[] { CompositionTestKit.StartPath }, loaded);
+            Assert.Equal(new[] { CompositionTestKit.FirstScenePath }, loaded);
             Assert.Equal(AppRunOperationFailure.SceneTransitionFailed, result.Error);
             Assert.Equal(AppRunState.Host, coordinator.State);
             Assert.False(kit.Resolve<RunScopeHost>().HasCandidate);

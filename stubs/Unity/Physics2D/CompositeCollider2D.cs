@@ -63,8 +63,13 @@ namespace UnityEngine
 
             foreach (Collider2D source in body.GetComponentsInChildren<Collider2D>(true))
             {
+                if (source == this)
+                {
+                    continue;
+                }
+
                 Bounds sourceBounds = source.bounds;
-                if (source != this && source.enabled && source.gameObject.activeInHierarchy &&
+                if (source.enabled && source.gameObject.activeInHierarchy &&
                     source.compositeOperation == CompositeOperation.Merge && source.attachedRigidbody == body &&
                     sourceBounds.size.x > 0f && sourceBounds.size.y > 0f)
                 {

@@ -39,7 +39,7 @@ namespace Raid.Tests.Composition
             Engine.Reset();
             Engine.LogReceived += (type, message) => Logs.Add(type + ": " + message);
             string projectRoot = Program.FindProjectRoot();
-            var assets = new AssetDatabase(projectRoot, typeof(GameObject).Assembly, typeof(SceneCatalogSO).Assembly);
+            var assets = Assets = new AssetDatabase(projectRoot, typeof(GameObject).Assembly, typeof(SceneCatalogSO).Assembly);
             LocalizationData.Load(Path.Combine(projectRoot, "Assets", "Localization", "StringTables.json"));
             Uxml.AssetResolver = path => (UnityEngine.Object)assets.Load(path);
             Engine.SetSceneContent(AppPath, _ => assets.LoadScene("Assets/Scenes/App.json"));
@@ -50,6 +50,9 @@ namespace Raid.Tests.Composition
         }
 
         public AppLifetimeScope Scope { get; }
+
+        /// <summary>The host's asset loader over Assets/.</summary>
+        public AssetDatabase Assets { get; }
 
         /// <summary>Warnings, errors and exceptions logged since the kit was made.</summary>
         public List<string> Logs { get; } = new List<string>();

@@ -135,14 +135,7 @@ namespace Raid.Tests.Rooms
             CreatureEffectDefinitionSO blood = Engine.SetSerializedField(ContentCatalogTests.Effect(BloodId), "_maximumStacks", 100);
             CreatureEffectCatalog effects = CreatureEffectCatalogCompiler.Compile(
                 ContentCatalogTests.Catalog<CreatureEffectCatalogSO>("_effects", blood));
-            var content = ScriptableObject.CreateInstance<PlayerDefinitionSO>();
-            Engine.SetSerializedField(
-                content.RangedWeapon,
-                "_bloodCrystalProfile",
-                Engine.SetSerializedField(ScriptableObject.CreateInstance<BloodCrystalSettingsSO>(), "_pickupEffect", blood));
-            var archetype = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
-            Engine.SetSerializedField(archetype, "_prefab", prefab);
-            Engine.SetSerializedField(archetype, "_definition", content);
+            PlayerArchetypeSO archetype = Archetype(prefab, blood);
             RunCardCatalog cards = new RunCardCatalog(Array.Empty<RunCardDefinition>());
             var progression = new PlayerRunProgressionState(cards);
 
@@ -163,6 +156,20 @@ namespace Raid.Tests.Rooms
                 new PlayerDashRunCardRules(progression, cards),
                 new PlayerAttackRunCardRules(progression, cards, new PlayerWeaponMetaProgressionRules()));
             return spawner;
+        }
+
+        /// <summary>The player archetype: the prefab and the default player content, the given blood effect its crystal pickup.</summary>
+        internal static PlayerArchetypeSO Archetype(PlayerRuntime prefab, CreatureEffectDefinitionSO blood)
+        {
+            var content = ScriptableObject.CreateInstance<PlayerDefinitionSO>();
+            Engine.SetSerializedField(
+                content.RangedWeapon,
+                "_bloodCrystalProfile",
+                Engine.SetSerializedField(ScriptableObject.CreateInstance<BloodCrystalSettingsSO>(), "_pickupEffect", blood));
+            var archetype = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
+            Engine.SetSerializedField(archetype, "_prefab", prefab);
+            Engine.SetSerializedField(archetype, "_definition", content);
+            return archetype;
         }
 
         /// <summary>
@@ -198,7 +205,7 @@ namespace Raid.Tests.Rooms
         /// health bar, floating values, hit tween over a sprite, and the camera shake a player
         /// needs.
         /// </summary>
-        private static T WithPresentation<T>(T runtime) where T : PhysicsEntityRuntime
+        internal static T WithPresentation<T>(T runtime) where T : PhysicsEntityRuntime
         {
             GameObject root = Child(runtime.transform, "Presentation");
             SpriteRenderer sprite = Child(runtime.transform, "Sprite").AddComponent<SpriteRenderer>();

@@ -225,7 +225,7 @@ namespace Raid.Tests.Runtime
             return runtime;
         }
 
-        private static BloodCrystalRuntime2D CrystalPrefab()
+        internal static BloodCrystalRuntime2D CrystalPrefab()
         {
             GameObject root = Engine.CreateAsset("Crystal");
             Rigidbody2D body = root.AddComponent<Rigidbody2D>();

@@ -178,13 +178,7 @@ namespace Raid.Tests.Rooms
         /// </summary>
         private static EnemySpawner InitializedEnemySpawner(RuntimeTestKit kit, EnemyRuntimePool pool, EnemyRuntime prefab, Vector3 position)
         {
-            var archetype = ScriptableObject.CreateInstance<EnemyArchetypeSO>();
-            Engine.SetSerializedField(archetype, "_simulationKind", EnemySimulationKind.Melee);
-            Engine.SetSerializedField(archetype, "_prefab", prefab);
-            Engine.SetSerializedField(archetype, "_definition", ScriptableObject.CreateInstance<EnemyDefinitionSO>());
-            Engine.SetSerializedField(archetype, "_simulationDefinition", ScriptableObject.CreateInstance<EnemyMeleeSimulationDefinitionSO>());
-
-            EnemySpawner spawner = Add<EnemySpawner>(new GameObject("EnemySpawner"), ("_archetype", archetype));
+            EnemySpawner spawner = Add<EnemySpawner>(new GameObject("EnemySpawner"), ("_archetype", MeleeArchetype(prefab)));
             spawner.transform.position = position;
             spawner.Initialize(
                 kit.World,
@@ -198,6 +192,17 @@ namespace Raid.Tests.Rooms
                 8,
                 new EntityPresentationDependencies(kit.Sounds));
             return spawner;
+        }
+
+        /// <summary>A melee enemy archetype: the prefab with the default enemy and melee simulation content.</summary>
+        internal static EnemyArchetypeSO MeleeArchetype(EnemyRuntime prefab)
+        {
+            var archetype = ScriptableObject.CreateInstance<EnemyArchetypeSO>();
+            Engine.SetSerializedField(archetype, "_simulationKind", EnemySimulationKind.Melee);
+            Engine.SetSerializedField(archetype, "_prefab", prefab);
+            Engine.SetSerializedField(archetype, "_definition", ScriptableObject.CreateInstance<EnemyDefinitionSO>());
+            Engine.SetSerializedField(archetype, "_simulationDefinition", ScriptableObject.CreateInstance<EnemyMeleeSimulationDefinitionSO>());
+            return archetype;
         }
 
         /// <summary>

@@ -126,6 +126,7 @@ namespace Raid.Tests.Scenes
             GameObject output = Child(root.transform, "Output Camera");
             Camera camera = output.AddComponent<Camera>();
             GameObject gameplay = Child(root.transform, "Gameplay Camera");
+            gameplay.transform.position = new Vector3(0f, 0f, -10f);
             CinemachineCamera virtualCamera = gameplay.AddComponent<CinemachineCamera>();
             gameplay.AddComponent<CinemachineImpulseListener>();
             CinemachinePositionComposer composer = gameplay.AddComponent<CinemachinePositionComposer>();
@@ -207,7 +208,7 @@ namespace Raid.Tests.Scenes
             Engine.SetSerializedField(refs, "_homingProjectiles", Add<HomingProjectilePoolRuntime2D>(Child(root.transform, "Homing"), ("_runtimeRoot", runtime)));
             Engine.SetSerializedField(refs, "_explosives", Add<ExplosiveProjectilePoolRuntime2D>(Child(root.transform, "Explosives"), ("_runtimeRoot", runtime)));
             var crystals = new BloodCrystalRuntimeBinding();
-            Engine.SetSerializedField(crystals, "_typeId", "blood");
+            Engine.SetSerializedField(crystals, "_typeId", "blood.default");
             Engine.SetSerializedField(crystals, "_prefab", CrystalPrefab());
             Engine.SetSerializedField(refs, "_bloodCrystals", Add<BloodCrystalPoolRuntime2D>(
                 Child(root.transform, "Crystals"),

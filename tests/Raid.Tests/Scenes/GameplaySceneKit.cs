@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Raid.Application.Audio;
 using Raid.Application.Localization;
 using Raid.Application.Run;
+using Raid.Application.SceneFlow;
 using Raid.Composition.Lifetime;
 using Raid.Composition.Scene;
 using Raid.Content.Gameplay.Effects;
@@ -29,9 +31,10 @@ using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.Tilemaps;
+using VContainer;
+using VContainer.Unity;
 using static Raid.Tests.Runtime.RuntimeTestKit;
 
 namespace Raid.Tests.Scenes
@@ -82,6 +85,25 @@ namespace Raid.Tests.Scenes
 
         /// <summary>The player of the running scene.</summary>
         public PlayerRuntime Player => Refs.GameplaySpawn.PlayerSpawner.Runtime;
+
+        /// <summary>The running scene's orchestrator, one of its scope's entry points (registered under its interfaces only).</summary>
+        public SceneOrchestrator Orchestrator => Scope.Resolve<IEnumerable<ITickable>>().OfType<SceneOrchestrator>().Single();
+
+        /// <summary>The route state of the running scene's run.</summary>
+        public RunRouteState Route => Scope.Resolve<RunRouteState>();
+
+        private IObjectResolver Scope => Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container;
+
+        /// <summary>A melee enemy spawner at (5, 0) in the scene, listed among its GameplaySpawn's enemy spawners.</summary>
+        public static EnemySpawner MeleeEnemySpawner(SceneRefs refs, Transform parent)
+        {
+            EnemySpawner spawner = Add<EnemySpawner>(
+                Child(parent, "Enemy Spawner"),
+                ("_archetype", SpawnerTests.MeleeArchetype(SpawnerTests.WithPresentation(MeleeEnemyPrefab()))));
+            spawner.transform.position = new Vector3(5f, 0f, 0f);
+            Engine.SetSerializedField(refs.GameplaySpawn, "_enemySpawners", new[] { spawner });
+            return spawner;
+        }
 
         /// <summary>Sends a component the message with an argument that the engine would send it (a contact, say).</summary>
         public static void Send(Component target, string message, object argument)

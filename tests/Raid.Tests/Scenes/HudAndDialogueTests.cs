@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using Raid.Application.Freeze;
 using Raid.Application.Input;
 using Raid.Application.Narrative;
 using Raid.Composition.Gameplay.Narrative;
-using Raid.Composition.Lifetime;
-using Raid.Composition.Scene;
 using Raid.Core.Narrative;
 using Raid.Gameplay.Combat;
 using Raid.Gameplay.Effects;
@@ -15,8 +11,6 @@ using Raid.Gameplay.Unity.Input;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
-using VContainer;
-using VContainer.Unity;
 using Xunit;
 
 namespace Raid.Tests.Scenes
@@ -32,7 +26,7 @@ namespace Raid.Tests.Scenes
         {
             using var kit = new GameplaySceneKit();
             kit.StartNewRun();
-            IGameplayRuntimeInputSink inputs = Orchestrator(kit).RuntimeInputs;
+            IGameplayRuntimeInputSink inputs = kit.Orchestrator.RuntimeInputs;
 
             // Effect-only hits from a neutral source, as a barrel's blast carries its effect: Burn twice.
             foreach (string effect in new[] { "Burn", "Burn", "Blood", "Freeze" })
@@ -102,13 +96,6 @@ namespace Raid.Tests.Scenes
             Assert.False(freeze.IsFrozen);
             Assert.True(kit.App.Resolve<NarrativeInteractionState>().HasCompleted(new NarrativeInteractionId("elder.intro.completed")));
             Assert.Empty(kit.App.Logs);
-        }
-
-        /// <summary>The running gameplay scene's orchestrator, one of its scope's entry points.</summary>
-        private static SceneOrchestrator Orchestrator(GameplaySceneKit kit)
-        {
-            return kit.Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container
-                .Resolve<IEnumerable<IStartable>>().OfType<SceneOrchestrator>().Single();
         }
 
         /// <summary>A hit on the player from a neutral source that deals no damage and carries the shipped effect.</summary>

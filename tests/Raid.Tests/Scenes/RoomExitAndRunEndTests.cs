@@ -1,22 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Raid.Application.Run;
 using Raid.Application.SceneFlow;
-using Raid.Composition.Lifetime;
 using Raid.Composition.Scene;
 using Raid.Gameplay.Combat;
-using Raid.Gameplay.Spawning;
 using Raid.Gameplay.Unity.Runtime;
-using Raid.Tests.Rooms;
 using Raid.Unity.SceneFlow;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
-using VContainer;
-using VContainer.Unity;
 using Xunit;
-using static Raid.Tests.Runtime.RuntimeTestKit;
 using EntityId = Raid.Gameplay.Entities.EntityId;
 
 namespace Raid.Tests.Scenes
@@ -34,7 +26,7 @@ namespace Raid.Tests.Scenes
             Engine.Frame();
             var coordinator = kit.App.Resolve<AppRunCoordinator>();
             SceneRefs start = kit.Refs;
-            EnemyRuntime enemy = Orchestrator(kit).RuntimeBindings.Enemies[0];
+            EnemyRuntime enemy = kit.Orchestrator.RuntimeBindings.Enemies[0];
 
             // The player stands in the exit while the enemy lives.
             GameplaySceneKit.Send(start.Room.Exits[0].Exit, "OnTriggerEnter2D", kit.Player.GetComponent<Collider2D>());
@@ -46,14 +38,14 @@ namespace Raid.Tests.Scenes
             // No transition started (it would hold the coordinator) or done.
             Assert.False(coordinator.IsBusy);
             Assert.Same(start, kit.Refs);
-            Assert.Equal(0, Route(kit).CurrentIndex);
+            Assert.Equal(0, kit.Route.CurrentIndex);
             Assert.Equal("ENEMIES 1", kit.App.Find<Label>("gameplay-hud-enemy-count").text);
             Assert.Equal("THE EXIT OPENS WHEN THE ROOM IS CLEAR", kit.App.Find<Label>("gameplay-hud-exit-status").text);
 
             Hit(kit, kit.Player.EntityId, CreatureFaction.Player, enemy.EntityId);
             Engine.RunUntil(() => kit.Refs != start && coordinator.State == AppRunState.Run);
 
-            RunRouteState route = Route(kit);
+            RunRouteState route = kit.Route;
             Assert.Equal(1, route.CurrentIndex);
             Assert.Equal(route.Route.Entries[1].SceneId, kit.App.Resolve<SceneCatalogSO>().GetRequiredSceneId(kit.Refs.gameObject.scene.path));
             Assert.Empty(kit.App.Logs);
@@ -67,7 +59,7 @@ namespace Raid.Tests.Scenes
             kit.StartNewRun();
             Engine.Frame();
 
-            Hit(kit, Orchestrator(kit).RuntimeBindings.Enemies[0].EntityId, CreatureFaction.Enemy, kit.Player.EntityId);
+            Hit(kit, kit.Orchestrator.RuntimeBindings.Enemies[0].EntityId, CreatureFaction.Enemy, kit.Player.EntityId);
             Engine.RunUntil(() => kit.App.IsShown("player-death"));
 
             Assert.Equal("You died", kit.App.Find<Label>("player-death-title").text);
@@ -86,11 +78,11 @@ namespace Raid.Tests.Scenes
             // untaken, to the boss room.
             kit.StartNewRun();
             Engine.Frame();
-            Hit(kit, kit.Player.EntityId, CreatureFaction.Player, Orchestrator(kit).RuntimeBindings.Enemies[0].EntityId);
+            Hit(kit, kit.Player.EntityId, CreatureFaction.Player, kit.Orchestrator.RuntimeBindings.Enemies[0].EntityId);
             kit.ExitRoom();
             kit.ExitRoom();
             kit.ExitRoom();
-            Assert.Equal(new SceneId("forest.boss"), Route(kit).Current.SceneId);
+            Assert.Equal(new SceneId("forest.boss"), kit.Route.Current.SceneId);
             GameplaySceneKit.Send(kit.Refs.Room.Exits[0].Exit, "OnTriggerEnter2D", kit.Player.GetComponent<Collider2D>());
             // The screen opens busy and is ready once the run's result is saved.
             Engine.RunUntil(() => kit.App.IsShown("player-death") && kit.App.Find<Button>("player-death-restart").enabledInHierarchy);
@@ -105,38 +97,19 @@ namespace Raid.Tests.Scenes
             Assert.Empty(kit.App.Logs);
         }
 
-        /// <summary>A melee enemy spawner in the route's first scene, as the scene's GameplaySpawn lists it.</summary>
+        /// <summary>A melee enemy in the route's first scene.</summary>
         private static void PlaceMeleeEnemyAtTheStart(string path, SceneRefs refs)
         {
-            if (path != "Assets/Scenes/Village/Start.unity")
+            if (path == "Assets/Scenes/Village/Start.unity")
             {
-                return;
+                GameplaySceneKit.MeleeEnemySpawner(refs, refs.transform.parent);
             }
-
-            EnemySpawner spawner = Add<EnemySpawner>(
-                Child(refs.transform.parent, "Enemy Spawner"),
-                ("_archetype", SpawnerTests.MeleeArchetype(SpawnerTests.WithPresentation(MeleeEnemyPrefab()))));
-            spawner.transform.position = new Vector3(5f, 0f, 0f);
-            Engine.SetSerializedField(refs.GameplaySpawn, "_enemySpawners", new[] { spawner });
-        }
-
-        /// <summary>The running scene's orchestrator, one of its scope's entry points.</summary>
-        private static SceneOrchestrator Orchestrator(GameplaySceneKit kit)
-        {
-            return kit.Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container
-                .Resolve<IEnumerable<ITickable>>().OfType<SceneOrchestrator>().Single();
-        }
-
-        /// <summary>The route state of the running scene's run.</summary>
-        private static RunRouteState Route(GameplaySceneKit kit)
-        {
-            return kit.Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container.Resolve<RunRouteState>();
         }
 
         /// <summary>A hit of 500 damage on a creature, submitted to the running scene's world as a weapon submits its hits.</summary>
         private static void Hit(GameplaySceneKit kit, EntityId source, CreatureFaction faction, EntityId target)
         {
-            Orchestrator(kit).RuntimeInputs.SubmitHitObservation(new CreatureHitObservation(
+            kit.Orchestrator.RuntimeInputs.SubmitHitObservation(new CreatureHitObservation(
                 new CreatureAttackPayload(new CreatureAttackId(Guid.NewGuid()), source, faction, 500f, 0f),
                 target,
                 new CreatureHitDirection2D(1f, 0f)));

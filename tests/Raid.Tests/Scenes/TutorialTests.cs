@@ -5,25 +5,18 @@ using Raid.Application.MetaProgression;
 using Raid.Application.Narrative;
 using Raid.Application.SceneFlow;
 using Raid.Composition.Gameplay.Tutorial;
-using Raid.Composition.Lifetime;
 using Raid.Composition.Scene;
-using Raid.Content.Gameplay.Definitions;
 using Raid.Core.Narrative;
-using Raid.Gameplay.Authoring.Archetypes;
 using Raid.Gameplay.Combat;
-using Raid.Gameplay.Enemies.Composition;
 using Raid.Gameplay.Spawning;
 using Raid.Gameplay.Unity.BloodCrystals;
 using Raid.Gameplay.Unity.Projectiles;
 using Raid.Gameplay.Unity.Runtime;
 using Raid.Gameplay.Unity.Tutorial;
-using Raid.Tests.Rooms;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
-using VContainer;
-using VContainer.Unity;
 using Xunit;
 using static Raid.Tests.Runtime.RuntimeTestKit;
 
@@ -49,7 +42,7 @@ namespace Raid.Tests.Scenes
             kit.StartNewRun();
             Engine.Frame();
 
-            Assert.Equal(new SceneId("village.tutorial"), Route(kit).Current.SceneId);
+            Assert.Equal(new SceneId("village.tutorial"), kit.Route.Current.SceneId);
             TextMeshPro[] hints = tutorial.GetComponentsInChildren<TextMeshPro>(true);
             Assert.Equal(new[] { "A / D — move" }, hints.Where(hint => hint.gameObject.activeSelf).Select(hint => hint.text));
 
@@ -82,15 +75,9 @@ namespace Raid.Tests.Scenes
 
             // The tutorial run goes on to its first room; the next new run starts at the village.
             kit.ExitRoom();
-            Assert.Equal(RunRouteEntryKind.Room, Route(kit).Current.Kind);
+            Assert.Equal(RunRouteEntryKind.Room, kit.Route.Current.Kind);
             Assert.Equal(new SceneId("village.start"), kit.App.Resolve<IRunRouteFactory>().CreateNew().Entries[0].SceneId);
             Assert.Empty(kit.App.Logs);
-        }
-
-        /// <summary>The route of the running run, read in the running gameplay scene's scope.</summary>
-        private static RunRouteState Route(GameplaySceneKit kit)
-        {
-            return kit.Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container.Resolve<RunRouteState>();
         }
 
         /// <summary>
@@ -106,9 +93,7 @@ namespace Raid.Tests.Scenes
             InputDriver.Press("Player/Attack");
             Engine.RunUntil(() => Shots(runtime).Any(shot => !flying.Contains(shot.AttackId)));
             InputDriver.Release("Player/Attack");
-            SceneOrchestrator scene = kit.Refs.transform.parent.GetComponent<SceneLifetimeScope>().Container
-                .Resolve<IEnumerable<ITickable>>().OfType<SceneOrchestrator>().Single();
-            scene.RuntimeInputs.SubmitHitObservation(new CreatureHitObservation(
+            kit.Orchestrator.RuntimeInputs.SubmitHitObservation(new CreatureHitObservation(
                 Shots(runtime).First(shot => !flying.Contains(shot.AttackId)),
                 runtime.GetComponentInChildren<EnemyRuntime>().EntityId,
                 new CreatureHitDirection2D(1f, 0f)));
@@ -151,14 +136,7 @@ namespace Raid.Tests.Scenes
             Transform end = Child(shooter.transform, "End").transform;
             end.position = new Vector3(-6f, 0f, 0f);
 
-            var archetype = ScriptableObject.CreateInstance<EnemyArchetypeSO>();
-            Engine.SetSerializedField(archetype, "_simulationKind", EnemySimulationKind.Melee);
-            Engine.SetSerializedField(archetype, "_prefab", SpawnerTests.WithPresentation(MeleeEnemyPrefab()));
-            Engine.SetSerializedField(archetype, "_definition", ScriptableObject.CreateInstance<EnemyDefinitionSO>());
-            Engine.SetSerializedField(archetype, "_simulationDefinition", ScriptableObject.CreateInstance<EnemyMeleeSimulationDefinitionSO>());
-            EnemySpawner spawner = Add<EnemySpawner>(Child(root, "Final Combat"), ("_archetype", archetype));
-            spawner.transform.position = new Vector3(5f, 0f, 0f);
-            Engine.SetSerializedField(refs.GameplaySpawn, "_enemySpawners", new[] { spawner });
+            EnemySpawner spawner = GameplaySceneKit.MeleeEnemySpawner(refs, root);
 
             exitBlocker = Child(root, "Exit Blocker");
             TutorialSceneController tutorial = Add<TutorialSceneController>(

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using Raid.Application.Audio;
 using Raid.Application.Localization;
+using Raid.Application.Narrative;
 using Raid.Application.Run;
 using Raid.Application.SceneFlow;
 using Raid.Composition.Lifetime;
@@ -60,12 +61,12 @@ namespace Raid.Tests.Scenes
             App.Resolve<ILocalization>().SetLanguage(GameLanguage.English);
             if (tutorialCompleted)
             {
-                App.Resolve<Raid.Application.Narrative.NarrativeInteractionState>()
+                App.Resolve<NarrativeInteractionState>()
                     .Complete(new NarrativeInteractionId("tutorial.completed"));
             }
         }
 
-        public static readonly string[] ScenePaths =
+        private static readonly string[] ScenePaths =
         {
             "Assets/Scenes/Village/Start.unity",
             "Assets/Scenes/Village/Tutorial.unity",

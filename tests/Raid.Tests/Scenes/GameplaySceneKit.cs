@@ -44,8 +44,9 @@ namespace Raid.Tests.Scenes
     /// The app scene of CompositionTestKit with every gameplay scene of the shipped catalog given
     /// the layout a scene asset would hold, made in code: the scope root (SceneLifetimeScope and
     /// SceneBootstrapMarker) with SceneRefs as a child, the camera rig, screen FX, lighting, audio,
-    /// the four pools and a room whose player spawner holds the player archetype. A test adds what
-    /// its scene needs through Extend before the run starts. The language is English.
+    /// the four pools and a room whose player spawner holds the player archetype, with one ClearRoom
+    /// exit (and a run-card reward trigger in the forest rooms). A test adds what its scene needs
+    /// through Extend before the run starts. The language is English.
     /// </summary>
     internal sealed class GameplaySceneKit : IDisposable
     {

@@ -90,10 +90,12 @@ namespace Raid.Application.MetaProgression
         public Task InitializeAsync(CancellationToken cancellationToken)
         {
             // All callers share one task, so the load runs once; the token of the first caller is
-            // the one that governs it, and a failed or cancelled task is cached as well.
+            // the one that governs it, and a failed or cancelled task is replaced on the next call.
             lock (_initializationSync)
             {
-                if (_initializationTask == null)
+                if (_initializationTask == null
+                    || _initializationTask.IsFaulted
+                    || _initializationTask.IsCanceled)
                 {
                     _initializationTask = InitializeCoreAsync(cancellationToken);
                 }
@@ -448,7 +450,7 @@ namespace Raid.Application.MetaProgression
         {
             MetaProgressionLoadResult loadResult = await _repository.LoadAsync(cancellationToken);
             // Cancellation after the load keeps state unrestored and IsInitialized false, and the
-            // cached task stays cancelled.
+            // next call starts a new load.
             cancellationToken.ThrowIfCancellationRequested();
 
             _state.Restore(loadResult.Snapshot);

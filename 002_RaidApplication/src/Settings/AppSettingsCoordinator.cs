@@ -32,13 +32,14 @@ namespace Raid.Application.Settings
         public AppSettingsLoadStatus LastLoadStatus { get; private set; }
 
         /// <summary>
-        /// All callers share one initialization task, which runs with the first caller's token.
+        /// All callers share one initialization task, which runs with the token of the caller that
+        /// started it; a cancelled or failed task is started again by the next caller.
         /// </summary>
         public Task InitializeAsync(CancellationToken cancellationToken)
         {
             lock (_initializationSync)
             {
-                if (_initializationTask == null)
+                if (_initializationTask == null || _initializationTask.IsFaulted || _initializationTask.IsCanceled)
                 {
                     _initializationTask = InitializeCoreAsync(cancellationToken);
                 }

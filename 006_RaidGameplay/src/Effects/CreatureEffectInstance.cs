@@ -125,6 +125,7 @@ namespace Raid.Gameplay.Effects
             float newRemainingDuration = RemainingDuration - activeDeltaTime;
             if (newRemainingDuration <= ExpirationEpsilon)
             {
+                activeDeltaTime = RemainingDuration;
                 newRemainingDuration = 0f;
             }
 

@@ -129,7 +129,8 @@ namespace Raid.Gameplay.MetaProgression
                     "Meta-модификатор Blood Gain сформировал " +
                     "слишком большое значение.");
 
-            return (int)ceiling;
+            return (int)Math.Ceiling(baseBloodGain *
+                (1m + (decimal)_bloodGainModifier));
         }
 
         /// <summary>
@@ -179,7 +180,8 @@ namespace Raid.Gameplay.MetaProgression
                     "Meta-модификатор Laser Blood Cost " +
                     "сформировал слишком большое значение.");
 
-            return (int)ceiling;
+            return (int)Math.Ceiling(baseBloodCost *
+                (1m + (decimal)_laserBloodCostModifier));
         }
 
         public float ResolveDashCooldown(

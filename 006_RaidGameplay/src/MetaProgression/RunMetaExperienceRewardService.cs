@@ -49,7 +49,8 @@ namespace Raid.Gameplay.MetaProgression
 
             // With a multiplier of at least 1 and a positive base, the result is at least 1; this
             // check guards that rule.
-            long reward = (long)Math.Floor(calculated);
+            long reward = (long)Math.Floor(
+                (decimal)baseExperience * (decimal)multiplier);
             if (reward <= 0L)
                 throw new InvalidOperationException(
                     "Рассчитанная Meta Experience награда должна быть " +

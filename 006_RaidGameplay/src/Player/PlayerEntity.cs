@@ -626,7 +626,7 @@ namespace Raid.Gameplay.Player
                         input.LaserAttackPressed,
                         input.LaserAttackHeld,
                         input.LaserAttackReleased),
-                    canStartAttacks: true,
+                    canStartAttacks: false,
                     rangedWeaponStats);
                 return CreateHitReactionMotionIntent(fixedDeltaTime);
             }

@@ -140,9 +140,10 @@ namespace Raid.Gameplay.Unity.Enemies.Summoner
                 return;
 
             _lineRenderer.enabled = false;
-            // Clearing the points means a later ApplyFrame must rebuild geometry, but _hasGeometry
-            // is not reset here.
+            // Clearing the points means a later ApplyFrame must rebuild geometry, so _hasGeometry
+            // is reset here.
             _lineRenderer.positionCount = 0;
+            _hasGeometry = false;
         }
 
         public void ResetForReuse()

@@ -159,7 +159,10 @@ namespace Raid.Gameplay.Unity.Hazards
 
             // MoveRotation is used because the body is kinematic. It lets physics sweep the
             // trigger through the step instead of teleporting it.
-            _rigidbody.MoveRotation(_currentRotation);
+            // The target is taken as the body's angle plus the shortest turn to the wrapped angle,
+            // so wrapping never makes the body sweep back a full turn.
+            var bodyRotation = _rigidbody.rotation;
+            _rigidbody.MoveRotation(bodyRotation + Mathf.DeltaAngle(bodyRotation, _currentRotation));
             SynchronizeRotationSound();
         }
 

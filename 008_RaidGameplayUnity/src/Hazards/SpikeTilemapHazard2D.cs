@@ -247,7 +247,7 @@ namespace Raid.Gameplay.Unity.Hazards
         private void OnTriggerExit2D(Collider2D other)
         {
             // While unbound the set is already clear, so exits are ignored.
-            if (other == null || !_isSceneWorldBound)
+            if (ReferenceEquals(other, null) || !_isSceneWorldBound)
             {
                 return;
             }

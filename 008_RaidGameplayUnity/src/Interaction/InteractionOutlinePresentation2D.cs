@@ -166,6 +166,11 @@ namespace Raid.Gameplay.Unity.Interaction
 
         private void Awake()
         {
+            if (_isInitialized)
+            {
+                return;
+            }
+
             EnsureInitialized();
             HideImmediate();
         }

@@ -236,6 +236,7 @@ namespace Raid.Gameplay.Unity.Lighting
             // physics step.
             if (_overlappingPlayerColliderIds.Contains(colliderEntityId))
             {
+                ActivateOverrideIfNeeded();
                 return;
             }
 

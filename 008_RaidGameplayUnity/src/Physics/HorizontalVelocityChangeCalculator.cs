@@ -18,7 +18,9 @@ namespace Raid.Gameplay.Unity.Physics
         {
             EnsureDeltaTime(fixedDeltaTime);
 
-            var accelerationStep = intent.HorizontalAcceleration * fixedDeltaTime;
+            var accelerationStep = fixedDeltaTime == 0f
+                ? 0f
+                : intent.HorizontalAcceleration * fixedDeltaTime;
             // An infinite acceleration times delta becomes float.MaxValue, so MoveTowards snaps
             // straight to the target speed. A zero delta gives no change.
             if (float.IsInfinity(accelerationStep))

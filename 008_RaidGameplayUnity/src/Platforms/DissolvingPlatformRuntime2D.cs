@@ -145,6 +145,7 @@ namespace Raid.Gameplay.Unity.Platforms
 
             KillVisualCue();
             RestoreBaseVisualScale();
+            _platformCollider.enabled = true;
             _isSceneWorldBound = false;
             _activationPending = false;
             _disappearCueStarted = false;

@@ -512,9 +512,18 @@ namespace Raid.Infrastructure.MetaProgression
 
         private void TryDeleteTemporaryFile()
         {
-            if (File.Exists(TemporaryPath))
+            try
             {
-                File.Delete(TemporaryPath);
+                if (File.Exists(TemporaryPath))
+                {
+                    File.Delete(TemporaryPath);
+                }
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
             }
         }
 

@@ -70,7 +70,7 @@ namespace Raid.UI.Confirm
             if (cancellationToken.CanBeCanceled)
             {
                 CancellationTokenRegistration registration = cancellationToken.Register(
-                    () => CancelRequest(pendingRequest));
+                    () => CancelRequest(pendingRequest), true);
                 pendingRequest.SetCancellationRegistration(registration);
             }
 

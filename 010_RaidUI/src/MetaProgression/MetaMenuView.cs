@@ -239,6 +239,12 @@ namespace Raid.UI.MetaProgression
 
             var version = ++_motionVersion;
 
+            if (_dissolveMotion is null)
+            {
+                _isVisible = false;
+                return;
+            }
+
             SetInteractionEnabled(false);
             HideTooltip();
             _isMenuMotionActive = true;
@@ -610,7 +616,9 @@ namespace Raid.UI.MetaProgression
 
         private void ApplyState()
         {
-            if (_state is null)
+            // Without a bound tree only the state is kept. Rebind applies it once the tree exists.
+            if (_state is null ||
+                _instanceRoot is null)
             {
                 return;
             }

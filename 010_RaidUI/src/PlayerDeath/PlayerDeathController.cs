@@ -399,7 +399,7 @@ namespace Raid.UI.PlayerDeath
             {
                 Result<RunSessionSaveResult, RunSessionOperationFailure> result = await checkpointOperation;
 
-                if (_isDisposed)
+                if (_isDisposed || !ReferenceEquals(_terminalCheckpointOperation, checkpointOperation))
                 {
                     return;
                 }
@@ -417,9 +417,9 @@ namespace Raid.UI.PlayerDeath
                     Result<bool, AppRunOperationFailure> interactionResult =
                         await _appRunCoordinator.RecordFirstDeathAsync(_appLifetime.Token);
 
-                    // Checked again after each await, because Dispose may run while the awaited
-                    // call is pending.
-                    if (_isDisposed)
+                    // Checked again after each await, because Dispose or a flow reset may run while
+                    // the awaited call is pending.
+                    if (_isDisposed || !ReferenceEquals(_terminalCheckpointOperation, checkpointOperation))
                     {
                         return;
                     }
@@ -444,7 +444,7 @@ namespace Raid.UI.PlayerDeath
             }
             catch (OperationCanceledException)
             {
-                if (_isDisposed)
+                if (_isDisposed || !ReferenceEquals(_terminalCheckpointOperation, checkpointOperation))
                 {
                     return;
                 }
@@ -456,7 +456,7 @@ namespace Raid.UI.PlayerDeath
             {
                 Debug.LogException(exception);
 
-                if (_isDisposed)
+                if (_isDisposed || !ReferenceEquals(_terminalCheckpointOperation, checkpointOperation))
                 {
                     return;
                 }

@@ -555,6 +555,7 @@ namespace Raid.UI.RunProgression
                 {
                     if (!results[index])
                     {
+                        SetInteractionEnabled(true);
                         return;
                     }
                 }

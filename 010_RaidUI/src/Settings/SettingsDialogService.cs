@@ -92,6 +92,9 @@ namespace Raid.UI.Settings
             await _settingsCoordinator.InitializeAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
+            if (_sessionCompletion != null)
+                throw new InvalidOperationException("Окно настроек уже открыто.");
+
             BeginSession(cancellationToken);
             await WaitForSessionAsync(cancellationToken);
         }

@@ -199,7 +199,7 @@ namespace Raid.Gameplay.Unity.Lighting
 
         private void OnTriggerExit2D(Collider2D other)
         {
-            if (other == null)
+            if (ReferenceEquals(other, null))
             {
                 return;
             }

@@ -163,7 +163,13 @@ namespace Raid.Tests.Application
             CancellationToken cancellationToken,
             SceneTransitionCommitAction commitAction = null)
         {
-            throw new NotSupportedException();
+            commitAction?.Invoke();
+            var result = new SceneTransitionResult(
+                new SceneTransitionId(_nextInstance),
+                new SceneHandle(new SceneId("Gameplay"), _nextInstance++),
+                new SceneHandle(new SceneId("App"), _nextInstance++),
+                SceneTransitionCompletion.Completed);
+            return Task.FromResult(Result<SceneTransitionResult, SceneTransitionFailure>.Success(result));
         }
     }
 

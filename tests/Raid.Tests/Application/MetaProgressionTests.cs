@@ -95,5 +95,19 @@ namespace Raid.Tests.Application
             Assert.Equal(0, state.CaptureSnapshot().ExperienceBalance);
             Assert.False(state.IsCardUnlocked(DashCard));
         }
+
+        [Fact]
+        public async Task AFirstLoadCancelledAtStartupDoesNotStopLaterSaves()
+        {
+            using var fixture = new ApplicationFixture();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(
+                () => fixture.Meta.InitializeAsync(new CancellationToken(canceled: true)));
+
+            var saved = await fixture.Meta.CommitMutationAsync(state => state.UnlockCard(DashCard), CancellationToken.None);
+
+            Assert.True(saved.IsSuccess);
+            Assert.True(fixture.Meta.IsInitialized);
+            Assert.True(File.Exists(Path.Combine(fixture.Root, "meta.json")));
+        }
     }
 }

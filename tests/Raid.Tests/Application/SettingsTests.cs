@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -42,6 +43,22 @@ namespace Raid.Tests.Application
 
             Assert.Equal(AppSettingsLoadStatus.Invalid, coordinator.LastLoadStatus);
             Assert.Equal(AppSettings.Default, coordinator.Current);
+        }
+
+        [Fact]
+        public async Task AFirstLoadCancelledAtStartupDoesNotStopLaterSaves()
+        {
+            using var fixture = new ApplicationFixture();
+            var coordinator = new AppSettingsCoordinator(new FileAppSettingsRepository(fixture.Root), new AudioOutput());
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(
+                () => coordinator.InitializeAsync(new CancellationToken(canceled: true)));
+
+            var chosen = new AppSettings(new AudioSettings(0.2f, 0.3f, 0.6f, 0.7f, true));
+            var committed = await coordinator.CommitAsync(chosen, CancellationToken.None);
+
+            Assert.True(committed.IsSuccess);
+            Assert.True(coordinator.IsInitialized);
+            Assert.Equal(chosen, coordinator.Current);
         }
 
         private sealed class AudioOutput : IAudioSettingsOutput

@@ -59,7 +59,7 @@ namespace Raid.Tests.UI
             string projectRoot = Program.FindProjectRoot();
             LocalizationData.Load(Path.Combine(projectRoot, "Assets", "Localization", "StringTables.json"));
             var assets = new AssetDatabase(projectRoot, typeof(GameObject).Assembly, typeof(UiAssetRegistrySO).Assembly);
-            var registry = (UiAssetRegistrySO)assets.Load("Assets/UI/UiAssetRegistry.json");
+            var registry = Registry = (UiAssetRegistrySO)assets.Load("Assets/UI/UiAssetRegistry.json");
             var host = new GameObject("App UI");
             host.SetActive(false);
             var panelRenderer = host.AddComponent<PanelRenderer>();
@@ -67,15 +67,15 @@ namespace Raid.Tests.UI
             RootView = host.AddComponent<AppUiRootView>();
             Engine.SetSerializedField(RootView, "_panelRenderer", panelRenderer);
             host.SetActive(true);
-            var templates = new UiTemplateFactory(registry);
+            var templates = Templates = new UiTemplateFactory(registry);
 
             Localization = new UnityLocalizationService();
             Localization.Initialize();
             CancelInput = new UnityUiInputSource();
             CancelInput.Initialize();
-            var cancelRouter = new UiCancelRouter(CancelInput);
-            var inputGate = new InputGate();
-            var gameFreeze = new GameFreeze();
+            var cancelRouter = CancelRouter = new UiCancelRouter(CancelInput);
+            var inputGate = InputGate = new InputGate();
+            var gameFreeze = GameFreeze = new GameFreeze();
             Confirm = new UiConfirmService(new UiConfirmDialogView(RootView, templates), inputGate, gameFreeze, cancelRouter);
 
             (AppRunCoordinator coordinator, RecordingSceneFlow flow, _, RunSessionCoordinator session) =
@@ -108,6 +108,16 @@ namespace Raid.Tests.UI
         public UnityLocalizationService Localization { get; }
 
         public UnityUiInputSource CancelInput { get; }
+
+        public UiAssetRegistrySO Registry { get; }
+
+        public UiTemplateFactory Templates { get; }
+
+        public UiCancelRouter CancelRouter { get; }
+
+        public InputGate InputGate { get; }
+
+        public GameFreeze GameFreeze { get; }
 
         public UiConfirmService Confirm { get; }
 

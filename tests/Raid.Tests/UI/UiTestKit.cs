@@ -32,7 +32,7 @@ namespace Raid.Tests.UI
 {
     /// <summary>
     /// The app's UI joined as the app scope joins it: the root view on a PanelRenderer showing
-    /// 010_RaidUI/uxml/AppUiRoot.uxml, templates cloned through the UI asset registry and the mixer
+    /// Raid/UI/uxml/AppUiRoot.uxml, templates cloned through the UI asset registry and the mixer
     /// routing (both read from Assets/ by the host's asset loader), the confirm, static info and
     /// settings dialogs, the main menu, Unity localization over the project's string tables, the
     /// UI cancel input and a run coordinator over a recording scene flow. Preferences and files
@@ -63,7 +63,7 @@ namespace Raid.Tests.UI
             var host = new GameObject("App UI");
             host.SetActive(false);
             var panelRenderer = host.AddComponent<PanelRenderer>();
-            panelRenderer.visualTreeAsset = (VisualTreeAsset)assets.Load("010_RaidUI/uxml/AppUiRoot.uxml");
+            panelRenderer.visualTreeAsset = (VisualTreeAsset)assets.Load("Raid/UI/uxml/AppUiRoot.uxml");
             RootView = host.AddComponent<AppUiRootView>();
             Engine.SetSerializedField(RootView, "_panelRenderer", panelRenderer);
             host.SetActive(true);

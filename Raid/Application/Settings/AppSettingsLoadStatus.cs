@@ -11,11 +11,4 @@ namespace Raid.Application.Settings
         Invalid = 3,
         ReadFailure = 4
     }
-
-    public enum AppSettingsSaveFailure
-    {
-        SerializationFailed = 1,
-        AccessDenied = 2,
-        IoFailure = 3
-    }
 }

@@ -49,8 +49,7 @@ namespace Raid.Gameplay.MetaProgression
 
             // With a multiplier of at least 1 and a positive base, the result is at least 1; this
             // check guards that rule.
-            long reward = (long)Math.Floor(
-                (decimal)baseExperience * (decimal)multiplier);
+            long reward = (long)Math.Floor(baseExperience * (decimal)multiplier);
             if (reward <= 0L)
                 throw new InvalidOperationException(
                     "Рассчитанная Meta Experience награда должна быть " +

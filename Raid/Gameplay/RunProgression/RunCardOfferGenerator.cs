@@ -396,9 +396,9 @@ namespace Raid.Gameplay.RunProgression
         {
             var value = Mix(unchecked(runSeed ^ 0x9E3779B9U));
             value = Mix(unchecked(value
-                ^ (uint)unchecked((int)(uint)rewardOrdinal * unchecked((int)0x85EBCA6B))));
+                ^ (uint)unchecked(rewardOrdinal * unchecked((int)0x85EBCA6B))));
             value = Mix(unchecked(value
-                ^ (uint)unchecked(((int)rerollIndex + 1) * unchecked((int)0xC2B2AE35))));
+                ^ (uint)unchecked((rerollIndex + 1) * unchecked((int)0xC2B2AE35))));
             return value == 0U ? 0xA341316CU : value;
         }
 

@@ -614,7 +614,7 @@ namespace Raid.Application.Run
                 // captured by this local function and set first, so the outer finally no longer
                 // restores the old state once termination has begun, even if TerminateAll throws.
                 // If the return fails without invoking it, finally restores previousState.
-                void PrepareRunAliveTermination()
+                void TerminateRunAndEnterHost()
                 {
                     // Состояние переключаем после terminate.
                     finalStateCommitted = true;
@@ -624,7 +624,7 @@ namespace Raid.Application.Run
                     finally { SetState(AppRunState.Host); }
                 }
 
-                var commitAction = new SceneTransitionCommitAction(PrepareRunAliveTermination);
+                var commitAction = new SceneTransitionCommitAction(TerminateRunAndEnterHost);
 
                 Result<SceneTransitionResult, SceneTransitionFailure> returnResult =
                     await _sceneFlow.ReturnToHostAsync(cancellationToken, commitAction);

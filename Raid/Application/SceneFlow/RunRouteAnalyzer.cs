@@ -31,12 +31,12 @@ namespace Raid.Application.SceneFlow
                 RunRouteLocationDefinition location = definition.Locations[index];
                 // Each location needs only enough selections to cover the remaining target. For
                 // example, target 10 after a product of 3 gives ceil(10/3) = 4.
-                int requiiredSelectionCount = DivideRoundUp(target, cumulativeRouteCount);
+                int requiredSelectionCount = DivideRoundUp(target, cumulativeRouteCount);
                 var context = new LocationSearchContext(location);
-                LocationSearchResult search = context.FindUniqueSelectionsUpTo(requiiredSelectionCount);
+                LocationSearchResult search = context.FindUniqueSelectionsUpTo(requiredSelectionCount);
                 locations.Add(new RunRouteLocationAnalysis(
                     location.Location,
-                    requiiredSelectionCount,
+                    requiredSelectionCount,
                     search.SelectionCount,
                     search.IsExact));
 

@@ -1037,10 +1037,10 @@ namespace Raid.Composition.Scene
                     $"Настроенная Tutorial-сцена '{activeSceneId}' не содержит " +
                     "TutorialSceneController в SceneRefs.");
             }
-            var isActiveTutorialTutorialScene = _runRouteState.IsInitialized &&
+            var isActiveTutorialScene = _runRouteState.IsInitialized &&
                                                 _runRouteState.Current.Kind == RunRouteEntryKind.Tutorial &&
                                                 _runRouteState.Current.SceneId == activeSceneId;
-            NarrativeInteractionId? completionInteractionId = isActiveTutorialTutorialScene
+            NarrativeInteractionId? completionInteractionId = isActiveTutorialScene
                 ? _runRouteDefinition.TutorialCompletionInteractionId.Value
                 : null;
             tutorial.Initialize(new TutorialSceneContext(

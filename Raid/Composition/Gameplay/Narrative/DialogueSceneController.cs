@@ -156,7 +156,7 @@ namespace Raid.Composition.Gameplay.Narrative
 
             // Catches duplicates within the set; the catalog Get below throws for unregistered
             // ids.
-            HashSet<DialogueId> registeredIds = new HashSet<DialogueId>();
+            HashSet<DialogueId> uniqueIds = new HashSet<DialogueId>();
 
             for (int index = 0; index < dialogueIds.Count; index++)
             {
@@ -170,7 +170,7 @@ namespace Raid.Composition.Gameplay.Narrative
                     );
                 }
 
-                if (!registeredIds.Add(dialogueId))
+                if (!uniqueIds.Add(dialogueId))
                 {
                     throw new ArgumentException(
                         $"Dialogue Id '{dialogueId}' указан повторно.",

@@ -114,13 +114,13 @@ namespace Raid.Composition.Gameplay.RunProgression
                 // the player's current sources.
                 CreatureProgressionModifierSources updatedSources =
                     new CreatureProgressionModifierSources(currentSources.Meta, evaluatedSet);
-                Raid.Core.Results.Result<EntityId, SceneWorldEntityFailure> command =
+                Raid.Core.Results.Result<EntityId, SceneWorldEntityFailure> enqueueResult =
                     _sceneWorld.EnqueueCreatureCommand(
                         _playerId,
                         CreatureCommand.ReplaceProgressionModifierSources(updatedSources));
                 // A rejected enqueue is turned into an exception so the catch block rolls
                 // progression back and the world never diverges from the state.
-                if (command.IsFailure)
+                if (enqueueResult.IsFailure)
                 {
                     throw new InvalidOperationException(
                         "Не удалось поставить обновление Run progression игрока.");

@@ -356,7 +356,7 @@ namespace Raid.Composition.Gameplay.Spawning
                 // True only when the per-tick slots were the sole limit. For example, 5 remaining,
                 // 3 slots and capacity 10 give allowed 3; the other 2 are re-queued. If capacity
                 // or a placement failure is the limit, the rest is discarded.
-                bool capacityWasLimited = request.RemainingCount > allowedCount
+                bool wasLimitedOnlyBySlots = request.RemainingCount > allowedCount
                     && allowedCount == slotsLeft
                     && remainingCapacity >= slotsLeft;
                 int spawnedCount = SpawnFrom(
@@ -367,7 +367,7 @@ namespace Raid.Composition.Gameplay.Spawning
                 // its slots for the requests behind it.
                 slotsLeft -= spawnedCount;
 
-                if (capacityWasLimited && spawnedCount == allowedCount)
+                if (wasLimitedOnlyBySlots && spawnedCount == allowedCount)
                 {
                     int pendingCount = request.RemainingCount - spawnedCount;
                     if (pendingCount > 0)

@@ -210,7 +210,6 @@ public sealed class SceneFlowOrchestrator : ISceneFlow, IDisposable
         CancellationTokenSource? cancellation = null;
         SceneHandle sourceScene = default;
         SceneHandle targetScene = default;
-        ISceneScopeLease? targetScopeLease = null;
         try
         {
             cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _appLifetime.Token);

@@ -205,7 +205,7 @@ namespace Raid.Application.Save
 
             // Always 10, whatever the raw data's FormatVersion was; the raw data carries the
             // version as a separate field.
-            FormatVersion = 10;
+            FormatVersion = RunSaveFormat.CurrentVersion;
             SceneId = sceneId;
             RunId = runId;
             CheckpointSequence = checkpointSequence;

@@ -35,7 +35,7 @@ namespace Raid.Composition.Save
 
             // The unsigned cast also turns a negative index into a large value, so one comparison
             // covers both ends of the 0..5 range.
-            if ((uint)slotIndex >= 6u)
+            if ((uint)slotIndex >= RunCardSlotRules.SlotCount)
             {
                 return false;
             }

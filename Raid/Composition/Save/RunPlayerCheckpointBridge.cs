@@ -149,7 +149,7 @@ namespace Raid.Composition.Save
         private static string[] CaptureRunCards(
             in PlayerRunProgressionSnapshot snapshot)
         {
-            var result = new string[6];
+            var result = new string[RunPlayerSaveDocument.RunCardSlotCount];
             for (int index = 0; index < result.Length; index++)
             {
                 RunCardSlot slot = RunCardSlotRules.GetAt(index);
@@ -167,7 +167,7 @@ namespace Raid.Composition.Save
         {
             // Slots with an empty string stay default, so an empty slot round-trips back to no
             // card.
-            var cards = new RunCardId[6];
+            var cards = new RunCardId[RunCardSlotRules.SlotCount];
             for (int index = 0; index < cards.Length; index++)
             {
                 string value = document.GetRunCardIdAt(index);

@@ -46,8 +46,8 @@ namespace Raid.Composition.Save
         }
 
         /// <summary>
-        /// Failures are returned as results rather than thrown: RunInactive when no run is active,
-        /// SceneStateUnavailable when no active scene can be read. Both return an already-completed
+        /// Failures are returned as results rather than thrown: NoCurrentRun when no run is active,
+        /// ActiveSceneUnavailable when no active scene can be read. Both return an already-completed
         /// task.
         /// </summary>
         public Task<Result<

@@ -43,7 +43,7 @@ namespace Raid.Composition.Save
             }
 
             // Effects without periodic damage report an interval of 0. The persistence flag is
-            // true only for the PersistsOnSave policy.
+            // true only for the PersistWithinRun policy.
             definition = new RunPlayerEffectSaveDefinitionInfo(
                 source.Duration,
                 source.MaximumStacks,

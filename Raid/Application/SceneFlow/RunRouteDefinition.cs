@@ -3,7 +3,7 @@ using Raid.Core.Narrative;
 
 namespace Raid.Application.SceneFlow
 {
-    /// <summary>Authored-конфигурация маршрута pipeline-1 и целевого объёма уникальных маршрутов.</summary>
+    /// <summary>Authored-конфигурация маршрута и целевого объёма уникальных маршрутов.</summary>
     public sealed class RunRouteDefinition
     {
         private readonly IReadOnlyList<RunRouteLocationDefinition> _locations;

@@ -47,12 +47,12 @@ namespace Raid.UI.Hud
             Vector2 delta = panelPoint - origin;
             // Cramer's rule solves delta = a*horizontal + b*vertical; a and b are fractions of
             // screen width and height.
-            float pixelX =
+            float widthFraction =
                 (delta.x * vertical.y - delta.y * vertical.x) / determinant;
-            float bottomRowsY =
+            float heightFractionFromBottom =
                 (horizontal.x * delta.y - horizontal.y * delta.x) / determinant;
-            float x = pixelX * Screen.width;
-            float yBottomOrigin = bottomRowsY * Screen.height;
+            float x = widthFraction * Screen.width;
+            float yBottomOrigin = heightFractionFromBottom * Screen.height;
             // b is measured from screen y = 0 (the bottom), so it is flipped to a top-left origin.
             // Example: height 1080 and b 0.25 give y 810.
             float y = Screen.height - yBottomOrigin;

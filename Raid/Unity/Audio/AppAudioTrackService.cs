@@ -247,8 +247,8 @@ namespace Raid.Unity.Audio
             // The new state is assigned only after playback starts, so a throw from the player
             // leaves the previous state in place.
             var state = CreateActiveState(type, cue, ownerId);
-            var totalTrack = state.SelectFirstTrack();
-            PlayMusicTrack(state, totalTrack);
+            var firstTrack = state.SelectFirstTrack();
+            PlayMusicTrack(state, firstTrack);
             _musicState = state;
             return true;
         }
@@ -270,8 +270,8 @@ namespace Raid.Unity.Audio
             }
 
             var state = CreateActiveState(type, cue, ownerId);
-            var totalTrack = state.SelectFirstTrack();
-            PlayAmbienceTrack(state, totalTrack);
+            var firstTrack = state.SelectFirstTrack();
+            PlayAmbienceTrack(state, firstTrack);
             _ambienceState = state;
             return true;
         }

@@ -53,11 +53,10 @@ namespace Raid.Unity.Lighting
 
             EnsureFiniteNonNegative(_intensity, nameof(_intensity));
             EnsureNormalizedFinite(_flickerAmplitude, nameof(_flickerAmplitude));
-            // Despite the name, this requires at least MinimumFrequency (0.01), not merely above
-            // zero, matching the inspector Min attribute.
-            EnsureFinitePositive(_flickerFrequency, nameof(_flickerFrequency));
+            // Frequencies must be at least MinimumFrequency (0.01), matching the inspector Min attribute.
+            EnsureFrequencyAtLeastMinimum(_flickerFrequency, nameof(_flickerFrequency));
             EnsureNormalizedFinite(_pulseAmplitude, nameof(_pulseAmplitude));
-            EnsureFinitePositive(_pulseFrequency, nameof(_pulseFrequency));
+            EnsureFrequencyAtLeastMinimum(_pulseFrequency, nameof(_pulseFrequency));
         }
 
         /// <summary>
@@ -129,7 +128,7 @@ namespace Raid.Unity.Lighting
             }
         }
 
-        private static void EnsureFinitePositive(float value, string fieldName)
+        private static void EnsureFrequencyAtLeastMinimum(float value, string fieldName)
         {
             if (!IsFinite(value) || value < MinimumFrequency)
             {

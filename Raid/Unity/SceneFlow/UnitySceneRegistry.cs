@@ -34,7 +34,7 @@ namespace Raid.Unity.SceneFlow
         private readonly SceneCatalogSO _sceneCatalog;
         private readonly List<SceneRecord> _records =
             new List<SceneRecord>();
-        private long _nextInstanceId = 0L;
+        private long _lastInstanceId = 0L;
 
         public UnitySceneRegistry(SceneCatalogSO sceneCatalog)
         {
@@ -121,14 +121,14 @@ namespace Raid.Unity.SceneFlow
         private long GetNextInstanceId()
         {
             // Throws rather than wrap, which would reissue old ids.
-            if (_nextInstanceId == long.MaxValue)
+            if (_lastInstanceId == long.MaxValue)
             {
                 throw new InvalidOperationException(
                     "Исчерпан диапазон идентификаторов экземпляров сцен.");
             }
 
-            _nextInstanceId++;
-            return _nextInstanceId;
+            _lastInstanceId++;
+            return _lastInstanceId;
         }
 
         private static void ValidateScene(Scene scene)

@@ -296,10 +296,10 @@ namespace Raid.Content.Gameplay.BloodCrystals
             // Keeps the delay at least 0.01 below the lifetime so pickup is enabled before
             // despawn; with a lifetime of 8 the delay is capped at 7.99. Max with zero stops a
             // lifetime under 0.01 from producing a negative cap.
-            float lowerPickupDelayBound = Mathf.Max(
+            float maximumPickupDelay = Mathf.Max(
                 0.0f,
                 _worldLifetime - MinimumPositiveValue);
-            _pickupDelay = Mathf.Min(_pickupDelay, lowerPickupDelayBound);
+            _pickupDelay = Mathf.Min(_pickupDelay, maximumPickupDelay);
             _minimumHorizontalEjectionSpeed = NormalizeNonNegativeFinite(
                 _minimumHorizontalEjectionSpeed,
                 DefaultMinimumHorizontalEjectionSpeed);

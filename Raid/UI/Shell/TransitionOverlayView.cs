@@ -283,7 +283,7 @@ namespace Raid.UI.Shell
                 _isContentVisible = true;
                 _isError = true;
                 // Critical failures get no return button, so the overlay stays up until a restart.
-                // RecoveryFailed and SceneCleanupFailed count as critical.
+                // RollbackFailed and PreviousCleanupFailed count as critical.
                 _canReturnFromError = !isCriticalFailure;
                 _isReturnActionRunning = false;
                 Debug.LogWarning($"[SceneFlow] Переход {transitionId.Value} завершён с ошибкой {failure}.");

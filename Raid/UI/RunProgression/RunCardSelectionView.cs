@@ -593,11 +593,10 @@ namespace Raid.UI.RunProgression
             }
 
             ShowAllChoicesImmediate();
-            const string fallbackTitle = TitleFallback;
             // Only an empty title is replaced. A title that was already localized is kept.
             if (_title != null && string.IsNullOrEmpty(_title.text))
             {
-                _title.text = fallbackTitle;
+                _title.text = TitleFallback;
             }
 
             _isPreparingPresentation = false;

@@ -295,8 +295,7 @@ namespace Raid.Unity.Space
 
                 // Cameras beyond the snapshot length, such as ones added after capture, are turned
                 // off rather than guessed.
-                bool enabled = states != null && index < states.Length && states[index];
-                camera.enabled = enabled;
+                camera.enabled = states != null && index < states.Length && states[index];
             }
         }
 

@@ -22,7 +22,7 @@ internal sealed class UiLaserReadyBounceAnimator
     private float _elapsedSeconds;
     private bool _isActive;
 
-    public float ScaleMultiplier { get; private set; } = 1f;
+    public float ScaleMultiplier { get; private set; } = BaseScale;
 
     public bool SetActive(bool isActive)
     {

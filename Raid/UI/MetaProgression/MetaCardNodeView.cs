@@ -378,7 +378,7 @@ namespace Raid.UI.MetaProgression
             // commit.
             if (!_isInteractionEnabled ||
                 !_hasState ||
-                pointerEvent.button != 0 ||
+                pointerEvent.button != (int)MouseButton.LeftMouse ||
                 _isAwaitingUnlockCommit)
             {
                 return;

@@ -110,7 +110,7 @@ namespace Raid.UI.RunOverview
     /// </summary>
     public sealed class RunOverviewSnapshot
     {
-        private const int RequiredSlotCount = 6;
+        private const int RequiredSlotCount = RunCardSlotRules.SlotCount;
 
         private readonly MetaCardId[] _activeMetaCardIds;
 

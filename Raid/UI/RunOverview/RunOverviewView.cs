@@ -345,9 +345,9 @@ namespace Raid.UI.RunOverview
         {
             // Always six entries indexed by slot position. Empty slots keep the default value,
             // which ApplyRunCards never reads because it skips those slots before comparing.
-            var result = new PreparedRunCardText[6];
+            var result = new PreparedRunCardText[RunCardSlotRules.SlotCount];
             // Slot indices 0 to 5 match RunCardSlotRules.GetAt and the loop in ApplyRunCards.
-            for (int index = 0; index < 6; index++)
+            for (int index = 0; index < RunCardSlotRules.SlotCount; index++)
             {
                 RunCardSlot slot = RunCardSlotRules.GetAt(index);
                 if (!snapshot.RunProgression.TryGetCard(slot, out RunCardId cardId))
@@ -431,7 +431,7 @@ namespace Raid.UI.RunOverview
             // Lists are rebuilt from scratch on every apply, which makes repeated calls from
             // Rebind, language change and refresh idempotent.
             _runList.Clear();
-            for (int index = 0; index < 6; index++)
+            for (int index = 0; index < RunCardSlotRules.SlotCount; index++)
             {
                 RunCardSlot slot = RunCardSlotRules.GetAt(index);
                 string slotLabel = GetSlotLabel(slot);

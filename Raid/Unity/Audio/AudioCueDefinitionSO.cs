@@ -33,7 +33,7 @@ namespace Raid.Unity.Audio
         private float _volume = 1f;
 
         [SerializeField]
-        [Range(0.1f, 3f)]
+        [Range(MinimumPitch, MaximumPitch)]
         private float _basePitch = 1f;
 
         /// <summary>

@@ -30,30 +30,30 @@ namespace Raid.Content.Gameplay.Definitions
         /// reach the asset by other routes.
         /// </summary>
         [Header("Engagement")]
-        [SerializeField, Min(MinimumPositiveValue)] private float _aggroRadius = 6f;
-        [SerializeField, Min(MinimumPositiveValue)] private float _disengageRadius = 9f;
-        [SerializeField, Min(0f)] private float _lostSightGraceDuration = 0.75f;
+        [SerializeField, Min(MinimumPositiveValue)] private float _aggroRadius = DefaultAggroRadius;
+        [SerializeField, Min(MinimumPositiveValue)] private float _disengageRadius = DefaultDisengageRadius;
+        [SerializeField, Min(0f)] private float _lostSightGraceDuration = DefaultLostSightGraceDuration;
 
         /// <summary>Coordinate-free spatial gates on an enemy's vertical offset from the target.</summary>
         [FormerlySerializedAs("_maximumVerticalEngagementDelta")]
-        [SerializeField, Min(0f)] private float _maximumEngagementVerticalDelta = 0.75f;
+        [SerializeField, Min(0f)] private float _maximumEngagementVerticalDelta = DefaultMaximumEngagementVerticalDelta;
 
         [Header("Combat")]
         [SerializeField, Range(MinimumPositiveValue, 1f)] private float _preferredDistancePercent = DefaultPreferredDistancePercent;
 
         [Header("Patrol")]
-        [SerializeField, Min(MinimumPositiveValue)] private float _minimumPatrolDistance = 2f;
-        [SerializeField, Min(MinimumPositiveValue)] private float _maximumPatrolDistance = 5f;
-        [SerializeField, Min(0f)] private float _minimumPatrolIdleDuration = 0.5f;
-        [SerializeField, Min(0f)] private float _maximumPatrolIdleDuration = 2f;
+        [SerializeField, Min(MinimumPositiveValue)] private float _minimumPatrolDistance = DefaultMinimumPatrolDistance;
+        [SerializeField, Min(MinimumPositiveValue)] private float _maximumPatrolDistance = DefaultMaximumPatrolDistance;
+        [SerializeField, Min(0f)] private float _minimumPatrolIdleDuration = DefaultMinimumPatrolIdleDuration;
+        [SerializeField, Min(0f)] private float _maximumPatrolIdleDuration = DefaultMaximumPatrolIdleDuration;
 
         [Header("Home")]
-        [SerializeField, Min(0f)] private float _minimumHomeIdleDuration = 1f;
-        [SerializeField, Min(0f)] private float _maximumHomeIdleDuration = 3f;
+        [SerializeField, Min(0f)] private float _minimumHomeIdleDuration = DefaultMinimumHomeIdleDuration;
+        [SerializeField, Min(0f)] private float _maximumHomeIdleDuration = DefaultMaximumHomeIdleDuration;
 
         [Header("Safety")]
-        [SerializeField, Min(MinimumPositiveValue)] private float _patrolArrivalDistance = 0.15f;
-        [SerializeField, Min(MinimumPositiveValue)] private float _patrolTravelTimeout = 5f;
+        [SerializeField, Min(MinimumPositiveValue)] private float _patrolArrivalDistance = DefaultPatrolArrivalDistance;
+        [SerializeField, Min(MinimumPositiveValue)] private float _patrolTravelTimeout = DefaultPatrolTravelTimeout;
 
         /// <summary>Maximum aggro distance used when a combat state starts engagement.</summary>
         public float AggroRadius => _aggroRadius;
@@ -105,37 +105,37 @@ namespace Raid.Content.Gameplay.Definitions
         {
             // Aggro is repaired first so the disengage clamp two lines below compares against a
             // finite radius of at least 0.01.
-            _aggroRadius = NormalizePositiveFinite(_aggroRadius, 6f);
-            _disengageRadius = NormalizePositiveFinite(_disengageRadius, 9f);
+            _aggroRadius = NormalizePositiveFinite(_aggroRadius, DefaultAggroRadius);
+            _disengageRadius = NormalizePositiveFinite(_disengageRadius, DefaultDisengageRadius);
             // The leash is never smaller than the aggro radius. For example, aggro 8 and disengage
             // 5 become 8 and 8, so a target is not dropped at the distance where it was picked up.
             _disengageRadius = Mathf.Max(_aggroRadius, _disengageRadius);
-            _lostSightGraceDuration = NormalizeNonNegativeFinite(_lostSightGraceDuration, 0.75f);
-            _maximumEngagementVerticalDelta = NormalizeNonNegativeFinite(_maximumEngagementVerticalDelta, 0.75f);
+            _lostSightGraceDuration = NormalizeNonNegativeFinite(_lostSightGraceDuration, DefaultLostSightGraceDuration);
+            _maximumEngagementVerticalDelta = NormalizeNonNegativeFinite(_maximumEngagementVerticalDelta, DefaultMaximumEngagementVerticalDelta);
             // Zero, negative or non-finite values fall back to 0.65. Values above 1 are capped, so
             // 1.4 becomes 1.
             _preferredDistancePercent = NormalizePercent(_preferredDistancePercent, DefaultPreferredDistancePercent);
 
-            _minimumPatrolDistance = NormalizePositiveFinite(_minimumPatrolDistance, 2f);
-            _maximumPatrolDistance = NormalizePositiveFinite(_maximumPatrolDistance, 5f);
+            _minimumPatrolDistance = NormalizePositiveFinite(_minimumPatrolDistance, DefaultMinimumPatrolDistance);
+            _maximumPatrolDistance = NormalizePositiveFinite(_maximumPatrolDistance, DefaultMaximumPatrolDistance);
             // The maximum is raised to the minimum when the two are inverted. For example, min 4
             // and max 3 become 4 and 4, so the waypoint range is never empty.
             _maximumPatrolDistance = Mathf.Max(_minimumPatrolDistance, _maximumPatrolDistance);
-            _minimumPatrolIdleDuration = NormalizeNonNegativeFinite(_minimumPatrolIdleDuration, 0.5f);
-            _maximumPatrolIdleDuration = NormalizeNonNegativeFinite(_maximumPatrolIdleDuration, 2f);
+            _minimumPatrolIdleDuration = NormalizeNonNegativeFinite(_minimumPatrolIdleDuration, DefaultMinimumPatrolIdleDuration);
+            _maximumPatrolIdleDuration = NormalizeNonNegativeFinite(_maximumPatrolIdleDuration, DefaultMaximumPatrolIdleDuration);
             // Idle bounds keep min ≤ max in the same way. For example, 2.5 and 1 become 2.5 and
             // 2.5. Zero is allowed and means no idle.
             _maximumPatrolIdleDuration = Mathf.Max(_minimumPatrolIdleDuration, _maximumPatrolIdleDuration);
 
-            _minimumHomeIdleDuration = NormalizeNonNegativeFinite(_minimumHomeIdleDuration, 1f);
-            _maximumHomeIdleDuration = NormalizeNonNegativeFinite(_maximumHomeIdleDuration, 3f);
+            _minimumHomeIdleDuration = NormalizeNonNegativeFinite(_minimumHomeIdleDuration, DefaultMinimumHomeIdleDuration);
+            _maximumHomeIdleDuration = NormalizeNonNegativeFinite(_maximumHomeIdleDuration, DefaultMaximumHomeIdleDuration);
             // Home idle bounds follow the same min ≤ max rule.
             _maximumHomeIdleDuration = Mathf.Max(_minimumHomeIdleDuration, _maximumHomeIdleDuration);
 
             // Both values stay strictly positive, at 0.01 or more, rather than being allowed to
             // reach zero.
-            _patrolArrivalDistance = NormalizePositiveFinite(_patrolArrivalDistance, 0.15f);
-            _patrolTravelTimeout = NormalizePositiveFinite(_patrolTravelTimeout, 5f);
+            _patrolArrivalDistance = NormalizePositiveFinite(_patrolArrivalDistance, DefaultPatrolArrivalDistance);
+            _patrolTravelTimeout = NormalizePositiveFinite(_patrolTravelTimeout, DefaultPatrolTravelTimeout);
         }
 
         /// <summary>Replaces non-finite values with the fallback and raises finite ones to the positive floor.</summary>

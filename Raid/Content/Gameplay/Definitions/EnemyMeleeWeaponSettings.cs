@@ -30,9 +30,9 @@ namespace Raid.Content.Gameplay.Definitions
         [SerializeField, Min(0f)] private float _baseDamage = DefaultBaseDamage;
 
         [Header("Cycle")]
-        [SerializeField, Min(0f)] private float _preparationDuration = 0.2f;
-        [SerializeField, Min(MinimumPositiveSize)] private float _activeDuration = 0.15f;
-        [SerializeField, Min(0f)] private float _recoveryDuration = 0.35f;
+        [SerializeField, Min(0f)] private float _preparationDuration = DefaultPreparationDuration;
+        [SerializeField, Min(MinimumPositiveSize)] private float _activeDuration = DefaultActiveDuration;
+        [SerializeField, Min(0f)] private float _recoveryDuration = DefaultRecoveryDuration;
 
         [Header("Movement")]
         [SerializeField, Range(0f, 1f)] private float _preparationMovementMultiplier = DefaultPreparationMovementMultiplier;

@@ -88,7 +88,7 @@ namespace Raid.Content.Gameplay.Definitions
         private float _baseKnockbackVelocity = DefaultBaseKnockbackVelocity;
 
         [SerializeField]
-        [Range(0.0f, 90.0f)]
+        [Range(MinimumKnockbackAngleDegrees, MaximumKnockbackAngleDegrees)]
         private float _knockbackAngleDegrees = DefaultKnockbackAngleDegrees;
 
         [SerializeField]

@@ -373,9 +373,9 @@ namespace Raid.Gameplay.Creatures
 			// Swap the two lists rather than copying them. Commands enqueued while this batch runs
 			// land in the other list and wait for the next tick, and neither list is reallocated.
 			// The Clear empties the list that held the previous batch.
-			var commandsToProcess = _processingCommands;
+			var previousBatch = _processingCommands;
 			_processingCommands = _incomingCommands;
-			_incomingCommands = commandsToProcess;
+			_incomingCommands = previousBatch;
 			_incomingCommands.Clear();
 			_isFixedTickPrepared = true;
 		}

@@ -224,7 +224,7 @@ public sealed class EnemyEntity
         MotionIntent motionIntent)
     {
         // The last argument is passed as default.
-        var controllerContext = new EnemySimulationFrameContext(
+        var frameContext = new EnemySimulationFrameContext(
             simulationStepId,
             _state,
             _creatureRuntime.LifecyclePhase,
@@ -235,7 +235,7 @@ public sealed class EnemyEntity
             _creatureRuntime.ImpactFrame,
             default);
 
-        return _simulationController.CreateSimulationFrame(controllerContext);
+        return _simulationController.CreateSimulationFrame(frameContext);
     }
 
     internal void PrepareFixedTick()

@@ -73,12 +73,12 @@ namespace Raid.Gameplay.Player
             {
                 // A clamp left over from a finished dash is applied on the first tick with a
                 // positive step. With a zero step it stays pending.
-                bool startedThisTick =
+                bool clampThisTick =
                     currentDash.ExitSpeedClampPending &&
                     fixedDeltaTime > 0f;
                 bool clampPendingAfterTick =
                     currentDash.ExitSpeedClampPending &&
-                    !startedThisTick;
+                    !clampThisTick;
 
                 return new PlayerDashStep(
                     new PlayerDashState(
@@ -92,7 +92,7 @@ namespace Raid.Gameplay.Player
                     startedThisTick: false,
                     horizontalSpeed: 0f,
                     direction,
-                    exitSpeedClampRequested: startedThisTick);
+                    exitSpeedClampRequested: clampThisTick);
             }
 
             // A grounded dash never uses an air dash. An airborne start spends one.
@@ -210,11 +210,11 @@ namespace Raid.Gameplay.Player
         {
             // A wall stop with a positive step clamps right away. With a zero step the clamp is
             // carried as pending, to be applied later in the non-dashing path.
-            bool zeroWindowClampMissed =
+            bool clampThisTick =
                 !isActiveThisTick && fixedDeltaTime > 0f;
             // Exactly one of "clamp now" and "clamp pending" is true for every input.
-            bool applyClampThisTick =
-                isActiveThisTick || !zeroWindowClampMissed;
+            bool clampPendingAfterTick =
+                isActiveThisTick || !clampThisTick;
 
             return new PlayerDashStep(
                 new PlayerDashState(
@@ -223,7 +223,7 @@ namespace Raid.Gameplay.Player
                     definition.Cooldown,
                     remainingAirDashes,
                     direction,
-                    exitSpeedClampPending: applyClampThisTick),
+                    exitSpeedClampPending: clampPendingAfterTick),
                 isActive: isActiveThisTick,
                 startedThisTick: false,
                 horizontalSpeed: isActiveThisTick
@@ -232,7 +232,7 @@ namespace Raid.Gameplay.Player
                         direction)
                     : 0f,
                 direction,
-                exitSpeedClampRequested: zeroWindowClampMissed);
+                exitSpeedClampRequested: clampThisTick);
         }
 
         private static void EnsureNonNegativeFinite(float value, string parameterName)

@@ -1075,7 +1075,7 @@ namespace Raid.Gameplay.Scene
                 // Death from periodic damage counts as a player kill even though no player-sourced
                 // impact event exists for it, so kill rewards and the shield also follow
                 // damage-over-time deaths.
-                bool playerDefeatedByEnemy = impacts.DidDieFromPeriodicDamage;
+                bool enemyDefeatedByPlayer = impacts.DidDieFromPeriodicDamage;
                 for (int impactIndex = 0; impactIndex < impacts.Count; impactIndex++)
                 {
                     CreatureImpactEvent impact = impacts.GetAt(impactIndex);
@@ -1104,11 +1104,11 @@ namespace Raid.Gameplay.Scene
 
                     if (impact.DidDie)
                     {
-                        playerDefeatedByEnemy = true;
+                        enemyDefeatedByPlayer = true;
                     }
                 }
 
-                if (!playerDefeatedByEnemy)
+                if (!enemyDefeatedByPlayer)
                 {
                     continue;
                 }

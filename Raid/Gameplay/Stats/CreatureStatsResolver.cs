@@ -47,20 +47,20 @@ namespace Raid.Gameplay.Stats
             CreatureStatAccumulator accumulator = modifiers.Get(statId);
             // Formula is (base + flat) * (1 + percent) * multiplier. Example: base 100, flat 20,
             // percent 0.5, multiplier 2 gives 120 * 1.5 * 2 = 360.
-            float translated = (baseValue + accumulator.Flat) *
-                               (1f + accumulator.PercentAdd) *
-                               accumulator.Multiplier;
+            float resolvedValue = (baseValue + accumulator.Flat) *
+                                  (1f + accumulator.PercentAdd) *
+                                  accumulator.Multiplier;
 
             // NaN or infinity throws instead of being clamped, because comparison-based clamping
             // would let NaN through unchanged.
-            if (!IsFinite(translated))
+            if (!IsFinite(resolvedValue))
             {
                 throw new InvalidOperationException(
                     $"Вычисление стата '{statId}' " +
                     "вернуло неконечное значение.");
             }
 
-            return Clamp(statId, translated);
+            return Clamp(statId, resolvedValue);
         }
 
         private static float Clamp(CreatureStatId statId, float value)

@@ -74,9 +74,9 @@ namespace Raid.Gameplay.Authoring.Archetypes
             // and report its type as wrong.
             ValidateSimulationDefinition();
 
-            EnemyRuntimeController2D processor = _prefab.RuntimeController;
+            EnemyRuntimeController2D runtimeController = _prefab.RuntimeController;
 
-            if (processor == null)
+            if (runtimeController == null)
             {
                 throw new InvalidOperationException(
                     $"Enemy archetype '{name}' prefab не содержит " +
@@ -86,13 +86,13 @@ namespace Raid.Gameplay.Authoring.Archetypes
 
             // The kind is stated both on the asset and on the prefab's controller. The two must
             // agree, or the wrong simulation would drive the prefab.
-            if (processor.SimulationKind != _simulationKind)
+            if (runtimeController.SimulationKind != _simulationKind)
             {
                 throw new InvalidOperationException(
                     $"Enemy archetype '{name}' использует simulation kind " +
                     $"'{_simulationKind}', но prefab " +
                     $"runtime controller использует " +
-                    $"'{processor.SimulationKind}'."
+                    $"'{runtimeController.SimulationKind}'."
                 );
             }
         }

@@ -77,7 +77,7 @@ namespace Raid.Gameplay.Enemies.Movement
                 targetHorizontalSpeed,
                 state.Body.Contacts.IsGrounded);
 
-            var controlIntent = new MotionIntent(
+            var motionIntent = new MotionIntent(
                 state.Id,
                 targetHorizontalSpeed,
                 rate,
@@ -89,10 +89,10 @@ namespace Raid.Gameplay.Enemies.Movement
             // cannot slide over a ledge; vertical velocity is kept.
             if (!blockedByGround)
             {
-                return controlIntent;
+                return motionIntent;
             }
 
-            return controlIntent
+            return motionIntent
                 .WithVelocityOverride(
                     new LinearVelocity2D(
                         0f,

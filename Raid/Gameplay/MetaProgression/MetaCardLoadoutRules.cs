@@ -135,9 +135,7 @@ namespace Raid.Gameplay.MetaProgression
                 throw new InvalidOperationException(
                     "Skill Capacity modifier должен иметь целое итоговое значение.");
 
-            // The literal 5 here duplicates BaseSkillCapacity; changing one without the other
-            // splits the rule.
-            return checked(5 + (int)roundedBonus);
+            return checked(BaseSkillCapacity + (int)roundedBonus);
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ namespace Raid.Gameplay.Player
             double missingHealthRatio = 1d - healthRatio;
             // Example: max 3, health 25 of 100 gives ratio 0.25, missing 0.75, multiplier 1 + 0.75
             // * 2 = 2.5.
-            double damageMultiplier = 1d + missingHealthRatio * (maximumHealthDamageMultiplier - 1f);
+            double damageMultiplier = MinimumDamageMultiplier + missingHealthRatio * (maximumHealthDamageMultiplier - MinimumDamageMultiplier);
 
             if (double.IsNaN(damageMultiplier) || damageMultiplier < MinimumDamageMultiplier)
             {

@@ -365,8 +365,8 @@ namespace Raid.Gameplay.RunProgression
                 throw new ArgumentOutOfRangeException(nameof(rerollIndex));
             }
 
-            // A default struct snapshot has SlotCount 0; 6 matches RunCardSlotRules.SlotCount.
-            if (progression.SlotCount != 6)
+            // A default struct snapshot has SlotCount 0.
+            if (progression.SlotCount != RunCardSlotRules.SlotCount)
             {
                 throw new ArgumentException(
                     "Run progression snapshot должен быть инициализирован.",

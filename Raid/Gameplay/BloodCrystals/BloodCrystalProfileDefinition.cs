@@ -117,8 +117,6 @@ namespace Raid.Gameplay.BloodCrystals
 
             PickupPolicy = pickupPolicy;
 
-            PickupDelay = pickupDelay;
-
             TypeId = typeId;
             HealAmount = healAmount;
             WorldLifetime = worldLifetime;
@@ -212,7 +210,6 @@ namespace Raid.Gameplay.BloodCrystals
                 && HealAmount.Equals(other.HealAmount)
                 && WorldLifetime.Equals(other.WorldLifetime)
                 && PickupPolicy == other.PickupPolicy
-                && PickupDelay.Equals(other.PickupDelay)
                 && PickupDelay.Equals(other.PickupDelay)
                 && MinimumHorizontalEjectionSpeed.Equals(
                     other.MinimumHorizontalEjectionSpeed)

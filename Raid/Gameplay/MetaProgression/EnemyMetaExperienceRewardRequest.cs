@@ -19,7 +19,7 @@ namespace Raid.Gameplay.MetaProgression
         /// </summary>
         /// <param name="enemyEntityId">Registered enemy entity identifier.</param>
         /// <param name="baseExperience">
-        /// Positive reward amount copied from <c>EnemyDefinition.BaseExperience</c>,
+        /// Positive reward amount copied from <c>EnemyDefinition.MetaExperienceReward</c>,
         /// or the authored baseline enemy reward before Meta modifiers are applied.
         /// </param>
         public EnemyMetaExperienceRewardRequest(EntityId enemyEntityId, int baseExperience)

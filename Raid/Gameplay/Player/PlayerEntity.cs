@@ -325,8 +325,8 @@ namespace Raid.Gameplay.Player
             BloodCrystalEffectGrantDefinition bloodEffectGrant =
                 definition.RangedWeapon.BloodCrystalProfile.EffectGrant;
 
-            // This check runs before _weaponMetaProgressionRules is assigned further down? No: it
-            // is assigned above, so BloodMaximumStacks here already includes meta capacity.
+            // _weaponMetaProgressionRules is assigned above, so BloodMaximumStacks here already
+            // includes meta capacity.
             if (bloodEffectGrant.HasEffect
                 && bloodEffectGrant.EffectDefinition.MaximumStacks < BloodMaximumStacks)
             {

@@ -169,7 +169,7 @@ namespace Raid.Gameplay.Rooms
         /// </summary>
         private void SubmitEnemyLethalHit(EntityId enemyEntityId)
         {
-            // Ownerless hazard сохраняет FactionPolicy damage semantics: любой
+            // Ownerless hazard сохраняет CreatureFactionRelations damage semantics: любой
             // входящий урон существенно превышает остаток здоровья цели.
             CreatureAttackPayload attack = new(
                 new CreatureAttackId(Guid.NewGuid()),

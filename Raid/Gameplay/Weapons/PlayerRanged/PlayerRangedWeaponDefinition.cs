@@ -24,7 +24,7 @@ namespace Raid.Gameplay.Weapons.PlayerRanged
         /// <param name="projectileLifetime">Время жизни projectile в секундах.</param>
         /// <param name="baseKnockbackVelocity">Базовая скорость отброса цели.</param>
         /// <param name="hitReactionDuration">Длительность реакции цели на попадание в секундах.</param>
-        /// <param name="aimCommitTiming">Момент фиксации направления выстрела AIM_MODE_V1.</param>
+        /// <param name="aimCommitTiming">Момент фиксации направления выстрела.</param>
         /// <param name="bloodCrystalProfile">Явный ranged-профиль Blood Crystal.</param>
         /// <param name="activeMovementMultiplier">Множитель движения в активности оружия.</param>
         public PlayerRangedWeaponDefinition(
@@ -150,7 +150,7 @@ namespace Raid.Gameplay.Weapons.PlayerRanged
         /// <summary>Длительность реакции цели на попадание в секундах.</summary>
         public float HitReactionDuration { get; }
 
-        /// <summary>Момент фиксации направления выстрела AIM_MODE_V1.</summary>
+        /// <summary>Момент фиксации направления выстрела.</summary>
         public RangedAimCommitTiming AimCommitTiming { get; }
 
         /// <summary>Ranged-профиль Blood Crystal.</summary>

@@ -671,10 +671,10 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             // 4p(1-p) is 0 at both ends and peaks at 1 when p = 0.5, so the arc lifts the path by
             // the full HudFlightArcHeightPixels at mid-flight and adds no offset at start or
             // arrival.
-            float horizontalArc =
+            float arcLift =
                 4.0f * progress * (1.0f - progress);
             position.y +=
-                _dropSnapshot.HudFlightArcHeightPixels * horizontalArc;
+                _dropSnapshot.HudFlightArcHeightPixels * arcLift;
 
             SetHudPresentationScreenPosition(camera, position);
 

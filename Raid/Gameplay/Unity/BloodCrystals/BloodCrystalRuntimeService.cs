@@ -341,7 +341,7 @@ namespace Raid.Gameplay.Unity.BloodCrystals
             // Sorting gives a deterministic processing order regardless of dictionary enumeration
             // order.
             _presentationIds.Sort();
-            var returnedCount = 0;
+            var absorbedCount = 0;
             for (var index = 0; index < _presentationIds.Count; index++)
             {
                 var id = _presentationIds[index];
@@ -368,14 +368,14 @@ namespace Raid.Gameplay.Unity.BloodCrystals
                 {
                     if (wasHudAbsorb)
                     {
-                        returnedCount++;
+                        absorbedCount++;
                     }
 
                     ReturnActive(id, active);
                 }
             }
 
-            return returnedCount;
+            return absorbedCount;
         }
 
         public bool TryGetActive(

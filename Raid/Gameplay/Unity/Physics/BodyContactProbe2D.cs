@@ -106,9 +106,9 @@ namespace Raid.Gameplay.Unity.Physics
             int contactCount = _rootCollider.GetContacts(_contactFilter, _contacts);
 
             bool touchesGround = false;
-            bool touchesMovablePurchasedPlatform = false;
-            bool touchesRightWall = false;
+            bool touchesOneWayPlatform = false;
             bool touchesLeftWall = false;
+            bool touchesRightWall = false;
             bool touchesRoof = false;
             Rigidbody2D detectedSupportingBody = null;
             Vector2 detectedSupportingVelocity = Vector2.zero;
@@ -143,7 +143,7 @@ namespace Raid.Gameplay.Unity.Physics
                     {
                         if (isOneWayPlatform)
                         {
-                            touchesMovablePurchasedPlatform = true;
+                            touchesOneWayPlatform = true;
 
                             // Поставщик скорости контактирует с сущностью-носителем, а не с leaf-коллайдером.
                             TryCaptureSupportingBody(
@@ -168,18 +168,18 @@ namespace Raid.Gameplay.Unity.Physics
                 {
                     if (!isOneWayPlatform && rootOrientedNormal.x >= ContactNormalThreshold)
                     {
-                        touchesRightWall = true;
+                        touchesLeftWall = true;
                     }
                     else if (!isOneWayPlatform && rootOrientedNormal.x <= -ContactNormalThreshold)
                     {
-                        touchesLeftWall = true;
+                        touchesRightWall = true;
                     }
                 }
 
                 // Stops early only once every flag is set, since later contacts can only set flags
                 // that are already set.
-                if ((touchesGround || touchesMovablePurchasedPlatform) &&
-                    touchesRightWall && touchesLeftWall && touchesRoof)
+                if ((touchesGround || touchesOneWayPlatform) &&
+                    touchesLeftWall && touchesRightWall && touchesRoof)
                 {
                     // Все материальные категории уже определены; дальнейшее чтение контактов
                     // не меняет BodyContacts2D, потому что каждое поле является независимым.
@@ -187,11 +187,11 @@ namespace Raid.Gameplay.Unity.Physics
                 }
             }
 
-            bool touchesSupport = touchesGround || touchesMovablePurchasedPlatform;
+            bool touchesSupport = touchesGround || touchesOneWayPlatform;
             // Solid ground takes priority: when the body stands on both, it reports no moving
             // support and zero velocity.
-            bool supportIsMovablePurchasedPlatform = touchesMovablePurchasedPlatform && !touchesGround;
-            if (supportIsMovablePurchasedPlatform && detectedSupportingBody != null)
+            bool isGroundedOnOneWayPlatform = touchesOneWayPlatform && !touchesGround;
+            if (isGroundedOnOneWayPlatform && detectedSupportingBody != null)
             {
                 supportingBody = detectedSupportingBody;
                 supportingVelocity = detectedSupportingVelocity;
@@ -204,9 +204,9 @@ namespace Raid.Gameplay.Unity.Physics
 
             return new BodyContacts2D(
                 touchesSupport,
-                supportIsMovablePurchasedPlatform,
-                touchesRightWall,
+                isGroundedOnOneWayPlatform,
                 touchesLeftWall,
+                touchesRightWall,
                 touchesRoof);
         }
 

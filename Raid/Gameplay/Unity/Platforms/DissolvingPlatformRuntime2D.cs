@@ -733,17 +733,17 @@ namespace Raid.Gameplay.Unity.Platforms
             // length. The cue only starts once the time left is no more than the cue duration, so
             // it ends when the dissolve ends. With a dissolve of 0.75 and a cue of 0.65, it starts
             // at elapsed time 0.1 and lasts 0.65.
-            float cueStartTime = Mathf.Max(0f, _dissolveDuration - _stateElapsedTime);
+            float remainingStateTime = Mathf.Max(0f, _dissolveDuration - _stateElapsedTime);
             // Zero time left means the dissolve is already complete, so no cue is started. If a
             // single tick jumps past the whole window, the cue still starts, but with a shorter
             // duration.
-            if (cueStartTime > cueDuration || cueStartTime <= 0f)
+            if (remainingStateTime > cueDuration || remainingStateTime <= 0f)
             {
                 return;
             }
 
             _disappearCueStarted = true;
-            PlayDisappearCue(cueStartTime);
+            PlayDisappearCue(remainingStateTime);
         }
 
         private void TryStartRestoreCue()
@@ -761,14 +761,14 @@ namespace Raid.Gameplay.Unity.Platforms
 
             // The same rule as the disappear cue applies: the squash ends exactly when the restore
             // ends. With a restore of 0.5 and a cue of 0.45, it starts at elapsed time 0.05.
-            float cueStartTime = Mathf.Max(0f, _restoreDuration - _stateElapsedTime);
-            if (cueStartTime > cueDuration || cueStartTime <= 0f)
+            float remainingStateTime = Mathf.Max(0f, _restoreDuration - _stateElapsedTime);
+            if (remainingStateTime > cueDuration || remainingStateTime <= 0f)
             {
                 return;
             }
 
             _restoreCueStarted = true;
-            PlayRestoreCue(cueStartTime);
+            PlayRestoreCue(remainingStateTime);
         }
 
         private void PlayDisappearCue(float duration)
@@ -810,14 +810,14 @@ namespace Raid.Gameplay.Unity.Platforms
 
             // Three equal legs fill the duration: a uniform shrink by strength times 0.45, an
             // overshoot by strength, then a settle back to base.
-            float firstLeg = duration / 3f;
+            float leg = duration / 3f;
             Vector3 squashScale = CreateVisualScale(1f - _cueStrength * 0.45f, 1f - _cueStrength * 0.45f);
             Vector3 overshootScale = CreateVisualScale(1f + _cueStrength, 1f + _cueStrength);
 
             Sequence sequence = DOTween.Sequence();
-            sequence.Append(_spriteRenderer.transform.DOScale(squashScale, firstLeg).SetEase(Ease.InOutSine));
-            sequence.Append(_spriteRenderer.transform.DOScale(overshootScale, firstLeg).SetEase(Ease.OutCubic));
-            sequence.Append(_spriteRenderer.transform.DOScale(_baseVisualScale, firstLeg).SetEase(Ease.InOutSine));
+            sequence.Append(_spriteRenderer.transform.DOScale(squashScale, leg).SetEase(Ease.InOutSine));
+            sequence.Append(_spriteRenderer.transform.DOScale(overshootScale, leg).SetEase(Ease.OutCubic));
+            sequence.Append(_spriteRenderer.transform.DOScale(_baseVisualScale, leg).SetEase(Ease.InOutSine));
             sequence.OnComplete(() =>
             {
                 if (_visualCueSequence != sequence)

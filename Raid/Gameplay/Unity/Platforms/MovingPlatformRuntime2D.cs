@@ -535,16 +535,16 @@ namespace Raid.Gameplay.Unity.Platforms
 
             // Distances past the far end fold back, so for length 3 a travel of 4 maps to 2 along
             // the path from A. The clamp absorbs float error at the ends.
-            float nextDistance = travelDistance <= _pathLength
+            float distanceFromPointA = travelDistance <= _pathLength
                 ? travelDistance
                 : roundTripDistance - travelDistance;
 
-            nextDistance = Mathf.Clamp(
-                nextDistance,
+            distanceFromPointA = Mathf.Clamp(
+                distanceFromPointA,
                 0.0f,
                 _pathLength);
 
-            return _pointAPosition + (_pathDirection * nextDistance);
+            return _pointAPosition + (_pathDirection * distanceFromPointA);
         }
 
         private void ObservePlayerStep(Collision2D collision)

@@ -133,10 +133,10 @@ namespace Raid.Gameplay.Unity.Runtime
 
             // The weapon mount is read in world space and only x and y are kept, so the aim runs
             // from the mount to the target point.
-            var weaponMountTransform = Anchors.WeaponMount.position;
+            var weaponMountPosition = Anchors.WeaponMount.position;
             var weaponMount = new WorldPosition2D(
-                weaponMountTransform.x,
-                weaponMountTransform.y);
+                weaponMountPosition.x,
+                weaponMountPosition.y);
             var targeting = new EnemyTargetingObservation(weaponMount, targetPoint);
             var lineOfFire = EnemyTargetingObservation.None;
             var throwerTrajectory = EnemyThrowerTrajectoryObservation.None;

@@ -259,12 +259,11 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
                 (_elapsedLifetime + cappedRemainder * 0.5f) /
                 _launchData.Lifetime);
 
-            float alpha = cappedRemainder;
-            float speed = EvaluateSpeed(progress01) * alpha;
+            float presentedDistance = EvaluateSpeed(progress01) * cappedRemainder;
 
             var presentedPosition = new WorldPosition2D(
-                _position.X + _currentDirection.X * speed,
-                _position.Y + _currentDirection.Y * speed);
+                _position.X + _currentDirection.X * presentedDistance,
+                _position.Y + _currentDirection.Y * presentedDistance);
 
             // Steering is not predicted; the drawn direction is the current heading.
             float projectedAngle = CalculateFlightAngleDegrees(_currentDirection);
@@ -317,8 +316,8 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
 
             // The step is cut to the remaining lifetime so the final step moves only as far as the
             // life left allows.
-            float alpha = Math.Min(fixedDeltaTime, _remainingLifetime);
-            if (alpha <= 0.0f)
+            float stepTime = Math.Min(fixedDeltaTime, _remainingLifetime);
+            if (stepTime <= 0.0f)
             {
                 BeginDissolve();
                 return;
@@ -339,14 +338,14 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
                     targetDirection,
                     _launchData.TurnRateDegreesPerSecond,
                     _launchData.MaximumDeviationDegrees,
-                    alpha);
+                    stepTime);
             }
 
             // Midpoint progress: with lifetime 2, elapsed 1 and step 0.02, speed is sampled at
             // progress 0.505.
             float progress01 = Mathf.Clamp01(
-                (_elapsedLifetime + alpha * 0.5f) / _launchData.Lifetime);
-            float movementDistance = EvaluateSpeed(progress01) * alpha;
+                (_elapsedLifetime + stepTime * 0.5f) / _launchData.Lifetime);
+            float movementDistance = EvaluateSpeed(progress01) * stepTime;
 
             if (movementDistance > MinimumMovementDistance)
             {
@@ -380,8 +379,8 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
 
             // Lifetime advances even when the step was too short to move, so a stalled projectile
             // still expires.
-            _elapsedLifetime += alpha;
-            _remainingLifetime = Math.Max(0.0f, _remainingLifetime - alpha);
+            _elapsedLifetime += stepTime;
+            _remainingLifetime = Math.Max(0.0f, _remainingLifetime - stepTime);
 
             if (_remainingLifetime <= ExpirationEpsilon)
             {
@@ -418,14 +417,14 @@ namespace Raid.Gameplay.Unity.Projectiles.Homing
         private float EvaluateSpeed(float progress01)
         {
             float clampedProgress = Mathf.Clamp01(progress01);
-            float smoothTime =
+            float easedProgress =
                 clampedProgress * clampedProgress *
                 (3.0f - 2.0f * clampedProgress);
 
             return Mathf.Lerp(
                 _launchData.InitialSpeed,
                 _launchData.FinalSpeed,
-                smoothTime);
+                easedProgress);
         }
 
         private bool TryHitTarget(

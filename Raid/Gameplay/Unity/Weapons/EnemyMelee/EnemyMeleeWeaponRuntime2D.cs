@@ -201,19 +201,19 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyMelee
             // The capsule is horizontal, so Length runs along the rotated long axis and Thickness
             // across it. Only non-trigger colliders on the Player and DamageableObject layers are
             // returned.
-            int results = UnityEngine.Physics2D.OverlapCapsule(overlapCenter, overlapSize, CapsuleDirection2D.Horizontal, damageGeometry.AngleDegrees, _targetContactFilter, _overlapResults);
-            // This count bounds the cleanup in finally. The results count is not trusted to stay
+            int resultCount = UnityEngine.Physics2D.OverlapCapsule(overlapCenter, overlapSize, CapsuleDirection2D.Horizontal, damageGeometry.AngleDegrees, _targetContactFilter, _overlapResults);
+            // This count bounds the cleanup in finally. The result count is not trusted to stay
             // inside the array.
-            int clearedCount = Math.Min(results, _overlapResults.Length);
+            int clearedCount = Math.Min(resultCount, _overlapResults.Length);
 
             try
             {
                 // A full buffer means more colliders may have been dropped, so a full count is
                 // treated as an error rather than a silent miss. Eight hits throw, seven do not.
-                if (results >= _overlapResults.Length)
+                if (resultCount >= _overlapResults.Length)
                     throw new InvalidOperationException("Enemy melee overlap buffer полностью заполнен.");
 
-                for (int index = 0; index < results; index++)
+                for (int index = 0; index < resultCount; index++)
                 {
                     Collider2D collider = _overlapResults[index];
                     if (!_colliderResolver.TryResolve(collider, out ICombatTargetRuntime2D targetRuntime))

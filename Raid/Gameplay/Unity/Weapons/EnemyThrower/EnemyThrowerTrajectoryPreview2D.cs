@@ -148,7 +148,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
 
             // The arc is flat in X/Y; every point keeps the renderer's own depth so it sorts like
             // the renderer.
-            float localZ =
+            float worldZ =
                 _lineRenderer.transform.position.z;
 
             for (
@@ -177,7 +177,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
                     new Vector3(
                         point.X,
                         point.Y,
-                        localZ);
+                        worldZ);
             }
 
             _lineRenderer.positionCount =

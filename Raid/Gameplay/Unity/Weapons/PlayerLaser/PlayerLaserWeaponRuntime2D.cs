@@ -700,13 +700,13 @@ namespace Raid.Gameplay.Unity.Weapons.PlayerLaser
 
             // The particles take their Z from the fire point, so they render on the same depth as
             // the beam.
-            float localZ =
+            float worldZ =
                 _ownerRuntime.Anchors.WeaponFirePoint.position.z;
 
             _impactParticles.ApplyImpact(
                 occlusionHit.point,
                 impactNormal,
-                localZ);
+                worldZ);
         }
 
         private void ApplyEndParticles(
@@ -730,10 +730,10 @@ namespace Raid.Gameplay.Unity.Weapons.PlayerLaser
             Vector2 endPosition =
                 start + direction * geometry.Length;
 
-            float localZ =
+            float worldZ =
                 _ownerRuntime.Anchors.WeaponFirePoint.position.z;
 
-            _endParticles.ApplyEnd(endPosition, localZ);
+            _endParticles.ApplyEnd(endPosition, worldZ);
         }
 
         private void SubmitOverlapObservations(
@@ -861,13 +861,13 @@ namespace Raid.Gameplay.Unity.Weapons.PlayerLaser
                 geometry.Direction.Y,
                 0f);
 
-            float localZ =
+            float worldZ =
                 _ownerRuntime.Anchors.WeaponFirePoint.position.z;
 
             Vector3 start = new Vector3(
                 geometry.Origin.X,
                 geometry.Origin.Y,
-                localZ);
+                worldZ);
 
             Vector3 end =
                 start +

@@ -1,5 +1,5 @@
 using System;
-using WorldPosition2 = Raid.Core.Space.WorldPosition2D;
+using Raid.Core.Space;
 using Raid.Gameplay.Space;
 using Raid.Gameplay.Projectiles;
 using Raid.Gameplay.Unity.Physics;
@@ -68,7 +68,7 @@ namespace Raid.Gameplay.Unity.Explosions
 
         public float RemainingFuseDuration => _remainingFuseDuration;
 
-        public WorldPosition2 Position
+        public WorldPosition2D Position
         {
             get
             {
@@ -76,7 +76,7 @@ namespace Raid.Gameplay.Unity.Explosions
                     ? _rigidbody.position
                     : new Vector2(transform.position.x, transform.position.y);
 
-                return new WorldPosition2(position.x, position.y);
+                return new WorldPosition2D(position.x, position.y);
             }
         }
 
@@ -387,7 +387,7 @@ namespace Raid.Gameplay.Unity.Explosions
         /// Valid only from Physical with an expired fuse. Returns the body position read before
         /// simulation is switched off.
         /// </summary>
-        internal WorldPosition2 EnterPostDetonation()
+        internal WorldPosition2D EnterPostDetonation()
         {
             EnsureActive();
 
@@ -399,7 +399,7 @@ namespace Raid.Gameplay.Unity.Explosions
                 throw new InvalidOperationException(
                     "Post-detonation нельзя начать до завершения fuse.");
 
-            WorldPosition2 detonationPosition = Position;
+            WorldPosition2D detonationPosition = Position;
 
             _soundPresentation?.StopFuse();
             _soundPresentation?.PlayDetonation();

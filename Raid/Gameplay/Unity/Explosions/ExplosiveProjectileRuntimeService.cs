@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using WorldPosition2 = Raid.Core.Space.WorldPosition2D;
+using Raid.Core.Space;
 using Raid.Gameplay.Unity.Binding;
 using Raid.Gameplay.Unity.Input;
 using Raid.Gameplay.Unity.Projectiles;
@@ -214,7 +214,7 @@ namespace Raid.Gameplay.Unity.Explosions
                 if (instance.State == ExplosiveProjectileRuntimeState.Physical &&
                     instance.IsFuseExpired)
                 {
-                    WorldPosition2 detonationPosition = instance.EnterPostDetonation();
+                    WorldPosition2D detonationPosition = instance.EnterPostDetonation();
                     Detonate(instance, detonationPosition);
                     instance.StartPostDetonationPresentation();
                 }
@@ -323,7 +323,7 @@ namespace Raid.Gameplay.Unity.Explosions
             return instance;
         }
 
-        private void Detonate(ExplosiveProjectileRuntime2D runtime, WorldPosition2 origin)
+        private void Detonate(ExplosiveProjectileRuntime2D runtime, WorldPosition2D origin)
         {
             if (runtime == null)
                 throw new ArgumentNullException(nameof(runtime));

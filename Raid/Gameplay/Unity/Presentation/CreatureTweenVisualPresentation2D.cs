@@ -567,7 +567,7 @@ namespace Raid.Gameplay.Unity.Presentation
             // Yoyo with infinite loops swings the strength between 0 and _invulnerabilityStrength.
             // Each swing lasts one half duration, so one full pulse takes twice
             // _invulnerabilityPulseHalfDuration, which is 0.15 s with the default.
-            Tween tween = DOTween
+            _invulnerabilityVisualTween = DOTween
                 .To(
                     () => _currentInvulnerabilityStrength,
                     SetInvulnerabilityStrength,
@@ -577,8 +577,6 @@ namespace Raid.Gameplay.Unity.Presentation
                 .SetEase(Ease.InOutSine)
                 .SetLoops(-1, LoopType.Yoyo)
                 .SetTarget(this);
-
-            _invulnerabilityVisualTween = tween;
         }
 
         private void SetInvulnerabilityStrength(float strength)

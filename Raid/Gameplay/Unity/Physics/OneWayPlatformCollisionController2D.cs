@@ -121,7 +121,7 @@ namespace Raid.Gameplay.Unity.Physics
                     continue;
                 // The normal must point mostly upward toward the body (y >= 0.65) to count as
                 // floor.
-                if (bodyOrientedNormal.y < 0.65f)
+                if (bodyOrientedNormal.y < BodyContactProbe2D.ContactNormalThreshold)
                     continue;
 
                 var platformCollider = GetContactedCollider(contact);

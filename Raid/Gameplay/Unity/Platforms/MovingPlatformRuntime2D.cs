@@ -686,7 +686,7 @@ namespace Raid.Gameplay.Unity.Platforms
                     continue;
                 }
 
-                if (contactNormal.y >= 0.65f)
+                if (contactNormal.y >= BodyContactProbe2D.ContactNormalThreshold)
                 {
                     return true;
                 }

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Raid.Gameplay.Unity.Enemies.Summoner
 {
     /// <summary>
-    /// Draws a data-driven equatorial ring around the current enemy attack radius.
+    /// Draws a data-driven equatorial ring around the current enemy aggro radius.
     /// Geometry is updated only when center or radius changes; alpha is adjusted separately.
     /// </summary>
     [DisallowMultipleComponent]

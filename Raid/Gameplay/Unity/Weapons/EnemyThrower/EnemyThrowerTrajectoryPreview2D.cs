@@ -11,7 +11,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
     ///
     /// Класс не выполняет AI, не создаёт Projectile Entity, не регистрирует
     /// коллайдеры и не выводит траекторию из PhaseProgress01. Он принимает уже
-    /// фиксированное ThrowerWeaponFrame после успешного backend-расчёта и только
+    /// фиксированное EnemyThrowerWeaponFrame после успешного backend-расчёта и только
     /// рисует присланный ProjectileBallisticSolution2D.
     ///
     /// Ownership

@@ -499,7 +499,7 @@ namespace Raid.Gameplay.Unity.Runtime
                 nextVelocity.x + intent.VelocityImpulse.X,
                 nextVelocity.y + intent.VelocityImpulse.Y);
 
-            EnsureFinite(finalVelocity, nameof(nextVelocity));
+            EnsureFinite(finalVelocity, nameof(finalVelocity));
             return finalVelocity;
         }
 

@@ -11,7 +11,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
     ///
     /// Класс не выполняет AI, не создаёт Projectile Entity, не регистрирует
     /// коллайдеры и не выводит траекторию из PhaseProgress01. Он принимает уже
-    /// фиксированное ThrowerWeaponFrame после успешного backend-расчёта и только
+    /// фиксированное EnemyThrowerWeaponFrame после успешного backend-расчёта и только
     /// рисует присланный ProjectileBallisticSolution2D.
     ///
     /// Ownership
@@ -148,7 +148,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
 
             // The arc is flat in X/Y; every point keeps the renderer's own depth so it sorts like
             // the renderer.
-            float localZ =
+            float worldZ =
                 _lineRenderer.transform.position.z;
 
             for (
@@ -177,7 +177,7 @@ namespace Raid.Gameplay.Unity.Weapons.EnemyThrower
                     new Vector3(
                         point.X,
                         point.Y,
-                        localZ);
+                        worldZ);
             }
 
             _lineRenderer.positionCount =

@@ -1038,8 +1038,8 @@ namespace Raid.Composition.Scene
                     "TutorialSceneController в SceneRefs.");
             }
             var isActiveTutorialScene = _runRouteState.IsInitialized &&
-                                                _runRouteState.Current.Kind == RunRouteEntryKind.Tutorial &&
-                                                _runRouteState.Current.SceneId == activeSceneId;
+                                        _runRouteState.Current.Kind == RunRouteEntryKind.Tutorial &&
+                                        _runRouteState.Current.SceneId == activeSceneId;
             NarrativeInteractionId? completionInteractionId = isActiveTutorialScene
                 ? _runRouteDefinition.TutorialCompletionInteractionId.Value
                 : null;
